@@ -1,0 +1,31 @@
+using System.Runtime.Serialization;
+
+namespace Talrelor.Deployment.Models
+{
+    /// <summary>
+    /// Types of Packages available in the PackageDefinitions and PackageStatus tables
+    /// </summary>
+    [DataContract]
+    public enum PackageCategory
+    {
+        /// <summary>
+        /// Metadata about instrument drivers
+        /// </summary>
+        [EnumMember] InstrumentDriver,
+
+        /// <summary>
+        /// Metadata about instrument firmware
+        /// </summary>
+        [EnumMember] InstrumentFirmware,
+
+        /// <summary>
+        /// Metadata about SDMSDataAdapters
+        /// </summary>
+        [EnumMember] SdmsDataAdapter,
+
+        /// <summary>
+        /// Metadata about system drivers
+        /// </summary>
+        [EnumMember] SystemDriver
+    };
+}

@@ -1,0 +1,6 @@
+namespace Talrelor.Lib
+{
+    public class NamespaceDoc
+    {
+    }
+}
