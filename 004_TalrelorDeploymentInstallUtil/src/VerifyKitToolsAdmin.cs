@@ -39,8 +39,8 @@ namespace Talrelor.Deployment.InstallUtil
                     if (cur.Name.Equals(saved.Name))
                     {
                         found = true;
-                        var curFileCrc = Crc.Generate(cur.FullName, Crc.CrcAlgorithm.Crc32);
-                        var savedFileCrc = Crc.Generate(saved.FullName, Crc.CrcAlgorithm.Crc32);
+                        var curFileCrc = Crc.Generate(cur.FullName, Crc.CrcAlgorithm.CRC32);
+                        var savedFileCrc = Crc.Generate(saved.FullName, Crc.CrcAlgorithm.CRC32);
                         if (!curFileCrc.Equals(savedFileCrc))
                             result = result + cur.Name + "; ";
                     }

@@ -1,5 +1,5 @@
 /*
- * Computes MD5 or SHA1 digests of files, streams and text and holds them as byte arrays that
+ * Computes MD5, SHA1, CRC16 or CRC32 digests of files, streams and text and holds them as byte arrays that
  * compare by content. Text is hashed through its strict ASCII bytes, or through its UTF-16 bytes
  * when any character is outside ASCII, so the string overloads and GetHashValue depend on
  * GetBytes. ToString writes the bytes as uppercase hex with no separators, which is the form Parse
@@ -19,7 +19,9 @@ namespace Talrelor.Deployment.IQ
         {
             MD5,
             SHA1,
-            None
+            None,
+            CRC16,
+            CRC32
         }
 
         /// <summary>
@@ -87,6 +89,8 @@ namespace Talrelor.Deployment.IQ
             {
                 case CrcAlgorithm.MD5: hash = new MD5CryptoServiceProvider(); break;
                 case CrcAlgorithm.SHA1: hash = new SHA1CryptoServiceProvider(); break;
+                case CrcAlgorithm.CRC16: hash = new CrcHash(16); break;
+                case CrcAlgorithm.CRC32: hash = new CrcHash(32); break;
                 // None reads nothing from the stream and stores a single zero byte, so all None
                 // values are equal to one another.
                 case CrcAlgorithm.None: crc.Value = new byte[] {0}; break; 
@@ -192,6 +196,54 @@ namespace Talrelor.Deployment.IQ
             // BitConverter yields "0A-1B"; removing the dashes gives "0A1B", the form Parse
             // accepts.
             return BitConverter.ToString(Value).Replace("-", string.Empty); ;
+        }
+
+        /// <summary>
+        /// Table-driven reflected CRC as a HashAlgorithm: CRC-16/ARC (polynomial 0xA001, start 0)
+        /// or CRC-32 (IEEE 802.3: polynomial 0xEDB88320, start and final xor 0xFFFFFFFF). The value
+        /// is given most significant byte first, so the CRC-32 of "123456789" is CBF43926.
+        /// </summary>
+        private sealed class CrcHash : HashAlgorithm
+        {
+            private readonly uint[] table = new uint[256];
+            private readonly uint start;
+            private readonly int size;
+            private uint crc;
+
+            public CrcHash(int width)
+            {
+                uint poly = width == 16 ? 0xA001u : 0xEDB88320u;
+                start = width == 16 ? 0u : 0xFFFFFFFFu;
+                size = width / 8;
+                HashSizeValue = width;
+                for (uint i = 0; i < 256; i++)
+                {
+                    uint c = i;
+                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? (c >> 1) ^ poly : c >> 1;
+                    table[i] = c;
+                }
+                Initialize();
+            }
+
+            public override void Initialize()
+            {
+                crc = start;
+            }
+
+            protected override void HashCore(byte[] array, int ibStart, int cbSize)
+            {
+                for (int i = ibStart; i < ibStart + cbSize; i++)
+                    crc = table[(crc ^ array[i]) & 0xFF] ^ (crc >> 8);
+            }
+
+            protected override byte[] HashFinal()
+            {
+                // The final xor equals the start value for both widths.
+                uint v = crc ^ start;
+                var result = new byte[size];
+                for (int i = 0; i < size; i++) result[i] = (byte)(v >> (8 * (size - 1 - i)));
+                return result;
+            }
         }
     }
 }

@@ -16,7 +16,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -679,7 +678,7 @@ namespace Talrelor.Deployment.IQ {
 							if (fileResult.Status == VFFileResult.FileStatus.HashValDoesNotMatch)
 								reason = FileFailedEventArgs.ErrorReason.HashOrModDttmDoesNotMatch;
 
-							fileFailed(this, new FileFailedEventArgs(reason, fileResult.Name));
+							fileFailed(this, new FileFailedEventArgs(reason, fileResult.Name, null));
 						}
 					}
 
@@ -1394,7 +1393,7 @@ namespace Talrelor.Deployment.IQ {
 			VFDatabaseInfo databaseInfo = GetDatabaseInfo();
 			// Database details are stored twice: serialized as XML and, separately, as the version
 			// string.
-			metaData.OracleInfo = databaseInfo.SerializeXml();
+			metaData.OracleInfo = XmlAccessor.SerializeXml(databaseInfo);
 			metaData.OracleVersion = databaseInfo.OracleVersion;
 
 			// Free space and browser version are best effort: a failure is logged at debug level

@@ -149,6 +149,16 @@ namespace Talrelor.Deployment.IQ
         }
 
         /// <summary>
+        /// The form 004 calls with the named argument suppressXsdExceptions. Manifests are not
+        /// validated against an XSD, so that flag changes nothing; the file is loaded as by
+        /// Load(string, bool).
+        /// </summary>
+        public void Load(string vfManifestFileName, bool suppressXsdExceptions, bool EncryptionEnabled = true)
+        {
+            Load(vfManifestFileName, EncryptionEnabled);
+        }
+
+        /// <summary>
         /// Saves the current VFManifest instance to the current filename.
         /// </summary>
         public void Save(bool EncryptionEnabled)

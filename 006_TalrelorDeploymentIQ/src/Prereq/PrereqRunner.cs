@@ -30,7 +30,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         /// <summary>
         /// Run all prerequisite checks contained in the XDocument 
         /// </summary>
-        public static IEnumerable<PrereqCheckSummary> RunAllChecks(XElement prereqs, LogLevel loglevel)
+        public static IEnumerable<PrereqCheckSummary> RunAllChecks(XElement prereqs, LogLevel loglevel = LogLevel.Debug)
         {
             // Failures get no counter of their own; their number is checkCount minus passCount
             // minus warnCount.
@@ -116,7 +116,11 @@ namespace Talrelor.Deployment.IQ.Prereq
             // Searches only this assembly. Type names are compared without namespace and ignoring
             // case, so a type DiskCheck matches the name "diskcheck", and the first match in
             // GetTypes order wins.
-            var types = Assembly.GetExecutingAssembly().GetTypes();
+            // Where a type cannot load (the WPF window and converters under Mono, which has no
+            // PresentationFramework), the checks are taken from the types that did load.
+            Type[] types;
+            try { types = Assembly.GetExecutingAssembly().GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
             foreach (var type in types)
             {
                 var checkTypeInterfaces = type.GetInterfaces();

@@ -73,7 +73,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 
         public string Description
         {
-            get { return DepEnvironment.RebootRequired ? Properties.Resource.RebootPass : Properties.Resource.RebootFail; }
+            get { return DepEnvironment.RebootRequired ? Properties.Resource.RebootFail : Properties.Resource.RebootPass; }
         }
 
         public string Name
