@@ -1,5 +1,5 @@
 /*
- * Path string helpers that treat a trailing backslash as optional.
+ * Path string helpers that treat a trailing backslash as optional, and a byte-count display helper.
  */
 using System;
 
@@ -36,6 +36,14 @@ namespace Talrelor.Deployment.Core
             // Example: C:\Data and c:\data\ both end in a backslash after AppendSlash and compare
             // equal ignoring case. Forward slashes are not treated as separators.
             return AppendSlash(path1).Equals(AppendSlash(path2), StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// Byte count as a display string in binary units; see StringFormatter.FormatSizeString.
+        /// </summary>
+        public static string FormatSizeString(this ulong bytes)
+        {
+            return StringFormatter.FormatSizeString(bytes);
         }
     }
 }

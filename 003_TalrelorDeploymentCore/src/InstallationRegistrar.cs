@@ -384,7 +384,7 @@ namespace Talrelor.Deployment.Core
             {
                 IInstallDataReader reader = Factory.CreateInstallDataReader();
                 var drivers =
-                    reader.InstalledItems.Where(x => x.InstallType == InstallType.InstrumentPackage).ToList();
+                    reader.InstalledItems.Where(x => x.InstallType == InstallType.InstrumentDriver).ToList();
 
                 // The codes are formatted as uppercase braced GUIDs, the same form MsiEnumProducts
                 // returns, so List.Contains can compare them directly.
@@ -464,7 +464,7 @@ namespace Talrelor.Deployment.Core
                 try
                 {
                     var instruments =
-                        reader.InstalledItems.Where(x => x.InstallType == InstallType.InstrumentPackage).ToList();
+                        reader.InstalledItems.Where(x => x.InstallType == InstallType.InstrumentDriver).ToList();
                     // Stored as Guid values so the membership test below does not depend on the
                     // case or brace format of the installer's string.
                     list.AddRange(instruments.Select(item => new Guid(item.MsiId)).Where(pCode => !CommonDefs.Instruments_Products.ContainsKey(pCode.ToString("B"))));
@@ -1336,7 +1336,7 @@ namespace Talrelor.Deployment.Core
         /// </summary>
         public string DbType
         {
-            get { return RegistryUtil.ReadValue(RegistryHive.LocalMachine, RegRootKey, "DBTYPE", string.Empty) as string; }
+            get { return RegistryUtil.ReadValue(RegistryHive.LocalMachine, RegDbKey, "DBTYPE", string.Empty) as string; }
             internal set { RegistryUtil.WriteValue(RegistryHive.LocalMachine, RegDbKey, "DBTYPE", value); }
         }
 
@@ -1572,7 +1572,7 @@ namespace Talrelor.Deployment.Core
         public Dictionary<string, string> GetInstalledDriverLocation(Guid driverId)
         {
             Dictionary<string, string> driverpaths = new Dictionary<string, string>();
-            var item = InstalledItems.FirstOrDefault(x => x.InstallType == InstallType.InstrumentPackage && Guid.Parse(x.MsiId) == driverId);
+            var item = InstalledItems.FirstOrDefault(x => x.InstallType == InstallType.InstrumentDriver && Guid.Parse(x.MsiId) == driverId);
             if (item != null)
                 driverpaths = item.InstallPaths;
             return driverpaths;

@@ -13,6 +13,7 @@ using System.Text;
 using Talrelor.Deployment.Lib;
 using Talrelor.Lib.Logging;
 using LogLevel = Talrelor.Lib.Logging.LogLevel;
+using Logger = Talrelor.Deployment.Lib.Logger;
 
 namespace Talrelor.Deployment.Core
 {

@@ -117,7 +117,7 @@ namespace Talrelor.Deployment.Core
                         EscapeArgument(m.LogArea),
                         EscapeArgument(m.Name),
                         EscapeArgument(m.AutoProperties.ProductVersion),
-                        EscapeArgument(m.AutoProperties.ProductName),
+                        EscapeArgument(m.AutoProperties.ProductInstallType),
                         EscapeArgument(m.SubArea),
                         m.Success,
                         EscapeArgument(m.Value),

@@ -58,6 +58,21 @@ namespace Talrelor.Deployment.Core
 		/// <summary>
 		/// Mode wasn't set
 		/// </summary>
-		Undefined
+		Undefined,
+
+		/// <summary>
+		/// Installing the instrument plugins only
+		/// </summary>
+		PluginsOnly,
+
+		/// <summary>
+		/// Installing the print capture only
+		/// </summary>
+		PrintCaptureOnly,
+
+		/// <summary>
+		/// Installing the instrument plugins and the print capture
+		/// </summary>
+		PluginsAndPrint
 	}
 }

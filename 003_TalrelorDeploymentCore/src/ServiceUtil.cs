@@ -395,11 +395,12 @@ namespace Talrelor.Deployment.Core
         /// <param name="svcName">The name of the service to be stopped.</param>
         /// <param name="timeout">The maximum amount of time to wait for the service to stop.</param>
         /// <param name="options">Termination options - see TerminationOptions.</param>
-        /// <param name="logAnyExceptions">Not used; exceptions are always logged and not re-thrown.</param>
+        /// <param name="logAnyExceptions">Not used; exceptions are always logged.</param>
+        /// <param name="throwError">Rethrows the logged failure to the caller when true.</param>
         /// Passing Normal will terminate the service 'normally'. The service can then run a callback or other code to gracefully close its application processes
         /// WithExtremePrejudice will ensure that the service (and associated application processes) are killed.
         public static void StopService(string svcName, TimeSpan timeout,
-            TerminationOptions options = TerminationOptions.Normal, bool logAnyExceptions = true)
+            TerminationOptions options = TerminationOptions.Normal, bool logAnyExceptions = true, bool throwError = false)
         {
             using (var _ = new LogFun(svcName, timeout, options, logAnyExceptions))
             {
@@ -490,9 +491,10 @@ namespace Talrelor.Deployment.Core
                 }
                 catch (Exception ex)
                 {
-                    // Every failure ends here and is swallowed whatever logAnyExceptions holds, so
-                    // the caller cannot tell from the call whether the service stopped.
+                    // Every failure ends here and is logged whatever logAnyExceptions holds; it
+                    // reaches the caller only with throwError.
                     Logger.ReportException("Failed to stop service: " + svcName, ex);
+                    if (throwError) throw;
                 }
             }
         }

@@ -4,6 +4,7 @@
  */
 using Talrelor.Lib.Logging;
 using Talrelor.Deployment.Lib;
+using LogLevel = Talrelor.Lib.Logging.LogLevel;
 
 namespace Talrelor.Deployment.Core
 {

@@ -226,8 +226,9 @@ namespace Talrelor.Deployment.InstallUtil
 
 
         /// <summary>
-        /// Each existing service is stopped with the fixed stop timeout, the Fail option and
-        /// dependency fixing. Errors are only logged and nothing is returned, so the shutdown in
+        /// Each existing service is stopped with the fixed stop timeout and the Normal option;
+        /// ServiceController.Stop stops its dependent services first. Errors are only logged and
+        /// nothing is returned, so the shutdown in
         /// NukeApplication always continues.
         /// </summary>
         public void StopServices()
@@ -238,7 +239,7 @@ namespace Talrelor.Deployment.InstallUtil
                 {
                     try
                     {
-                        ServiceUtil.StopService(selralin.Name, _serviceStopTimeout, ServiceUtil.TerminationOptions.Fail, fixDeps: true);
+                        ServiceUtil.StopService(selralin.Name, _serviceStopTimeout, ServiceUtil.TerminationOptions.Normal);
                     }
                     catch (Exception ex)
                     {
@@ -260,7 +261,7 @@ namespace Talrelor.Deployment.InstallUtil
             var type = DeploymentHelper.GetInstallTypeFromBase(ir.BaseType);
 
             // Any install type other than client uses the server bin directory.
-            string dir = type == SelralinInstallType.ClientInstall ? ir.ClientBinDir : ir.ServerBinDir;
+            string dir = type == SelralinInstallType.Eclient ? ir.ClientBinDir : ir.ServerBinDir;
             // Saved so the finally block can restore it, because the working directory is
             // process-wide and may be changed below.
             string currDir = Directory.GetCurrentDirectory();
@@ -286,16 +287,14 @@ namespace Talrelor.Deployment.InstallUtil
                             if (ServiceUtil.ServiceExists(selralin.Name))
                             {
                                 ServiceUtil.SetStartMode(selralin.Name, "Disabled");
-                                // Uses the Ignore option, unlike the Fail option used for the
-                                // other services.
-                                ServiceUtil.StopService(selralin.Name, timeout, ServiceUtil.TerminationOptions.Ignore, fixDeps: true);
+                                ServiceUtil.StopService(selralin.Name, timeout, ServiceUtil.TerminationOptions.Normal);
                             }
                         }
                         else
                         {
                             if (ServiceUtil.ServiceExists(selralin.Name))
                             {
-                                ServiceUtil.StopService(selralin.Name, timeout, ServiceUtil.TerminationOptions.Fail, fixDeps: true);
+                                ServiceUtil.StopService(selralin.Name, timeout, ServiceUtil.TerminationOptions.Normal);
 
                                 // The path is built from the chosen bin directory, not from the
                                 // current directory.

@@ -34,7 +34,7 @@ namespace Talrelor.Deployment.InstallUtil
 
       // Only a client install stops and removes the application and its services through
       // ApplicationController; other types skip this.
-      if (instType == SelralinInstallType.Client)
+      if (instType == SelralinInstallType.Eclient)
       {
         var applicationController = new ApplicationController();
         applicationController.NukeApplication();
@@ -75,7 +75,7 @@ namespace Talrelor.Deployment.InstallUtil
 
         // Client installs keep the driver under a client folder and all other types under server:
         // InstallDir C:\Talrelor with type PluginsOnly gives C:\Talrelor\server\PCDriver.
-        string printDriveInstallDir = Path.Combine(registrar.InstallDir, instType == SelralinInstallType.Client ? "client" : "server", "PCDriver");
+        string printDriveInstallDir = Path.Combine(registrar.InstallDir, instType == SelralinInstallType.Eclient ? "client" : "server", "PCDriver");
         try
         {
           if (Directory.Exists(printDriveInstallDir))
@@ -110,7 +110,7 @@ namespace Talrelor.Deployment.InstallUtil
       // server rules; any exception is ignored, and one on an early rule skips the rules after it.
       try
       {
-        if (instType == SelralinInstallType.Client)
+        if (instType == SelralinInstallType.Eclient)
         {
           FirewallUtil.RemoveRule("UNIFI Deployment Client");
           FirewallUtil.RemoveRule("UNIFI Deployment Client Service");

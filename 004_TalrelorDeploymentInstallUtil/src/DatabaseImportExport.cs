@@ -288,7 +288,7 @@ namespace Talrelor.Deployment.InstallUtil
                 UnifiPwd = unifiPwdEncrypted,
                 ExportSize = Convert.ToInt64(totalSize),
                 InstallData = install.GetInstallData(),
-                ExportType = DatabaseExportInfoModel.UpgradeType.OfflineUpgrade,
+                ExportType = DatabaseExportInfoModel.UpgradeType.Migration,
                 DBType = install.DbType == "WKG" ? DatabaseExportInfoModel.DatabaseType.Workgroup : DatabaseExportInfoModel.DatabaseType.Enterprise,
                 InstallDrive = driveLetter,
                 ExportFileList = ExportedfileList
@@ -296,7 +296,7 @@ namespace Talrelor.Deployment.InstallUtil
 
             // Save Instrument_Builder to .udbx file
             string json = "";
-            XDocument xdoc = DeploymentHelper.GetInstrumentBuilder(ref json);
+            XDocument xdoc = DeploymentHelper.GetInstrumentBuilder(out json);
             // When no document is returned, InstrumentBuilder stays unset in the saved info.
             if (xdoc != null) { ExportInfo.InstrumentBuilder = xdoc.Root; }
 

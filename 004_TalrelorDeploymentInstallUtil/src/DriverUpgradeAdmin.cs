@@ -688,7 +688,7 @@ namespace Talrelor.Deployment.InstallUtil
         }
 
         /// <summary>
-        /// GetInstrumentBuilder returns the XML and fills proxyDescFile through the ref argument.
+        /// GetInstrumentBuilder returns the XML and fills proxyDescFile through the out argument.
         /// When it returns null, the method exits without updating or deleting anything.
         /// </summary>
         private void UpdateProxyDescriptors()
@@ -699,7 +699,7 @@ namespace Talrelor.Deployment.InstallUtil
 
                 try
                 {
-                    XDocument proxyDescriptorsDoc = DeploymentHelper.GetInstrumentBuilder(ref proxyDescFile);
+                    XDocument proxyDescriptorsDoc = DeploymentHelper.GetInstrumentBuilder(out proxyDescFile);
                     if (proxyDescriptorsDoc == null)
                         return;
 

@@ -876,7 +876,7 @@ namespace Talrelor.Deployment.InstallUtil
                         }
                         else
                         {
-                            ServiceUtil.StopService(service, TimeSpan.FromSeconds(60) , ServiceUtil.TerminationOptions.Default, throwError: true);
+                            ServiceUtil.StopService(service, TimeSpan.FromSeconds(60) , ServiceUtil.TerminationOptions.Normal, throwError: true);
                         }
                         ServiceUtil.DeleteService(service);
                     }

@@ -54,7 +54,8 @@ namespace Talrelor.Deployment.Core.Models
         public enum DatabaseType
         {
             Workstation,
-            Workgroup
+            Workgroup,
+            Enterprise
         }
 
         public enum UpgradeType

@@ -32,7 +32,7 @@ namespace Talrelor.Deployment.Core.MsiSupport
     {
         /// <summary>
         /// Installer property names handed to the base class in PrepCustomActions; every property
-        /// this class reads through PropertyBag appears here except INSTRUMENT and INSTRUMENT_HOME.
+        /// this class reads through PropertyBag appears here.
         /// </summary>
         private readonly string[] _requiredProps = new string[]{
             "INSTRUMENTS_DIR",
@@ -50,7 +50,9 @@ namespace Talrelor.Deployment.Core.MsiSupport
             "ProductVersion",
             "SERVER_ROOT",
             "INSTRUMENTDRIVER",
-            "SUPPORTDIR"
+            "SUPPORTDIR",
+            "INSTRUMENT",
+            "INSTRUMENT_HOME"
         };
 
         #region Public properties
@@ -97,7 +99,7 @@ namespace Talrelor.Deployment.Core.MsiSupport
                     continue;
 
                 var manifest = Factory.GetVFManifest();
-                manifest.Load(file.FullName);
+                manifest.Load(file.FullName, InstallationRegistrar.EncryptionEnabled);
                 // i advances twice per pass, once in the header and once in args[++i]; for
                 // example, args {"C:\Bin", "[INSTALLDIR_X86]\Instruments\Bin"} gives a single call
                 // with that source and folder.
@@ -108,7 +110,7 @@ namespace Talrelor.Deployment.Core.MsiSupport
                 // Reloads from disk because UpdateManifestFiles saves the file whenever it changes
                 // an entry, so the IQ folder update starts from that saved state, with iqPath as
                 // the source for [INSTALLDIR]\IQ entries.
-                manifest.Load(file.FullName);
+                manifest.Load(file.FullName, InstallationRegistrar.EncryptionEnabled);
                 UpdateManifestFiles(manifest, updateFN, iqPath, file.FullName, "[INSTALLDIR]\\IQ");
                 InstallationSummaryLog.WriteLog("Updated {0}", file.Name);
                 return;
@@ -604,7 +606,7 @@ namespace Talrelor.Deployment.Core.MsiSupport
                 }
                 if (updated)
                 {
-                    manifest.Save(fullName);
+                    manifest.Save(fullName, InstallationRegistrar.EncryptionEnabled);
                 }
             }
         }

@@ -1524,7 +1524,7 @@ namespace Talrelor.Deployment.InstallUtil.DatabaseAdmin
                     {
                         // Cleanup old 11g listener
                         var oldListenerService = string.Format("Oracle{0}TNSListener", this.InstallOptions.OracleSid);
-                        ServiceUtil.StopService(oldListenerService, TimeSpan.FromSeconds(120), ServiceUtil.TerminationOptions.Graceful, true);
+                        ServiceUtil.StopService(oldListenerService, TimeSpan.FromSeconds(120), ServiceUtil.TerminationOptions.Normal, true);
                         ServiceUtil.DeleteService(oldListenerService);
                     });
             
@@ -2112,7 +2112,7 @@ namespace Talrelor.Deployment.InstallUtil.DatabaseAdmin
             if (this.IsDatabaseImportEnabled())
             {
                 var exportInfo = DatabaseExportInfoModel.Load(this.InstallOptions.DatabaseImportFile);
-                result = exportInfo.ExportType == DatabaseExportInfoModel.UpgradeType.CleanOsUpgrade;
+                result = exportInfo.ExportType == DatabaseExportInfoModel.UpgradeType.InPlaceWithOSUpgrade;
             }
             
             return result;
@@ -3018,7 +3018,7 @@ select substr(owner,1,12) owner,substr(object_name,1,30) object,substr(object_ty
                     Logger.Debug("Stopping Asm12c Listener");
                     // The listener is stopped forcibly, for up to two minutes, before its logon
                     // account is changed to LocalSystem with sc.exe.
-                    ServiceUtil.StopService("OracleASM12cTNSListener", TimeSpan.FromMinutes(2), ServiceUtil.TerminationOptions.Forced, true);
+                    ServiceUtil.StopService("OracleASM12cTNSListener", TimeSpan.FromMinutes(2), ServiceUtil.TerminationOptions.WithExtremePrejudice, true);
                     Logger.Debug("Changing service account for Asm12 Listener");
                     var args = string.Format("config {0} obj= LocalSystem", "OracleASM12cTNSListener");
                     string output;
