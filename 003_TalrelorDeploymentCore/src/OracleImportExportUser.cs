@@ -50,7 +50,7 @@ namespace Talrelor.Deployment.Core
                 // create the user
                 string createUserSql;
                 createUserSql = string.Format("create user {0} identified by {1};", oraUserName, this.oraUserName);
-                SqlPlusUtils.LaunchSqlScript(createUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler, sysdba: true);
+                SqlPlusUtils.LaunchSqlScript(createUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler);
                 this.userCreated = true;
             }
         }
@@ -60,7 +60,7 @@ namespace Talrelor.Deployment.Core
             using (new LogFun())
             {
                 string dropUserSql = string.Format("drop user {0} cascade;", oraUserName);
-                SqlPlusUtils.LaunchSqlScript(dropUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler, sysdba: true);
+                SqlPlusUtils.LaunchSqlScript(dropUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler);
             }
         }
 
@@ -74,7 +74,7 @@ namespace Talrelor.Deployment.Core
                                   "Alter user {0} quota unlimited on USERS;" + crlf +
                                   "GRANT IMP_FULL_DATABASE,EXP_FULL_DATABASE to {0};" + crlf +
                                   "GRANT READ,WRITE ON DIRECTORY {1} TO {0};" + crlf, oraUserName, sqlDirName);
-                SqlPlusUtils.LaunchSqlScript(scriptGrantRoles, this.sysUserName, this.sysUserPw, true, this.actionHandler, sysdba: true);
+                SqlPlusUtils.LaunchSqlScript(scriptGrantRoles, this.sysUserName, this.sysUserPw, true, this.actionHandler);
             }
         }
 
