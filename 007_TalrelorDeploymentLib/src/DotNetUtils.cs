@@ -18,7 +18,7 @@ namespace Talrelor.Deployment.Lib
         /// </summary>
         /// <param name="assembly">The path to the managed assembly.</param>
         /// <param name="force32Bit">indicates if .net registered assembly should come out in 32 bit mode</param>
-        public static void RegisterAssembly(string assembly, bool force32Bit)
+        public static void RegisterAssembly(string assembly, bool force32Bit = false)
         {
             assembly = assembly.TrimEnd('\0');
 

@@ -16,15 +16,19 @@ namespace Talrelor.Deployment.Lib
     {
 
         /// <summary>
-        /// Chooses what DeleteFile does when deleting fails: rethrow, ignore, or hand the path to
-        /// DeleteFileNative.
+        /// Chooses what DeleteFile does when deleting fails: rethrow, ignore, hand the path to
+        /// DeleteFileNative, or retry a few times before rethrowing.
         /// </summary>
         public enum FileDeleteOptions
         {
             ThrowOnError,
             NeverThrow,
-            FailOverToPendingFileRename
+            FailOverToPendingFileRename,
+            DeleteRetryOnError
         }
+
+        private const int DeleteRetryCount = 3;
+        private const int DeleteRetryDelayMs = 1000;
 
         [Flags]
         private enum MoveFileFlags
@@ -70,6 +74,36 @@ namespace Talrelor.Deployment.Lib
 
         if (options == FileDeleteOptions.FailOverToPendingFileRename)
           DeleteFileNative(pathToFile);
+
+        if (options == FileDeleteOptions.DeleteRetryOnError)
+          DeleteFileWithRetry(pathToFile);
+      }
+    }
+
+    /// <summary>
+    /// Retries a failed delete (e.g. of a file still held briefly by a process that just ended);
+    /// the last failure is thrown.
+    /// </summary>
+    private static void DeleteFileWithRetry(string pathToFile)
+    {
+      for (int attempt = 1; ; attempt++)
+      {
+        try
+        {
+          System.Threading.Thread.Sleep(DeleteRetryDelayMs);
+          if (File.Exists(pathToFile))
+          {
+            File.SetAttributes(pathToFile, FileAttributes.Normal);
+            File.Delete(pathToFile);
+          }
+          return;
+        }
+        catch (Exception ex)
+        {
+          Logger.Debug("Attempt {0} to delete {1} failed: {2}", attempt, pathToFile, ex.Message);
+          if (attempt >= DeleteRetryCount)
+            throw;
+        }
       }
     }
 

@@ -103,7 +103,11 @@ namespace Talrelor.Deployment.Lib
             }
         }
 
-        public enum WaitType { WaitIndefinate, WaitTimeout, NoWait };
+        /// <summary>
+        /// ForTimeout waits up to the timeout like WaitTimeout, except that a timeout of 0 or less
+        /// means no limit.
+        /// </summary>
+        public enum WaitType { WaitIndefinate, WaitTimeout, NoWait, ForTimeout };
 
         /// <summary>
         /// Generate wrapped batch file for inputs and write it to specified temp location.
@@ -162,7 +166,7 @@ namespace Talrelor.Deployment.Lib
 
         #region Launch Functions
 
-        public static int LaunchApp(string cmd, string workingDir, string args, Dictionary<string, string> environmentVars, WaitType waitType, int timeout, out string consoleOutput, DataReceivedEventHandler handler, Action<ProcessStartInfo> procInfoDelegate = null)
+        public static int LaunchApp(string cmd, string workingDir, string args, Dictionary<string, string> environmentVars, WaitType waitType, int timeout, out string consoleOutput, DataReceivedEventHandler handler = null, Action<ProcessStartInfo> procInfoDelegate = null)
         {
             using (new LogFun())
             {
@@ -252,7 +256,7 @@ namespace Talrelor.Deployment.Lib
             int returnCode = -1;
 
             // wait here for the process to complete
-            if (waitType == WaitType.WaitIndefinate)
+            if (waitType == WaitType.WaitIndefinate || (waitType == WaitType.ForTimeout && timeout <= 0))
             {
                 p.WaitForExit();
 
@@ -291,7 +295,7 @@ namespace Talrelor.Deployment.Lib
         /// <param name="args">Any arguments</param>
         /// <param name="consoleOutput">An out variable to capture the output of the process</param>
         /// <returns>The return code</returns>
-        public static int LaunchAppAndWait(string cmd, string workingDir, string args, out string consoleOutput, DataReceivedEventHandler handler)
+        public static int LaunchAppAndWait(string cmd, string workingDir, string args, out string consoleOutput, DataReceivedEventHandler handler = null)
         {
             return LaunchApp(cmd, workingDir, args, null, WaitType.WaitIndefinate, 0, out consoleOutput, handler);
         }

@@ -161,7 +161,7 @@ namespace Talrelor.Deployment.Lib
         }
 
 
-        public static object ReadValue(RegistryHive hive, string subKey, string valueName, object defaultValue)
+        public static object ReadValue(RegistryHive hive, string subKey, string valueName, object defaultValue = null)
         {
             // The first read goes through DepRegistry; a missing key leaves valueData null, which
             // falls through to the native retry.
@@ -295,11 +295,11 @@ namespace Talrelor.Deployment.Lib
                 else if (valueType == typeof(int) || valueType == typeof(UInt32))
                     kind = RegistryValueKind.DWord;
 
-                // Path.Combine joins the full hive name and the key with a backslash, e.g.
+                // The full hive name and the key are joined with a backslash, e.g.
                 // HKEY_CURRENT_USER\Software\X, the form Registry.SetValue expects; SetValue
                 // creates the key when it is absent.
                 var regHive = GetHiveName(hive);
-                Registry.SetValue(Path.Combine(regHive, keyName), valueName, value, kind);
+                Registry.SetValue(regHive + "\\" + keyName, valueName, value, kind);
             }
         }
 

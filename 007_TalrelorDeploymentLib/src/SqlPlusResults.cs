@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace Talrelor.Deployment.Lib
 {
-    public class SqlPlusResults : IEnumerable
+    public class SqlPlusResults : IEnumerable<SqlPlusResult>
     {
         private readonly List<SqlPlusResult> _results;
 
@@ -31,9 +31,14 @@ namespace Talrelor.Deployment.Lib
             }
         }
 
-        public IEnumerator GetEnumerator()
+        public IEnumerator<SqlPlusResult> GetEnumerator()
         {
             return _results.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 

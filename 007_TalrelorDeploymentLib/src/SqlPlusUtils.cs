@@ -18,7 +18,10 @@ namespace Talrelor.Deployment.Lib
 {
     /// <summary>
     /// Flags for AddSqlScriptHeader; ExitOnAnyError is 1|2, JustResults is 4|8|16|32 (feedback,
-    /// verify, heading and formatting all off), and All sets all eight bits.
+    /// verify, heading and formatting all off), and All sets all eight bits. ExitOnError and
+    /// ExitWhenever are 1|2 as well (both WHENEVER ... EXIT lines) and TermExitWithStatus is 1
+    /// (end the run with the SQL error code as exit status); SetLimits, AlterSession and
+    /// SuppressShowErrors add SQL*Plus session settings of their own and are not part of All.
     /// </summary>
     [Flags]
     public enum ScriptOptions
@@ -33,7 +36,13 @@ namespace Talrelor.Deployment.Lib
         UsePipeSeparator = 64,
         LineSize = 128,
         JustResults = 60,
-        All = 255
+        All = 255,
+        ExitOnError = ExitOnSqlError | ExitOnOsError,
+        ExitWhenever = ExitOnSqlError | ExitOnOsError,
+        TermExitWithStatus = ExitOnSqlError,
+        SetLimits = 0x100,
+        AlterSession = 0x200,
+        SuppressShowErrors = 0x400
     }
 
     public class SqlPlusUtils
@@ -46,7 +55,7 @@ namespace Talrelor.Deployment.Lib
         /// feedback off, heading off, verify off and clear columns, with no WHENEVER lines, and the
         /// numf line is added whatever the options.
         /// </summary>
-        public static string AddSqlScriptHeader(string inputSql, ScriptOptions options)
+        public static string AddSqlScriptHeader(string inputSql, ScriptOptions options = ScriptOptions.All)
         {
             string headers = string.Empty;
 
@@ -68,6 +77,14 @@ namespace Talrelor.Deployment.Lib
                 headers += "set colsep |\r\n";
             if (IsOptionSet(options, ScriptOptions.LineSize))
                 headers += "set linesize 9999\r\nset trimspool on\r\n";
+            // Client-side settings only: ExitOnError|AlterSession also heads "startup" on an idle
+            // instance, where any statement sent to the server would fail.
+            if (IsOptionSet(options, ScriptOptions.SetLimits))
+                headers += "set linesize 9999\r\nset pagesize 50000\r\nset long 100000\r\n";
+            if (IsOptionSet(options, ScriptOptions.AlterSession))
+                headers += "set sqlblanklines on\r\n";
+            if (IsOptionSet(options, ScriptOptions.SuppressShowErrors))
+                headers += "set showmode off\r\n";
             // show all 20 decimal digits of NUMBER
             headers += "set numf 99999999999999999999\r\n";
             headers += inputSql;
@@ -209,16 +226,41 @@ namespace Talrelor.Deployment.Lib
         /// <param name="procInfoDelegate">An delegate that exposes the ProcessInfo, run PRIOR to Process.Start()</param>
         /// <param name="listenerServiceName"></param>
         /// <param name="throwOnError"></param>
+        /// <param name="sysdba">Same as as_sysdba: connect as the principal.</param>
+        /// <param name="runAsUser">Principal to connect as ("sysdba", "sysasm"); implies a principal login.</param>
+        /// <param name="flatOutput">Plain output: no page breaks, headings or feedback lines.</param>
+        /// <param name="envVariables">Further environment variables for sql*plus.exe.</param>
+        /// <param name="showFeedback">Turn SQL*Plus feedback (row counts, "... created.") on.</param>
+        /// <param name="asSysDba">Same as as_sysdba: connect as the principal.</param>
         /// <returns>The console output from the sqlplus process.</returns>
-        public static string LaunchSqlScript(string inputScript, string username, string password, bool as_sysdba,
+        public static string LaunchSqlScript(string inputScript, string username, string password, bool as_sysdba = false,
                                       DataReceivedEventHandler handler = null,
                                       bool? useListener = null,
                                       Dictionary<string, string> environmentVars = null,
                                       string principalName = "sysdba",
                                       Action<ProcessStartInfo> procInfoDelegate = null, 
                                       string listenerServiceName = null,
-                                      bool throwOnError = true)
+                                      bool throwOnError = true,
+                                      bool sysdba = false,
+                                      string runAsUser = null,
+                                      bool flatOutput = false,
+                                      Dictionary<string, string> envVariables = null,
+                                      bool showFeedback = false,
+                                      bool asSysDba = false)
         {
+            as_sysdba = as_sysdba || sysdba || asSysDba || runAsUser != null;
+            principalName = runAsUser ?? principalName;
+            if (envVariables != null)
+            {
+                environmentVars = environmentVars == null ? new Dictionary<string, string>() : new Dictionary<string, string>(environmentVars);
+                foreach (var pair in envVariables)
+                    environmentVars[pair.Key] = pair.Value;
+            }
+            if (flatOutput)
+                inputScript = "set pagesize 0\r\nset heading off\r\nset feedback off\r\n" + inputScript;
+            if (showFeedback)
+                inputScript = "set feedback on\r\n" + inputScript;
+
             // write the script to a file
             string sqlFile = GenerateTempSqlScriptFile(inputScript);
 
