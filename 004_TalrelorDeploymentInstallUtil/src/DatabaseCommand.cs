@@ -123,7 +123,7 @@ namespace Talrelor.Deployment.InstallUtil
                 Console.WriteLine("Start checking if oracle is open");
 
                 // should throw an exception if the database is not pingable
-                ReflectionUtils.RunDatabaseClientMethod("PingDatabase");
+                ReflectionUtils.RunDatabaseClientMethod("PingDatabase", null);
                 Console.WriteLine("Oracle - OPEN");
             }
             catch (Exception)

@@ -26,6 +26,7 @@ using Talrelor.Lib.Logging;
 using Talrelor.Lib.Services;
 using Talrelor.Models.All.Security;
 using Logger = Talrelor.Lib.Logging.Logger;
+using LogLevel = Talrelor.Lib.Logging.LogLevel;
 
 namespace Talrelor.Deployment.InstallUtil
 {

@@ -202,7 +202,7 @@ namespace Talrelor.Deployment.InstallUtil
             {
                 // The connection comes from invoking CreateConnection on the database client found
                 // under the registrar's server bin directory.
-                var conn = ReflectionUtils.RunDatabaseClientMethod(Registrar.ServerBinDir, "CreateConnection");
+                var conn = ReflectionUtils.RunDatabaseClientMethod(Registrar.ServerBinDir, "CreateConnection", null);
 
                 if (conn != null)
                 {

@@ -73,7 +73,7 @@ namespace Talrelor.Deployment.InstallUtil.UserAdmin
                     // The result is read dynamically, so a missing IsAuthenticated or IsSysAdmin
                     // property throws at run time rather than failing to compile.
                     if (!(result as dynamic).IsAuthenticated) return UserAccountValidation.ValidationResult.UserAuthenticationFailed;
-                    return (result as dynamic).IsSysAdmin ? UserAccountValidation.ValidationResult.RunningAsAdmin : UserAccountValidation.ValidationResult.RunningAsOperator;
+                    return (result as dynamic).IsSysAdmin ? UserAccountValidation.ValidationResult.UserIsAdmin : UserAccountValidation.ValidationResult.UserIsNotAdmin;
                 }
                 catch (TargetInvocationException taie)
                 {
