@@ -230,8 +230,8 @@ namespace Talrelor.Deployment.InstallUtil
     /// </summary>
     internal static void DeleteDesktopShortcuts()
     {
-      string publicDesktop = Shell32.GetFolderPath(Shell32.CSIDL.CSIDL_COMMON_DESKTOPDIRECTORY);
-      string publicStartMenu = Shell32.GetFolderPath(Shell32.CSIDL.CSIDL_COMMON_STARTMENU);
+      string publicDesktop = Shell32.GetFolderPath(Shell32.CSIDL_COMMON_DESKTOPDIRECTORY);
+      string publicStartMenu = Shell32.GetFolderPath(Shell32.CSIDL_COMMON_STARTMENU);
 
       List<string> shortcutList = new List<string>()
       {

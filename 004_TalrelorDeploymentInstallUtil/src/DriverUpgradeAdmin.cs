@@ -747,7 +747,7 @@ namespace Talrelor.Deployment.InstallUtil
                     {
                         // The file is deleted only after every instrument has been processed; a
                         // failed delete is logged and ignored.
-                        FileUtils.DeleteFile(proxyDescFile, FileUtils.FileDeleteOptions.None);
+                        FileUtils.DeleteFile(proxyDescFile, FileUtils.FileDeleteOptions.ThrowOnError);
                     }
                     catch(Exception e)
                     {

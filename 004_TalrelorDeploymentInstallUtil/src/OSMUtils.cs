@@ -90,8 +90,7 @@ exit;
             const bool errorOnWarning = true;
 
             var streamRefInfos = new List<StreamRefInfo>();
-            const bool waitForExit = true;
-            var outStr = SqlPlusUtils.LaunchSqlScript(sqlScript, _ora_user, _ora_pwd, waitForExit, null, null, null, sysDbaRole, null, null, errorOnWarning);
+            var outStr = SqlPlusUtils.LaunchSqlScript(sqlScript, _ora_user, _ora_pwd, as_sysdba: true, principalName: sysDbaRole, throwOnError: errorOnWarning);
 
             var stringReader = new StringReader(outStr);
             string line;

@@ -23,7 +23,7 @@ namespace Talrelor.Deployment.InstallUtil
 
                 try
                 {
-                    return PrereqRunner.RunPrereqChecks(reason, prereqFile, LogLevel.Minimum);
+                    return PrereqRunner.RunPrereqChecks(reason, prereqFile, LogLevel.Debug);
                 }
                 catch (PrerequisiteFailure fault)
                 {
