@@ -15,6 +15,8 @@ namespace Talrelor.Deployment.Interfaces
         Base = 0
         , InstrumentDriver = 1
         , DataAdapter = 2
+        , Mic = 3
+        , Verify = 4
     }
 
     /// <summary>

@@ -10,6 +10,8 @@ namespace Talrelor.Deployment.Models
     public enum HashMethod
     {
         [EnumMember] SHA1,
-        [EnumMember] MD5
+        [EnumMember] MD5,
+        [EnumMember] CRC16,
+        [EnumMember] CRC32
     }
 }

@@ -26,6 +26,11 @@ namespace Talrelor.Deployment.Models
         /// <summary>
         /// Metadata about system drivers
         /// </summary>
-        [EnumMember] SystemDriver
+        [EnumMember] SystemDriver,
+
+        /// <summary>
+        /// Every category, as a filter
+        /// </summary>
+        [EnumMember] All
     };
 }

@@ -435,7 +435,7 @@ namespace Talrelor.Deployment.Models
                                                                                                  VFFileResult.FileStatus
                                                                                                              .Pass]
                                                                                                  ? VFStatus.Pass
-                                                                                                 : VFStatus.Fail),
+                                                                                                 : VFStatus.Error),
                                                                                 new XElement(FILESPASSED_ELEMENT,
                                                                                              stats[stat][
                                                                                                  VFFileResult.FileStatus
