@@ -153,7 +153,11 @@ namespace LndDiagnostic.DataFiles
                         // The outer StartNew returns a task whose result is this joining task, and
                         // Unwrap flattens the two into the single task the caller awaits, which
                         // completes only after every directory's DataInfo task has finished.
-                        return Task.Factory.ContinueWhenAll(tasks.Values.ToArray(), t => tasks.ToDictionary(p => p.Key, p => p.Value.Result));
+                        // ContinueWhenAll rejects an empty task array, so a folder without data
+                        // directories gets an already-empty dictionary instead.
+                        return (tasks.Count > 0)
+                            ? Task.Factory.ContinueWhenAll(tasks.Values.ToArray(), t => tasks.ToDictionary(p => p.Key, p => p.Value.Result))
+                            : Task.Factory.StartNew(() => new Dictionary<Guid, DataInfo>());
                     }, cancellationToken).Unwrap();
         }
 

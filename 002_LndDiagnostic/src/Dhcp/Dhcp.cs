@@ -110,10 +110,13 @@ namespace LndDiagnostic.Dhcp
 
                 string content;
 
-                // The server object is created from its class id, and the cast requires that class
-                // to expose WDHCPServerSvcObj; a class that is not registered makes CreateInstance
-                // throw and faults the task.
-                var dhcpServer = (WDHCPServerSvcObj)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("254C4CB8-1E80-4A47-92A4-B4CC1E533A43")));
+                // On Windows the server object is created from its class id, and the cast requires
+                // that class to expose WDHCPServerSvcObj; a class that is not registered makes
+                // CreateInstance throw and faults the task. Elsewhere there is no COM, so the
+                // managed stand-in library's object is created directly.
+                var dhcpServer = Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? (WDHCPServerSvcObj)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("254C4CB8-1E80-4A47-92A4-B4CC1E533A43")))
+                    : new WDHCPServerSvcObj();
 
                 // ReleaseComObject runs in finally, so the reference is released even when
                 // GetDatabase throws, and content is only used after the release.
@@ -123,7 +126,8 @@ namespace LndDiagnostic.Dhcp
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(dhcpServer);
+                    if (Marshal.IsComObject(dhcpServer))
+                        Marshal.ReleaseComObject(dhcpServer);
                 }
 
                 // Parse throws on malformed XML, faulting the task; in the scalar reads below a

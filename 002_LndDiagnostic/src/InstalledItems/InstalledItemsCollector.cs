@@ -1,8 +1,9 @@
 /*
- * Reads the device's installation-info file, which is stored either as plain XML or as Base64 text
- * of DES-encrypted XML, and turns it into a DeviceInfo. Each item that has an MSI id is filled in
- * with details queried from Windows Installer. Invoke first tries the file as text; if the first
- * character is not '<', it rewinds the same FileStream and decodes it through two CryptoStreams.
+ * Reads the device's installation-info file, which is stored either as plain XML or as text
+ * encrypted with Talrelor.Lib.Crypto, and turns it into a DeviceInfo. Each item that has an MSI id
+ * is filled in with details queried from Windows Installer. Invoke first tries the file as text;
+ * if the first character is not '<', it rewinds the same FileStream and decrypts its text the way
+ * the installation registrar encrypted it.
  * Both paths end in ReadXml, which builds the object graph and calls GatherInstalled for each
  * item, so all Installer queries run on the collector's task and honour its cancellation token.
  */
@@ -15,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using Talrelor.Lib;
 
 namespace LndDiagnostic.InstalledItems
 {
@@ -121,19 +123,11 @@ namespace LndDiagnostic.InstalledItems
                     // rewound to the first byte before decoding.
                     fs.Seek (0, SeekOrigin.Begin);
 
-                    // Data flows from the file bytes through Base64 decoding and DES decryption to
-                    // the XmlReader, with each stage pulling from the one before it on demand.
-                    using (FromBase64Transform fromBase64 = new FromBase64Transform())
-                    using (CryptoStream cs1 = new CryptoStream (fs, fromBase64, CryptoStreamMode.Read))
+                    // The installation registrar writes the whole XML text through Crypto.Encrypt, so
+                    // the whole file text goes back through Crypto.Decrypt to the XmlReader.
+                    using (StreamReader encrypted = new StreamReader (fs))
                     {
-                        byte[] decryptionKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                        byte[] decryptionIV = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-
-                        // Uses the default cipher mode and padding of DES.Create.
-                        using (DES des = DES.Create())
-                        using (ICryptoTransform decryptor = des.CreateDecryptor (decryptionKey, decryptionIV))
-                        using (CryptoStream cs2 = new CryptoStream (cs1, decryptor, CryptoStreamMode.Read))
-                        using (XmlReader reader = XmlReader.Create (cs2))
+                        using (XmlReader reader = XmlReader.Create (new StringReader (Crypto.Decrypt (encrypted.ReadToEnd()))))
                         {
                             // Cancellation is checked once here before parsing; later checks
                             // happen between Installer queries in GatherInstalled.
@@ -172,6 +166,10 @@ namespace LndDiagnostic.InstalledItems
                                // The MsiId is read once and used both for the item and to decide
                                // whether Windows Installer is queried.
                                Guid? identifier = (Guid?) e.Element (DeploymentNamespace + "MsiId");
+                               // Installer details come back only for a product in state 5,
+                               // installed, so having them is what marks the item installed.
+                               InstallationInfo installation =
+                                   identifier != null ? GatherInstalled (identifier.Value, ct) : null;
                                // Each child of an InstallPaths element becomes one dictionary
                                // entry keyed by its local name; for example, <Bin>C:\x</Bin> gives
                                // Bin mapped to C:\x. A repeated name makes ToDictionary throw
@@ -194,8 +192,8 @@ namespace LndDiagnostic.InstalledItems
                                               e.Elements (DeploymentNamespace + "InstallPaths")
                                               .Elements()
                                               .ToDictionary (p => p.Name.LocalName, p => (string) p),
-                                          InstallationInfo =
-                                              identifier != null ? GatherInstalled (identifier.Value, ct) : null
+                                          Installed = installation != null,
+                                          InstallationInfo = installation
                                       };
                            })
                            .ToList()

@@ -258,7 +258,7 @@ namespace LndDiagnostic.Jobs
 					// This code reads an old-style XML serialized tasklist file
 					Assembly tasklistAssembly = Assembly.Load("Talrelor.Acquisition.Lib, Culture=neutral, PublicKeyToken=a19f4630a032484b");
 					Type tasklistParserType = tasklistAssembly.GetType("Talrelor.Acquisition.TasklistParser");
-					MethodInfo parseTasklist = tasklistParserType.GetMethod("ParseTasklist", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(XmlReader) }, null);
+					MethodInfo parseTasklist = tasklistParserType.GetMethod("ParseTasklist", BindingFlags.Static | BindingFlags.NonPublic, null, new Type[] { typeof(XmlReader) }, null);
 					tasklist = parseTasklist.Invoke(null, new object[] { reader });
 				}
 			}
