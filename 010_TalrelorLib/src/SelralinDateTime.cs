@@ -1997,6 +1997,14 @@ namespace Talrelor.Lib
                 TimeZoneOffset = tzo;
             }
 
+            /// <summary>
+            /// As the four-argument form, with the offset flag off.
+            /// </summary>
+            public FormatPolicy(bool dow, bool h24, bool ltzn)
+                : this(dow, h24, ltzn, false)
+            {
+            }
+
             public override string ToString()
             {
                 // Flags are written as 1 or 0 in field order, joined by commas with no spaces; all
