@@ -6,7 +6,8 @@
  *   environment variable WDHCPSERVERSVC_DATABASE = path of that XML file
  *
  * Without the setting or the file, GetDatabase throws as the real object does when the service is
- * not there.
+ * not there. The collector creates this class directly where there is no COM (Mono); on Windows it
+ * activates the COM class, which needs the real interop library in place of this one.
  */
 using System;
 using System.IO;
