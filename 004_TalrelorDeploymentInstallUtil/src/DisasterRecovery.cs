@@ -382,7 +382,7 @@ namespace Talrelor.Deployment.InstallUtil
             }
             else
             {
-                installed = Repository.GetDeployedPackages(deviceId, PackageFilterType.All, PackageCategory.All);
+                installed = Repository.GetDeployedPackages(deviceId, PackageFilterType.DeviceId, PackageCategory.All);
             }
 
             // This first pass only logs each deployed package with its product code and status, so

@@ -130,7 +130,7 @@ namespace Talrelor.Deployment.InstallUtil
                 {
                     // ToList enumerates the deployed packages once, before their statuses are
                     // changed inside the loop.
-                    List<InstallationSummary> deployedPackages = Repository.GetDeployedPackages(PackageCategory.Driver).ToList();
+                    List<InstallationSummary> deployedPackages = Repository.GetDeployedPackages(PackageCategory.InstrumentDriver).ToList();
 
                     foreach (InstallationSummary deployedPackage in deployedPackages)
                     {
@@ -145,7 +145,7 @@ namespace Talrelor.Deployment.InstallUtil
                             Repository.SetDeploymentStatusWithPackageName(
                                 deployedPackage.DeviceId,
                                 deployedPackage.PackageId,
-                                InstallStatus.InProcess,
+                                InstallStatus.Installing,
                                 new Dictionary<string,string>(),
                                 Guid.Empty,
                                 string.Empty,
@@ -420,7 +420,7 @@ namespace Talrelor.Deployment.InstallUtil
 
             try
             {               
-                var deployedPackages = Repository.GetDeployedPackages(PackageCategory.Driver);
+                var deployedPackages = Repository.GetDeployedPackages(PackageCategory.InstrumentDriver);
 
                 if (deployedPackages != null && deployedPackages.Any())
                 {
@@ -541,11 +541,11 @@ namespace Talrelor.Deployment.InstallUtil
             List<InstallationSummary> deployedPackages = null;
             try
             {
-                deployedPackages = Repository.GetDeployedPackages(PackageCategory.Driver).ToList();
+                deployedPackages = Repository.GetDeployedPackages(PackageCategory.InstrumentDriver).ToList();
 
                 foreach (InstallationSummary deployedPackage in deployedPackages)
                 {
-                    deployedPackage.Status = InstallStatus.Uninstall;
+                    deployedPackage.Status = InstallStatus.UninstallPending;
                     deployedPackage.IsUpgrade = true;
 
                     InstrumentDriverInfo driverInfo = GetDriverInfo(deployedPackage);
@@ -653,7 +653,7 @@ namespace Talrelor.Deployment.InstallUtil
             List<InstrumentDriverInfo> updatedDrivers = new List<InstrumentDriverInfo>();
             try
             {
-                List<PackageSummary> availablePackages = Repository.GetAvailablePackages(PackageCategory.Driver).ToList();
+                List<PackageSummary> availablePackages = Repository.GetAvailablePackages(PackageCategory.InstrumentDriver).ToList();
 
                 foreach (var pckg in availablePackages)
                 {

@@ -38,7 +38,7 @@ namespace Talrelor.Deployment.InstallUtil
         /// it is true, every category is imported and _packageType is ignored.
         /// </summary>
         private bool _importAllTypes = true;
-        private PackageCategory _packageType = PackageCategory.Driver;
+        private PackageCategory _packageType = PackageCategory.InstrumentDriver;
         private const string PRODUCT_CODE = "ProductCode";
         private const string PRODUCT_VERSION = "ProductVersion";
 
@@ -222,7 +222,7 @@ namespace Talrelor.Deployment.InstallUtil
         internal IEnumerable<PackageSummary> ListPackages()
         {
             InitRepository();
-            return _repository.GetAllPackages(PackageCategory.Driver);
+            return _repository.GetAllPackages(PackageCategory.InstrumentDriver);
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace Talrelor.Deployment.InstallUtil
         {
             InitRepository();
 
-            var packages = _repository.GetAllPackages(PackageCategory.Driver);
+            var packages = _repository.GetAllPackages(PackageCategory.InstrumentDriver);
             if (!packages.Any())
                 Logger.Info("No packages found in database.");
 
@@ -327,7 +327,7 @@ namespace Talrelor.Deployment.InstallUtil
                 if (installAsPending)
                 {
                     Logger.Info("Marking package '{0}' as Install Pending", packageDef.DisplayName);
-                    _repository.SetDeploymentStatus(reg.DeviceId, packageDef.PackageId, InstallStatus.Pending,
+                    _repository.SetDeploymentStatus(reg.DeviceId, packageDef.PackageId, InstallStatus.InstallPending,
                                                     packageDef.MsiProperties, packageDef.MsiProductCode, packageDef.InfoXml);
                 }
             }
@@ -515,19 +515,19 @@ namespace Talrelor.Deployment.InstallUtil
             switch (driverCategory)
             {
                 case "InstrumentDriver":
-                    _packageType = PackageCategory.Driver;
+                    _packageType = PackageCategory.InstrumentDriver;
                     break;
 
                 case "InstrumentFirmware":
-                    _packageType = PackageCategory.Firmware;
+                    _packageType = PackageCategory.InstrumentFirmware;
                     break;
 
                 case "SdmsDataAdapter":
-                    _packageType = PackageCategory.DataAdapter;
+                    _packageType = PackageCategory.SdmsDataAdapter;
                     break;
 
                 case "SystemDriver":
-                    _packageType = PackageCategory.ComponentDriver;
+                    _packageType = PackageCategory.SystemDriver;
                     break;
 
                 default:

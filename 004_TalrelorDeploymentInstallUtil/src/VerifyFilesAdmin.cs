@@ -134,7 +134,7 @@ namespace Talrelor.Deployment.InstallUtil
         {
             
             itemsTested++;
-            if (e.Status == VFFileResult.FileStatus.Passed)
+            if (e.Status == VFFileResult.FileStatus.Pass)
                 itemsPassed++;
             else
             {

@@ -354,9 +354,9 @@ namespace Talrelor.Deployment.IQ {
 
 			// Existence is tested first; for a missing file the result returns with Missing status
 			// and without version, timestamp or hash data.
-			if ((testDef.TestType & VFFileTestType.Exists) == VFFileTestType.Exists) {
+			if ((testDef.TestType & VFFileTestType.FileExists) == VFFileTestType.FileExists) {
 
-				if (!PerformTest(VFFileTestType.Exists, folder, testDef, result)) return result;
+				if (!PerformTest(VFFileTestType.FileExists, folder, testDef, result)) return result;
 			}
 
 			//Do some housekeeping stuff
@@ -370,11 +370,11 @@ namespace Talrelor.Deployment.IQ {
 
 			// The date and hash tests run independently when requested, and each sets its own
 			// flags on the result.
-			if ((testDef.TestType & VFFileTestType.DateTime) == VFFileTestType.DateTime)
-				PerformTest(VFFileTestType.DateTime, folder, testDef, result);
+			if ((testDef.TestType & VFFileTestType.ModifiedDttm) == VFFileTestType.ModifiedDttm)
+				PerformTest(VFFileTestType.ModifiedDttm, folder, testDef, result);
 
-			if ((testDef.TestType & VFFileTestType.Hash) == VFFileTestType.Hash)
-				PerformTest(VFFileTestType.Hash, folder, testDef, result);
+			if ((testDef.TestType & VFFileTestType.HashCompare) == VFFileTestType.HashCompare)
+				PerformTest(VFFileTestType.HashCompare, folder, testDef, result);
 
 			return result;
 		}
@@ -547,14 +547,14 @@ namespace Talrelor.Deployment.IQ {
 			result.TestsPerformed |= testType;
 
 			switch (testType) {
-				case VFFileTestType.Exists:
+				case VFFileTestType.FileExists:
 					if (!File.Exists(fullPath)) {
-						result.Status = VFFileResult.FileStatus.Missing;
+						result.Status = VFFileResult.FileStatus.NotFound;
 						return false;
 					}
 					break;
 
-				case VFFileTestType.Hash:
+				case VFFileTestType.HashCompare:
 					if (testDef.HashValue == null)
 						throw new ArgumentException("Hash value is null within manifest for file: " + fullPath);
 
@@ -567,12 +567,12 @@ namespace Talrelor.Deployment.IQ {
 					if (actualHash != null)
 						result.HashValue = actualHash.ToString();
 					if (actualHash != expectedHash) {
-						result.Status = VFFileResult.FileStatus.HashValDoesNotMatch;
+						result.Status = VFFileResult.FileStatus.Changed;
 						return false;
 					}
 					break;
 
-				case VFFileTestType.DateTime:
+				case VFFileTestType.ModifiedDttm:
 					if (testDef.ModDttm == null)
 						throw new ArgumentException("Modified date time value is null within manifest for file: " + fullPath);
 
@@ -610,7 +610,7 @@ namespace Talrelor.Deployment.IQ {
 					metric.Name = ResultFileExtension;
 					// Success reflects the final status, after GenerateSummaryAndSave recounted
 					// the files.
-					metric.Success = results.Status == VFStatus.Success;
+					metric.Success = results.Status == VFStatus.Pass;
 
 					// Decrypt Verify Files Results before attaching
 					var decryptedFile = results.Filename + ".decrypted.txt";
@@ -668,15 +668,15 @@ namespace Talrelor.Deployment.IQ {
 					// handling.
 					if (fileTested != null) fileTested(this, new FileTestedEventArgs(fileResult, folderResult.Name));
 
-					if (fileResult.Status != VFFileResult.FileStatus.Success) {
+					if (fileResult.Status != VFFileResult.FileStatus.Pass) {
 						testSuccess = false;
 
 						if (fileFailed != null) {
 							// Any failure other than a hash mismatch is reported to handlers as
 							// Missing.
-							FileFailedEventArgs.ErrorReason reason = FileFailedEventArgs.ErrorReason.Missing;
-							if (fileResult.Status == VFFileResult.FileStatus.HashValDoesNotMatch)
-								reason = FileFailedEventArgs.ErrorReason.HashOrModDttmDoesNotMatch;
+							FileFailedEventArgs.ErrorReason reason = FileFailedEventArgs.ErrorReason.FileNotFound;
+							if (fileResult.Status == VFFileResult.FileStatus.Changed)
+								reason = FileFailedEventArgs.ErrorReason.HashValueMismatch;
 
 							fileFailed(this, new FileFailedEventArgs(reason, fileResult.Name, null));
 						}
@@ -700,7 +700,7 @@ namespace Talrelor.Deployment.IQ {
 						if (folderHash != null)
 							folderResult.HashValue = folderHash.ToString();
 						if (folderHash != expectedFolderHash)
-							folderResult.Status = VFFileResult.FileStatus.HashValDoesNotMatch;
+							folderResult.Status = VFFileResult.FileStatus.Changed;
 					}
 					else {
 						// A shared folder is checked once per owning install, each checksum
@@ -717,12 +717,12 @@ namespace Talrelor.Deployment.IQ {
 							}
 
 							if (actualFolderHash != expectedFolderHash) {
-								folderResult.Status = VFFileResult.FileStatus.HashValDoesNotMatch;
+								folderResult.Status = VFFileResult.FileStatus.Changed;
 								break;
 							}
 						}
 
-						if (folderResult.Status == VFFileResult.FileStatus.Success) {
+						if (folderResult.Status == VFFileResult.FileStatus.Pass) {
 							// Example: per-install checksums h1 and h2 give a folder hash equal to
 							// the CRC of the string h1+h2, which replaces the last per-install
 							// value set in the loop.
@@ -734,10 +734,10 @@ namespace Talrelor.Deployment.IQ {
 
 					//We don't verify hash value or modified time of help files because these file are not updated for the hotfixes.
 					if (folderName.EndsWith(@"Server\web\help"))
-						folderResult.Status = VFFileResult.FileStatus.Success;
+						folderResult.Status = VFFileResult.FileStatus.Pass;
 				}
 				else
-					folderResult.Status = VFFileResult.FileStatus.HashValDoesNotMatch;
+					folderResult.Status = VFFileResult.FileStatus.Changed;
 
 				results.Results.Add(folderResult);
 			}
@@ -883,36 +883,36 @@ namespace Talrelor.Deployment.IQ {
 		private void GenerateSummaryAndSave(VFResult results) {
 			// A run already marked Failed keeps its summary; otherwise the status is recomputed
 			// from file counts alone.
-			if (results.Status != VFStatus.Failed) {
+			if (results.Status != VFStatus.Error) {
 				int fileCount = 0;
 				int fileCountPassed = 0;
 				int folderCount = 0;
 				int folderCountPassed = 0;
 
 				folderCount = results.Results.Count;
-				folderCountPassed = results.Results.Count(folder => folder.Status == VFFileResult.FileStatus.Success);
+				folderCountPassed = results.Results.Count(folder => folder.Status == VFFileResult.FileStatus.Pass);
 				Logger.Debug("{0} of {1} folders passed", folderCountPassed, folderCount);
 				// Folder checksum mismatches are logged here but do not change the status.
 				if (folderCount != folderCountPassed) {
-					foreach (var failedFolder in results.Results.Where(folder => folder.Status != VFFileResult.FileStatus.Success)) {
+					foreach (var failedFolder in results.Results.Where(folder => folder.Status != VFFileResult.FileStatus.Pass)) {
 						Logger.Debug("Checksum mismatch on folder {0}", failedFolder.Name);
 					}
 				}
 
 				foreach (VFFolderResult folder in results.Results) {
 					fileCount += folder.Files.Count;
-					fileCountPassed += folder.Files.Count(file => file.Status == VFFileResult.FileStatus.Success);
+					fileCountPassed += folder.Files.Count(file => file.Status == VFFileResult.FileStatus.Pass);
 				}
 
 				// Example: 118 of 120 files passing gives Failed with counts 118 and 120; a run
 				// with no files counts 0 of 0 and gives Success.
 				if (fileCountPassed == fileCount) {
-					results.Status = VFStatus.Success;
+					results.Status = VFStatus.Pass;
 					results.Summary = string.Format(Resource.ExecuteVerifyFilesAnalysis_SuccessStatus, fileCountPassed, fileCount);
 					results.Recommendations = Resource.VFResult_Recommendation_Success;
 				}
 				else {
-					results.Status = VFStatus.Failed;
+					results.Status = VFStatus.Error;
 					results.Summary = string.Format(Resource.ExecuteVerifyFilesAnalysis_ErrorStatus, fileCountPassed, fileCount);
 					results.Recommendations = Resource.VFResult_Recommendation_Error + Environment.NewLine + Resource.VFResult_Recommendation_SupplText;
 				}
@@ -1100,7 +1100,7 @@ namespace Talrelor.Deployment.IQ {
 				List<string> openFilenames;
 				// Only the expected manifest names are sent to the server; the local paths this
 				// returns are ignored.
-				FindManifests(InstallType.InstrumentDevice, out openFilenames);
+				FindManifests(InstallType.InstrumentDriver, out openFilenames);
 				// With no instrument-device manifests the server is not called, and asInfo carries
 				// only the device location.
 				if (openFilenames.Count > 0) {
@@ -1140,7 +1140,7 @@ namespace Talrelor.Deployment.IQ {
 				                                ReportDttm = SelralinDateTime.Now,
 				                                Reason = reasonMessage,
 				                                ReportId = Guid.NewGuid(),
-				                                Status = VFStatus.Success,
+				                                Status = VFStatus.Pass,
 				                                DeviceLocation = DeviceLocation
 			                                };
 
@@ -1156,22 +1156,22 @@ namespace Talrelor.Deployment.IQ {
 						mergedManifest = GenerateMergedManifest(manifests, results);
 				}
 				catch (FileNotFoundException ex) {
-					results.Status = VFStatus.Failed;
+					results.Status = VFStatus.Error;
 					results.Summary = Resource.VFResult_Summary_Error;
 					Logger.Error(string.Format("ERROR: Could not find manifest file: {0}.", ex.FileName));
 				}
 				catch (KeyNotFoundException ex) {
-					results.Status = VFStatus.Failed;
+					results.Status = VFStatus.Error;
 					results.Summary = Resource.VFResult_Summary_Error;
 					Logger.Error(ex.Message);
 				}
 
-				if (results.Status != VFStatus.Failed) {
+				if (results.Status != VFStatus.Error) {
 					AnalyzeMergedManifest(mergedManifest, results);
 				}
 			}
 			catch (Exception ex) {
-				results.Status = VFStatus.Failed;
+				results.Status = VFStatus.Error;
 				results.Summary = Resource.VFResult_Summary_Error;
 				results.Recommendations = Resource.VFResult_Recommendation_Error + Environment.NewLine + Resource.VFResult_Recommendation_SupplText;
 				Logger.ReportException("Verify Files Failed: ", ex);
@@ -1502,7 +1502,7 @@ namespace Talrelor.Deployment.IQ {
 			/// </summary>
 			/// <value>The date time test result.</value>
 			public IndividualTestStatus DateTimeTestResult {
-				get { return GetTestResult(VFFileTestType.DateTime); }
+				get { return GetTestResult(VFFileTestType.ModifiedDttm); }
 			}
 
 			/// <summary>
@@ -1518,7 +1518,7 @@ namespace Talrelor.Deployment.IQ {
 			/// </summary>
 			/// <value>The file exists test result.</value>
 			public IndividualTestStatus FileExistsTestResult {
-				get { return GetTestResult(VFFileTestType.Exists); }
+				get { return GetTestResult(VFFileTestType.FileExists); }
 			}
 
 			/// <summary>
@@ -1542,7 +1542,7 @@ namespace Talrelor.Deployment.IQ {
 			/// </summary>
 			/// <value>The hash test result.</value>
 			public IndividualTestStatus HashTestResult {
-				get { return GetTestResult(VFFileTestType.Hash); }
+				get { return GetTestResult(VFFileTestType.HashCompare); }
 			}
 
 			/// <summary>

@@ -90,9 +90,9 @@ namespace Talrelor.Deployment.IQ.Prereq
         /// </summary>
         public PrereqCheckResult Check(LogLevel loglevel)
         {
-            PrereqCheckResult result = IsCurrentAspInstalled() ? PrereqCheckResult.Ok : PrereqCheckResult.UnSatisfied;
+            PrereqCheckResult result = IsCurrentAspInstalled() ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
 
-            if (result.Equals(PrereqCheckResult.Ok))
+            if (result.Equals(PrereqCheckResult.Pass))
             {
                 Logger.Write(loglevel, string.Format("ASP.NET {0}", result));
             }
@@ -119,10 +119,10 @@ namespace Talrelor.Deployment.IQ.Prereq
             Asp aP = other as Asp;
             if (aP != null)
             {
-                return MergeResult.Duplicate;
+                return MergeResult.Merged;
             }
 
-            return MergeResult.Disparate;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)

@@ -88,7 +88,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             if (CheckParams == null)
                 throw new ArgumentNullException();
 
-            PrereqCheckResult result = PrereqCheckResult.Success;
+            PrereqCheckResult result = PrereqCheckResult.Pass;
             
             int minCPUCount = MinimumCPUCount;
             int minCPUSpeed = MinimumCPUSpeed;
@@ -115,7 +115,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                                 {
                                     if (cpuSpeed < minCPUSpeed)
                                     {
-                                        result = PrereqCheckResult.Critical;
+                                        result = PrereqCheckResult.Fail;
                                         // Stops at the first processor below the floor. cpuCount
                                         // is left at that processor's index and cpuSpeed at its
                                         // speed, and the log line prints those values.
@@ -132,7 +132,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             // CentralProcessor key the count stays 0, so any positive minimum fails.
             if (minCPUCount > reportedCPUCount)
             {
-                result = PrereqCheckResult.Critical;
+                result = PrereqCheckResult.Fail;
             }
 
             // Speeds are divided by 1000.0 to print GHz, so 2400 prints as 2.4.
@@ -181,21 +181,21 @@ namespace Talrelor.Deployment.IQ.Prereq
                     // With mixed severities, this instance takes the Warning thresholds and
                     // severity when the Warning check asks for fewer cores or less speed than the
                     // Critical one. Otherwise the pair stays separate.
-                    CPUSpeed critical = this.Severity == Severity.Critical ? this : that;
-                    CPUSpeed warn = this.Severity == Severity.Warning ? this : that;
+                    CPUSpeed critical = this.Severity == Severity.Fail ? this : that;
+                    CPUSpeed warn = this.Severity == Severity.Warn ? this : that;
 
                     if (warn.MinimumCPUCount < critical.MinimumCPUCount ||
                         warn.MinimumCPUSpeed < critical.MinimumCPUSpeed)
                     {
                         MinimumCPUCount = warn.MinimumCPUCount;
                         MinimumCPUSpeed = warn.MinimumCPUSpeed;
-                        Severity = Interfaces.Severity.Warning;
+                        Severity = Interfaces.Severity.Warn;
                         return MergeResult.Merged;
                     }
                 }
             }
 
-            return MergeResult.Unmerged;
+            return MergeResult.CantMerge;
         }
 
 
@@ -235,7 +235,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set

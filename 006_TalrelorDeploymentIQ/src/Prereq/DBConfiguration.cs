@@ -82,7 +82,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             if (CheckParams == null)
                 throw new ArgumentNullException();
 
-            PrereqCheckResult result = PrereqCheckResult.Success;
+            PrereqCheckResult result = PrereqCheckResult.Pass;
 
             // Client installs skip the variable test and always return Success.
             if (InstallType != ProductInstallType.Client)
@@ -93,7 +93,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 // never returns Warning.
                 if (envValue != null)
                 {
-                    result = PrereqCheckResult.Critical;
+                    result = PrereqCheckResult.Fail;
                 }
             }
 
@@ -114,7 +114,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         public Talrelor.Deployment.Interfaces.MergeResult Merge(IPrerequisiteCheck other)
         {
             // Two DBConfiguration instances never combine pairwise.
-            return MergeResult.Unmerged;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -130,12 +130,12 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 // Success picks the not-set message. Warning or Critical puts the variable name
                 // into the set message.
-                if (_checkResult == PrereqCheckResult.Success)
+                if (_checkResult == PrereqCheckResult.Pass)
                 {
                     _description = Properties.Resource.DBConfiguration_NotExists;
                 }
                 
-                if (_checkResult == PrereqCheckResult.Warning || _checkResult == PrereqCheckResult.Critical)
+                if (_checkResult == PrereqCheckResult.Warn || _checkResult == PrereqCheckResult.Fail)
                 {
                     string EnvVarDesc = String.Format(Properties.Resource.DBConfiguration_VarSet, EnvVar);
                     _description = String.Format(Properties.Resource.DBConfiguration_Exists, EnvVarDesc);
@@ -171,7 +171,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set

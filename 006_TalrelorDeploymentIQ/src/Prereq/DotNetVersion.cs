@@ -63,7 +63,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
             // Starts at Success, and only a missing folder changes it, so Warning is never
             // returned.
-            PrereqCheckResult result = PrereqCheckResult.Success;
+            PrereqCheckResult result = PrereqCheckResult.Pass;
             string problemDetail = "";
 
             string dotNetFolder = GetDotNetFolder(false);
@@ -71,13 +71,13 @@ namespace Talrelor.Deployment.IQ.Prereq
             // check folder existence
             if (!Directory.Exists(dotNetFolder))
             {
-                result = PrereqCheckResult.Critical;
+                result = PrereqCheckResult.Fail;
                 problemDetail = string.Format("Could not find Microsoft .Net v{0}.", Constants.DotNetVer);
             }
 
             // A failure logs the problem detail. A success logs the expected version as detected,
             // because only the folder was checked.
-            if (result != PrereqCheckResult.Success)
+            if (result != PrereqCheckResult.Pass)
             {
                 Logger.Write(loglevel, string.Format("{0} {1}: {2}", ".NET Version", result, problemDetail));
             }
@@ -107,7 +107,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 return MergeResult.Merged;
             }
 
-            return MergeResult.Unmerged;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -146,7 +146,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set

@@ -75,7 +75,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 if (!WindowsVersion.IsWindowsServer())
                 {
                     Logger.Debug("EnhancedOSVersion: Fail: Expected Windows Server OS.  Operating system is not a Windows Server version");
-                    return PrereqCheckResult.Critical;
+                    return PrereqCheckResult.Fail;
                 }
 
                 // WMI reports a build part, for example 6.3.9600. A Version with no build sorts
@@ -87,7 +87,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                         currOsVersion.Major,
                         currOsVersion.Minor);
 
-                    return PrereqCheckResult.Critical;
+                    return PrereqCheckResult.Fail;
                 }
 
                 // Exactly 6.3 with any build is Success. A higher version such as 10.0.17763 falls
@@ -95,14 +95,14 @@ namespace Talrelor.Deployment.IQ.Prereq
                 if (currOsVersion.Major == WindowsServer2012R2.Major &&
                     currOsVersion.Minor == 3)
                 {
-                    return PrereqCheckResult.Success;
+                    return PrereqCheckResult.Pass;
                 }
 
                 Logger.Debug("EnhancedOSVersion: Current OS is greater than Windows Server 2012R2.  Current Operating system version reports {0}.{1}, thus warn.",
                     currOsVersion.Major,
                     currOsVersion.Minor);
 
-                return PrereqCheckResult.Warning;                
+                return PrereqCheckResult.Warn;                
             }
         }
 
@@ -112,14 +112,14 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             // Starts at Critical, so any version outside both accepted ranges keeps that result
             // through the final else.
-            PrereqCheckResult opResult = PrereqCheckResult.Critical;
+            PrereqCheckResult opResult = PrereqCheckResult.Fail;
 
             using (new LogFun())
             {
                 if (WindowsVersion.IsWindowsServer())
                 {
                     Logger.Debug("EnhancedOSVersion: Fail: Expected Windows Client OS. Operating system is a Windows Server version");
-                    return PrereqCheckResult.Critical;
+                    return PrereqCheckResult.Fail;
                 }
 
                 
@@ -131,7 +131,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                         currOsVersion.Major,
                         currOsVersion.Minor);
 
-                    opResult = PrereqCheckResult.Success;
+                    opResult = PrereqCheckResult.Pass;
                 }
                 else if (currOsVersion >= Windows81)
                 {
@@ -140,7 +140,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                         currOsVersion.Major,
                         currOsVersion.Minor);
 
-                    opResult = PrereqCheckResult.Warning;
+                    opResult = PrereqCheckResult.Warn;
                 }
                 else
                 {
@@ -202,7 +202,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 // Reached by any install type that has no case above.
                 default:
-                    result = PrereqCheckResult.Critical;
+                    result = PrereqCheckResult.Fail;
                     Logger.Debug("EnhancedOSVersion failed to determine Product Install Type");
                     break;
             }
@@ -223,7 +223,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         public Talrelor.Deployment.Interfaces.MergeResult Merge(IPrerequisiteCheck other)
         {
             // Two instances never combine pairwise.
-            return MergeResult.Unmerged;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -238,12 +238,12 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 // Warning and Critical both map to the not-supported message. A newer OS that only
                 // warns is therefore still described as not supported.
-                if (_checkResult == PrereqCheckResult.Success)
+                if (_checkResult == PrereqCheckResult.Pass)
                 {
                     _description = Properties.Resource.OSSupported;
                 }
-                if (_checkResult == PrereqCheckResult.Warning ||
-                    _checkResult == PrereqCheckResult.Critical)
+                if (_checkResult == PrereqCheckResult.Warn ||
+                    _checkResult == PrereqCheckResult.Fail)
                 {
                     _description = Properties.Resource.OSNotSupported;
                 }
@@ -276,7 +276,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set

@@ -89,17 +89,17 @@ namespace Talrelor.Deployment.IQ.Prereq
             if (CheckParams == null)
                 throw new ArgumentNullException();
 
-            PrereqCheckResult result = PrereqCheckResult.Critical;
+            PrereqCheckResult result = PrereqCheckResult.Fail;
 
             DriveInfo diskParam = new DriveInfo(Drive);
             // Bytes are divided by 1073741824 (2^30) using integer division. For example,
             // 53,687,091,199 bytes counts as 49 GB, one byte short of 50.
             long currentSpace = diskParam.AvailableFreeSpace / 1073741824;
-            result = currentSpace >= RequiredFreeSpace ? PrereqCheckResult.Success : PrereqCheckResult.Critical;
+            result = currentSpace >= RequiredFreeSpace ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
 
             Logger.Write(loglevel, string.Format("System Drive Free Space {0}: {1}GB required, {2} GB available", result, RequiredFreeSpace, currentSpace));
 
-            if (result == PrereqCheckResult.Critical)
+            if (result == PrereqCheckResult.Fail)
             {
                 // Fallback scan over every logical drive. Only fixed drives are measured, in the
                 // order Environment.GetLogicalDrives returns them.
@@ -110,8 +110,8 @@ namespace Talrelor.Deployment.IQ.Prereq
                     if (diskParam.DriveType == DriveType.Fixed)
                     {
                         currentSpace = diskParam.AvailableFreeSpace / 1073741824;
-                        result = currentSpace >= RequiredFreeSpace ? PrereqCheckResult.Success : PrereqCheckResult.Critical;
-                        if (result == PrereqCheckResult.Success)
+                        result = currentSpace >= RequiredFreeSpace ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
+                        if (result == PrereqCheckResult.Pass)
                         {
                             // Drive names look like D:\, so removing :\ stores just the letter D.
                             // This matches the form used in the parameter and in Description.
@@ -157,19 +157,19 @@ namespace Talrelor.Deployment.IQ.Prereq
                         // With mixed severities, the pair merges only when the Warning check needs
                         // more space than the Critical one. This instance then takes the Warning
                         // amount and severity: Critical 20 with Warning 50 becomes Warning 50.
-                        FreeDiskSpace critical = this.Severity == Severity.Critical ? this : that;
-                        FreeDiskSpace warn = this.Severity == Severity.Warning ? this : that;
+                        FreeDiskSpace critical = this.Severity == Severity.Fail ? this : that;
+                        FreeDiskSpace warn = this.Severity == Severity.Warn ? this : that;
 
                         if (critical.RequiredFreeSpace < warn.RequiredFreeSpace)
                         {
                             RequiredFreeSpace = warn.RequiredFreeSpace;
-                            Severity = Interfaces.Severity.Warning;
+                            Severity = Interfaces.Severity.Warn;
                             return MergeResult.Merged;
                         }
                     }
                 }
             }
-            return MergeResult.Unmerged;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -204,7 +204,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 // Tests for the key with ContainsKey rather than catching KeyNotFoundException.
                 // The default is still Warning, and an unrecognised name still throws.
                 if (!CheckParams.Params.ContainsKey(severityParamName))
-                    return Severity.Warning;
+                    return Severity.Warn;
                 
                 return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
             }

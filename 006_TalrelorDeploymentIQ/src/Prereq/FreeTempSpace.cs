@@ -63,7 +63,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
             // Build has not run, so there are no parameters to read.
             if (CheckParams == null) throw new ArgumentNullException();
 
-            PrereqCheckResult prereqCheckResult = PrereqCheckResult.Failed;
+            PrereqCheckResult prereqCheckResult = PrereqCheckResult.Fail;
             // DriveInfo accepts the full temp path and reports on the drive at its root, so the
             // free space measured is for that whole drive.
             string tempDirectory = Path.GetTempPath(); //When the user is not an administrator, the temp dir will be %UserFolder%/AppData/Local/Temp
@@ -74,9 +74,9 @@ namespace Talrelor.Deployment.IQ.Prereq {
                
             //Check step    
             if (freeSpaceGB >= RequiredFreeSpace) {
-                prereqCheckResult = PrereqCheckResult.Passed;
+                prereqCheckResult = PrereqCheckResult.Pass;
             } else {
-                prereqCheckResult = PrereqCheckResult.Failed;
+                prereqCheckResult = PrereqCheckResult.Fail;
             }            
 
             Logger.Write(loglevel, string.Format("FreeTempSpace {0}: {1}GB required, {2}GB available", prereqCheckResult, RequiredFreeSpace, freeSpaceGB));
@@ -101,25 +101,25 @@ namespace Talrelor.Deployment.IQ.Prereq {
                 // With equal severity the larger requirement wins: 5 and 8 merge into 8.
                 if (osOther.Severity == Severity) {
                     this.RequiredFreeSpace = Math.Max(RequiredFreeSpace, osOther.RequiredFreeSpace);
-                    return MergeResult.Succeeded;
+                    return MergeResult.Merged;
                 } else {
                     // The Error side is the stronger check and the Warning side the weaker one,
                     // whichever object each of them is.
-                    FreeTempSpace strongerCheck = Severity == Severity.Error ? this : osOther;
-                    FreeTempSpace weakerCheck = Severity == Severity.Warning ? this : osOther;
+                    FreeTempSpace strongerCheck = Severity == Severity.Fail ? this : osOther;
+                    FreeTempSpace weakerCheck = Severity == Severity.Warn ? this : osOther;
                     // This check absorbs the other only when the Warning asks for more. Error 10
                     // GB with Warning 20 GB becomes one Warning at 20 GB. Error 20 GB with Warning
                     // 10 GB falls through to NotComparable, so both checks remain.
                     if (strongerCheck.RequiredFreeSpace < weakerCheck.RequiredFreeSpace) {
                         this.RequiredFreeSpace = weakerCheck.RequiredFreeSpace;
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
                 }
             }
             // Reached for other check types, and for mixed severities where the Error requirement
             // is at least as large as the Warning one.
-            return MergeResult.NotComparable;
+            return MergeResult.CantMerge;
         }
 
 
@@ -152,7 +152,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     Severity parsed = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                     return parsed;
                 } catch (KeyNotFoundException) {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set {

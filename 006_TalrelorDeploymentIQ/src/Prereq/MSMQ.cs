@@ -105,8 +105,8 @@ namespace Talrelor.Deployment.IQ.Prereq {
         public PrereqCheckResult Check(LogLevel loglevel) {
             // CheckParams is not read, so this works even before Build. A failure is not logged
             // here; any message about it comes from IsMSMQInstalled.
-            PrereqCheckResult prereqCheckResult = IsMSMQInstalled() ? PrereqCheckResult.Passed : PrereqCheckResult.Failed;
-            if (prereqCheckResult.Equals(PrereqCheckResult.Passed)) { 
+            PrereqCheckResult prereqCheckResult = IsMSMQInstalled() ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
+            if (prereqCheckResult.Equals(PrereqCheckResult.Pass)) { 
                 Logger.Write(loglevel, string.Format("MSMQ {0}", prereqCheckResult));
             }
             return prereqCheckResult;
@@ -133,9 +133,9 @@ namespace Talrelor.Deployment.IQ.Prereq {
             // severity or parameters.
             MSMQ osOther = other as MSMQ;
             if (osOther != null) {
-                return MergeResult.Succeeded;
+                return MergeResult.Merged;
             }
-            return MergeResult.NotComparable;
+            return MergeResult.CantMerge;
         }
 
 
@@ -164,7 +164,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     Severity parsed = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                     return parsed;
                 } catch (KeyNotFoundException) {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set {

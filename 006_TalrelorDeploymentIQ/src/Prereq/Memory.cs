@@ -103,7 +103,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
 
              // Equality passes: 8589934592 bytes required with 8589934592 bytes installed gives
              // Passed.
-             PrereqCheckResult passed = RequiredPhysicalMemory <= totalmemory ? PrereqCheckResult.Passed : PrereqCheckResult.Failed;
+             PrereqCheckResult passed = RequiredPhysicalMemory <= totalmemory ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
 
              Logger.Write(loglevel, string.Format("Memory {0}: {1} required, {2} installed",
                  passed.ToString("G"),
@@ -130,21 +130,21 @@ namespace Talrelor.Deployment.IQ.Prereq {
                 // With equal severity, the larger byte requirement is kept.
                 if (osOther.Severity == Severity) {
                     this.RequiredPhysicalMemory = Math.Max(RequiredPhysicalMemory, osOther.RequiredPhysicalMemory);
-                    return MergeResult.Succeeded;
+                    return MergeResult.Merged;
                 } else {
                     // The Error side is the stronger check and the Warning side the weaker one. If
                     // the Warning needs more memory, this check adopts that value and becomes a
                     // Warning. Otherwise the pair is NotComparable, and both remain.
-                    Memory strongerCheck = Severity == Severity.Error ? this : osOther;
-                    Memory weakerCheck = Severity == Severity.Warning ? this : osOther;
+                    Memory strongerCheck = Severity == Severity.Fail ? this : osOther;
+                    Memory weakerCheck = Severity == Severity.Warn ? this : osOther;
                     if (strongerCheck.RequiredPhysicalMemory < weakerCheck.RequiredPhysicalMemory) {
                         this.RequiredPhysicalMemory = weakerCheck.RequiredPhysicalMemory;
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
                 }
             }
-            return MergeResult.NotComparable;
+            return MergeResult.CantMerge;
         }
 
 
@@ -172,7 +172,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     Severity parsed = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                     return parsed;
                 } catch (KeyNotFoundException) {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set {

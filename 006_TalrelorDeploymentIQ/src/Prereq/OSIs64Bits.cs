@@ -39,7 +39,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     Severity parsed = (Severity) Enum.Parse(typeof (Severity), CheckParams.Params[severityParamName], true);
                     return parsed;
                 } catch (KeyNotFoundException) {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set { CheckParams.Params[severityParamName] = value.ToString(); }
@@ -66,10 +66,10 @@ namespace Talrelor.Deployment.IQ.Prereq {
         public PrereqCheckResult Check(LogLevel loglevel) {
             PrereqCheckResult prereqCheckResult;
             if (SelralinEnvironment.Is64BitMachine) {
-                prereqCheckResult = PrereqCheckResult.Passed;
+                prereqCheckResult = PrereqCheckResult.Pass;
                 Logger.Write(loglevel, "OSIs64Bits Pass: x64 operating system detected");
             } else {
-                prereqCheckResult = PrereqCheckResult.Failed;
+                prereqCheckResult = PrereqCheckResult.Fail;
                 Logger.Write(loglevel, "OSIs64Bits Fail: x64 operating system not detected");
             }
             return prereqCheckResult;
@@ -86,9 +86,9 @@ namespace Talrelor.Deployment.IQ.Prereq {
             // unchanged.
             OSIs64Bits osOther = other as OSIs64Bits;
             if (osOther != null) {
-                return MergeResult.Succeeded;
+                return MergeResult.Merged;
             }
-            return MergeResult.NotComparable;
+            return MergeResult.CantMerge;
         }
 
 

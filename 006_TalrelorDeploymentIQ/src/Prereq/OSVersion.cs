@@ -155,11 +155,11 @@ namespace Talrelor.Deployment.IQ.Prereq {
         private PrereqCheckResult CompareServicePackExact(OSVERSIONINFOEX os, int spMajorVersion, int spMinorVersion) {
             // Exact match. A required SP major of 0 passes any system. For example, requiring SP
             // 2.0 passes SP 2.0 and SP 2.3 but fails SP 3.
-            if (spMajorVersion == 0) return PrereqCheckResult.Passed;//Not required to have service pack
-            if (os.wServicePackMajor != spMajorVersion) return PrereqCheckResult.Failed;
-            if (spMinorVersion == 0) return PrereqCheckResult.Passed;//Only required to have the major version of service pack
-            if (os.wServicePackMinor == spMinorVersion) return PrereqCheckResult.Passed;
-            return PrereqCheckResult.Failed;
+            if (spMajorVersion == 0) return PrereqCheckResult.Pass;//Not required to have service pack
+            if (os.wServicePackMajor != spMajorVersion) return PrereqCheckResult.Fail;
+            if (spMinorVersion == 0) return PrereqCheckResult.Pass;//Only required to have the major version of service pack
+            if (os.wServicePackMinor == spMinorVersion) return PrereqCheckResult.Pass;
+            return PrereqCheckResult.Fail;
         }
 
 
@@ -169,12 +169,12 @@ namespace Talrelor.Deployment.IQ.Prereq {
         private PrereqCheckResult CompareServicePackOrGreater(OSVERSIONINFOEX os, int spMajorVersion, int spMinorVersion) {
             // Or-greater match. For example, requiring SP 1.2 fails SP 1.1, passes SP 1.2, and
             // passes SP 2.0 because a higher SP major settles it before the minor is looked at.
-            if (spMajorVersion == 0) return PrereqCheckResult.Passed;//Not required to have service pack
-            if (os.wServicePackMajor < spMajorVersion) return PrereqCheckResult.Failed;
-            if (os.wServicePackMajor > spMajorVersion) return PrereqCheckResult.Passed;
-            if (spMinorVersion == 0) return PrereqCheckResult.Passed;//Only required to have the major version of service pack
-            if (os.wServicePackMinor >= spMinorVersion) return PrereqCheckResult.Passed;
-            return PrereqCheckResult.Failed;
+            if (spMajorVersion == 0) return PrereqCheckResult.Pass;//Not required to have service pack
+            if (os.wServicePackMajor < spMajorVersion) return PrereqCheckResult.Fail;
+            if (os.wServicePackMajor > spMajorVersion) return PrereqCheckResult.Pass;
+            if (spMinorVersion == 0) return PrereqCheckResult.Pass;//Only required to have the major version of service pack
+            if (os.wServicePackMinor >= spMinorVersion) return PrereqCheckResult.Pass;
+            return PrereqCheckResult.Fail;
         }
 
 
@@ -182,8 +182,8 @@ namespace Talrelor.Deployment.IQ.Prereq {
                                                                  int majorVersion, int minorVersion, 
                                                                  int spMajorVersion, int spMinorVersion) {
             // Major and minor must be equal before the exact service-pack test runs.
-            if (os.dwMajorVersion != majorVersion) return PrereqCheckResult.Failed;
-            if (os.dwMinorVersion != minorVersion) return PrereqCheckResult.Failed;                                            
+            if (os.dwMajorVersion != majorVersion) return PrereqCheckResult.Fail;
+            if (os.dwMinorVersion != minorVersion) return PrereqCheckResult.Fail;                                            
             return CompareServicePackExact(os, spMajorVersion, spMinorVersion);
         }
 
@@ -194,10 +194,10 @@ namespace Talrelor.Deployment.IQ.Prereq {
             // Fields are compared from most to least significant. With a requirement of 6.1 SP
             // 1.0, a 6.2 system passes whatever its service pack, while 6.1 with SP 0 fails at the
             // service-pack step.
-            if (os.dwMajorVersion < majorVersion) return PrereqCheckResult.Failed;
-            if (os.dwMajorVersion > majorVersion) return PrereqCheckResult.Passed;
-            if (os.dwMinorVersion < minorVersion) return PrereqCheckResult.Failed;
-            if (os.dwMinorVersion > minorVersion) return PrereqCheckResult.Passed;
+            if (os.dwMajorVersion < majorVersion) return PrereqCheckResult.Fail;
+            if (os.dwMajorVersion > majorVersion) return PrereqCheckResult.Pass;
+            if (os.dwMinorVersion < minorVersion) return PrereqCheckResult.Fail;
+            if (os.dwMinorVersion > minorVersion) return PrereqCheckResult.Pass;
             return CompareServicePackOrGreater(os, spMajorVersion, spMinorVersion);
         }
 
@@ -232,7 +232,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
             // Build has not run, so there are no parameters to read.
             if (CheckParams == null) throw new ArgumentNullException();
 
-            PrereqCheckResult prereqCheckResult = PrereqCheckResult.Failed;
+            PrereqCheckResult prereqCheckResult = PrereqCheckResult.Fail;
 
             OSVERSIONINFOEX os = new OSVERSIONINFOEX();
             
@@ -278,67 +278,67 @@ namespace Talrelor.Deployment.IQ.Prereq {
                 // pack is compared.
                 if (this.Severity == osOther.Severity) {
                     //Check major version number
-                    if (MajorVersion > osOther.MajorVersion) return MergeResult.Succeeded;
+                    if (MajorVersion > osOther.MajorVersion) return MergeResult.Merged;
                     if (MajorVersion < osOther.MajorVersion) {
                         this.assign(osOther);
-                        return MergeResult.Succeeded;
+                        return MergeResult.Merged;
                     }
                     //Check minor version number
-                    if (MinorVersion > osOther.MinorVersion) return MergeResult.Succeeded;
+                    if (MinorVersion > osOther.MinorVersion) return MergeResult.Merged;
                     if (MinorVersion < osOther.MinorVersion) {
                         this.assign(osOther);
-                        return MergeResult.Succeeded;
+                        return MergeResult.Merged;
                     }
                     //Check service pack major version
-                    if (SPMajorVersion > osOther.SPMajorVersion) return MergeResult.Succeeded;
+                    if (SPMajorVersion > osOther.SPMajorVersion) return MergeResult.Merged;
                     if (SPMajorVersion < osOther.SPMajorVersion) {
                         this.assign(osOther);
-                        return MergeResult.Succeeded;
+                        return MergeResult.Merged;
                     }
                     //Check service pack minor version
-                    if (SPMinorVersion > osOther.SPMinorVersion) return MergeResult.Succeeded;
+                    if (SPMinorVersion > osOther.SPMinorVersion) return MergeResult.Merged;
                     if (SPMinorVersion < osOther.SPMinorVersion) {
                         this.assign(osOther);
-                        return MergeResult.Succeeded;
+                        return MergeResult.Merged;
                     }
                 } else {
                     // The Error side is the stronger check and the Warning side the weaker one. If
                     // the Error requirement is higher at the first field that differs, the pair is
                     // NotComparable and both remain. If the Warning is higher, this takes the
                     // Warning's version and becomes a Warning.
-                    OSVersion strongerCheck = Severity == Severity.Error ? this : osOther;
-                    OSVersion weakerCheck = Severity == Severity.Warning ? this : osOther;
+                    OSVersion strongerCheck = Severity == Severity.Fail ? this : osOther;
+                    OSVersion weakerCheck = Severity == Severity.Warn ? this : osOther;
                     // For example, Error 6.1 with Warning 6.0 is NotComparable, while Error 6.0
                     // with Warning 6.1 merges into a single Warning at 6.1.
-                    if (strongerCheck.MajorVersion > weakerCheck.MajorVersion) return MergeResult.NotComparable;
+                    if (strongerCheck.MajorVersion > weakerCheck.MajorVersion) return MergeResult.CantMerge;
                     if (strongerCheck.MajorVersion < weakerCheck.MajorVersion) {
                         this.assign(weakerCheck);
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
-                    if (strongerCheck.MinorVersion > weakerCheck.MinorVersion) return MergeResult.NotComparable;
+                    if (strongerCheck.MinorVersion > weakerCheck.MinorVersion) return MergeResult.CantMerge;
                     if (strongerCheck.MinorVersion < weakerCheck.MinorVersion) {
                         this.assign(weakerCheck);
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
-                    if (strongerCheck.SPMajorVersion > weakerCheck.SPMajorVersion) return MergeResult.NotComparable;
+                    if (strongerCheck.SPMajorVersion > weakerCheck.SPMajorVersion) return MergeResult.CantMerge;
                     if (strongerCheck.SPMajorVersion < weakerCheck.SPMajorVersion) {
                         this.assign(weakerCheck);
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
-                    if (strongerCheck.SPMinorVersion > weakerCheck.SPMinorVersion) return MergeResult.NotComparable;
+                    if (strongerCheck.SPMinorVersion > weakerCheck.SPMinorVersion) return MergeResult.CantMerge;
                     if (strongerCheck.SPMinorVersion < weakerCheck.SPMinorVersion) {
                         this.assign(weakerCheck);
-                        this.Severity = Severity.Warning;
-                        return MergeResult.Succeeded;
+                        this.Severity = Severity.Warn;
+                        return MergeResult.Merged;
                     }
                 }
             }
             // Also reached when all four fields are equal, whatever the severities, so exact
             // duplicates are reported as NotComparable.
-            return MergeResult.NotComparable;
+            return MergeResult.CantMerge;
         }
 
 
@@ -378,7 +378,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     Severity parsed = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                     return parsed;
                 } catch (KeyNotFoundException) {
-                    return Severity.Warning;
+                    return Severity.Warn;
                 }
             }
             set {

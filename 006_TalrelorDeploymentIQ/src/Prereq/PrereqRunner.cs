@@ -148,15 +148,15 @@ namespace Talrelor.Deployment.IQ.Prereq
         private static PrereqCheckResult ApplySeverity(XElement prereq, PrereqCheckResult result)
         {
             XAttribute severity = prereq.Attribute(severityParamName);
-            Severity prereqSeverity = Severity.Error;
+            Severity prereqSeverity = Severity.Fail;
             if (severity != null)
             {
                 // Matched ignoring case, so "Warn" and "WARN" both count; a missing attribute or
                 // any other value keeps Error.
-                if (severity.Value.ToLower().CompareTo("warn") == 0) prereqSeverity = Severity.Warning;
+                if (severity.Value.ToLower().CompareTo("warn") == 0) prereqSeverity = Severity.Warn;
             }
             // Only Fail changes; Pass and Warn pass through unchanged under either severity.
-            if (prereqSeverity == Severity.Warning && result == PrereqCheckResult.Fail) result = PrereqCheckResult.Warn;
+            if (prereqSeverity == Severity.Warn && result == PrereqCheckResult.Fail) result = PrereqCheckResult.Warn;
             return result;
         }
     }

@@ -24,7 +24,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 foreach (IPrerequisiteCheck check in checklist)
                 {
                     PrereqType rhsCheck = (PrereqType)(object)(check);
-                    MergeResult mergeResult = MergeResult.CouldNotMerge;
+                    MergeResult mergeResult = MergeResult.CantMerge;
                     foreach (IPrerequisiteCheck mergeTarget in newList)
                     {
                         PrereqType lhsCheck = (PrereqType)(object)(mergeTarget);
@@ -34,7 +34,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                             break;
                         }
                     }
-                    if (mergeResult == MergeResult.CouldNotMerge) newList.Add(rhsCheck);
+                    if (mergeResult == MergeResult.CantMerge) newList.Add(rhsCheck);
                 }
             }
             catch (InvalidCastException e)

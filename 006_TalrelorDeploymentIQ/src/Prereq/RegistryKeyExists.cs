@@ -83,7 +83,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             if (null == CheckParams) throw new ArgumentNullException();
             
-            var result = PrereqCheckResult.Success;
+            var result = PrereqCheckResult.Pass;
             // Both names are read before the try block, so a missing parameter propagates as
             // ArgumentException and is not turned into a Failed result.
             var hiveName = HiveName;
@@ -94,16 +94,16 @@ namespace Talrelor.Deployment.IQ.Prereq
             try
             {
                 if (RegistryUtil.KeyExists(RegistryUtil.ParseRegistryHive(hiveName), keyName))
-                    result = PrereqCheckResult.Success;
+                    result = PrereqCheckResult.Pass;
                 else
                 {
-                    result = PrereqCheckResult.Failed;
+                    result = PrereqCheckResult.Fail;
                     Logger.Write(loglevel, string.Format("Key {0}\\{1} does not exist", hiveName, keyName));
                 }
             }
             catch ( SecurityException ex )
             {
-                result = PrereqCheckResult.Failed;
+                result = PrereqCheckResult.Fail;
                 // Access problems are reported through ReportException, independent of the level
                 // passed in, and count as failure instead of ending the check with an exception.
                 Logger.ReportException(string.Format("Key {0}\\{1} is not accessible.", hiveName, keyName), ex);
@@ -139,10 +139,10 @@ namespace Talrelor.Deployment.IQ.Prereq
                 if (otherRKE.Severity == this.Severity)
                 {
                     if (this.KeyName == otherRKE.KeyName)
-                        return MergeResult.MergeUsed;
+                        return MergeResult.Merged;
                 }
             }
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -168,7 +168,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set

@@ -105,7 +105,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             if (null == CheckParams) throw new ArgumentNullException();
             
-            var result = PrereqCheckResult.Success;
+            var result = PrereqCheckResult.Pass;
             // These are read outside the try, so a missing parameter throws instead of producing
             // Failed.
             var hiveName = GetHiveName();
@@ -129,19 +129,19 @@ namespace Talrelor.Deployment.IQ.Prereq
                         // expected "1" but not "0x1" or " 1".
                         var valueAsString = Convert.ToString(value);
 
-                        result = valueAsString == expectedValue ? PrereqCheckResult.Success : PrereqCheckResult.Failed;
+                        result = valueAsString == expectedValue ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
                     }
                 }
                 else
                 {
                     // Logged at the caller's level, then counted as failure.
                     Logger.Write(loglevel, string.Format("Key {0}\\{1}\\{2} does not exist", hive, keyName, entryName));
-                    result = PrereqCheckResult.Failed;
+                    result = PrereqCheckResult.Fail;
                 }
             }
             catch ( SecurityException ex )
             {
-                result = PrereqCheckResult.Failed;
+                result = PrereqCheckResult.Fail;
                 // Reported regardless of log level; the failure is recorded as a result instead of
                 // being thrown.
                 Logger.ReportException(string.Format("Key {0}\\{1} is not accessible.", hive, keyName), ex);
@@ -180,11 +180,11 @@ namespace Talrelor.Deployment.IQ.Prereq
                         && this.GetKeyName() == otherRV.GetKeyName()
                         && this.GetEntryName() == otherRV.GetEntryName()
                         && this.GetExpectedValue() == otherRV.GetExpectedValue())
-                        return MergeResult.MergeUsed;
+                        return MergeResult.Merged;
                 }
             }
 
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -215,7 +215,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set

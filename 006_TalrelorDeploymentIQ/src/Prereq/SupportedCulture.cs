@@ -44,7 +44,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set
@@ -67,7 +67,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             if (null == _checkParams) throw new ArgumentNullException();
             
-            var result = PrereqCheckResult.Success;
+            var result = PrereqCheckResult.Pass;
 
             // The parameter is required: a missing key is not caught here and aborts the check.
             // Entries are split on commas only, with no trimming, so each must be a culture name
@@ -82,12 +82,12 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 if (currentCulture.Equals(new CultureInfo(culture)))
                 {
-                    result = PrereqCheckResult.Failed;
+                    result = PrereqCheckResult.Fail;
                     Logger.Write(loglevel, string.Format("SupportedCulture Fail: unsupported culture detected ({0})", culture));
                 }
             }
             
-            if(result==PrereqCheckResult.Success)
+            if(result==PrereqCheckResult.Pass)
             {
                 Logger.Write(loglevel, string.Format("SupportedCulture Pass: Current system culture ({0}) is supported", currentCulture.Name));
             }  
@@ -98,7 +98,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         public MergeResult Merge(IPrerequisiteCheck other)
         {
             // All SupportedCulture instances merge, even when their culture lists differ.
-            return other is SupportedCulture ? MergeResult.MergeUsed : MergeResult.Fail;
+            return other is SupportedCulture ? MergeResult.Merged : MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)

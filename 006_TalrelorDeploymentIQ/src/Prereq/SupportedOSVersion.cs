@@ -167,7 +167,7 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             if (null == CheckParams) throw new ArgumentNullException();
 
-            var result = PrereqCheckResult.Success;
+            var result = PrereqCheckResult.Pass;
 
             OSVERSIONINFOEX os = new OSVERSIONINFOEX();
             GetOSVersionInfo(ref os);
@@ -181,11 +181,11 @@ namespace Talrelor.Deployment.IQ.Prereq
             // both predicates and yields Failed, while the same version with any other product
             // type passes.
             if (IsWindows7(os) || IsWindowsServer2008OrLater(os))
-                result = PrereqCheckResult.Success;
+                result = PrereqCheckResult.Pass;
             else
-                result = PrereqCheckResult.Failed;
+                result = PrereqCheckResult.Fail;
 
-            if (!result.Equals(PrereqCheckResult.Success))
+            if (!result.Equals(PrereqCheckResult.Pass))
             {
                 Logger.Write(loglevel, string.Format("SupportedOSVersion {0}: system is not Windows 7 or Windows Server 2008 or later", result));
             }
@@ -206,9 +206,9 @@ namespace Talrelor.Deployment.IQ.Prereq
             // Any two SupportedOSVersion instances merge, whatever their install name or type.
             SupportedOSVersion merger = other as SupportedOSVersion;
             if (merger != null)
-                return MergeResult.MergeUsed;
+                return MergeResult.Merged;
 
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -244,7 +244,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set

@@ -128,11 +128,11 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         public PrereqCheckResult Check(LogLevel loglevel)
         {
             _hasActiveIPAddress = HasActiveIPAddress();
-            PrereqCheckResult result = _hasActiveIPAddress ? PrereqCheckResult.Ok : PrereqCheckResult.UnSatisfied;
+            PrereqCheckResult result = _hasActiveIPAddress ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
 
             // Only a passing result is logged at the given level; a failure returns without
             // logging here.
-            if (result.Equals(PrereqCheckResult.Ok))
+            if (result.Equals(PrereqCheckResult.Pass))
             {
                 Logger.Write(loglevel, string.Format("APIPA Address {0}", result));
             }
@@ -145,10 +145,10 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
             APIPAAddress apA = other as APIPAAddress;
             if (apA != null)
             {
-                return MergeResult.Duplicate;
+                return MergeResult.Merged;
             }
 
-            return MergeResult.Disparate;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)

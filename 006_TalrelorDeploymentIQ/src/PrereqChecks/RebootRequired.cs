@@ -41,8 +41,8 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         public PrereqCheckResult Check(LogLevel loglevel)
         {
             // Nothing is cached here; each call reads DepEnvironment.RebootRequired afresh.
-            var result = DepEnvironment.RebootRequired ? PrereqCheckResult.Failed : PrereqCheckResult.Success;
-            if (result.Equals(PrereqCheckResult.Failed))
+            var result = DepEnvironment.RebootRequired ? PrereqCheckResult.Fail : PrereqCheckResult.Pass;
+            if (result.Equals(PrereqCheckResult.Fail))
             {
                 Logger.Write(loglevel, string.Format("Reboot required: {0}", result));
             }
@@ -56,9 +56,9 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
             // other type is rejected.
             RebootRequired merger = other as RebootRequired;
             if (merger != null)
-                return MergeResult.MergeUsed;
+                return MergeResult.Merged;
 
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -95,7 +95,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set

@@ -31,11 +31,11 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         {
             if (null == CheckParams) throw new ArgumentNullException();
 
-            var result = PrereqCheckResult.Success;
+            var result = PrereqCheckResult.Pass;
 
 
             // Any value at all fails the check; only an absent variable passes.
-            if( System.Environment.GetEnvironmentVariable(tnsAdmin) != null ) result = PrereqCheckResult.Failed;
+            if( System.Environment.GetEnvironmentVariable(tnsAdmin) != null ) result = PrereqCheckResult.Fail;
 
             _checkResult = result;
 
@@ -51,9 +51,9 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         {
             TNSAdminEnv merger = other as TNSAdminEnv;
             if (merger != null)
-                return MergeResult.MergeUsed;
+                return MergeResult.Merged;
 
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -73,11 +73,11 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 				
 				// When _checkResult matches neither branch, the text last assigned is returned,
 				// starting as an empty string.
-				if( _checkResult == PrereqCheckResult.Failed )
+				if( _checkResult == PrereqCheckResult.Fail )
 
 					_description = Properties.Resource.TNSAdminEnv_Failed;
 				
-				if( _checkResult == PrereqCheckResult.Success )
+				if( _checkResult == PrereqCheckResult.Pass )
 
 					_description = Properties.Resource.TNSAdminEnv_Pass;
 
@@ -98,7 +98,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 				// exception, the same outcome as the other checks; an unknown name still makes
 				// Enum.Parse throw.
 				if (!this.CheckParams.Params.ContainsKey(SeverityParamName))
-					return Severity.HardFail;
+					return Severity.Fail;
 
 				return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[SeverityParamName], true);
 			}

@@ -90,8 +90,8 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         {
             // On failure IsTempFolderValid has already logged the specific reason as a warning;
             // this adds only the result at the caller's level.
-            var result = IsTempFolderValid() ? PrereqCheckResult.Success : PrereqCheckResult.Failed;
-            if (result.Equals(PrereqCheckResult.Failed))
+            var result = IsTempFolderValid() ? PrereqCheckResult.Pass : PrereqCheckResult.Fail;
+            if (result.Equals(PrereqCheckResult.Fail))
             {
                 Logger.Write(loglevel, string.Format("Temp folder problem: {0}", result));
             }
@@ -102,9 +102,9 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
         {
             TempFolder merger = other as TempFolder;
             if (merger != null)
-                return MergeResult.MergeUsed;
+                return MergeResult.Merged;
 
-            return MergeResult.Fail;
+            return MergeResult.CantMerge;
         }
 
         public IEnumerable<IPrerequisiteCheck> Merge(IEnumerable<IPrerequisiteCheck> checklist)
@@ -138,7 +138,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Severity.HardFail;
+                    return Severity.Fail;
                 }
             }
             set
