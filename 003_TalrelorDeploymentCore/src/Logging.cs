@@ -62,7 +62,7 @@ namespace Talrelor.Deployment.Core
                         consoleColor = ConsoleColor.Gray;
                         break;
 
-                    case LogLevel.Warning:
+                    case LogLevel.Warn:
                         consoleColor = ConsoleColor.Yellow;
                         break;
 

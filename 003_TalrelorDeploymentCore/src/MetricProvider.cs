@@ -32,7 +32,7 @@ namespace Talrelor.Deployment.Core
             }
             catch (Exception ex)
             {
-                Logger.Write(LogLevel.Warning, "Failed to initialize metric provider: " + ex.Message);
+                Logger.Write(LogLevel.Warn, "Failed to initialize metric provider: " + ex.Message);
             }
         }
 

@@ -145,10 +145,11 @@ namespace Talrelor.Lib.Logging {
 		}
 
 		/// <summary>
-		/// The finalizer runs the same cleanup, so the watcher is stopped even when Dispose was
-		/// never called.
+		/// The finalizer runs the same cleanup without touching the watcher, which is finalizable
+		/// itself and may already be finalized (stopping it then throws, and kills the process).
 		/// </summary>
 		~Configuration( ) {
+			this.watcher = null;
 			this.Dispose( );
 		}
 

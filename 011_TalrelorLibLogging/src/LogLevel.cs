@@ -1,12 +1,13 @@
 /*
  * Severity levels in ascending order; SelralinLogger compares them by that order, so None ranks
- * highest.
+ * highest. Performance (timing entries) ranks just above Debug.
  */
 namespace Talrelor.Lib.Logging
 {
     public enum LogLevel
     {
         Debug,
+        Performance,
         Info,
         Warn,
         Error,

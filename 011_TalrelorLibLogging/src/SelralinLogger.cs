@@ -96,7 +96,7 @@ namespace Talrelor.Lib.Logging
 
             // This local shadows the field of the same name; the field is set only inside
             // EnableBuffering. Buffering stays off unless the setting is true.
-            bool isBuffered = config.Get<bool>("Talrelor.Lib.Logging.Buffered", false);
+            bool isBuffered = config.Get("Talrelor.Lib.Logging.Buffered", false);
             if (isBuffered)
             {
                 this.EnableBuffering();
