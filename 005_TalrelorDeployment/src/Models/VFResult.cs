@@ -418,7 +418,7 @@ namespace Talrelor.Deployment.Models
         /// <summary>
         /// Builds one detail per install name. The status is Pass only when the positive counts add
         /// up to the Pass count alone. For example, Pass 10 and Changed 1 give 11, which is not 10,
-        /// so the status is Fail. Pass 10 with all other counts at 0 gives Pass. filesTested is
+        /// so the status is Error. Pass 10 with all other counts at 0 gives Pass. filesTested is
         /// that same positive sum, 11 in the first case.
         /// </summary>
         private XElement GenerateSummaryDetailsXml(
