@@ -230,7 +230,7 @@ namespace Talrelor.Deployment.MsiSupport
                 CultureInfo culture = new CultureInfo(lang);
                 Thread.CurrentThread.CurrentUICulture = culture;
                 Thread.CurrentThread.CurrentCulture = culture;
-                Logger.Write(LogLevel.Note, "Culture set to:" + lang);
+                Logger.Write(LogLevel.Info, "Culture set to:" + lang);
             }
         }
 
