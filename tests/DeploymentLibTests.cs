@@ -102,6 +102,18 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void ForTimeoutWithZeroWaitsForExit()
+        {
+            // A zero timeout would kill the process at once under WaitTimeout; ForTimeout waits.
+            string output;
+            int rc = ProcessUtils.LaunchApp("/bin/sh", Path.GetTempPath(), "-c \"sleep 0.3; echo done\"", null,
+                                            ProcessUtils.WaitType.ForTimeout, 0, out output);
+
+            Assert.Equal(0, rc);
+            Assert.Contains("done", output);
+        }
+
+        [Fact]
         public void SqlPlusResultsParsesPipeSeparatedRows()
         {
             const string output = "         42|USERS    |/u01/users01.dbf\r\n          7|SYSTEM   |/u01/system01.dbf\r\n";
