@@ -100,7 +100,7 @@ namespace Talrelor.Deployment.Core
                 var cmd = Path.Combine(binDir, "srvctl.bat");
 
                 string consoleOutput;
-                var rc = ProcessUtils.LaunchApp(cmd, binDir, args, env, ProcessUtils.WaitType.WaitToExit, 0, out consoleOutput);
+                var rc = ProcessUtils.LaunchApp(cmd, binDir, args, env, ProcessUtils.WaitType.WaitIndefinate, 0, out consoleOutput);
 
                 // ORA errors in the console output are checked before the exit code, so a run that
                 // exits 0 but prints ORA errors still fails. In that case the message reports the
@@ -767,7 +767,7 @@ namespace Talrelor.Deployment.Core
                 // ReadToEnd blocks until sqlplus closes its output, which "-V" does after printing
                 // one banner line.
                 var result = processOutput.ReadToEnd();
-                Logger.Debug(Constants.LogArea, result);
+                Logger.Write(LogLevel.Debug, Constants.LogArea, result);
 
                 //SQL*Plus: Release 11.2.0.4.0 - Production
                 var regex = new Regex("[0-9]+[.][0-9]+[.][0-9]+[.][0-9]+");
@@ -781,12 +781,12 @@ namespace Talrelor.Deployment.Core
                     return string.Empty;
                 }
 
-                Logger.Debug(Constants.LogArea, string.Format("Oracle version {0}", oracleVersion));
+                Logger.Write(LogLevel.Debug, Constants.LogArea, string.Format("Oracle version {0}", oracleVersion));
                 return oracleVersion;
             }
             catch (Exception)
             {
-                Logger.Warn(Constants.LogArea, "Could not determine OracleVersion.");
+                Logger.Write(LogLevel.Warn, Constants.LogArea, "Could not determine OracleVersion.");
                 return string.Empty;
             }
         }
@@ -1296,7 +1296,7 @@ exec DBMS_STATS.PURGE_STATS(systimestamp);
                 var env = new Dictionary<string, string> { { "ORACLE_SID", oracleSid } };
                 // The launch is not logged, and only the exit code decides success. Detailed
                 // results go to the logs under the diag folder.
-                var rc = ProcessUtils.LaunchAppNoLogging(cmd, dirname, args, env, ProcessUtils.WaitType.WaitToExit, 0);
+                var rc = ProcessUtils.LaunchAppNoLogging(cmd, dirname, args, env, ProcessUtils.WaitType.WaitIndefinate, 0);
                 if (rc != 0)
                     throw new Exception("Unable to upgrade the database catalog: error " + rc);
             }

@@ -966,7 +966,7 @@ namespace Talrelor.Deployment.Core
         /// </summary>
         internal void PurgeInstallData()
         {
-            FileUtils.DeleteFile(InstallationInfoFileWithPath, FileUtils.FileDeleteOptions.None);
+            FileUtils.DeleteFile(InstallationInfoFileWithPath, FileUtils.FileDeleteOptions.ThrowOnError);
         }
 
         /// <summary>
