@@ -1,0 +1,121 @@
+/*
+ * Jobs of 010 Talrelor.Lib and 011 Talrelor.Lib.Logging: log entries written through Logger with
+ * the text-file sink that a program's .config selects, SelralinDateTime's text form in this
+ * machine's time zone, and resource strings looked up by "Key,Namespace,BaseName" ids.
+ */
+using System;
+using System.IO;
+using System.Threading;
+using Talrelor.Lib;
+using Talrelor.Lib.Logging;
+using Xunit;
+
+namespace Talrelor.Tests
+{
+    public class LibTests
+    {
+        /// <summary>
+        /// Runs in an AppDomain of its own, whose configuration file is the test's .config, so
+        /// that Logger starts from that file as in a program.
+        /// </summary>
+        private static void WriteEntries()
+        {
+            Logger.Write(LogLevel.Info, "LibTests", "first entry");
+            Logger.Write(LogLevel.Debug, "LibTests", "debug entry");
+            Logger.Write(LogLevel.Debug, "Noise", "excluded entry");
+        }
+
+        [Fact]
+        public void LoggerWritesEntriesToTheTextFileTheConfigNames()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "LibTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string logFile = Path.Combine(folder, "program.log");
+            string configFile = Path.Combine(folder, "program.exe.config");
+            File.WriteAllText(configFile,
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n" +
+                "  <configSections>\n" +
+                "    <section name=\"SelralinLogging\" type=\"System.Configuration.IgnoreSectionHandler, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" />\n" +
+                "  </configSections>\n" +
+                "  <appSettings>\n" +
+                "    <add key=\"Talrelor.Lib.Logging.Sink\" value=\"textfile\" />\n" +
+                "    <add key=\"Talrelor.Lib.Logging.Level\" value=\"Debug\" />\n" +
+                "    <add key=\"Talrelor.Lib.Logging.Delim\" value=\"|\" />\n" +
+                "    <add key=\"Talrelor.Lib.Logging.File\" value=\"" + logFile + "\" />\n" +
+                "  </appSettings>\n" +
+                "  <SelralinLogging>\n" +
+                "    <filter level=\"Debug\" category=\"Noise\" restriction=\"Exclude\" />\n" +
+                "  </SelralinLogging>\n" +
+                "</configuration>\n");
+
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile };
+            AppDomain domain = AppDomain.CreateDomain("LibTests-logging", null, setup);
+            try
+            {
+                domain.DoCallBack(WriteEntries);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+
+            string text;
+            using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                text = reader.ReadToEnd();
+            Directory.Delete(folder, true);
+            Assert.Contains("|LibTests|Info|", text);
+            Assert.Contains("first entry", text);
+            Assert.Contains("debug entry", text);
+            Assert.DoesNotContain("excluded entry", text);
+        }
+
+        [Fact]
+        public void SelralinDateTimeRoundTripsThroughItsTextInTheLocalZone()
+        {
+            SelralinDateTime now = SelralinDateTime.Now;
+            string text = now.ToString();
+
+            SelralinDateTime back = SelralinDateTime.FromString(text);
+
+            Assert.Equal(now, back);
+            Assert.Equal(text, back.ToString());
+        }
+
+        [Fact]
+        public void TranslatorReadsResourceOfKeyAssemblyBaseNameId()
+        {
+            string text = new Translator().GetString("VerifyFiles_FileNotFound,Talrelor.Deployment.Resources,Resources");
+
+            Assert.Equal(Talrelor.Deployment.Resources.Resources.VerifyFiles_FileNotFound, text);
+            Assert.False(string.IsNullOrEmpty(text));
+        }
+
+        [Fact]
+        public void FormatDateOnlyKeepsTheCultureWhenAskedForAnUnknownOne()
+        {
+            CultureInfoSwap(() =>
+            {
+                Translator.SetCulture("en-US");
+                var date = new SelralinDateTime(new DateTime(2026, 3, 9, 10, 0, 0, DateTimeKind.Utc));
+
+                string text = date.FormatDateOnly(new SelralinDateTime.FormatPolicy(true, true, false), "xx-NOPE");
+
+                Assert.Equal("Mon, Mar 9, 2026", text);
+                Assert.Equal("en-US", Translator.CurrentCultureName);
+            });
+        }
+
+        /// <summary>Runs the action and puts the thread's cultures back afterwards.</summary>
+        private static void CultureInfoSwap(Action action)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            var uiCulture = Thread.CurrentThread.CurrentUICulture;
+            try { action(); }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentUICulture = uiCulture;
+            }
+        }
+    }
+}
