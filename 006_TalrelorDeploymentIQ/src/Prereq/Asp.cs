@@ -101,7 +101,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.Verbose);
+            return Check(LogLevel.Debug);
         }
 
 

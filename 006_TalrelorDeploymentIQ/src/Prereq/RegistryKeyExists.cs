@@ -113,7 +113,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public string Description

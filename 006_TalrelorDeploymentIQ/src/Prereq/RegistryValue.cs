@@ -152,7 +152,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public string Description

@@ -60,7 +60,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public PrereqCheckResult Check(LogLevel loglevel)

@@ -198,7 +198,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public MergeResult Merge(IPrerequisiteCheck other)

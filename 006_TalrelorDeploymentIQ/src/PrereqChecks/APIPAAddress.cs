@@ -123,7 +123,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.Verbose);
+            return Check(LogLevel.Debug);
         }
         public PrereqCheckResult Check(LogLevel loglevel)
         {

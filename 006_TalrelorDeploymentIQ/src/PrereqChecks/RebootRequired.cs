@@ -31,7 +31,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public MergeResult Merge(IPrerequisiteCheck other)

@@ -83,7 +83,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
 
         public PrereqCheckResult Check()
         {
-            return Check(LogLevel.DEBUG);
+            return Check(LogLevel.Debug);
         }
 
         public PrereqCheckResult Check(LogLevel loglevel)
