@@ -152,7 +152,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             if (severity != null)
             {
                 // Matched ignoring case, so "Warn" and "WARN" both count; a missing attribute or
-                // any other value keeps Error.
+                // any other value keeps Fail.
                 if (severity.Value.ToLower().CompareTo("warn") == 0) prereqSeverity = Severity.Warn;
             }
             // Only Fail changes; Pass and Warn pass through unchanged under either severity.
