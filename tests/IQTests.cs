@@ -1,0 +1,142 @@
+/*
+ * Drives the three IQ jobs of 006 (verify files, prerequisite checks, manifest hotfix/refresh/catalog)
+ * on made-up files: a temporary install folder named by INSTALLDIR in the (Mono-emulated) registry,
+ * with the hand-written plain manifest, registration, prerequisite and hotfix files of tests/IQData.
+ * Needs MONO_IOMAP=all under Mono, since the manifests name folders with backslashes.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+using Talrelor.Deployment.Interfaces;
+using Talrelor.Deployment.IQ;
+using Talrelor.Deployment.IQ.Exceptions;
+using Talrelor.Deployment.IQ.Prereq;
+using Talrelor.Deployment.Models;
+using Xunit;
+using LogLevel = Talrelor.Deployment.Lib.LogLevel;
+
+namespace Talrelor.Tests
+{
+    /// <summary>
+    /// One temporary installation per test; INSTALLDIR is put back afterwards.
+    /// </summary>
+    public class IQTests : IDisposable
+    {
+        private const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
+        private readonly string _root;
+        private readonly string _installDir;
+        private readonly string _iqPath;
+        private readonly object _oldInstallDir;
+
+        static IQTests()
+        {
+            // Mono keeps HKLM under /etc/mono/registry unless told otherwise; it reads this on first use.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "IQTests-registry"));
+        }
+
+        public IQTests()
+        {
+            _root = Path.Combine(Path.GetTempPath(), "IQTests-" + Guid.NewGuid().ToString("N"));
+            _installDir = Path.Combine(_root, "inst");
+            _iqPath = Path.Combine(_installDir, "IQ");
+            Directory.CreateDirectory(_iqPath);
+            Directory.CreateDirectory(Path.Combine(_installDir, "bin"));
+            File.WriteAllText(Path.Combine(_installDir, "bin", "a.dll"), "alpha");
+            File.WriteAllText(Path.Combine(_installDir, "bin", "b.dll"), "beta");
+            File.Copy(DataFile("Talrelor.InstallationInfo.xml"), Path.Combine(_iqPath, "Talrelor.InstallationInfo.xml"));
+            File.Copy(DataFile("WORKSTATION.VFManifest"), ManifestPath);
+
+            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
+            {
+                _oldInstallDir = key.GetValue("INSTALLDIR");
+                key.SetValue("INSTALLDIR", _installDir);
+            }
+        }
+
+        public void Dispose()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
+            {
+                if (_oldInstallDir == null) key.DeleteValue("INSTALLDIR", false);
+                else key.SetValue("INSTALLDIR", _oldInstallDir);
+            }
+            Directory.Delete(_root, true);
+        }
+
+        private string ManifestPath
+        {
+            get { return Path.Combine(_iqPath, "WORKSTATION.VFManifest"); }
+        }
+
+        private static string DataFile(string name, [CallerFilePath] string here = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(here), "IQData", name);
+        }
+
+        [Fact]
+        public void PrereqChecks_RunsEachNamedCheck_FailsMissingKey_WarnSeverityTurnsFailIntoWarn()
+        {
+            var results = PrereqRunner.RunPrereqChecks("IQTests", DataFile("Prerequisites.xml"), LogLevel.Info).ToList();
+
+            Assert.Equal(new[] { PrereqCheckResult.Pass, PrereqCheckResult.Fail, PrereqCheckResult.Warn },
+                         results.Select(r => r.Result).ToArray());
+            Assert.All(results, r => Assert.False(string.IsNullOrEmpty(r.Description)));
+        }
+
+        [Fact]
+        public void PrereqChecks_UnknownCheckName_Throws()
+        {
+            string file = Path.Combine(_root, "unknown.xml");
+            File.WriteAllText(file, "<p xmlns='urn:www.talrelor.com/deployment'><Prerequisites><check name='NoSuchCheck'/></Prerequisites></p>");
+
+            Assert.Throws<PrerequisiteFailure>(() => PrereqRunner.RunPrereqChecks("IQTests", file, LogLevel.Info).ToList());
+        }
+
+        [Fact]
+        public void UpdateManifests_AppliesHotfixListToTheNamedManifest()
+        {
+            string hotfixFile = Path.Combine(_root, "hotfixes.VFHotfix");
+            File.WriteAllText(hotfixFile, Talrelor.Lib.Crypto.Encrypt(File.ReadAllText(DataFile("Hotfixes.xml"))));
+
+            new InstallationQualification().UpdateManifests("IQTests", hotfixFile, null);
+
+            var files = new VFManifest(ManifestPath, true).Folders.Single().Files.ToDictionary(f => f.Name);
+            Assert.Equal(new[] { "a.dll", "b.dll", "d.dll" }, files.Keys.OrderBy(n => n).ToArray());
+            Assert.Equal("987BCAB01B929EB2C07877B224215C92", files["b.dll"].HashValue);
+        }
+
+        [Fact]
+        public void ManifestUpdater_RefreshesHashesFromDisk_CountsMissingFile_ConverterMarksExistsOnlyFiles()
+        {
+            new InstallationQualification();    // registers [INSTALLDIR] for the updater
+            var manifest = new VFManifest(ManifestPath, false);
+
+            int missing = new ManifestUpdater().UpdateManifest(manifest);
+            manifest.Save(false);
+
+            Assert.Equal(1, missing);
+            var files = manifest.Folders.Single().Files.ToDictionary(f => f.Name);
+            Assert.Equal("987BCAB01B929EB2C07877B224215C92", files["b.dll"].HashValue);
+            Assert.NotNull(files["a.dll"].ModDttm);
+
+            string catalog = Path.Combine(_root, "catalog.txt");
+            ManifestConverter.ConvertManifestToCatalog(ManifestPath, catalog);
+            var lines = File.ReadAllLines(catalog);
+            Assert.Contains("    a.dll", lines);
+            Assert.Contains("    c.dll*", lines);
+        }
+
+        [Fact]
+        public void Crc_Crc32AndCrc16_GiveTheStandardCheckValues()
+        {
+            string file = Path.Combine(_root, "check.bin");
+            File.WriteAllText(file, "123456789");
+
+            Assert.Equal("CBF43926", Crc.Generate(file, Crc.CrcAlgorithm.CRC32).ToString());
+            Assert.Equal("BB3D", Crc.Generate(file, Crc.CrcAlgorithm.CRC16).ToString());
+        }
+    }
+}
