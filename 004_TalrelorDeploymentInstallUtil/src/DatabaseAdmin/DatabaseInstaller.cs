@@ -28,7 +28,6 @@ namespace Talrelor.Deployment.InstallUtil.DatabaseAdmin
     using Talrelor.Deployment.IQ;
     using Talrelor.Deployment.Lib;
     using Talrelor.Deployment.Models;
-    using Talrelor.Deployment.Models.Enums;
     using Talrelor.Lib;
     using Talrelor.Lib.Logging.Metrics;
 
