@@ -2,14 +2,15 @@
  * Stand-in for the .NET Framework's System.Messaging MessageQueue, Message and their helpers
  * (Message Queuing), built in its place off Windows, with only the members the parts call. Queues
  * live on the local machine only, under the folder named by the environment variable
- * MSMQ_STANDIN_ROOT (when unset: <temp>/msmq-standin): a private queue ".\private$\Name" (also
- * "HOST\private$\Name" or "FormatName:DIRECT=OS:HOST\private$\Name" with HOST this machine) is the
- * folder <root>/private$/name (names lower-cased, as MSMQ keeps them). Each message sent is a file
- * <ticks>.msg in that folder (XML: id, label, priority, app-specific, correlation id, sent time,
- * source machine, body in base64); messages are read oldest first, and a receive takes a file by
- * renaming it, so several processes can share a queue. Permissions set are appended to the
- * queue's "permissions" file. A queue on another machine, or one that does not exist, fails with
- * MessageQueueException, as does creating one that exists.
+ * MSMQ_STANDIN_ROOT (when unset: <temp>/msmq-standin); while that folder does not exist Message
+ * Queuing counts as not installed and every call fails with MessageQueueException. A private queue
+ * ".\private$\Name" (also "HOST\private$\Name" or "FormatName:DIRECT=OS:HOST\private$\Name" with
+ * HOST this machine) is the folder <root>/private$/name (names lower-cased, as MSMQ keeps them).
+ * Each message sent is a file <ticks>.msg in that folder (XML: id, label, priority, app-specific,
+ * correlation id, sent time, source machine, body in base64); messages are read oldest first, and
+ * a receive takes a file by renaming it, so several processes can share a queue. Permissions set
+ * are appended to the queue's "permissions" file. A queue on another machine, or one that does not
+ * exist, fails with MessageQueueException, as does creating one that exists.
  */
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -172,8 +173,7 @@ namespace System.Messaging
         /// <summary>Lists the private queues of this machine ("." or its name).</summary>
         public static MessageQueue[] GetPrivateQueuesByMachine(string machineName)
         {
-            Parse(machineName + "\\private$\\x");
-            string folder = System.IO.Path.Combine(Root, "private$");
+            string folder = System.IO.Path.GetDirectoryName(Folder(machineName + "\\private$\\x"));
             return (Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0])
                 .OrderBy(d => d, StringComparer.Ordinal)
                 .Select(d => new MessageQueue("FormatName:DIRECT=OS:" + machineName + "\\private$\\" + System.IO.Path.GetFileName(d)))
@@ -306,6 +306,8 @@ namespace System.Messaging
 
         private static string Folder(string path)
         {
+            if (!Directory.Exists(Root))
+                throw new MessageQueueException("Message Queuing has not been installed on this computer.");
             return System.IO.Path.Combine(Root, Parse(path)[1].Replace('\\', System.IO.Path.DirectorySeparatorChar));
         }
 
