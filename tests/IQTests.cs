@@ -77,6 +77,24 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void VerifyFiles_FindsManifestUnderInstallDir_FailsChangedAndMissingFiles_SavesEncryptedResult()
+        {
+            var iq = new InstallationQualification();
+
+            VFResult result = iq.ExecuteVerifyFilesAnalysis("IQTests", null);
+
+            Assert.Equal(VFStatus.Error, result.Status);
+            var files = result.Results.Single().Files.ToDictionary(f => f.Name, f => f.Status);
+            Assert.Equal(VFFileResult.FileStatus.Pass, files["a.dll"]);
+            Assert.Equal(VFFileResult.FileStatus.Changed, files["b.dll"]);
+            Assert.Equal(VFFileResult.FileStatus.NotFound, files["c.dll"]);
+
+            string saved = Directory.GetFiles(_iqPath, "*.VFResult").Single();
+            Assert.DoesNotContain("verifyFilesResult", File.ReadAllText(saved));
+            Assert.Equal(result.Summary, iq.GetVerifyFilesResults().Summary);
+        }
+
+        [Fact]
         public void PrereqChecks_RunsEachNamedCheck_FailsMissingKey_WarnSeverityTurnsFailIntoWarn()
         {
             var results = PrereqRunner.RunPrereqChecks("IQTests", DataFile("Prerequisites.xml"), LogLevel.Info).ToList();
