@@ -115,12 +115,9 @@ namespace Talrelor.Deployment.IQ
             {
                 string originaltext = vfStream.ReadToEnd();
 
-                // Decrypt runs outside the try, so a decryption failure escapes to the caller
-                // instead of reaching the plain-text retry.
-                string text = EncryptionEnabled ? Talrelor.Lib.Crypto.Decrypt(originaltext) : originaltext;
-
                 try
                 {
+                    string text = EncryptionEnabled ? Talrelor.Lib.Crypto.Decrypt(originaltext) : originaltext;
                     FromXml(text);
                 }
                 catch (Exception)

@@ -89,7 +89,7 @@ namespace Talrelor.Deployment.IQ.Prereq
 
             try
             {
-                VFManifest verifManifest = new VFManifest(prereqFile, true);
+                VFManifest verifManifest = new VFManifest(prereqFileName, true);
                 prereqNode = verifManifest.PrerequisiteChecks;
             }
             catch (Exception)
