@@ -3,12 +3,14 @@
  * for the jobs that run against the Windows stand-ins under stubs/: AppController start and stop
  * on two made-up services (keys under HKLM\SYSTEM\CurrentControlSet\Services in the emulated
  * registry the program shares with this process), and MSMQ list and deleteAll on made-up queues
- * (folders under a temporary MSMQ_STANDIN_ROOT).
+ * (folders under a temporary MSMQ_STANDIN_ROOT), and VerifyFiles run on the made-up installation
+ * of tests/IQData, whose saved result carries the device information the WMI stand-in gathered.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using Xunit;
 
@@ -119,6 +121,44 @@ namespace Talrelor.Tests
             Assert.Equal(new[] { "otherqueue" }, Directory.GetDirectories(Path.Combine(_dir, "msmq", "private$")).Select(Path.GetFileName));
             // MSMQ was started for the deletion and stopped again.
             Assert.Equal(1, State("MSMQ"));
+        }
+
+        [Fact]
+        public void VerifyFiles_Run_SavesTheResultWithThisMachinesDeviceInformation()
+        {
+            string iq = Path.Combine(_dir, "inst", "IQ");
+            Directory.CreateDirectory(Path.Combine(_dir, "inst", "bin"));
+            File.WriteAllText(Path.Combine(_dir, "inst", "bin", "a.dll"), "alpha");
+            foreach (string name in new[] { "Talrelor.InstallationInfo.xml", "WORKSTATION.VFManifest" })
+                File.Copy(DataFile(name), Path.Combine(Directory.CreateDirectory(iq).FullName, name));
+            object oldInstallDir;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Talrelor\UNIFI"))
+            {
+                oldInstallDir = key.GetValue("INSTALLDIR");
+                key.SetValue("INSTALLDIR", Path.Combine(_dir, "inst"));
+                key.Flush();
+            }
+            try
+            {
+                Run("VerifyFiles", "run");
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Talrelor\UNIFI"))
+                {
+                    if (oldInstallDir == null) key.DeleteValue("INSTALLDIR", false);
+                    else key.SetValue("INSTALLDIR", oldInstallDir);
+                }
+            }
+
+            string result = Talrelor.Lib.Crypto.Decrypt(File.ReadAllText(Directory.GetFiles(iq, "*.VFResult").Single()));
+            Assert.Contains("Verify files failed: 1 of 3 files passed.", result);
+            Assert.Contains("<deviceMetaData name=\"" + Environment.MachineName + "\"", result);
+        }
+
+        private static string DataFile(string name, [CallerFilePath] string here = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(here), "IQData", name);
         }
     }
 }
