@@ -1,0 +1,239 @@
+/*
+ * Example host for the MSI custom actions: InstrumentActions (Talrelor.Deployment.Core) and
+ * FoundationInstrumentActions (Talrelor.Deployment.MsiSupport). It plays only the installer's part.
+ * It registers sessions in the InstallShield.Interop.Msi stand-in with the properties an instrument
+ * driver package gets when InstallUtil installs it (RUN_VIA_INSTALLUTIL=TRUE, INSTALLDIR = a temporary
+ * install folder holding the base product), calls the entry points in the order an install, a
+ * rolled-back install and an uninstall sequence call them, and lays down the package's files where
+ * InstallFiles would. After each sequence it prints what the actions left: session properties, the
+ * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
+ * the end, the summary log lines of this run. The installer log (messages sent to the handle) is
+ * written to Console.Out by the stand-in.
+ * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> mono CustomActionHost.exe
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using InstallShield.Interop;
+using Microsoft.Win32;
+using Talrelor.Deployment.Core.MsiSupport;
+using Talrelor.Deployment.Lib;
+using Talrelor.Deployment.MsiSupport;
+using Talrelor.Lib;
+
+namespace CustomActionHost
+{
+    public static class Program
+    {
+        private const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
+
+        private static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talrelor");
+
+        private static readonly string BagFile = Path.Combine(DataDir, "UNIFI", "TorraRiaPropertyBag.xml");
+
+        /// <summary>Files of the driver package, relative to the install folder (written where InstallFiles would).</summary>
+        private static readonly string[] PackageFiles =
+        {
+            "Instruments/InstrIDL.dll", "Instruments/Bin/bootrom.bin", "Instruments/Bin/ScriptHelper.dll",
+            "Instruments/Bin/AcquityConsole.exe", "Instruments/Bin/AcquityServer.exe",
+            "Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll"
+        };
+
+        public static int Main()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")) && Type.GetType("Mono.Runtime") != null)
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "CustomActionHost-registry"));
+
+            var root = Path.Combine(Path.GetTempPath(), "CustomActionHost-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var installDir = Path.Combine(root, "Install");
+            var supportDir = Path.Combine(root, "SupportDir");
+            Directory.CreateDirectory(installDir);
+            Directory.CreateDirectory(supportDir);
+            File.WriteAllText(Path.Combine(supportDir, "CleanupPreInstall.xml"), "<cleanup><files><file>Old.Instrument.dll</file></files></cleanup>");
+            // The machine holds the base product in the install folder, as every driver install expects.
+            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
+                key.SetValue("INSTALLDIR", installDir);
+
+            var summaryLog = Path.Combine(DataDir, "Logs", "Installation", "InstallationSummary.log");
+            var summaryStart = File.Exists(summaryLog) ? new FileInfo(summaryLog).Length : 0;
+
+            RunSequences(new InstrumentActions(), installDir, supportDir, "EXAMPLE_PUMP", "{6F1C2D3E-1111-4A5B-9C8D-0123456789AB}");
+            RunSequences(new FoundationInstrumentActions(), installDir, supportDir, "EXAMPLE_DETECTOR", "{6F1C2D3E-2222-4A5B-9C8D-0123456789AB}");
+
+            Console.WriteLine("### Summary log lines of this run ({0})", summaryLog);
+            if (File.Exists(summaryLog))
+                using (var stream = new FileStream(summaryLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    stream.Seek(summaryStart, SeekOrigin.Begin);
+                    Console.WriteLine(new StreamReader(stream).ReadToEnd());
+                }
+            Console.WriteLine("Install folder left in {0}", root);
+            return 0;
+        }
+
+        /// <summary>Install, rolled-back install, then uninstall of one driver package through one action class.</summary>
+        private static void RunSequences(InstallShieldCustomActionBase actions, string installDir, string supportDir, string installType, string productCode)
+        {
+            var name = actions.GetType().Name;
+            dynamic helpers = actions;
+            var props = new Dictionary<string, string>
+            {
+                { "INSTALLDIR", installDir },
+                { "INSTRUMENTS_DIR", Path.Combine(installDir, "Instruments") },
+                { "INSTRUMENTS_BIN_DIR", Path.Combine(installDir, "Instruments", "Bin") },
+                { "INSTALL_SUPPORT_DIR", Path.Combine(installDir, "InstallSupport") },
+                { "SERVER_ROOT", Path.Combine(installDir, "Server") },
+                { "SERVER_BIN_DIR", Path.Combine(installDir, "Server", "Bin") },
+                { "HELP_ROOT_DIR", Path.Combine(installDir, "Help") },
+                { "SUPPORTDIR", supportDir },
+                { "SETUPEXEDIR", supportDir },
+                { "INSTALL_TYPE", installType },
+                { "INSTRUMENT", "Instruments" },
+                { "INSTRUMENT_HOME", installType },
+                { "INSTRUMENTDRIVER", "True" },
+                { "ProductName", "Example " + installType + " Driver" },
+                { "ProductCode", productCode },
+                { "ProductVersion", "1.4.0.12" },
+                { "BUILD_NUMBER", "1.4.0.12" },
+                { "ProductLanguage", "1033" },
+                { "UILevel", "2" },
+                { "RUN_VIA_INSTALLUTIL", "TRUE" },
+                { "PSEUDO_TRANS", "FALSE" }
+            };
+            var binDir = props["INSTRUMENTS_BIN_DIR"];
+
+            Console.WriteLine("##### {0}: install", name);
+            var h = Msi.OpenHandle(props);
+            var deferred = Msi.OpenHandle(null, Msi.RunMode.Scheduled);
+            Call(name, "DoPrerequisiteCheck", () => actions.DoPrerequisiteCheck(h));
+            Call(name, "PrepCustomActions", () => actions.PrepCustomActions(h));
+            Call(name, "OnBegin", () => actions.OnBegin(h));
+            PrintSession(h, name);
+            PrintPropertyBag();
+            Call(name, "OnMoving", () => actions.OnMoving(deferred));
+            foreach (var file in PackageFiles.Select(f => Path.Combine(installDir, f.Replace('/', Path.DirectorySeparatorChar))))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, installType + " package file");
+            }
+            WriteManifest(Path.Combine(installDir, "IQ", installType + ".VFManifest"), installType);
+            Call(name, "OnMoved", () => actions.OnMoved(deferred));
+            // Entry points taking strings get no handle, so no installer log: their log goes to the console.
+            Logger.Initialize(new ConsoleLogger());
+            Call(name, "RegisterInstrumentServices", () => helpers.RegisterInstrumentServices("", "InstrumentManager.ocx", "Instrument.dll"));
+            Call(name, "RegisterAssembly", () => helpers.RegisterAssembly("Instrument.Interop.dll"));
+            Call(name, "RegisterRemoteStatusClient", () => helpers.RegisterRemoteStatusClient());
+            Call(name, "RenameBootrombin", () => helpers.RenameBootrombin(binDir));
+            Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
+            PrintState(installDir);
+
+            Console.WriteLine("##### {0}: install rolled back", name);
+            h = Msi.OpenHandle(props);
+            Call(name, "PrepCustomActions", () => actions.PrepCustomActions(h));
+            Call(name, "OnBegin", () => actions.OnBegin(h));
+            Call(name, "OnMovedRollback", () => actions.OnMovedRollback(Msi.OpenHandle(null, Msi.RunMode.Rollback)));
+            Call(name, "OnEndError", () => actions.OnEndError(h));
+            PrintState(installDir);
+
+            Console.WriteLine("##### {0}: uninstall", name);
+            props["REMOVE"] = "ALL";
+            props["Installed"] = "1";
+            h = Msi.OpenHandle(props);
+            deferred = Msi.OpenHandle(null, Msi.RunMode.Scheduled);
+            Call(name, "PrepCustomActions", () => actions.PrepCustomActions(h));
+            Call(name, "OnBegin", () => actions.OnBegin(h));
+            Logger.Initialize(new ConsoleLogger());
+            Call(name, "UnregisterInstrumentServices", () => helpers.UnregisterInstrumentServices("", "InstrumentManager.ocx", "Instrument.dll"));
+            Call(name, "OnMoving", () => actions.OnMoving(deferred));
+            Call(name, "OnMoved", () => actions.OnMoved(deferred));
+            Logger.Initialize(new ConsoleLogger());
+            Call(name, "CleanMSIDB", () => helpers.CleanMSIDB(productCode));
+            Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
+            PrintState(installDir, true);
+        }
+
+        /// <summary>Calls one entry point; a failure is printed as the installer would log the action failing.</summary>
+        private static void Call(string className, string entryPoint, Action action)
+        {
+            Console.WriteLine("=== {0}.{1}", className, entryPoint);
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("=== {0}.{1} FAILED: {2}: {3}", className, entryPoint, ex.GetType().Name, ex.Message);
+            }
+        }
+
+        /// <summary>A plain verify-files manifest for the package's bin folder, as the package installs it into IQ.</summary>
+        private static void WriteManifest(string path, string installType)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            XNamespace ns = "urn:www.talrelor.com/deployment";
+            var files = new[] { "bootrom.bin", "Talrelor.Acquisition.Lib.RemoteStatusClient.dll", "AcquityServer.exe" }
+                .Select(f => new XElement(ns + "fileDef", new XAttribute("name", f), new XAttribute("test", "3"),
+                    new XElement(ns + "hash", "00"), new XElement(ns + "sourceDir", @"[INSTALLDIR_X86]\Instruments\Bin")));
+            new XDocument(new XElement(ns + "verifyFilesManifest", new XAttribute("xmlver", "1"), new XAttribute("vfGenVersion", "1.0.0.0"), new XAttribute("installName", installType),
+                new XAttribute("versionNumber", "1.4"), new XAttribute("installType", "InstrumentDriver"),
+                new XElement(ns + "Folders", new XElement(ns + "folder", new XAttribute("name", @"[INSTALLDIR_X86]\Instruments\Bin"),
+                    new XElement(ns + "Files", files))))).Save(path);
+        }
+
+        private static void PrintSession(int handle, string className)
+        {
+            var session = Msi.CustomActionHandle(handle);
+            Console.WriteLine("--- session properties after PrepCustomActions:");
+            foreach (var prop in new[] { "INCLUDE_SERVER_FEATURES", "PSEUDO_TRANS", "INSTRUMENTS_DIR", "INSTRUMENTS_BIN_DIR", "DB_ROOT", className + ".OnMoved" })
+                Console.WriteLine("  {0} = {1}", prop, session.GetProperty(prop));
+        }
+
+        private static void PrintPropertyBag()
+        {
+            Console.WriteLine("--- property bag {0}:", BagFile);
+            if (File.Exists(BagFile))
+                foreach (var pair in XDocument.Load(BagFile).Descendants("KeysAndValues"))
+                    Console.WriteLine("  {0} = {1}", (string)pair.Element("Key"), (string)pair.Element("Value"));
+        }
+
+        /// <summary>Prints the registry values, the IQ files (installation info, manifests) and the files the actions left.</summary>
+        private static void PrintState(string installDir, bool showIqFiles = false)
+        {
+            Console.WriteLine("--- HKLM\\{0}:", UnifiKey);
+            using (var key = Registry.LocalMachine.OpenSubKey(UnifiKey))
+                foreach (var value in key.GetValueNames())
+                {
+                    var data = key.GetValue(value);
+                    Console.WriteLine("  {0} = {1}", value, data is string[] ? string.Join(", ", (string[])data) : data);
+                }
+            Console.WriteLine("--- property bag file present: {0}", File.Exists(BagFile));
+            foreach (var file in Directory.GetFiles(Path.Combine(installDir, "IQ")).Where(f => showIqFiles))
+            {
+                var text = File.ReadAllText(file);
+                Console.WriteLine("--- {0}{1}:", file, text.TrimStart().StartsWith("<") ? "" : " (decrypted)");
+                Console.WriteLine(text.TrimStart().StartsWith("<") ? text : Crypto.Decrypt(text));
+            }
+            Console.WriteLine("--- files in {0}:", installDir);
+            foreach (var file in Directory.GetFiles(installDir, "*", SearchOption.AllDirectories))
+                Console.WriteLine("  " + file.Substring(installDir.Length + 1));
+        }
+
+        /// <summary>Log of the entry points called without a handle: the console, all levels.</summary>
+        private class ConsoleLogger : IDeploymentLogger
+        {
+            public LogLevel Level { get; set; }
+
+            public void Log(LogLevel level, string category, string message)
+            {
+                Console.WriteLine("LOG {0}: {1}", level, message);
+            }
+
+            public void WriteText(string message)
+            {
+                Console.WriteLine(message);
+            }
+        }
+    }
+}
