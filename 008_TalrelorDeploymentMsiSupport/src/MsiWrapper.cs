@@ -191,7 +191,8 @@ namespace Talrelor.Deployment.MsiSupport
 
         public void LogMessage(string message, object[] args)
         {
-            _msiRuntime.LogMessage(message, args);
+            // After Dispose this wrapper is still the global Logger's target; its lines are dropped then.
+            if (_msiRuntime != null) _msiRuntime.LogMessage(message, args);
         }
 
         public string ReadPropertyWithFallback(string propName)
