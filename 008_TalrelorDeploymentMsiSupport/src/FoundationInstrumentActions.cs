@@ -54,7 +54,9 @@ namespace Talrelor.Deployment.MsiSupport
                                                "ProductVersion",
                                                "SERVER_ROOT",
                                                "INSTRUMENTDRIVER",
-                                               "SUPPORTDIR"
+                                               "SUPPORTDIR",
+                                               "INSTRUMENT",
+                                               "INSTRUMENT_HOME"
                                            };
 
         /// <summary>
