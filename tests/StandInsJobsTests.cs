@@ -148,6 +148,7 @@ namespace Talrelor.Tests
                 {
                     if (oldInstallDir == null) key.DeleteValue("INSTALLDIR", false);
                     else key.SetValue("INSTALLDIR", oldInstallDir);
+                    key.Flush();
                 }
             }
 
