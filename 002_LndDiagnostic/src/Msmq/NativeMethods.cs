@@ -2,8 +2,8 @@
  * Reads the access control list of a queue through Message Queuing's MQGetQueueSecurity
  * (mqrt.dll), which returns the queue's security descriptor. Each entry of its discretionary ACL
  * becomes a System.Messaging access control entry, with its SID resolved to an account through
- * LookupAccountSid (advapi32.dll). Both are Windows facilities; where they are missing the
- * P/Invoke throws and the collector's task faults.
+ * LookupAccountSid (advapi32.dll). Both are Windows facilities; where mqrt.dll is missing the
+ * queue's list has no entries.
  */
 using System;
 using System.Messaging;
@@ -55,7 +55,14 @@ namespace LndDiagnostic.Msmq
 			byte[] descriptor = new byte[1024];
 			int needed;
 
-			int hr = MQGetQueueSecurity(formatName, DACL_SECURITY_INFORMATION, descriptor, descriptor.Length, out needed);
+			int hr;
+			try {
+				hr = MQGetQueueSecurity(formatName, DACL_SECURITY_INFORMATION, descriptor, descriptor.Length, out needed);
+			} catch (DllNotFoundException) {
+				// Without Message Queuing's runtime library (the MSMQ stand-in under Mono) no
+				// descriptor can be read, and the queue is listed without entries.
+				return new AccessControlList();
+			}
 			if (hr == MQ_ERROR_SECURITY_DESCRIPTOR_TOO_SMALL) {
 				descriptor = new byte[needed];
 				hr = MQGetQueueSecurity(formatName, DACL_SECURITY_INFORMATION, descriptor, descriptor.Length, out needed);
