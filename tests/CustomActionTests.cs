@@ -1,13 +1,15 @@
 /*
  * Tests of the MSI custom actions (003 InstrumentActions on 008's InstallShieldCustomActionBase) driven
  * through the InstallShield.Interop.Msi stand-in handle, as the installer calls them: an instrument
- * driver uninstall from PrepCustomActions to OnEndSuccess on a machine where the driver is registered.
- * The registry is Mono's emulated one, kept in a temp folder through MONO_REGISTRY_PATH.
+ * driver install and an uninstall from PrepCustomActions to OnEndSuccess. The registry is Mono's
+ * emulated one, kept in a temp folder through MONO_REGISTRY_PATH; the firewall rules go through the
+ * netsh.exe stand-in (stubs/netsh, copied beside the tests and put on PATH) into the test's folder.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using InstallShield.Interop;
 using Microsoft.Win32;
 using Talrelor.Deployment.Core;
@@ -42,6 +44,61 @@ namespace Talrelor.Tests
         {
             Logger.Initialize(null);
             Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void InstallFromPrepCustomActionsToOnEndSuccess_AddsFirewallRulesRegistersDriverAndRaisesCounter()
+        {
+            const string productCode = "{5B1D4C3A-2E6F-4A7B-8C9D-0E1F2A3B4C5D}";
+            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
+            {
+                key.SetValue("INSTALLDIR", _dir);
+                key.SetValue("counter", 0);
+            }
+            var properties = new Dictionary<string, string>
+            {
+                { "INSTALLDIR", _dir }, { "INSTRUMENTS_BIN_DIR", Path.Combine(_dir, "Instruments", "Bin") }, { "SUPPORTDIR", _dir },
+                { "INSTALL_TYPE", "NEW_PUMP" }, { "INSTRUMENT", "Instruments" }, { "INSTRUMENT_HOME", "NEW_PUMP" },
+                { "ProductName", "New Pump Driver" }, { "ProductCode", productCode }, { "ProductVersion", "3.0.1.7" },
+                { "ProductLanguage", "1033" }, { "INSTRUMENTDRIVER", "True" }, { "RUN_VIA_INSTALLUTIL", "TRUE" }
+            };
+            var rules = Path.Combine(_dir, "FirewallRules.xml");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(GetType().Assembly.Location) + Path.PathSeparator + path);
+            Environment.SetEnvironmentVariable("NETSH_FIREWALL_RULES", rules);
+            var actions = new InstrumentActions();
+            var handle = Msi.OpenHandle(properties);
+            var console = Console.Out;
+            Console.SetOut(new StringWriter());
+            try
+            {
+                actions.PrepCustomActions(handle);
+                actions.OnBegin(handle);
+                actions.OnMoving(Msi.OpenHandle(null, Msi.RunMode.Scheduled));
+                actions.OnMoved(Msi.OpenHandle(null, Msi.RunMode.Scheduled));
+                actions.OnEndSuccess(handle);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("NETSH_FIREWALL_RULES", null);
+            }
+
+            var programs = XDocument.Load(rules).Root.Elements("rule").Select(r => (string)r.Attribute("program"));
+            Assert.Equal(new[] { "AcquityConsole.exe", "AcquityServer.exe" }.Select(f => Path.Combine(_dir, "Instruments", "Bin", f)), programs);
+            using (var key = Registry.LocalMachine.OpenSubKey(UnifiKey))
+            {
+                Assert.Equal(1, key.GetValue("counter"));
+                Assert.Equal(new[] { "NEW_PUMP" }, (string[])key.GetValue("INSTALLTYPE"));
+            }
+            var info = Crypto.Decrypt(File.ReadAllText(Path.Combine(_dir, "IQ", "Talrelor.InstallationInfo.xml")));
+            Assert.Contains("<InstallName>NEW_PUMP</InstallName>", info);
+            Assert.Contains("<Default>" + Path.Combine(_dir, "Instruments", "NEW_PUMP") + "</Default>", info);
+            Assert.Equal(string.Empty, PropertyBag.GetProperty("INSTALLDIR"));
+            var summaryLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Talrelor", "Logs", "Installation", "InstallationSummary.log");
+            Assert.Contains("Completed install - Success", File.ReadLines(summaryLog).Reverse().Skip(1).First());
         }
 
         [Fact]

@@ -8,8 +8,9 @@
  * InstallFiles would. After each sequence it prints what the actions left: session properties, the
  * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
  * the end, the summary log lines of this run. The installer log (messages sent to the handle) is
- * written to Console.Out by the stand-in.
- * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> mono CustomActionHost.exe
+ * written to Console.Out by the stand-in. Firewall rules go through the netsh.exe stand-in copied
+ * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest.
+ * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> PATH=<this exe's folder>:$PATH mono CustomActionHost.exe
  */
 using System;
 using System.Collections.Generic;
@@ -49,6 +50,8 @@ namespace CustomActionHost
             var root = Path.Combine(Path.GetTempPath(), "CustomActionHost-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             var installDir = Path.Combine(root, "Install");
             var supportDir = Path.Combine(root, "SupportDir");
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NETSH_FIREWALL_RULES")))
+                Environment.SetEnvironmentVariable("NETSH_FIREWALL_RULES", Path.Combine(root, "FirewallRules.xml"));
             Directory.CreateDirectory(installDir);
             Directory.CreateDirectory(supportDir);
             File.WriteAllText(Path.Combine(supportDir, "CleanupPreInstall.xml"), "<cleanup><files><file>Old.Instrument.dll</file></files></cleanup>");
@@ -127,7 +130,7 @@ namespace CustomActionHost
             Call(name, "RegisterRemoteStatusClient", () => helpers.RegisterRemoteStatusClient());
             Call(name, "RenameBootrombin", () => helpers.RenameBootrombin(binDir));
             Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
-            PrintState(installDir);
+            PrintState(installDir, true);
 
             Console.WriteLine("##### {0}: install rolled back", name);
             h = Msi.OpenHandle(props);
@@ -209,6 +212,11 @@ namespace CustomActionHost
                     Console.WriteLine("  {0} = {1}", value, data is string[] ? string.Join(", ", (string[])data) : data);
                 }
             Console.WriteLine("--- property bag file present: {0}", File.Exists(BagFile));
+            var rules = Environment.GetEnvironmentVariable("NETSH_FIREWALL_RULES");
+            Console.WriteLine("--- firewall rules ({0}):", rules);
+            if (File.Exists(rules))
+                foreach (var rule in XDocument.Load(rules).Root.Elements("rule"))
+                    Console.WriteLine("  " + string.Join(" ", rule.Attributes().Select(a => a.Name + "=" + a.Value)));
             foreach (var file in Directory.GetFiles(Path.Combine(installDir, "IQ")).Where(f => showIqFiles))
             {
                 var text = File.ReadAllText(file);
