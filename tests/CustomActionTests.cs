@@ -38,11 +38,15 @@ namespace Talrelor.Tests
             _dir = Path.Combine(Path.GetTempPath(), "customactiontests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
             PropertyBag.PurgeProperties();
+            TestRegistry.Reset();
         }
 
         public void Dispose()
         {
+            // The installer runs each action in a process of its own; here the last (disposed)
+            // wrapper would stay the global logger and InsulatedAction's feedback target.
             Logger.Initialize(null);
+            InsulatedAction.InstallationFeedback = null;
             Directory.Delete(_dir, true);
         }
 
