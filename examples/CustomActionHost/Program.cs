@@ -3,7 +3,8 @@
  * FoundationInstrumentActions (Talrelor.Deployment.MsiSupport). It plays only the installer's part.
  * It registers sessions in the InstallShield.Interop.Msi stand-in with the properties an instrument
  * driver package gets when InstallUtil installs it (RUN_VIA_INSTALLUTIL=TRUE, INSTALLDIR = a temporary
- * install folder holding the base product), calls the entry points in the order an install, a
+ * install folder holding the base product: its InstallUtil with the libraries, copied from beside this
+ * exe), calls the entry points in the order an install, a
  * rolled-back install and an uninstall sequence call them, and lays down the package's files where
  * InstallFiles would. After each sequence it prints what the actions left: session properties, the
  * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
@@ -42,6 +43,9 @@ namespace CustomActionHost
             "Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll"
         };
 
+        /// <summary>Base product files laid into the install folder; not listed with the files the actions leave.</summary>
+        private static readonly HashSet<string> BaseProductFiles = new HashSet<string>();
+
         public static int Main()
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")) && Type.GetType("Mono.Runtime") != null)
@@ -56,6 +60,12 @@ namespace CustomActionHost
             Directory.CreateDirectory(supportDir);
             File.WriteAllText(Path.Combine(supportDir, "CleanupPreInstall.xml"), "<cleanup><files><file>Old.Instrument.dll</file></files></cleanup>");
             // The machine holds the base product in the install folder, as every driver install expects.
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)
+                .Where(f => f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("Talrelor.Deployment.InstallUtil.exe")))
+            {
+                File.Copy(file, Path.Combine(installDir, Path.GetFileName(file)));
+                BaseProductFiles.Add(Path.GetFileName(file));
+            }
             using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
                 key.SetValue("INSTALLDIR", installDir);
 
@@ -224,7 +234,7 @@ namespace CustomActionHost
                 Console.WriteLine(text.TrimStart().StartsWith("<") ? text : Crypto.Decrypt(text));
             }
             Console.WriteLine("--- files in {0}:", installDir);
-            foreach (var file in Directory.GetFiles(installDir, "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(installDir, "*", SearchOption.AllDirectories).Where(f => !BaseProductFiles.Contains(f.Substring(installDir.Length + 1))))
                 Console.WriteLine("  " + file.Substring(installDir.Length + 1));
         }
 
