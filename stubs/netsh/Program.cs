@@ -14,6 +14,9 @@ using System.Xml.Linq;
 
 namespace Netsh
 {
+    /// <summary>
+    /// netsh's "advfirewall firewall add rule" and "delete rule", over the rules file.
+    /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
