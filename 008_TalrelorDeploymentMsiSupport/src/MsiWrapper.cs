@@ -253,18 +253,18 @@ namespace Talrelor.Deployment.MsiSupport
         public void IncrementProgressBar(int ticks)
         {
             // Progress and status calls pass straight to the runtime; they let the wrapper serve
-            // as InsulatedAction's feedback target.
-            _msiRuntime.IncrementProgressBar(ticks);
+            // as InsulatedAction's feedback target, which it stays after Dispose: then they are dropped.
+            if (_msiRuntime != null) _msiRuntime.IncrementProgressBar(ticks);
         }
 
         public void ResetProgressBar(int totalTicks, bool fillForward, bool executionPhase)
         {
-            _msiRuntime.ResetProgressBar(totalTicks, fillForward, executionPhase);
+            if (_msiRuntime != null) _msiRuntime.ResetProgressBar(totalTicks, fillForward, executionPhase);
         }
 
         public void SetStatusText(string message, params object[] args)
         {
-            _msiRuntime.SetStatusText(message, args);
+            if (_msiRuntime != null) _msiRuntime.SetStatusText(message, args);
         }
 
         #endregion
