@@ -11,11 +11,18 @@ namespace LndDiagnostic
     static class Util
     {
         /// <summary>
+        /// The collectors ask at the same time; Mono's emulated registry loses a key's values for a
+        /// thread while another thread closes its own handle to that key, so they ask one at a time.
+        /// </summary>
+        static readonly object RegistryLock = new object();
+
+        /// <summary>
         /// The INSTALLDIR value under HKLM SOFTWARE\Talrelor\UNIFI, which the installation
         /// registrar writes; throws when it is not set, so the asking collector reports an error.
         /// </summary>
         public static string GetUnifiPath()
         {
+            lock (RegistryLock)
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Talrelor\UNIFI"))
             {
                 string path = key == null ? null : key.GetValue("INSTALLDIR") as string;
