@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Linq;
-using Microsoft.Win32;
 using Talrelor.Deployment.InstallUtil;
 using Talrelor.Lib;
 using Xunit;
@@ -21,31 +20,17 @@ namespace Talrelor.Tests
     [Collection("Registry")]
     public class CollectServiceInfoTests : IDisposable
     {
-        const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
-
         readonly string temp = Path.Combine(Path.GetTempPath(), "CollectServiceInfoTests-" + Guid.NewGuid().ToString("N"));
         readonly string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        readonly object previousInstallDir;
 
         public CollectServiceInfoTests()
         {
             Directory.CreateDirectory(temp);
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "CollectServiceInfoTests-registry"));
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                previousInstallDir = key.GetValue("INSTALLDIR");
-                key.SetValue("INSTALLDIR", Path.Combine(temp, "UNIFI"));
-            }
+            TestRegistry.Reset(Path.Combine(temp, "UNIFI"));
         }
 
         public void Dispose()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                if (previousInstallDir == null) key.DeleteValue("INSTALLDIR", false);
-                else key.SetValue("INSTALLDIR", previousInstallDir);
-            }
             Directory.Delete(temp, true);
         }
 

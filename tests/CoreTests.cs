@@ -33,6 +33,7 @@ namespace Talrelor.Tests
         {
             _dir = Path.Combine(Path.GetTempPath(), "coretests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
+            TestRegistry.Reset();
         }
 
         public void Dispose()

@@ -38,6 +38,7 @@ namespace Talrelor.Tests
             _dir = Path.Combine(Path.GetTempPath(), "customactiontests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
             PropertyBag.PurgeProperties();
+            TestRegistry.Reset();
         }
 
         public void Dispose()

@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Microsoft.Win32;
 using Talrelor.Deployment.Interfaces;
 using Talrelor.Deployment.IQ;
 using Talrelor.Deployment.IQ.Exceptions;
@@ -24,11 +23,9 @@ namespace Talrelor.Tests
     /// </summary>
     public class IQTests : IDisposable
     {
-        private const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
         private readonly string _root;
         private readonly string _installDir;
         private readonly string _iqPath;
-        private readonly object _oldInstallDir;
 
         static IQTests()
         {
@@ -48,21 +45,11 @@ namespace Talrelor.Tests
             File.WriteAllText(Path.Combine(_installDir, "bin", "b.dll"), "beta");
             File.Copy(DataFile("Talrelor.InstallationInfo.xml"), Path.Combine(_iqPath, "Talrelor.InstallationInfo.xml"));
             File.Copy(DataFile("WORKSTATION.VFManifest"), ManifestPath);
-
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                _oldInstallDir = key.GetValue("INSTALLDIR");
-                key.SetValue("INSTALLDIR", _installDir);
-            }
+            TestRegistry.Reset(_installDir);
         }
 
         public void Dispose()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                if (_oldInstallDir == null) key.DeleteValue("INSTALLDIR", false);
-                else key.SetValue("INSTALLDIR", _oldInstallDir);
-            }
             Directory.Delete(_root, true);
         }
 

@@ -1,13 +1,15 @@
 /*
  * Runs LndDiagnostic's collectors on made-up install data: INSTALLDIR in the (emulated) registry,
  * a service-host config and an encrypted installation-info file under it, a job status file and
- * an empty raw-data folder under the program data folder, and a DHCP database file for the DHCP
- * stand-in. Also reads an old-style XML job through JobReader.
+ * an empty raw-data folder under the program data folder, a DHCP database file for the DHCP
+ * stand-in and a scheduler queue with a message for the MSMQ stand-in. Also reads an old-style XML
+ * job through JobReader.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Messaging;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -18,7 +20,7 @@ using LndDiagnostic.DataFiles;
 using LndDiagnostic.Dhcp;
 using LndDiagnostic.InstalledItems;
 using LndDiagnostic.Jobs;
-using Microsoft.Win32;
+using LndDiagnostic.Msmq;
 using Talrelor.Lib;
 using Xunit;
 
@@ -37,36 +39,23 @@ namespace Talrelor.Tests
     [Collection("Registry")]
     public class LndDiagnosticTests : IDisposable
     {
-        const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
-
         readonly string temp = Path.Combine(Path.GetTempPath(), "LndDiagnosticTests-" + Guid.NewGuid().ToString("N"));
         readonly string jobs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talrelor", "Acquisition", "Jobs");
         readonly string rawData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talrelor", "Acquisition", "RawDataFiles");
         readonly List<string> created = new List<string>();
-        readonly object previousInstallDir;
 
         public LndDiagnosticTests()
         {
             Directory.CreateDirectory(temp);
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "LndDiagnosticTests-registry"));
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                previousInstallDir = key.GetValue("INSTALLDIR");
-                key.SetValue("INSTALLDIR", Path.Combine(temp, "UNIFI"));
-            }
+            TestRegistry.Reset(Path.Combine(temp, "UNIFI"));
             Directory.CreateDirectory(jobs);
             Directory.CreateDirectory(rawData);
         }
 
         public void Dispose()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(UnifiKey))
-            {
-                if (previousInstallDir == null) key.DeleteValue("INSTALLDIR", false);
-                else key.SetValue("INSTALLDIR", previousInstallDir);
-            }
             Environment.SetEnvironmentVariable("WDHCPSERVERSVC_DATABASE", null);
+            Environment.SetEnvironmentVariable("MSMQ_STANDIN_ROOT", null);
             foreach (var file in created) File.Delete(file);
             Directory.Delete(temp, true);
         }
@@ -104,6 +93,11 @@ namespace Talrelor.Tests
                 "<DHCP><Configuration><ServerAddress>10.0.0.1</ServerAddress><LeaseDurration>3600</LeaseDurration></Configuration>" +
                 "<Leases><Lease><IP>10.0.0.20</IP><MAC>00-11-22-33-44-55</MAC><Name>SN123</Name></Lease></Leases></DHCP>"));
 
+            // One acquisition scheduler queue holding one message, under the MSMQ stand-in's root.
+            Environment.SetEnvironmentVariable("MSMQ_STANDIN_ROOT", Directory.CreateDirectory(Path.Combine(temp, "msmq")).FullName);
+            using (var mq = MessageQueue.Create(@".\private$\acquisitionschedulerqueue" + jobId.ToString("N")))
+                mq.Send(new Message { Label = "Job 42" });
+
             DiagnosticResult[] results = Diagnostics.StartNew(CancellationToken.None).Result;
 
             Assert.Equal(new[] { "Configuration", "Data", "Dhcp", "InstalledItems", "Jobs", "Msmq" }, results.Select(r => r.DiagnosticName).OrderBy(n => n));
@@ -120,8 +114,8 @@ namespace Talrelor.Tests
             var status = Assert.IsType<JobInfo>(data("Jobs")).Status[jobId][taskId];
             Assert.Equal(line, status.Line);
             Assert.Equal(3, status.InjectionNumber);
-            // MSMQ is a Windows facility that Mono lacks: the collector reports an error.
-            Assert.IsType<ErrorDiagnosticResult>(results.Single(r => r.DiagnosticName == "Msmq"));
+            var scheduler = Assert.IsType<AcquisitionQueue>(Assert.Single(Assert.IsType<List<Queue>>(data("Msmq"))));
+            Assert.Equal("Job 42", Assert.Single(scheduler.Jobs).Label);
 
             // The whole set serializes as CollectServiceInfo writes it.
             var text = new StringWriter();

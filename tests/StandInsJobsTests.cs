@@ -131,26 +131,8 @@ namespace Talrelor.Tests
             File.WriteAllText(Path.Combine(_dir, "inst", "bin", "a.dll"), "alpha");
             foreach (string name in new[] { "Talrelor.InstallationInfo.xml", "WORKSTATION.VFManifest" })
                 File.Copy(DataFile(name), Path.Combine(Directory.CreateDirectory(iq).FullName, name));
-            object oldInstallDir;
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Talrelor\UNIFI"))
-            {
-                oldInstallDir = key.GetValue("INSTALLDIR");
-                key.SetValue("INSTALLDIR", Path.Combine(_dir, "inst"));
-                key.Flush();
-            }
-            try
-            {
-                Run("VerifyFiles", "run");
-            }
-            finally
-            {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Talrelor\UNIFI"))
-                {
-                    if (oldInstallDir == null) key.DeleteValue("INSTALLDIR", false);
-                    else key.SetValue("INSTALLDIR", oldInstallDir);
-                    key.Flush();
-                }
-            }
+            TestRegistry.Reset(Path.Combine(_dir, "inst"));
+            Run("VerifyFiles", "run");
 
             string result = Talrelor.Lib.Crypto.Decrypt(File.ReadAllText(Directory.GetFiles(iq, "*.VFResult").Single()));
             Assert.Contains("Verify files failed: 1 of 3 files passed.", result);
