@@ -6,7 +6,6 @@
  * status file under the program data folder.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -41,21 +40,9 @@ namespace Talrelor.Tests
             Directory.CreateDirectory(app);
             foreach (var file in new[] { "CollectServiceInfo.exe", "LndDiagnostic.dll" })
                 File.Copy(Path.Combine(bin, file), Path.Combine(app, file), true);
-            string exe = Path.Combine(app, "CollectServiceInfo.exe"), argLine = string.Join(" ", args);
-            bool onMono = Type.GetType("Mono.Runtime") != null;
-            var start = new ProcessStartInfo(onMono ? "mono" : exe, onMono ? "\"" + exe + "\" " + argLine : argLine)
-            {
-                WorkingDirectory = app,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(180000), "the program did not end");
-                return output;
-            }
+            string output;
+            ProgramRun.Start(Path.Combine(app, "CollectServiceInfo.exe"), app, null, out output, args);
+            return output;
         }
 
         void Write(string path, string text)

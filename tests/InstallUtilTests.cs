@@ -5,7 +5,7 @@
  * and one job each of Compression, VerifyFiles and VerifyKitTools.
  */
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -37,25 +37,7 @@ namespace Talrelor.Tests
         {
             // CodeBase: the test runner may run a shadow copy of this assembly, without the program beside it.
             string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(InstallUtilTests).Assembly.CodeBase).LocalPath), "Talrelor.Deployment.InstallUtil.exe");
-            string argLine = string.Join(" ", args.Select(a => "\"" + a + "\""));
-            bool onMono = Type.GetType("Mono.Runtime") != null;
-            var start = new ProcessStartInfo(onMono ? "mono" : exe, onMono ? "\"" + exe + "\" " + argLine : argLine)
-            {
-                WorkingDirectory = _dir,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_dir, "registry");
-            using (var process = Process.Start(start))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), "the program did not end");
-                output += error.Result;
-                return (sbyte)process.ExitCode;
-            }
+            return ProgramRun.Start(exe, _dir, new Dictionary<string, string> { { "MONO_REGISTRY_PATH", Path.Combine(_dir, "registry") } }, out output, args);
         }
 
         private string WriteFile(string relativePath, string text)

@@ -7,7 +7,7 @@
  * of tests/IQData, whose saved result carries the device information the WMI stand-in gathered.
  */
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -54,25 +54,10 @@ namespace Talrelor.Tests
         private string Run(params string[] args)
         {
             string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandInsJobsTests).Assembly.CodeBase).LocalPath), "Talrelor.Deployment.InstallUtil.exe");
-            bool onMono = Type.GetType("Mono.Runtime") != null;
-            var start = new ProcessStartInfo(onMono ? "mono" : exe, (onMono ? "\"" + exe + "\" " : "") + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            {
-                WorkingDirectory = _dir,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MSMQ_STANDIN_ROOT"] = Path.Combine(_dir, "msmq");
-            using (var process = Process.Start(start))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), "the program did not end");
-                output += error.Result;
-                Assert.True(process.ExitCode == 0, output);
-                return output;
-            }
+            string output;
+            int exitCode = ProgramRun.Start(exe, _dir, new Dictionary<string, string> { { "MSMQ_STANDIN_ROOT", Path.Combine(_dir, "msmq") } }, out output, args);
+            Assert.True(exitCode == 0, output);
+            return output;
         }
 
         /// <summary>The run state the program left in a service's key.</summary>
