@@ -2,7 +2,7 @@
  * Tests of 003 Talrelor.Deployment.Core and the 008 custom-action property bag: InstallationRegistrar
  * registers an installation in the registry and in its encrypted InstallationInfo.xml and reads it
  * back, ConfigEditor rewrites a .config setting, and PropertyBag keeps a property across a reload
- * of its file. The registry is Mono's emulated one, kept in a temp folder through MONO_REGISTRY_PATH.
+ * of its file. The registry is Mono's emulated one, kept in a temp folder through MONO_REGISTRY_PATH (TestRegistry).
  */
 using System;
 using System.Collections.Generic;
@@ -21,13 +21,6 @@ namespace Talrelor.Tests
     public class CoreTests : IDisposable
     {
         private readonly string _dir;
-
-        static CoreTests()
-        {
-            // Mono reads this once, at the first registry access of the process.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "CoreTests-registry"));
-        }
 
         public CoreTests()
         {

@@ -26,13 +26,6 @@ namespace Talrelor.Tests
         private const string UnifiKey = @"SOFTWARE\Talrelor\UNIFI";
         private readonly string _dir;
 
-        static CustomActionTests()
-        {
-            // Mono reads this once, at the first registry access of the process.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "CoreTests-registry"));
-        }
-
         public CustomActionTests()
         {
             _dir = Path.Combine(Path.GetTempPath(), "customactiontests-" + Guid.NewGuid().ToString("N"));

@@ -27,13 +27,6 @@ namespace Talrelor.Tests
         private readonly string _installDir;
         private readonly string _iqPath;
 
-        static IQTests()
-        {
-            // Mono keeps HKLM under /etc/mono/registry unless told otherwise; it reads this on first use.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "IQTests-registry"));
-        }
-
         public IQTests()
         {
             _root = Path.Combine(Path.GetTempPath(), "IQTests-" + Guid.NewGuid().ToString("N"));
