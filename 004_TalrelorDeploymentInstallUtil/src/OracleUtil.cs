@@ -661,14 +661,14 @@ namespace Talrelor.Deployment.InstallUtil
                     string[] valueNames = rkHome.GetValueNames();
                     if (valueNames.Contains("ORACLE_HOME"))
                     {
-                        var homePath = (string)RegistryUtil.ReadValue(RegistryHive.LocalMachine, key, "ORACLE_HOME", string.Empty);
+                        var homePath = (string)rkHome.GetValue("ORACLE_HOME", string.Empty);
                         if (!homes.Exists(x => x.Home.PathEquals(homePath)))
                         {
                             OracleInfo info = new OracleInfo { Home = homePath, Key = key };
                             if (valueNames.Contains("ORACLE_SID"))
-                                info.Sid = (string)RegistryUtil.ReadValue(RegistryHive.LocalMachine, key, "ORACLE_SID", string.Empty);
+                                info.Sid = (string)rkHome.GetValue("ORACLE_SID", string.Empty);
                             if (valueNames.Contains("ORACLE_HOME_NAME"))
-                                info.HomeName = (string)RegistryUtil.ReadValue(RegistryHive.LocalMachine, key, "ORACLE_HOME_NAME", string.Empty);
+                                info.HomeName = (string)rkHome.GetValue("ORACLE_HOME_NAME", string.Empty);
                             info.Is32On64 = key.Contains("Wow6432");
                             info.IsInstalledByTalrelor = true;
 
