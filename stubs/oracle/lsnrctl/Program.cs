@@ -22,7 +22,8 @@ namespace Lsnrctl
     {
         public static int Main(string[] args)
         {
-            var home = Path.GetDirectoryName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+            // Started as <home>\bin\lsnrctl.exe, Mono gives the path with that backslash kept.
+            var home = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', Path.DirectorySeparatorChar)));
             var listenerDir = Path.Combine(home, "diag", "tnslsnr", Environment.MachineName.ToLowerInvariant(), "listener");
             var statusFile = Path.Combine(home, "network", "admin", "lsnrctl.status");
 
