@@ -153,7 +153,7 @@ namespace Talrelor.Deployment.InstallUtil
         public void DisplayUsage()
         {
             Console.WriteLine("The syntax of this command is:");
-            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " server=[servername]");
+            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " /UpdateHost /server=[servername]");
             Console.WriteLine("NOTE: The servername is not required when configuring a Workstation");
         }
         #endregion
