@@ -24,14 +24,14 @@ namespace Talrelor.Deployment.Core
 
             metaData.UserName = System.Environment.UserName;
             metaData.CLRVersion = System.Environment.Version.ToString(2);
-            metaData.SystemDriveFreeSpace = new DriveInfo(Path.GetPathRoot(System.Environment.SystemDirectory)).AvailableFreeSpace;
             try
             {
+                metaData.SystemDriveFreeSpace = new DriveInfo(Path.GetPathRoot(System.Environment.SystemDirectory)).AvailableFreeSpace;
                 metaData.IEVersion = GetIeVersion();
             }
             catch (System.Exception ex)
             {
-                Talrelor.Lib.Logging.Logger.Write(Talrelor.Lib.Logging.LogLevel.Error, "Could not load IE version information: " + ex.Message);
+                Talrelor.Lib.Logging.Logger.Write(Talrelor.Lib.Logging.LogLevel.Error, "Could not load some system information: " + ex.Message);
             }
             metaData.MSMQInstalled = IsMSMQInstalled();
 
