@@ -89,7 +89,7 @@ namespace Talrelor.Deployment.Lib
                     {
                         if (e.Data != null && !String.IsNullOrEmpty(e.Data))
                         {
-                            _consoleOutput.AppendLine(e.Data);
+                            _consoleOutput.Append(e.Data).Append("\r\n");
 
                             Logger.Write(LogLevel.Debug, string.Format("PROC({0}) {1}", _procID, LogCensor.ApplyCensor(e.Data)));
                         }
