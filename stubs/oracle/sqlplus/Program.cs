@@ -52,7 +52,7 @@ namespace SqlPlus
         public static int Main(string[] args)
         {
             var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
-            var home = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory)));
+            var home = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location));
             Database db;
             try
             {
@@ -276,6 +276,7 @@ namespace SqlPlus
         bool heading = true, serverOutput, sqlBlankLines;
         string colSep = " ", numFormat = "";
         int? sqlErrorExit;
+        string last = "";
         bool sqlErrorExitCode;
         readonly Dictionary<string, string> formats = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -315,7 +316,8 @@ namespace SqlPlus
                     }
                     if (trimmed == "/")
                     {
-                        Execute(buffer.ToString(), plsql);
+                        last = buffer.ToString().TrimEnd();
+                        Execute(last, plsql);
                     }
                     else if (trimmed.Length == 0 && !plsql && !sqlBlankLines)
                     {
@@ -326,7 +328,8 @@ namespace SqlPlus
                         buffer.AppendLine(line);
                         if (plsql || !trimmed.EndsWith(";"))
                             continue;
-                        Execute(buffer.ToString().TrimEnd().TrimEnd(';'), false);
+                        last = buffer.ToString().TrimEnd().TrimEnd(';');
+                        Execute(last, false);
                     }
                     buffer.Clear();
                     plsql = false;
@@ -352,6 +355,16 @@ namespace SqlPlus
         int? Command(string text)
         {
             var w = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0)
+            {
+                // ";" alone lists the buffer, the last line marked with '*'
+                if (last.Length == 0)
+                    output.WriteLine("SP2-0223: No lines in SQL buffer.");
+                var buffered = last.Length == 0 ? new string[0] : last.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+                for (int i = 0; i < buffered.Length; i++)
+                    output.WriteLine("{0,3}{1} {2}", i + 1, i == buffered.Length - 1 ? "*" : " ", buffered[i]);
+                return null;
+            }
             var name = w[0].ToLowerInvariant();
             if (name == "exit" || name == "quit")
             {
