@@ -31,10 +31,12 @@ namespace Talrelor.Tests
             string home = Path.Combine(root, "ORACLE", "PRODUCT", "12.2.0", "DBHOME_1");
             Directory.CreateDirectory(Path.Combine(home, "bin"));
             Directory.CreateDirectory(Path.Combine(home, "database"));
+            // CodeBase: the test runner may run a shadow copy of this assembly, without the stand-ins beside it.
+            string built = Path.GetDirectoryName(new Uri(typeof(OracleHome).Assembly.CodeBase).LocalPath);
             foreach (var program in new[] { "sqlplus.exe" })
             {
                 string target = Path.Combine(home, "bin", program);
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), target, true);
+                File.Copy(Path.Combine(built, program), target, true);
                 if (Path.DirectorySeparatorChar == '/')
                     Process.Start("chmod", "+x \"" + target + "\"").WaitForExit();
             }
