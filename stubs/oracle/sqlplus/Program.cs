@@ -52,7 +52,8 @@ namespace SqlPlus
         public static int Main(string[] args)
         {
             var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
-            var home = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location));
+            // Started as <home>\bin\sqlplus.exe, Mono may give the path with that backslash kept.
+            var home = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', Path.DirectorySeparatorChar)));
             Database db;
             try
             {
