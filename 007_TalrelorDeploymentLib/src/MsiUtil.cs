@@ -140,7 +140,8 @@ namespace Talrelor.Deployment.Lib
         }
 
         /// <summary>
-        /// Builds msiexec arguments that install the package with the given properties, quietly
+        /// Builds msiexec arguments that install the package with the given properties (each value
+        /// quoted unless it already is), quietly
         /// when <paramref name="quiet"/> is true, with a verbose log to <paramref name="logFile"/>.
         /// </summary>
         public static string FormatMsiArgString(string msiPath, Dictionary<string, string> properties, bool quiet, string logFile)
@@ -150,7 +151,11 @@ namespace Talrelor.Deployment.Lib
             if (properties != null)
             {
                 foreach (var pair in properties)
-                    sb.AppendFormat(" {0}=\"{1}\"", pair.Key, (pair.Value ?? string.Empty).Replace("\"", "\"\""));
+                {
+                    string value = pair.Value ?? string.Empty;
+                    bool quoted = value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\"");
+                    sb.AppendFormat(quoted ? " {0}={1}" : " {0}=\"{1}\"", pair.Key, quoted ? value : value.Replace("\"", "\"\""));
+                }
             }
             if (quiet)
                 sb.Append(" /qn");

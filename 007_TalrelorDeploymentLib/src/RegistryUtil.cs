@@ -1,10 +1,11 @@
 /*
  * Reads, writes and deletes registry keys and values under a chosen hive, using the managed
  * DepRegistry and Registry calls alongside direct advapi32 calls. The native calls are used where
- * a particular registry view is needed. Deletes and, on 64-bit machines, writes go to the 64-bit
- * view. Reads that find nothing through DepRegistry are retried in the 32-bit view. GetHivePointer
- * turns a RegistryHive into the predefined handle the native functions accept, and GetHiveName
- * gives the full hive name used in managed paths and log text.
+ * a particular registry view is needed. On 64-bit machines deletes and writes go to the 64-bit
+ * view through the native calls; elsewhere they use the managed registry. Reads that find nothing
+ * through DepRegistry are retried in the 32-bit view. GetHivePointer turns a RegistryHive into
+ * the predefined handle the native functions accept, and GetHiveName gives the full hive name
+ * used in managed paths and log text.
  */
 using Microsoft.Win32;
 using System;
@@ -75,8 +76,13 @@ namespace Talrelor.Deployment.Lib
             int samDesired = DELETE | KEY_ENUMERATE_SUB_KEYS | KEY_QUERY_VALUE;
             if (DepEnvironment.Is64BitMachine)
                 samDesired |= KEY_WOW64_64KEY;
-            int result = RegCreateKeyEx(hHive, subKey, 0, null, 0, samDesired, 0, out hKey, out lpdwDisposition);
-            if (result == 0)
+            // Where WriteValue uses the managed registry (not a 64-bit machine), so does the delete.
+            if (!DepEnvironment.Is64BitMachine)
+            {
+                using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                    root.DeleteSubKeyTree(subKey, false);
+            }
+            else if (RegCreateKeyEx(hHive, subKey, 0, null, 0, samDesired, 0, out hKey, out lpdwDisposition) == 0)
             {
                 // RegDeleteTree with a null name first empties the opened key of all its subkeys
                 // and values, because RegDeleteKeyEx cannot remove a key that still has subkeys;
@@ -295,11 +301,11 @@ namespace Talrelor.Deployment.Lib
                 else if (valueType == typeof(int) || valueType == typeof(UInt32))
                     kind = RegistryValueKind.DWord;
 
-                // The full hive name and the key are joined with a backslash, e.g.
-                // HKEY_CURRENT_USER\Software\X, the form Registry.SetValue expects; SetValue
-                // creates the key when it is absent.
-                var regHive = GetHiveName(hive);
-                Registry.SetValue(regHive + "\\" + keyName, valueName, value, kind);
+                // The key is created when absent, written and closed, so that no handle stays
+                // open on it (Mono's emulated registry keeps an open key's own copy of its values).
+                using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                using (var key = root.CreateSubKey(keyName))
+                    key.SetValue(valueName, value, kind);
             }
         }
 
