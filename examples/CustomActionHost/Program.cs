@@ -10,7 +10,10 @@
  * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
  * the end, the summary log lines of this run. The installer log (messages sent to the handle) is
  * written to Console.Out by the stand-in. Firewall rules go through the netsh.exe stand-in copied
- * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest.
+ * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest. At the end of
+ * an install the product is registered as the installer registers it: a package built with wixl from
+ * DriverPackage.wxs is installed by the msiexec.exe stand-in beside this exe (stubs/msiexec); the
+ * product's registration is printed with the rest (through MsiUtil and the msi.dll stand-in).
  * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> PATH=<this exe's folder>:$PATH mono CustomActionHost.exe
  */
 using System;
@@ -139,8 +142,9 @@ namespace CustomActionHost
             Call(name, "RegisterAssembly", () => helpers.RegisterAssembly("Instrument.Interop.dll"));
             Call(name, "RegisterRemoteStatusClient", () => helpers.RegisterRemoteStatusClient());
             Call(name, "RenameBootrombin", () => helpers.RenameBootrombin(binDir));
+            Call("installer", "RegisterProduct", () => RegisterProduct(Path.GetDirectoryName(installDir), productCode, props["ProductName"]));
             Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
-            PrintState(installDir, true);
+            PrintState(installDir, productCode, true);
 
             Console.WriteLine("##### {0}: install rolled back", name);
             h = Msi.OpenHandle(props);
@@ -148,7 +152,7 @@ namespace CustomActionHost
             Call(name, "OnBegin", () => actions.OnBegin(h));
             Call(name, "OnMovedRollback", () => actions.OnMovedRollback(Msi.OpenHandle(null, Msi.RunMode.Rollback)));
             Call(name, "OnEndError", () => actions.OnEndError(h));
-            PrintState(installDir);
+            PrintState(installDir, productCode);
 
             Console.WriteLine("##### {0}: uninstall", name);
             props["REMOVE"] = "ALL";
@@ -164,7 +168,28 @@ namespace CustomActionHost
             Logger.Initialize(new ConsoleLogger());
             Call(name, "CleanMSIDB", () => helpers.CleanMSIDB(productCode));
             Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
-            PrintState(installDir, true);
+            PrintState(installDir, productCode, true);
+        }
+
+        /// <summary>
+        /// Registers the product as the installer does at the end of an install: builds its package
+        /// with wixl and installs it through the msiexec.exe stand-in (found on PATH).
+        /// </summary>
+        private static void RegisterProduct(string root, string productCode, string productName)
+        {
+            var package = Path.Combine(root, productCode + ".msi");
+            var wxs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverPackage.wxs");
+            var upgradeCode = "{7" + productCode.Substring(2);
+            foreach (var command in new[]
+            {
+                new[] { "wixl", string.Format("-D ProductCode={0} -D \"Name={1}\" -D Version=1.4.0.12 -D UpgradeCode={2} -o \"{3}\" \"{4}\"", productCode, productName, upgradeCode, package, wxs) },
+                new[] { "msiexec.exe", "/i \"" + package + "\" /qn" }
+            })
+            {
+                int rc = ProcessUtils.LaunchAppAndWait(command[0], command[1]);
+                if (rc != 0)
+                    throw new InvalidOperationException(command[0] + " exited with " + rc);
+            }
         }
 
         /// <summary>Calls one entry point; a failure is printed as the installer would log the action failing.</summary>
@@ -211,9 +236,15 @@ namespace CustomActionHost
                     Console.WriteLine("  {0} = {1}", (string)pair.Element("Key"), (string)pair.Element("Value"));
         }
 
-        /// <summary>Prints the registry values, the IQ files (installation info, manifests) and the files the actions left.</summary>
-        private static void PrintState(string installDir, bool showIqFiles = false)
+        /// <summary>Prints the product's registration, the registry values, the IQ files (installation info, manifests) and the files the actions left.</summary>
+        private static void PrintState(string installDir, string productCode, bool showIqFiles = false)
         {
+            var code = Guid.Parse(productCode);
+            bool uninstallKey;
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode))
+                uninstallKey = key != null;
+            Console.WriteLine("--- product {0}: installed = {1}, version = {2}, upgrade code = {3}, Uninstall key = {4}", productCode,
+                MsiUtil.IsProductInstalled(code), MsiUtil.GetProductVersion(code), MsiUtil.GetUpgradeCode(code).ToString("B").ToUpperInvariant(), uninstallKey);
             Console.WriteLine("--- HKLM\\{0}:", UnifiKey);
             using (var key = Registry.LocalMachine.OpenSubKey(UnifiKey))
                 foreach (var value in key.GetValueNames())
