@@ -9,7 +9,8 @@
  * upgrade code> (a value named by the packed product code), ...\CurrentVersion\Installer\UserData\
  * S-1-5-18\Products\<packed>\InstallProperties and ...\CurrentVersion\Uninstall\{ProductCode}. It
  * copies no files. An uninstall removes that registration. Exit codes are msiexec's: 0 success,
- * 1605 unknown product, 1619 package not opened, 1622 log not opened, 1639 bad command line.
+ * 1605 unknown product, 1619 package not opened, 1622 log not opened, 1639 bad command line (on
+ * Linux a parent sees an exit code's low 8 bits only, e.g. 69 for 1605).
  */
 using System;
 using System.Collections.Generic;
