@@ -3,7 +3,7 @@
  * read from an .msi file's Property table, installs and uninstalls through msiexec.exe, the
  * shared-DLL reference counts installers keep in the registry, and removal of a product's
  * registration from the installer's registry data. msi.dll and msiexec exist only on Windows; under
- * Mono these calls fail.
+ * Mono the stand-ins under stubs/msi and stubs/msiexec answer these calls.
  */
 using System;
 using System.Collections.Generic;
