@@ -1,8 +1,9 @@
 /*
  * Test helper: an Oracle home made for a run, with the stand-in programs of stubs/oracle under the
- * names the code starts (bin/sqlplus.exe), the database description they read
- * (database/standin.txt, format at the top of stubs/oracle/sqlplus/Program.cs), the data files it
- * names (sparse files of the given sizes) and the registry keys that lead the code to the home.
+ * names the code starts (bin/sqlplus.exe, lsnrctl.exe, oradim.exe; deinstall/deinstall.bat), the
+ * database description they read (database/standin.txt, format at the top of
+ * stubs/oracle/sqlplus/Program.cs), the data files it names (sparse files of the given sizes) and
+ * the registry keys that lead the code to the home.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,7 @@ namespace Talrelor.Tests
     {
         /// <summary>
         /// Makes &lt;root&gt;/ORACLE/PRODUCT/12.2.0/DBHOME_1 (upper case below root, as the code that
-        /// upper-cases the home expects) holding bin/sqlplus.exe and database/standin.txt with the
+        /// upper-cases the home expects) holding the stand-ins and database/standin.txt with the
         /// given description lines; creates each data file of <paramref name="files"/> (database path,
         /// size) where the description's drive lines put it; writes HKLM\SOFTWARE\ORACLE\&lt;oracleKey&gt;
         /// ORACLE_HOME and HKLM\SOFTWARE\Talrelor\UNIFI\Db HomePath (after removing SOFTWARE\ORACLE).
@@ -33,10 +34,13 @@ namespace Talrelor.Tests
             Directory.CreateDirectory(Path.Combine(home, "database"));
             // CodeBase: the test runner may run a shadow copy of this assembly, without the stand-ins beside it.
             string built = Path.GetDirectoryName(new Uri(typeof(OracleHome).Assembly.CodeBase).LocalPath);
-            foreach (var program in new[] { "sqlplus.exe" })
+            // the stand-ins by the names the code starts them under: built file, place in the home
+            foreach (var program in new[] { "sqlplus.exe bin", "lsnrctl.exe bin", "oradim.exe bin", "deinstall.exe deinstall" })
             {
-                string target = Path.Combine(home, "bin", program);
-                File.Copy(Path.Combine(built, program), target, true);
+                var names = program.Split(' ');
+                Directory.CreateDirectory(Path.Combine(home, names[1]));
+                string target = Path.Combine(home, names[1], names[1] == "deinstall" ? "deinstall.bat" : names[0]);
+                File.Copy(Path.Combine(built, names[0]), target, true);
                 if (Path.DirectorySeparatorChar == '/')
                     Process.Start("chmod", "+x \"" + target + "\"").WaitForExit();
             }
