@@ -64,7 +64,7 @@ namespace Talrelor.Tests
             var environment = new Dictionary<string, string>
             {
                 { "Path", "/usr/bin:/bin" }, { "ALLUSERSPROFILE", Path.Combine(root, "ProgramData") },
-                { "MSMQ_STANDIN_ROOT", Path.Combine(root, "msmq") },
+                { "MSMQ_STANDIN_ROOT", Path.Combine(root, "msmq") }, { "TMPDIR", root },
                 { "PATH", Path.Combine(built, "..", "..", "..", "..", "stubs", "taskkill") + ":" + Environment.GetEnvironmentVariable("PATH") }
             };
             return ProgramRun.Start(Path.Combine(built, "Talrelor.Deployment.InstallUtil.exe"), root, environment, input, out output, args);
