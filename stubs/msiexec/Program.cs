@@ -8,9 +8,11 @@
  * it: HKLM\SOFTWARE\Classes\Installer\Products\<packed code>, ...\Installer\UpgradeCodes\<packed
  * upgrade code> (a value named by the packed product code), ...\CurrentVersion\Installer\UserData\
  * S-1-5-18\Products\<packed>\InstallProperties and ...\CurrentVersion\Uninstall\{ProductCode}. It
- * copies no files. An uninstall removes that registration. Exit codes are msiexec's: 0 success,
- * 1605 unknown product, 1619 package not opened, 1622 log not opened, 1639 bad command line (on
- * Linux a parent sees an exit code's low 8 bits only, e.g. 69 for 1605).
+ * copies no files. A package whose InstallExecuteSequence has RemoveExistingProducts first removes
+ * the installed products its Upgrade table names for removal (a major upgrade). An uninstall removes
+ * the registration. Exit codes are msiexec's: 0 success, 1605 unknown product, 1619 package not
+ * opened, 1622 log not opened, 1638 another version of the product installed, 1639 bad command line
+ * (on Linux a parent sees an exit code's low 8 bits only, e.g. 69 for 1605).
  */
 using System;
 using System.Collections.Generic;
@@ -109,6 +111,16 @@ namespace MsiExec
             if (location.Length == 0)
                 location = Get(properties, "INSTALLDIR");
             string fullPackage = Path.GetFullPath(package);
+            using (var key = Registry.LocalMachine.OpenSubKey(ProductsKey + packed))
+            {
+                if (key != null && (int)key.GetValue("Version", 0) != versionNumber)
+                {
+                    Log("Product: {0} -- Error 1638. Another version of this product is already installed.", name);
+                    return 1638;
+                }
+            }
+            foreach (var related in ProductsToRemove(package, productCode))
+                Uninstall(Braced(related));
 
             Write(ProductsKey + packed, new Dictionary<string, object>
             {
@@ -179,12 +191,56 @@ namespace MsiExec
         }
 
         /// <summary>
-        /// The package's Property table as msitools' msiinfo exports it (a header of three lines,
-        /// then one tab-separated name and value a line); null when the package cannot be read.
+        /// The installed products that the package's Upgrade rows (other than detect-only ones)
+        /// match by upgrade code and version range, when its InstallExecuteSequence removes them.
+        /// </summary>
+        private static List<Guid> ProductsToRemove(string package, Guid productCode)
+        {
+            var related = new List<Guid>();
+            var sequence = ReadTable(package, "InstallExecuteSequence");
+            if (sequence == null || !sequence.Any(row => row[0] == "RemoveExistingProducts"))
+                return related;
+            foreach (var row in (ReadTable(package, "Upgrade") ?? new List<string[]>()).Where(r => r.Length >= 5))
+            {
+                int attributes;
+                int.TryParse(row[4], out attributes);
+                if ((attributes & 2) != 0)
+                    continue;
+                using (var codes = Registry.LocalMachine.OpenSubKey(UpgradeCodesKey + Pack(Guid.Parse(row[0]))))
+                {
+                    foreach (var packed in codes == null ? new string[0] : codes.GetValueNames())
+                    {
+                        Guid product = Unpack(packed);
+                        int version;
+                        using (var key = Registry.LocalMachine.OpenSubKey(ProductsKey + packed))
+                            version = key == null ? -1 : (int)key.GetValue("Version", 0);
+                        // Attributes 256 and 512 make VersionMin and VersionMax inclusive.
+                        bool aboveMin = row[1].Length == 0 || version > VersionNumber(row[1]) || ((attributes & 256) != 0 && version == VersionNumber(row[1]));
+                        bool belowMax = row[2].Length == 0 || version < VersionNumber(row[2]) || ((attributes & 512) != 0 && version == VersionNumber(row[2]));
+                        if (product != productCode && version >= 0 && aboveMin && belowMax && !related.Contains(product))
+                            related.Add(product);
+                    }
+                }
+            }
+            return related;
+        }
+
+        /// <summary>
+        /// The package's Property table (see ReadTable) by name; null when the package cannot be read.
         /// </summary>
         private static Dictionary<string, string> ReadProperties(string package)
         {
-            var start = new ProcessStartInfo("msiinfo", "export \"" + package + "\" Property")
+            var rows = ReadTable(package, "Property");
+            return rows == null ? null : rows.Where(r => r.Length >= 2).ToDictionary(r => r[0], r => string.Join("\t", r.Skip(1)), StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// A table of the package as msitools' msiinfo exports it (a header of three lines, then
+        /// one row a line, its fields separated by tabs); null when the package cannot be read.
+        /// </summary>
+        private static List<string[]> ReadTable(string package, string table)
+        {
+            var start = new ProcessStartInfo("msiinfo", "export \"" + package + "\" " + table)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -202,8 +258,7 @@ namespace MsiExec
                         Log("msiinfo: {0}", error.Result.Trim());
                         return null;
                     }
-                    return output.Split('\n').Skip(3).Select(l => l.TrimEnd('\r').Split(new[] { '\t' }, 2)).Where(p => p.Length == 2)
-                        .ToDictionary(p => p[0], p => p[1], StringComparer.OrdinalIgnoreCase);
+                    return output.Split('\n').Skip(3).Where(l => l.Length > 0).Select(l => l.TrimEnd('\r').Split('\t')).ToList();
                 }
             }
             catch (Exception ex)
@@ -251,7 +306,19 @@ namespace MsiExec
         /// </summary>
         private static string Pack(Guid code)
         {
-            string n = code.ToString("N").ToUpperInvariant();
+            return Swap(code.ToString("N").ToUpperInvariant());
+        }
+
+        /// <summary>
+        /// Packing is its own inverse: the same swap gives the plain code back.
+        /// </summary>
+        private static Guid Unpack(string packed)
+        {
+            return Guid.ParseExact(Swap(packed.ToUpperInvariant()), "N");
+        }
+
+        private static string Swap(string n)
+        {
             var packed = new string(n.Substring(0, 8).Reverse().ToArray()) + new string(n.Substring(8, 4).Reverse().ToArray())
                 + new string(n.Substring(12, 4).Reverse().ToArray());
             for (int i = 16; i < 32; i += 2)
