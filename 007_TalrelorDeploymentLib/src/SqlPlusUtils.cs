@@ -230,7 +230,7 @@ namespace Talrelor.Deployment.Lib
         /// <param name="runAsUser">Principal to connect as ("sysdba", "sysasm"); implies a principal login.</param>
         /// <param name="flatOutput">Plain output: no page breaks, headings or feedback lines.</param>
         /// <param name="envVariables">Further environment variables for sql*plus.exe.</param>
-        /// <param name="showFeedback">Turn SQL*Plus feedback (row counts, "... created.") on.</param>
+        /// <param name="showFeedback">Turn SQL*Plus feedback (row counts, "... created.") and the DBMS_OUTPUT lines of PL/SQL blocks on.</param>
         /// <param name="asSysDba">Same as as_sysdba: connect as the principal.</param>
         /// <returns>The console output from the sqlplus process.</returns>
         public static string LaunchSqlScript(string inputScript, string username, string password, bool as_sysdba = false,
@@ -259,7 +259,7 @@ namespace Talrelor.Deployment.Lib
             if (flatOutput)
                 inputScript = "set pagesize 0\r\nset heading off\r\nset feedback off\r\n" + inputScript;
             if (showFeedback)
-                inputScript = "set feedback on\r\n" + inputScript;
+                inputScript = "set feedback on\r\nset serveroutput on\r\n" + inputScript;
 
             // write the script to a file
             string sqlFile = GenerateTempSqlScriptFile(inputScript);
