@@ -45,12 +45,12 @@ namespace Talrelor.Deployment.InstallUtil
         public void DisplayUsage()
         {
             Console.WriteLine("The syntax of this command is:");
-            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " [TargetFile]");
+            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " GenerateInstallationInfo [TargetFile]");
             Console.WriteLine("   - TargetFile is not required.  Use quotes if the file name includes spaces.");
             Console.WriteLine(@"   Default location is C:\Program Files\Talrelor\UNIFI\IQ\Talrelor.InstallationInfo.xml");
             Console.WriteLine("");
             Console.WriteLine("  Example:");
-            Console.WriteLine(@"     Talrelor.Deployment.InstallUtil " + Name + @"  ""C:\temp dir\info.xml""");
+            Console.WriteLine(@"     Talrelor.Deployment.InstallUtil " + Name + @" GenerateInstallationInfo ""C:\temp dir\info.xml""");
             Console.WriteLine("");
         }
 

@@ -44,7 +44,7 @@ namespace Talrelor.Deployment.InstallUtil
             Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " RegisterService Talrelor.ServiceHost.exe [force32bit]");
             Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " RegisterPerfCounters [consolidatedExports.xml] [assembly folder]");
             Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " UnregisterPerfCounters [consolidatedExports.xml] [assembly folder]");
-            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " SaveUpgradeEvent ProductName Version");
+            Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " SaveUpgradeEvent ProductName OldVersion NewVersion");
             Console.WriteLine("  Talrelor.Deployment.InstallUtil " + Name + " SetLogLevel Debug");
         }
 
@@ -231,7 +231,7 @@ namespace Talrelor.Deployment.InstallUtil
                     return true;
 
                 case Option.SaveUpgradeEvent:
-                    if (args.UnnamedArgs.Count < 4) return false;
+                    if (args.UnnamedArgs.Count < 5) return false;
                     return true;
 
                 case Option.SetLogLevel:

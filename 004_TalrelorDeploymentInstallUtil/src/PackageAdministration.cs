@@ -282,7 +282,7 @@ namespace Talrelor.Deployment.InstallUtil
                     var packageVersion = VersionUtils.GetVersionFromString(packageDef.MinimumProductVersion);
                     var productVersion = VersionUtils.GetVersionFromString(reg.Version);
 
-                    if (packageVersion >= productVersion)
+                    if (packageVersion > productVersion)
                     {
                         if (!force)
                         {
