@@ -68,10 +68,11 @@ namespace Talrelor.Deployment.Repository
         /// <summary>An object as DataContract XML.</summary>
         internal static XElement ToXml<T>(T value)
         {
-            var doc = new XDocument();
-            using (var writer = doc.CreateWriter())
+            // Through text: an XDocument writer takes no base64 data (the hash bytes).
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text))
                 new DataContractSerializer(typeof(T)).WriteObject(writer, value);
-            return doc.Root;
+            return XElement.Parse(text.ToString());
         }
 
         /// <summary>An object read back from DataContract XML.</summary>
