@@ -65,6 +65,8 @@ namespace Talrelor.Deployment.Lib
         /// <param name="uninstall">True to uninstall; false to install.</param>
         public static void RunMicrosoftInstallUtil(string assembly, bool force32Bit, bool uninstall)
         {
+            // The tool runs in its own folder: a relative path is taken from the current folder.
+            assembly = Path.GetFullPath(assembly);
             string invokeArgs = string.Format("\"{0}\" /LogToConsole=true /ShowCallStack /LogFile= ", assembly);
 
             if (uninstall)
@@ -208,6 +210,8 @@ namespace Talrelor.Deployment.Lib
         /// <param name="unregister">True to unregister; false to register.</param>
         private static void RunMicrosoftRegasm(string assembly, bool force32Bit, bool unregister)
         {
+            // The tool runs in its own folder: a relative path is taken from the current folder.
+            assembly = Path.GetFullPath(assembly);
             string invokeArgs = string.Format("\"{0}\"", assembly);
 
             if (unregister)

@@ -28,8 +28,9 @@ namespace Talrelor.Deployment.Lib
             try
             {
                 // 260 characters is the Win32 MAX_PATH limit the call writes into; the returned
-                // code is not examined, and if the call or the path-discovery permission demand
-                // throws, the caller gets an empty string instead of an exception.
+                // code is not examined. If the call or the path-discovery permission demand throws
+                // (no shell32, as under Mono), the Windows folder is the WINDIR setting and any
+                // other folder an empty string.
                 StringBuilder sb = new StringBuilder(260);
                 int result = SHGetFolderPath(IntPtr.Zero, pathId, IntPtr.Zero, 0, sb);
                 string folder = sb.ToString();
@@ -39,7 +40,7 @@ namespace Talrelor.Deployment.Lib
             }
             catch (Exception)
             {
-                return String.Empty;
+                return pathId == CSIDL_WINDOWS ? Environment.GetEnvironmentVariable("WINDIR") ?? String.Empty : String.Empty;
             }
         }
     }
