@@ -10,13 +10,19 @@
  * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
  * the end, the summary log lines of this run. The installer log (messages sent to the handle) is
  * written to Console.Out by the stand-in. Firewall rules go through the netsh.exe stand-in copied
- * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest.
+ * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest. The package's
+ * COM DLLs go through the regsvr32.exe stand-in beside this exe, its .NET assemblies through the regasm.exe
+ * stand-in, laid with installutil.exe into a Windows folder of the run (WINDIR, unless set); what they
+ * registered is printed after the registrations and after the unregistration.
  * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> PATH=<this exe's folder>:$PATH mono CustomActionHost.exe
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using InstallShield.Interop;
 using Microsoft.Win32;
@@ -40,7 +46,15 @@ namespace CustomActionHost
         {
             "Instruments/InstrIDL.dll", "Instruments/Bin/bootrom.bin", "Instruments/Bin/ScriptHelper.dll",
             "Instruments/Bin/AcquityConsole.exe", "Instruments/Bin/AcquityServer.exe",
-            "Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll"
+            "Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll", "Instruments/Bin/InstrumentManager.ocx",
+            "Instruments/Bin/Instrument.dll", "Instruments/Bin/Instrument.Interop.dll"
+        };
+
+        /// <summary>The package's .NET assemblies, each with one COM class (class name, CLSID) for regasm.</summary>
+        private static readonly Dictionary<string, string[]> PackageComAssemblies = new Dictionary<string, string[]>
+        {
+            { "Instruments/Bin/Instrument.Interop.dll", new[] { "Instrument.Interop.InstrumentControl", "8A3E5B21-4C6D-4F7A-9B1E-2D3C4B5A6F70" } },
+            { "Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll", new[] { "Talrelor.Acquisition.Lib.RemoteStatusClient", "8A3E5B21-4C6D-4F7A-9B1E-2D3C4B5A6F71" } }
         };
 
         /// <summary>Base product files laid into the install folder; not listed with the files the actions leave.</summary>
@@ -58,6 +72,17 @@ namespace CustomActionHost
                 Environment.SetEnvironmentVariable("NETSH_FIREWALL_RULES", Path.Combine(root, "FirewallRules.xml"));
             Directory.CreateDirectory(installDir);
             Directory.CreateDirectory(supportDir);
+            // Windows' .NET folder, where DotNetUtils finds installutil.exe and regasm.exe: the stand-ins from beside this exe.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WINDIR")))
+            {
+                Environment.SetEnvironmentVariable("WINDIR", Path.Combine(root, "Windows"));
+                foreach (var framework in new[] { "Framework", "Framework64" })
+                {
+                    var dir = Directory.CreateDirectory(Path.Combine(root, "Windows", "Microsoft.NET", framework, "v4.0.30319")).FullName;
+                    foreach (var tool in new[] { "installutil.exe", "regasm.exe" })
+                        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, tool), Path.Combine(dir, tool));
+                }
+            }
             File.WriteAllText(Path.Combine(supportDir, "CleanupPreInstall.xml"), "<cleanup><files><file>Old.Instrument.dll</file></files></cleanup>");
             // The machine holds the base product in the install folder, as every driver install expects.
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)
@@ -131,6 +156,8 @@ namespace CustomActionHost
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllText(file, installType + " package file");
             }
+            foreach (var assembly in PackageComAssemblies)
+                WriteComAssembly(Path.Combine(installDir, assembly.Key.Replace('/', Path.DirectorySeparatorChar)), assembly.Value[0], assembly.Value[1]);
             WriteManifest(Path.Combine(installDir, "IQ", installType + ".VFManifest"), installType);
             Call(name, "OnMoved", () => actions.OnMoved(deferred));
             // Entry points taking strings get no handle, so no installer log: their log goes to the console.
@@ -138,6 +165,7 @@ namespace CustomActionHost
             Call(name, "RegisterInstrumentServices", () => helpers.RegisterInstrumentServices("", "InstrumentManager.ocx", "Instrument.dll"));
             Call(name, "RegisterAssembly", () => helpers.RegisterAssembly("Instrument.Interop.dll"));
             Call(name, "RegisterRemoteStatusClient", () => helpers.RegisterRemoteStatusClient());
+            PrintRegistrations(installDir);
             Call(name, "RenameBootrombin", () => helpers.RenameBootrombin(binDir));
             Call(name, "OnEndSuccess", () => actions.OnEndSuccess(h));
             PrintState(installDir, true);
@@ -159,6 +187,7 @@ namespace CustomActionHost
             Call(name, "OnBegin", () => actions.OnBegin(h));
             Logger.Initialize(new ConsoleLogger());
             Call(name, "UnregisterInstrumentServices", () => helpers.UnregisterInstrumentServices("", "InstrumentManager.ocx", "Instrument.dll"));
+            PrintRegistrations(installDir);
             Call(name, "OnMoving", () => actions.OnMoving(deferred));
             Call(name, "OnMoved", () => actions.OnMoved(deferred));
             Logger.Initialize(new ConsoleLogger());
@@ -193,6 +222,37 @@ namespace CustomActionHost
                 new XAttribute("versionNumber", "1.4"), new XAttribute("installType", "InstrumentDriver"),
                 new XElement(ns + "Folders", new XElement(ns + "folder", new XAttribute("name", @"[INSTALLDIR_X86]\Instruments\Bin"),
                     new XElement(ns + "Files", files))))).Save(path);
+        }
+
+        /// <summary>Writes a .NET assembly of the package with one public COM class (ComVisible, Guid), as regasm takes it.</summary>
+        private static void WriteComAssembly(string path, string className, string clsid)
+        {
+            var name = new AssemblyName(Path.GetFileNameWithoutExtension(path)) { Version = new Version(1, 4, 0, 12) };
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, Path.GetDirectoryName(path));
+            var type = assembly.DefineDynamicModule(name.Name, Path.GetFileName(path)).DefineType(className, TypeAttributes.Public | TypeAttributes.Class);
+            type.SetCustomAttribute(new CustomAttributeBuilder(typeof(ComVisibleAttribute).GetConstructor(new[] { typeof(bool) }), new object[] { true }));
+            type.SetCustomAttribute(new CustomAttributeBuilder(typeof(GuidAttribute).GetConstructor(new[] { typeof(string) }), new object[] { clsid }));
+            type.DefineDefaultConstructor(MethodAttributes.Public);
+            type.CreateType();
+            assembly.Save(Path.GetFileName(path));
+        }
+
+        /// <summary>Prints the DLLs the regsvr32 stand-in holds registered and the COM classes served from the install folder.</summary>
+        private static void PrintRegistrations(string installDir)
+        {
+            Console.WriteLine("--- DLLs registered (regsvr32):");
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\StandIns\regsvr32"))
+                foreach (var dll in (key == null ? new string[0] : key.GetValueNames()).Where(v => v.StartsWith(installDir)).OrderBy(v => v))
+                    Console.WriteLine("  " + dll.Substring(installDir.Length + 1));
+            Console.WriteLine("--- COM classes registered (regasm):");
+            using (var classes = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\CLSID"))
+                foreach (var clsid in (classes == null ? new string[0] : classes.GetSubKeyNames()).OrderBy(c => c))
+                    using (var server = classes.OpenSubKey(clsid + @"\InprocServer32"))
+                    {
+                        var codeBase = server == null ? null : server.GetValue("CodeBase") as string;
+                        if (codeBase != null && new Uri(codeBase).LocalPath.StartsWith(installDir))
+                            Console.WriteLine("  {0} {1} ({2})", clsid.ToUpperInvariant(), server.GetValue("Class"), new Uri(codeBase).LocalPath.Substring(installDir.Length + 1));
+                    }
         }
 
         private static void PrintSession(int handle, string className)
