@@ -10,11 +10,12 @@
  * property bag, HKLM\SOFTWARE\Talrelor\UNIFI, the installation-info file and the install folder; at
  * the end, the summary log lines of this run. The installer log (messages sent to the handle) is
  * written to Console.Out by the stand-in. Firewall rules go through the netsh.exe stand-in copied
- * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest. The package's
- * COM DLLs go through the regsvr32.exe stand-in beside this exe, its .NET assemblies through the regasm.exe
- * stand-in, laid with installutil.exe into a Windows folder of the run (WINDIR, unless set); what they
- * registered is printed after the registrations and after the unregistration.
+ * beside this exe (stubs/netsh), into the run's folder, and are printed with the rest.
  * Run under Mono: MONO_IOMAP=all MONO_REGISTRY_PATH=<temp dir> PATH=<this exe's folder>:$PATH mono CustomActionHost.exe
+ *
+ * The package's COM DLLs go through the regsvr32.exe stand-in beside this exe, its .NET assemblies through
+ * the regasm.exe stand-in, laid with installutil.exe into a Windows folder of the run (WINDIR, unless set);
+ * what they registered is printed after the registrations and after the unregistration.
  */
 using System;
 using System.Collections.Generic;
