@@ -5,10 +5,9 @@
  * HKLM\SOFTWARE\Classes (HKEY_CLASSES_ROOT: VBSFile, VBEFile, JSFile, JSEFile, WSFFile), the default value of
  * its Shell key: Open2 (the CScript.exe command) for cscript, Open (the WScript.exe command) for wscript. It
  * prints "The default script host is now set to "cscript.exe"." and exits 0. Anything else (another host, a
- * script to run, no switch) is refused with exit code 1; //nologo is taken and ignored.
+ * script to run, no switch) is refused with exit code 1.
  */
 using System;
-using System.Linq;
 using Microsoft.Win32;
 
 namespace CScript
@@ -23,7 +22,7 @@ namespace CScript
         public static int Main(string[] args)
         {
             string host = null;
-            foreach (string arg in args.Where(a => !a.Equals("//nologo", StringComparison.OrdinalIgnoreCase)))
+            foreach (string arg in args)
             {
                 if (!arg.StartsWith("//h:", StringComparison.OrdinalIgnoreCase))
                 {
