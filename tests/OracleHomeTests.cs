@@ -29,10 +29,12 @@ namespace Talrelor.Tests
             Directory.CreateDirectory(root);
             TestRegistry.Reset(Path.Combine(root, "UNIFI"));
             home = OracleHome.Create(root, new Dictionary<string, long>(), "KEY_UNIFI12C", "version 12.2.0.1.0", "sid UNIFI", "status OPEN");
-            // the home's name, which deinstall's response file is named after, and the instance's service
+            // the home's name, which deinstall's response file is named after; the instance's service
             SetValue(@"SOFTWARE\ORACLE\KEY_UNIFI12C", "ORACLE_HOME_NAME", "UNIFI12c");
             SetValue(ServiceKey, "StandInName", "OracleServiceUNIFI");
+            // Message Queuing, whose queues Cleanup deletes
             SetValue(@"SYSTEM\CurrentControlSet\Services\MSMQ", "StandInName", "MSMQ");
+            Directory.CreateDirectory(Path.Combine(root, "msmq"));
         }
 
         public void Dispose()
@@ -131,7 +133,7 @@ namespace Talrelor.Tests
         }
 
         [Fact]
-        public void Cleanup_RefusedWhileARebootIsPending_ElseRemovesTheOracleHome()
+        public void Cleanup_RefusedWhileARebootIsPending_ElseRemovesTheOracleHomeAndTheProduct()
         {
             SetValue(RebootKey, "Pending", "1");
             string output;
@@ -140,10 +142,12 @@ namespace Talrelor.Tests
             Assert.True(Directory.Exists(home));
 
             Registry.LocalMachine.DeleteSubKeyTree(RebootKey);
+            Directory.CreateDirectory(Path.Combine(root, "UNIFI"));
             // With no installation registered the home is not deinstalled: oradim deletes the
             // instance, and the home's folder is deleted after it.
-            InstallUtil(null, out output, "Database", "Cleanup");
+            Assert.Equal(0, InstallUtil(null, out output, "Database", "Cleanup"));
             Assert.False(Directory.Exists(home));
+            Assert.False(Directory.Exists(Path.Combine(root, "UNIFI")));
             Assert.False(KeyExists(ServiceKey));
             Assert.False(KeyExists(@"SOFTWARE\ORACLE\KEY_UNIFI12C"));
         }
