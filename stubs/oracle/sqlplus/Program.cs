@@ -14,7 +14,6 @@
  *
  * The database description: <home>\database\standin.txt (the home is this exe's folder's parent),
  * one record a line, words separated by blanks, '#' starts a comment, '-' stands for no value.
- * The other Oracle stand-ins of stubs/oracle read the same file.
  *   version 12.2.0.1.0                     release printed by -V
  *   sid UNIFI                              instance name
  *   status OPEN                            OPEN, MOUNTED (fixed v$ views only) or DOWN (idle instance)
