@@ -75,6 +75,8 @@ namespace Talrelor.Tests
             // WATDATA: 200MB + 100MB allocated, 50MB free in the first file
             Assert.Matches(@"WATDATA +2 +300MB +250MB +50MB", output);
             Assert.Matches(@"WATBLOB +1 +10MB +9MB +1MB", output);
+            // the segment block's DBMS_OUTPUT lines: a 4MB segment, 1MB of it used
+            Assert.Contains("Space used in Instance Data (Table space: WATDATA): 1MB; Free Space: 3MB", output);
 
             OracleHome.Create(Path.Combine(temp, "asm"), new Dictionary<string, long>
                 {
