@@ -7,10 +7,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Talrelor.Deployment.IQ;
 using Xunit;
@@ -60,11 +58,6 @@ namespace Talrelor.Tests
             return output;
         }
 
-        private static string SourceDir([CallerFilePath] string here = "")
-        {
-            return Path.GetDirectoryName(here);
-        }
-
         /// <summary>
         /// Writes a package and its definition (with the file's CRC32) into the folder: an .msi built with
         /// wixl (product code = package id) for a driver, a text file otherwise.
@@ -74,12 +67,7 @@ namespace Talrelor.Tests
             string dir = Path.Combine(_dir, folder), file = name + (type == "InstrumentDriver" ? ".msi" : ".bin");
             Directory.CreateDirectory(dir);
             if (type == "InstrumentDriver")
-            {
-                var wixl = Process.Start(new ProcessStartInfo("wixl", string.Format("-D ProductCode={{{0}}} -D Name={1} -D Version={2} -D UpgradeCode={3} -o \"{4}\" \"{5}\"",
-                    id, name, version, UpgradeCode, Path.Combine(dir, file), Path.Combine(SourceDir(), "MsiData", "Product.wxs"))) { UseShellExecute = false });
-                wixl.WaitForExit();
-                Assert.Equal(0, wixl.ExitCode);
-            }
+                MsiPackage.Build(Path.Combine(dir, file), "{" + id + "}", name, version, UpgradeCode);
             else
                 File.WriteAllText(Path.Combine(dir, file), name + " " + version);
             string crc = Convert.ToBase64String(Crc.Generate(Path.Combine(dir, file), Crc.CrcAlgorithm.CRC32).Value);

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Talrelor.Deployment.Lib;
@@ -52,10 +51,7 @@ namespace Talrelor.Tests
         private void Install(string productCode, string name, string version)
         {
             string package = Path.Combine(_dir, name + ".msi"), output;
-            var wixl = Process.Start(new ProcessStartInfo("wixl", string.Format("-D ProductCode={0} -D \"Name={1}\" -D Version={2} -D UpgradeCode={3} -o \"{4}\" \"{5}\"",
-                productCode, name, version, Guid.NewGuid().ToString("B"), package, Path.Combine(SourceDir(), "MsiData", "Product.wxs"))) { UseShellExecute = false });
-            wixl.WaitForExit();
-            Assert.Equal(0, wixl.ExitCode);
+            MsiPackage.Build(package, productCode, name, version, Guid.NewGuid().ToString("B"));
             Assert.Equal(0, Run("msiexec.exe", out output, "/i", package, "/qn", "/l*v", "install.log"));
         }
 
