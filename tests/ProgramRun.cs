@@ -5,7 +5,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace Talrelor.Tests
@@ -52,6 +54,26 @@ namespace Talrelor.Tests
                 output += error.Result;
                 return (sbyte)process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Runs examples/CustomActionHost from its build folder (beside this test build's own, and on PATH
+        /// for the stand-ins it holds) in <paramref name="workDir"/>; gives its exit code and output.
+        /// </summary>
+        public static int StartExample(string workDir, IDictionary<string, string> environment, out string output, [CallerFilePath] string here = "")
+        {
+            string bin = Path.GetDirectoryName(new Uri(typeof(ProgramRun).Assembly.CodeBase).LocalPath);
+            string example = Path.Combine(Path.GetDirectoryName(here), "..", "examples", "CustomActionHost", "bin", Path.GetFileName(Path.GetDirectoryName(bin)), Path.GetFileName(bin));
+            var withPath = new Dictionary<string, string>(environment) { ["PATH"] = example + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH") };
+            return Start(Path.Combine(example, "CustomActionHost.exe"), workDir, withPath, out output);
+        }
+
+        /// <summary>The example's output from a sequence's heading to the next heading.</summary>
+        public static string Section(string output, string heading)
+        {
+            int start = output.IndexOf(heading, StringComparison.Ordinal), end = output.IndexOf("#####", start + heading.Length, StringComparison.Ordinal);
+            Assert.True(start >= 0, heading);
+            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
         }
     }
 }

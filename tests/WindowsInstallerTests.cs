@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Talrelor.Deployment.Lib;
 using Xunit;
 
@@ -40,11 +39,6 @@ namespace Talrelor.Tests
         private int Run(string exe, out string output, params string[] args)
         {
             return ProgramRun.Start(Path.Combine(Bin, exe), _dir, _environment, out output, args);
-        }
-
-        private static string SourceDir([CallerFilePath] string here = "")
-        {
-            return Path.GetDirectoryName(here);
         }
 
         /// <summary>Builds a package of the product with wixl and installs it through the msiexec stand-in.</summary>
@@ -100,26 +94,15 @@ namespace Talrelor.Tests
         [Fact]
         public void CustomActionHost_CleanMsiDbRemovesTheProductsRegistration_AndInstallTypeHoldsTheRegisteredDriver()
         {
-            string example = Path.Combine(SourceDir(), "..", "examples", "CustomActionHost", "bin",
-                Path.GetFileName(Path.GetDirectoryName(Bin)), Path.GetFileName(Bin));
-            _environment["PATH"] = example + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             string output;
-            Assert.Equal(0, ProgramRun.Start(Path.Combine(example, "CustomActionHost.exe"), _dir, _environment, out output));
+            Assert.Equal(0, ProgramRun.StartExample(_dir, _environment, out output));
 
-            string install = Section(output, "##### FoundationInstrumentActions: install"), uninstall = Section(output, "##### FoundationInstrumentActions: uninstall");
+            string install = ProgramRun.Section(output, "##### FoundationInstrumentActions: install"), uninstall = ProgramRun.Section(output, "##### FoundationInstrumentActions: uninstall");
             Assert.Contains("--- product {6F1C2D3E-2222-4A5B-9C8D-0123456789AB}: installed = True, version = 1.4.0.12, upgrade code = {7F1C2D3E-2222-4A5B-9C8D-0123456789AB}, Uninstall key = True", install);
             Assert.Contains("  INSTALLTYPE = EXAMPLE_DETECTOR", install);
             Assert.Contains("=== FoundationInstrumentActions.CleanMSIDB", uninstall);
             Assert.DoesNotContain("CleanMSIDB FAILED", uninstall);
             Assert.Contains("--- product {6F1C2D3E-2222-4A5B-9C8D-0123456789AB}: installed = False, version = , upgrade code = {00000000-0000-0000-0000-000000000000}, Uninstall key = False", uninstall);
-        }
-
-        /// <summary>The output from a sequence's heading to the next heading.</summary>
-        private static string Section(string output, string heading)
-        {
-            int start = output.IndexOf(heading, StringComparison.Ordinal), end = output.IndexOf("#####", start + heading.Length, StringComparison.Ordinal);
-            Assert.True(start >= 0, heading);
-            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
         }
 
         [Fact]

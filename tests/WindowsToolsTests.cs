@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using Xunit;
 
@@ -133,33 +132,15 @@ namespace Talrelor.Tests
         [Fact]
         public void CustomActionHost_RegistersTheInstrumentServicesThroughRegsvr32_AndUnregistersThem()
         {
-            string example = Path.Combine(SourceDir(), "..", "examples", "CustomActionHost", "bin", Path.GetFileName(Path.GetDirectoryName(Bin)), Path.GetFileName(Bin));
-            var environment = new Dictionary<string, string>
-            {
-                { "MONO_REGISTRY_PATH", Path.Combine(_dir, "registry") }, { "PATH", example + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH") }
-            };
             string output;
-            Assert.Equal(0, ProgramRun.Start(Path.Combine(example, "CustomActionHost.exe"), _dir, environment, out output));
+            Assert.Equal(0, ProgramRun.StartExample(_dir, new Dictionary<string, string> { { "MONO_REGISTRY_PATH", Path.Combine(_dir, "registry") } }, out output));
 
-            string n = Environment.NewLine, install = Section(output, "##### InstrumentActions: install"), uninstall = Section(output, "##### InstrumentActions: uninstall");
+            string n = Environment.NewLine, install = ProgramRun.Section(output, "##### InstrumentActions: install"), uninstall = ProgramRun.Section(output, "##### InstrumentActions: uninstall");
             Assert.Contains("--- DLLs registered (regsvr32):" + n + "  Instruments/Bin/Instrument.dll" + n + "  Instruments/Bin/InstrumentManager.ocx" + n
                 + "  Instruments/Bin/ScriptHelper.dll" + n + "  Instruments/InstrIDL.dll" + n + "--- COM classes registered (regasm):" + n
                 + "  {8A3E5B21-4C6D-4F7A-9B1E-2D3C4B5A6F70} Instrument.Interop.InstrumentControl (Instruments/Bin/Instrument.Interop.dll)" + n
                 + "  {8A3E5B21-4C6D-4F7A-9B1E-2D3C4B5A6F71} Talrelor.Acquisition.Lib.RemoteStatusClient (Instruments/Bin/Talrelor.Acquisition.Lib.RemoteStatusClient.dll)", install);
             Assert.Contains("--- DLLs registered (regsvr32):" + n + "--- COM classes registered (regasm):", uninstall);
-        }
-
-        /// <summary>The output from a sequence's heading to the next heading.</summary>
-        private static string Section(string output, string heading)
-        {
-            int start = output.IndexOf(heading, StringComparison.Ordinal), end = output.IndexOf("#####", start + heading.Length, StringComparison.Ordinal);
-            Assert.True(start >= 0, heading);
-            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
-        }
-
-        private static string SourceDir([CallerFilePath] string here = "")
-        {
-            return Path.GetDirectoryName(here);
         }
     }
 }
