@@ -39,6 +39,8 @@ namespace LndDiagnostic
 
         public void OnCompleted()
         {
+            if (writer.WriteState == WriteState.Closed)
+                return;
             writer.WriteEndElement();
             writer.Close();
             completion.Set();
@@ -58,13 +60,19 @@ namespace LndDiagnostic
 
         public void OnNext(DiagnosticResult value)
         {
+            if (writer.WriteState == WriteState.Closed)
+                return;
             try
             {
                 serializer.WriteObject(writer, value);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A writer left in error state takes no more output, so it is only closed.
+                if (writer.WriteState != WriteState.Error)
+                    OnError(ex);
                 writer.Close();
+                completion.Set();
             }
         }
     }

@@ -59,8 +59,7 @@ namespace Talrelor.Deployment.InstallUtil
         /// <summary>
         /// Runs every LndDiagnostic collector and writes the results through DataContractObserver
         /// to LndDiagnostic.xml. The results are fed to the observer here rather than waited for
-        /// through a subscription, since a result that fails to serialize closes the observer's
-        /// writer and its completion would then never be signalled.
+        /// through a subscription.
         /// </summary>
         void CollectDiagnostics(string folder)
         {
