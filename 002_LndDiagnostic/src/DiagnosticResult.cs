@@ -1,5 +1,5 @@
 /*
- * Wraps one finished collector task as a serializable result: a faulted task becomes an
+ * Wraps one finished collector task as a serializable result: a faulted or canceled task becomes an
  * ErrorDiagnosticResult carrying its exception, and any other becomes a SuccessDiagnosticResult
  * carrying its Result.
  */
@@ -32,8 +32,8 @@ namespace LndDiagnostic
         /// </summary>
         public static DiagnosticResult FromTask(Task task, Type resultType, string name)
         {
-            return task.IsFaulted ? 
-                (DiagnosticResult)new ErrorDiagnosticResult(name, task.Exception) :
+            return task.IsFaulted || task.IsCanceled ? 
+                (DiagnosticResult)new ErrorDiagnosticResult(name, task.Exception ?? new AggregateException(new TaskCanceledException(task))) :
                 new SuccessDiagnosticResult(name, typeof (Task<>).MakeGenericType(resultType).GetProperty("Result").GetValue(task, null));
         }
     }
