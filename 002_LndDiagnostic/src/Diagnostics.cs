@@ -51,7 +51,7 @@ namespace LndDiagnostic
                         return new Task[0];
                     }
 
-                    var result = t.Result;
+                    var result = t.IsCanceled ? new Task<DiagnosticResult>[0] : t.Result;
 
                     if (result.Length == 0)
                     {
@@ -97,11 +97,11 @@ namespace LndDiagnostic
                 // the final OnCompleted below.
                 cts.Cancel();
 
-                watchTasks.Wait();
+                watchTasks.ContinueWith(_ => { }).Wait();
 
                 if (!watchTasks.IsCanceled && !watchTasks.IsFaulted)
                 {
-                    Task.WaitAll(watchTasks.Result);
+                    Task.WaitAll(watchTasks.Result.Select(w => w.ContinueWith(_ => { })).ToArray());
                 }
 
                 cts.Dispose();
