@@ -13,6 +13,9 @@ namespace LndDiagnostic.Jobs {
 	[XmlRoot(ElementName = "xml", Namespace = Xml.JobsNamespace)]
 	[Serializable]
 	public sealed class XmlData : IXmlSerializable, ISerializable {
+		public XmlData() {
+		}
+
 		public XmlData(XElement element) {
 			Element = element;
 		}
