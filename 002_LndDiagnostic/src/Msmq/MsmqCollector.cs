@@ -173,9 +173,13 @@ namespace LndDiagnostic.Msmq {
 				return null;
 			}
 
-			var item = new Queue();
-			CopyQueueProperties(queue, item);
-			return item;
+			try {
+				var item = new Queue();
+				CopyQueueProperties(queue, item);
+				return item;
+			} finally {
+				queue.Dispose();
+			}
 		}
 
 		/// <summary>
