@@ -410,20 +410,19 @@ namespace Talrelor.Deployment.Core
         private void UpdateTnsName(string fileName, string serverName, int port = 1521)
         {
             var sTnsNames = File.ReadAllText(fileName);
-            // With Singleline, the greedy .* lets the match run from the first UNIFI = to the last
-            // PORT = ...) in the file, so the block can take in later entries too. The capture
-            // groups are not used.
-            var uniMatch = Regex.Match(sTnsNames, @"UNIFI\s*=.*HOST\s*=\s*(.*?)\).*PORT\s*=\s*(.*?)\)",
-                RegexOptions.Singleline);
+            // The block runs from UNIFI = (not LISTENER_UNIFI =) up to the next line that starts
+            // in column 1, so it holds the whole UNIFI entry and no later entry.
+            var uniMatch = Regex.Match(sTnsNames, @"\bUNIFI\s*=(?:(?!^\S).)*",
+                RegexOptions.Singleline | RegexOptions.Multiline | RegexOptions.IgnoreCase);
             var unifiBlock = uniMatch.Value;
             var newBlock = unifiBlock;
             // Every HOST and PORT pair inside the block is rewritten. For example, (HOST = old)
             // becomes (HOST = lab01) and (PORT=1522) becomes (PORT = 1521).
             newBlock = Regex.Replace(newBlock, @"\(\s*HOST\s*=\s*.*?\)", "(HOST = " + serverName + ")");
             newBlock = Regex.Replace(newBlock, @"\(\s*PORT\s*=\s*.*?\)", @"(PORT = " + port.ToString("D") + ")");
-            // This match ignores case, unlike the match that built newBlock.
-            var newTnsNames = Regex.Replace(sTnsNames, @"UNIFI\s*=.*HOST\s*=\s*(.*?)\).*PORT\s*=\s*(.*?)\)", newBlock,
-                RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            // This match ignores case, like the match that built newBlock.
+            var newTnsNames = Regex.Replace(sTnsNames, @"\bUNIFI\s*=(?:(?!^\S).)*", newBlock,
+                RegexOptions.Singleline | RegexOptions.Multiline | RegexOptions.IgnoreCase);
             File.WriteAllText(fileName, newTnsNames);
             Logger.Debug("Updated TNS Names: " + fileName + "\r\n" + newTnsNames);
         }
