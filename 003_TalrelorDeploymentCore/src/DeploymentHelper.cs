@@ -65,6 +65,7 @@ namespace Talrelor.Deployment.Core
             if (key != null)
             {
                 int count = key.SubKeyCount;
+                key.Close();
 
                 // The parent is deleted only when it has no subkeys left, and a missing parent
                 // (null) is left alone.
