@@ -279,7 +279,7 @@ namespace Talrelor.Deployment.Core
                         level = $"{entry.Level}";
                     }
 
-                    sb.Append(new DateTime(entry.EntryDttm.Year, entry.EntryDttm.Month, entry.EntryDttm.Day, entry.EntryDttm.Hour, entry.EntryDttm.Minute, entry.EntryDttm.Second).ToString("HH:mm:ss.ff"));
+                    sb.Append(((DateTime)entry.EntryDttm).ToString("HH:mm:ss.ff"));
                     sb.Append(Delimeter);
                     sb.Append(category);
                     sb.Append(Delimeter);
