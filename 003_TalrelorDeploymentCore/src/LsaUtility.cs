@@ -15,9 +15,9 @@ namespace Talrelor.Deployment.Core
                                                        out IntPtr policyHandle);
 
         [DllImport("advapi32.dll", EntryPoint = "LsaAddAccountRights", SetLastError = true)]
-        private static extern Int64 LsaAddAccountRights(IntPtr policyHandle, IntPtr accountSid,
+        private static extern UInt32 LsaAddAccountRights(IntPtr policyHandle, IntPtr accountSid,
                                                              LSA_UNICODE_STRING[] userRights,
-                                                             Int64 countOfRights);
+                                                             UInt32 countOfRights);
 
         [DllImport("advapi32", EntryPoint = "FreeSid")]
         public static extern void FreeSid(IntPtr pSid);
@@ -42,7 +42,7 @@ namespace Talrelor.Deployment.Core
         private static extern Int32 GetLastError();
 
         [DllImport("advapi32.dll", EntryPoint = "LsaNtStatusToWinError")]
-        private static extern Int64 LsaNtStatusToWinError(Int64 status);
+        private static extern UInt32 LsaNtStatusToWinError(UInt32 status);
 
         [Flags]
         private enum LSA_AccessPolicy : long
@@ -153,7 +153,8 @@ namespace Talrelor.Deployment.Core
                     userRights[0].Length = (UInt16)(privilegeName.Length * UnicodeEncoding.CharSize);
                     userRights[0].MaximumLength = (UInt16)((privilegeName.Length + 1) * UnicodeEncoding.CharSize);
 
-                    long result = LsaAddAccountRights(policyHandle, pSid, userRights, 1);
+                    UInt32 result = LsaAddAccountRights(policyHandle, pSid, userRights, 1);
+                    Marshal.FreeHGlobal(userRights[0].Buffer);
                     win32Error = LsaNtStatusToWinError(result);
 
                     if (win32Error != 0)
@@ -164,9 +165,9 @@ namespace Talrelor.Deployment.Core
 
                     LsaClose(policyHandle);
                 }
-                FreeSid(pSid);
             }
 
+            Marshal.FreeHGlobal(pSid);
             return win32Error;
         }
     }
