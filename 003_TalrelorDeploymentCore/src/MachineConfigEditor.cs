@@ -17,11 +17,16 @@ namespace Talrelor.Deployment.Core
 
                 foreach (var configFile in configFileList)
                 {
+                    if (!System.IO.File.Exists(configFile))
+                    {
+                        continue;
+                    }
                     XDocument doc = XDocument.Load(configFile);
                     var tranTimeout = (from sysTran in doc.Descendants("system.transactions")
                                        select new
                                        {
-                                           maxTimeout = sysTran.Element("machineSettings").Attribute("maxTimeout")
+                                           sysTran,
+                                           maxTimeout = sysTran.Elements("machineSettings").Attributes("maxTimeout").FirstOrDefault()
                                        }).ToList();
 
                     if (tranTimeout.Any())
@@ -30,7 +35,20 @@ namespace Talrelor.Deployment.Core
                         {
                             if ((string)item.maxTimeout != timeout)
                             {
-                                item.maxTimeout.Value = timeout;
+                                if (item.maxTimeout != null)
+                                {
+                                    item.maxTimeout.Value = timeout;
+                                }
+                                else
+                                {
+                                    XElement settings = item.sysTran.Element("machineSettings");
+                                    if (settings == null)
+                                    {
+                                        settings = new XElement("machineSettings");
+                                        item.sysTran.Add(settings);
+                                    }
+                                    settings.SetAttributeValue("maxTimeout", timeout);
+                                }
                             }
                         }
                     }
