@@ -121,6 +121,7 @@ namespace Talrelor.Deployment.Core.Models
         /// </summary>
         private XElement BuildExportFileXElement()
         {
+            if (ExportFileList == null) return null;
             XElement exportList = new XElement(EXPORTLIST_ELEMENT); 
             foreach (ExportFile file in ExportFileList)                
             {
@@ -310,11 +311,12 @@ namespace Talrelor.Deployment.Core.Models
         }
 
         /// <summary>
-        /// Writes every property back as a root attribute, with enums written by name, so
+        /// Writes every property back as a root attribute, except a null User or Pwd, which is
+        /// left out, with enums written by name, so
         /// ExportType Migration becomes ExportType="Migration". A null InstallDrive is written as
         /// an empty attribute, which reading ignores for Migration. Under the root come the root
-        /// element of InstallData.ToXml(), then the instruments element if there is one, then the
-        /// ExportFiles list, in that order.
+        /// element of InstallData.ToXml() if InstallData is set, then the instruments element if
+        /// there is one, then the ExportFiles list if there is one, in that order.
         /// </summary>
         private XDocument BuildXmlDoc()
         {
@@ -324,15 +326,15 @@ namespace Talrelor.Deployment.Core.Models
                         new XAttribute(Constants.DeploymentObjectXmlVersion, this.XmlVersion),
                         new XAttribute(DBTYPE_ATTRIBUTE, this.DBType),
                         new XAttribute(EXPORT_SIZE_ATTRIBUTE, this.ExportSize),
-                        new XAttribute(UNIFI_USER_ATTRIBUTE, this.UnifiUser),
-                        new XAttribute(UNIFI_PWD_ATTRIBUTE, this.UnifiPwd),
+                        this.UnifiUser != null ? new XAttribute(UNIFI_USER_ATTRIBUTE, this.UnifiUser) : null,
+                        this.UnifiPwd != null ? new XAttribute(UNIFI_PWD_ATTRIBUTE, this.UnifiPwd) : null,
                         new XAttribute(WATBLOB_SIZE, this.DataSizes.SelralinBlob),
                         new XAttribute(WATDATA_SIZE, this.DataSizes.SelralinData),
                         new XAttribute(WATINDEX_SIZE, this.DataSizes.SelralinIndex),
                         new XAttribute(WATSTREAMBLOB_SIZE, this.DataSizes.SelralinStreamBlob),
                         new XAttribute(EXPORT_TYPE_ATTRIBUTE, this.ExportType),
                         new XAttribute(UNIFI_INSTALL_DRIVE, (InstallDrive ?? "")),
-                        InstallData.ToXml().Root,
+                        InstallData != null ? InstallData.ToXml().Root : null,
                         InstrumentBuilder,
                         BuildExportFileXElement()));
             return doc;
