@@ -54,7 +54,9 @@ namespace Talrelor.Deployment.Core.Models
             // object keeps its empty defaults.
             if (!IsPlainText(xml))
                 xml = Talrelor.Lib.Crypto.Decrypt(xml);
+            XmlVersion = InstallationInfoModel.XmlObjectVersion;
             Version = string.Empty;
+            VersionComment = string.Empty;
             InstalledItems = new List<InstalledItem>();
             Hotfixes = new List<HotfixInfo>();
             ServiceReleases = new List<ServiceReleaseInfo>();
