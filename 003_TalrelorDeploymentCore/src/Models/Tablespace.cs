@@ -379,7 +379,7 @@ namespace Talrelor.Deployment.Core.Models
                     query += fileIdClause;
                 }
 
-                query += "group by TABLESPACE_NAME, FILE_ID order by TABLESPACE_NAME, FILE_ID";
+                query += "group by TABLESPACE_NAME, FILE_ID order by TABLESPACE_NAME, FILE_ID;";
 
                 string fullScript = SqlPlusUtils.AddSqlScriptHeader(query);
 
