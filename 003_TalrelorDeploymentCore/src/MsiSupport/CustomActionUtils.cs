@@ -350,6 +350,7 @@ namespace Talrelor.Deployment.Core.MsiSupport
                         Logger.Debug("Delete locked font {0} registry key.", fontName);
                     }
                 }
+                rk.Dispose();
             }
         }
 
