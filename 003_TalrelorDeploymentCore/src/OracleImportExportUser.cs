@@ -34,7 +34,15 @@ namespace Talrelor.Deployment.Core
 
             if (!isExistingUser) CreateUser();
 
-            GrantPrivileges();
+            try
+            {
+                GrantPrivileges();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         private static void CheckIdentifier(string name)
