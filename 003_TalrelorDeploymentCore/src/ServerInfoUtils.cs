@@ -22,7 +22,14 @@ namespace Talrelor.Deployment.Core
             using (new LogFun(serverName, portNumber))
             {
                 var connection = GetServerConnection(serverName, portNumber);
-                return connection.GetDatabaseVersion();
+                try
+                {
+                    return connection.GetDatabaseVersion();
+                }
+                finally
+                {
+                    CloseChannel(connection);
+                }
             }
         }
 
@@ -37,7 +44,14 @@ namespace Talrelor.Deployment.Core
             using (new LogFun(serverName, portNumber))
             {
                 var connection = GetServerConnection(serverName, portNumber);
-                return connection.GetServerVersion();
+                try
+                {
+                    return connection.GetServerVersion();
+                }
+                finally
+                {
+                    CloseChannel(connection);
+                }
             }
         }
 
@@ -54,7 +68,14 @@ namespace Talrelor.Deployment.Core
                 try
                 {
                     var connection = GetServerConnection(serverName, portNumber);
-                    connection.GetDatabaseVersion();
+                    try
+                    {
+                        connection.GetDatabaseVersion();
+                    }
+                    finally
+                    {
+                        CloseChannel(connection);
+                    }
                     return true;
                 }
                 catch (Exception ex)
@@ -83,7 +104,33 @@ namespace Talrelor.Deployment.Core
         {
             var endpointAddress = new EndpointAddress(new Uri(remoteAddress), EndpointIdentity.CreateDnsIdentity("TALRELOR"));
             var authenticatedFactory = CreateChannelFactory<TContract>(endpointAddress, new BasicHttpBinding());
-            return authenticatedFactory.CreateChannel();
+            var channel = authenticatedFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += (sender, args) => authenticatedFactory.Abort();
+            return channel;
+        }
+
+        private static void CloseChannel(object channel)
+        {
+            var communicationObject = channel as ICommunicationObject;
+            if (communicationObject == null)
+            {
+                return;
+            }
+            try
+            {
+                if (communicationObject.State == CommunicationState.Faulted)
+                {
+                    communicationObject.Abort();
+                }
+                else
+                {
+                    communicationObject.Close();
+                }
+            }
+            catch (Exception)
+            {
+                communicationObject.Abort();
+            }
         }
 
         private static Interfaces.IServerInfoService GetServerConnection(string serverName, int portNumber = 58080)
