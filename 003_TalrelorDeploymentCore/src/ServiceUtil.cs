@@ -215,12 +215,17 @@ namespace Talrelor.Deployment.Core
 
                 IntPtr serviceHandle = OpenService(scmHandle, serviceName, keyAccessMask);
                 if (serviceHandle == IntPtr.Zero)
+                {
+                    CloseServiceHandle(scmHandle);
                     throw new ExternalException("Open Service Error");
+                }
 
                 // Only lpServiceStartName and lpPassword carry values; SERVICE_NO_CHANGE and the
                 // nulls keep every other setting. The new account takes effect the next time the
                 // service starts, which is why SetSelralinServiceHostCredentials stops and restarts it.
                 bool bResult = ChangeServiceConfig(serviceHandle, SERVICE_NO_CHANGE, SERVICE_NO_CHANGE, SERVICE_NO_CHANGE, null, null, IntPtr.Zero, null, cred1, cred2, null);
+                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(scmHandle);
 
                 if (bResult == false)
                 {
@@ -260,9 +265,8 @@ namespace Talrelor.Deployment.Core
 
             try
             {
-                // StopService catches and logs its own failures, so a stop that times out does not
-                // reach this catch.
-                StopService("SelralinServiceHost", TimeSpan.FromSeconds(60));
+                // With throwError, a stop that fails or times out reaches this catch.
+                StopService("SelralinServiceHost", TimeSpan.FromSeconds(60), throwError: true);
                 Logger.Info("Stopped SelralinServiceHost for setting service credentials.");
             }
             catch (Exception ex)
@@ -278,8 +282,9 @@ namespace Talrelor.Deployment.Core
             try
             {
                 // This overload passes throwException as false, so a failed start comes back as a
-                // false return value and does not arrive through this catch.
-                StartService("SelralinServiceHost", timeout: TimeSpan.FromSeconds(120));
+                // false return value, which is turned into an exception here.
+                if (StartService("SelralinServiceHost", timeout: TimeSpan.FromSeconds(120)) == false)
+                    throw new InvalidOperationException("Service did not start: SelralinServiceHost");
                 Logger.Info("Restarted SelralinServiceHost after setting service credentials.");
             }
             catch (Exception ex)
@@ -605,6 +610,10 @@ namespace Talrelor.Deployment.Core
         /// </summary>
         [DllImport("advapi32.dll", EntryPoint = "OpenService", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
+
+        [DllImport("advapi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool CloseServiceHandle(IntPtr hSCObject);
 
         #endregion Methods
 
