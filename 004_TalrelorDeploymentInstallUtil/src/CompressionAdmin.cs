@@ -83,6 +83,7 @@ namespace Talrelor.Deployment.InstallUtil
               }
               else
               {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 entry.ExtractToFile(path, true);
               }
 
