@@ -3362,9 +3362,9 @@ select substr(owner,1,12) owner,substr(object_name,1,30) object,substr(object_ty
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Logger.Debug("Update manifest - FAILED");
+                Logger.Debug("Update manifest - FAILED: {0}", ex);
             }
         }
 
