@@ -168,6 +168,8 @@ namespace Talrelor.Deployment.InstallUtil
                     {
                         Console.WriteLine("Please enter Oracle Home Path.");
                         var dbHome = Console.ReadLine();
+                        if (dbHome == null)
+                            throw new InvalidOperationException("No Oracle Home Path was entered.");
                         valid = System.IO.Directory.Exists(dbHome);
                         if (valid)
                         {
