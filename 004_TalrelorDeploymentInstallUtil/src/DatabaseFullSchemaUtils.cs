@@ -49,7 +49,7 @@ namespace Talrelor.Deployment.InstallUtil
         private const string SqlScriptMoveLobs = "\r\nset serveroutput on \r\nvar selralin_status number;\r\nexec :selralin_status := -1;\r\n\r\ncreate or replace procedure selralin_move_blob(selralin_status OUT number)  as \r\n    CURSOR move_blobs\r\n    IS\r\n        select table_name,  column_name, segment_name  from dba_lobs where tablespace_name='WATBLOB' and securefile='YES' and partitioned='NO' and table_name IN ('CON_ITEMSTREAMBLOB', 'CON_ITEMSECTIONXML') order by table_name;    \r\n               \r\n    stmt   VARCHAR2 (500);\r\n    stmt2  varchar2(500);\r\n    TEMP_COUNT2 number;\r\nBEGIN\r\n    selralin_status := -1;\r\n    FOR row1 IN move_blobs\r\n    LOOP\r\n        stmt :='ALTER TABLE' || ' EVEREST.' || row1.table_name || ' MOVE LOB(' || row1.column_name || ')' ||  ' STORE AS SECUREFILE ' || row1.segment_name || '(' || 'TABLESPACE WATSTREAMBLOB' ||' ) NOLOGGING';\r\n        DBMS_OUTPUT.put_line (stmt);\r\n        EXECUTE IMMEDIATE stmt;\r\n        DBMS_OUTPUT.put_line ('Move ' || row1.column_name ||' done');\r\n    END LOOP;\r\n    selralin_status := 0;\r\n    EXCEPTION\r\n      WHEN OTHERS THEN\r\n       DBMS_OUTPUT.PUT_LINE(SUBSTR(SQLERRM,1,255));\r\nEND;\r\n/\r\nexecute selralin_move_blob(:selralin_status);\r\nprint selralin_status;";
 
         //used after we move our lobs using ddl. the grants/ddl makes indicies go unusable, so we rebuild them
-        private const string SqlScriptRebuildIndicies = "\r\nset serveroutput on\r\nvar selralin_status number;\r\nexec :selralin_status := -1;\r\n\r\ncreate or replace procedure selralin_rebuild_index(selralin_status OUT number)  as \r\n    CURSOR index_rebuild\r\n    IS\r\n        SELECT index_name from dba_indexes where status='UNUSABLE'; \r\n\r\n    stmt   VARCHAR2 (200);\r\nBEGIN\r\n    FOR row1 IN index_rebuild\r\n    LOOP\r\n        stmt :='ALTER INDEX EVEREST.' ||  row1.index_name ||  ' REBUILD';\r\n        DBMS_OUTPUT.put_line (stmt); \r\n\r\n        EXECUTE IMMEDIATE stmt;\r\n    END LOOP;\r\n    selralin_status := 0;\r\nEND;\r\n/\r\nexecute selralin_rebuild_index(:selralin_status);\r\nprint selralin_status;";
+        private const string SqlScriptRebuildIndicies = "\r\nset serveroutput on\r\nvar selralin_status number;\r\nexec :selralin_status := -1;\r\n\r\ncreate or replace procedure selralin_rebuild_index(selralin_status OUT number)  as \r\n    CURSOR index_rebuild\r\n    IS\r\n        SELECT index_name from dba_indexes where owner='EVEREST' and status='UNUSABLE'; \r\n\r\n    stmt   VARCHAR2 (200);\r\nBEGIN\r\n    FOR row1 IN index_rebuild\r\n    LOOP\r\n        stmt :='ALTER INDEX EVEREST.' ||  row1.index_name ||  ' REBUILD';\r\n        DBMS_OUTPUT.put_line (stmt); \r\n\r\n        EXECUTE IMMEDIATE stmt;\r\n    END LOOP;\r\n    selralin_status := 0;\r\nEND;\r\n/\r\nexecute selralin_rebuild_index(:selralin_status);\r\nprint selralin_status;";
 
         /// <summary>
         /// Drops all three helper procedures created by the create, move and rebuild scripts; it
@@ -119,13 +119,13 @@ namespace Talrelor.Deployment.InstallUtil
 
         /// <summary>
         /// The product is truncated before the constant is added, e.g. lobSize 10 gives 16 plus
-        /// 32ul*1024*1024*1024.
+        /// 32, so 48.
         /// </summary>
         public static ulong ComputeLobSpaceRequired(ulong lobSize)
         {
             //for some reason, to correctly compute a max size that will accomodate all space needed for the upgrade,
             //we need to take the total size of lob data, multiply it by some factor (60% so far), and add 32GB
-            return (ulong)(lobSize * 1.6) + 32ul*1024*1024*1024;
+            return (ulong)(lobSize * 1.6) + 32ul;
         }
 
         /// <summary>
@@ -302,8 +302,8 @@ namespace Talrelor.Deployment.InstallUtil
         }
 
         /// <summary>
-        /// Rebuilds every index that DBA_INDEXES reports as UNUSABLE, prefixing each name with the
-        /// EVEREST schema; it runs after MoveLobData because the moves leave indexes unusable.
+        /// Rebuilds every EVEREST index that DBA_INDEXES reports as UNUSABLE; it runs after
+        /// MoveLobData because the moves leave indexes unusable.
         /// </summary>
         public static void RebuildIndicies(string oraSysUser, string oraSysPwd)
         {
