@@ -439,6 +439,10 @@ grant EXECUTE on SYS.DBMS_LOCK to EVEREST;", oraUser, oraPwd);
                     result = ProcessUtils.LaunchAppAndWait(imp, impArgs);
                     if (result != 0)
                     {
+                        if (archiveLogMode)
+                            SetArchiveLogMode(oraUser, oraPwd, true);
+                        SetContraintStatus(oraUser, oraPwd, true);
+                        SetLobStorageForTable(oraUser, oraPwd, "con_itemstreamblob", "CACHE LOGGING");
                         throw new Exception("ERROR: The data import process failed.");
                     }
 
