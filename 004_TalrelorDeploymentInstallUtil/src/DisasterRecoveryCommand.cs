@@ -29,7 +29,8 @@ namespace Talrelor.Deployment.InstallUtil
 
             try
             {
-                return (Option)Enum.Parse(typeof(Option), arg, true);
+                Option option = (Option)Enum.Parse(typeof(Option), arg, true);
+                return Enum.IsDefined(typeof(Option), option) ? option : Option.Undefined;
             }
             catch (ArgumentException)
             {
