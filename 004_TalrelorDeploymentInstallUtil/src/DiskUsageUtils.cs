@@ -445,9 +445,9 @@ exit;
                 if(t.DataFileCount != 1)
                     throw new Exception("For ASM, we expect to only have one datafile per tablespace.  This tablespace has: "+t.DataFileCount);
                 var d = t.DataFiles.First();
-                // ASM paths begin with '+' and the group name; matching is by prefix, so the first
-                // group in name order whose name begins the path is chosen.
-                var disk = drives.FirstOrDefault(nd => d.FileName.StartsWith("+" + nd.Drive, StringComparison.InvariantCultureIgnoreCase));
+                // ASM paths begin with '+' and the group name; matching is by prefix, so the
+                // group with the longest name that begins the path is chosen.
+                var disk = drives.Where(nd => d.FileName.StartsWith("+" + nd.Drive, StringComparison.InvariantCultureIgnoreCase)).OrderByDescending(nd => nd.Drive.Length).FirstOrDefault();
                 if (disk == null)
                     throw new Exception("Could not find ASM drive associated with tablespace: " + t.Name);
                 string quota = ToBytesString(t.MaxPossibleUsage);
@@ -1084,7 +1084,7 @@ exit;
         {
             public string Name;
             /// <summary>
-            /// Null or empty means no filter; otherwise a case-sensitive path prefix, set and
+            /// Null or empty means no filter; otherwise a case-insensitive path prefix, set and
             /// cleared by GenerateWorkstationReports.
             /// </summary>
             public string FilterForDrive;
@@ -1098,7 +1098,7 @@ exit;
                     {
                         if(string.IsNullOrEmpty(FilterForDrive))
                             ret += d.SizeOnDisk;
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                             ret += d.SizeOnDisk;
                     }
                     return ret;
@@ -1113,7 +1113,7 @@ exit;
                     {
                         if (string.IsNullOrEmpty(FilterForDrive))
                             ret += d.FreeSpace;
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                             ret += d.FreeSpace;
                     }
                     return ret;
@@ -1136,7 +1136,7 @@ exit;
                             used += (d.SizeOnDisk - d.FreeSpace);
                             total += d.SizeOnDisk;
                         }
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                         {
                             used += (d.SizeOnDisk - d.FreeSpace);
                             total += d.SizeOnDisk;
@@ -1159,7 +1159,7 @@ exit;
                     {
                         if (string.IsNullOrEmpty(FilterForDrive))
                             ret += (d.SizeOnDisk - d.FreeSpace);
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                             ret += (d.SizeOnDisk - d.FreeSpace);
                     }
                     return ret;
@@ -1178,7 +1178,7 @@ exit;
                     {
                         if (string.IsNullOrEmpty(FilterForDrive))
                             ret += d.MaxSize;
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                             ret += d.MaxSize;
                     }
                     return ret;
@@ -1201,7 +1201,7 @@ exit;
                             maxPos += d.MaxSize;
                             maxUsed += d.SizeOnDisk - d.FreeSpace;
                         }
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                         {
                             maxPos += d.MaxSize;
                             maxUsed += d.SizeOnDisk - d.FreeSpace;
@@ -1221,7 +1221,7 @@ exit;
                     {
                         if (string.IsNullOrEmpty(FilterForDrive))
                             ret++;
-                        else if (d.FileName.StartsWith(FilterForDrive))
+                        else if (d.FileName.StartsWith(FilterForDrive, StringComparison.OrdinalIgnoreCase))
                             ret++;
                     }
                     return ret;
