@@ -97,7 +97,7 @@ namespace Talrelor.Deployment.InstallUtil
             catch (Exception e)
             {
                 Lib.Logger.ReportException("ERROR: MSMQ Administration FAILED.", e);
-                return 0;
+                return -1;
             }
         }
 
