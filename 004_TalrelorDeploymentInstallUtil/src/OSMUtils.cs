@@ -98,7 +98,8 @@ exit;
             while ((line = stringReader.ReadLine()) != null)
             {
                 // Everything up to and including the dashed header underline is skipped. After it,
-                // every line must split into exactly five fields, or an exception ends the parse.
+                // blank lines and repeated page headers are skipped, and every other line must
+                // split into exactly five fields, or an exception ends the parse.
                 if (line.StartsWith("-----"))
                 {
                     resultsSeen = true;
@@ -107,6 +108,10 @@ exit;
 
                 if (resultsSeen)
                 {
+                    if (String.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("STREAMREFCOUNT", StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
                     var columns = line.Split(',');
                     if (columns.Length != 5) throw new Exception("Unexpected data format - Columns=" + columns.Length + " \r\n" + line);
                     var curreInfo = new StreamRefInfo()
