@@ -289,7 +289,7 @@ namespace Talrelor.Deployment.InstallUtil
                                 // OraDB12Home1 stays, while a Name ending in ASM12C is removed.
                                 var elemsToRemove = root.Elements().Where(xe => xe.Attribute("Name").Value.Contains("UNIFI") || xe.Attribute("Name").Value.Contains("ASM"));
 
-                                foreach (XElement element in elemsToRemove)
+                                foreach (XElement element in elemsToRemove.ToList())
                                 {
                                     // The home's folder is deleted before its entry is removed. A
                                     // missing or empty LOC skips only the folder deletion, not the
@@ -701,8 +701,12 @@ namespace Talrelor.Deployment.InstallUtil
         /// <param name="info"></param>
         private static void SetFileAttributeRecursive(DirectoryInfo info)
         {
-            // Clears attributes on files in subfolders at every depth, but not on files directly
-            // inside info itself.
+            // Clears attributes on files directly inside info and on files in subfolders at every
+            // depth.
+            foreach (FileInfo file in info.GetFiles())
+            {
+                File.SetAttributes(file.FullName, FileAttributes.Normal);
+            }
             DirectoryInfo[] subFolder = info.GetDirectories();
             foreach (DirectoryInfo folder in subFolder)
             {
@@ -857,7 +861,7 @@ namespace Talrelor.Deployment.InstallUtil
 
         /// <summary>
         /// Stops each listed service that exists, waiting up to 60 seconds, and then deletes it.
-        /// msdtc is in this list, so it is deleted here, not only stopped.
+        /// msdtc is in this list, but it is only stopped here, not deleted.
         /// </summary>
         private void DeleteOracleASMServices()
         {
@@ -878,7 +882,8 @@ namespace Talrelor.Deployment.InstallUtil
                         {
                             ServiceUtil.StopService(service, TimeSpan.FromSeconds(60) , ServiceUtil.TerminationOptions.Normal, throwError: true);
                         }
-                        ServiceUtil.DeleteService(service);
+                        if (!service.Equals("msdtc"))
+                            ServiceUtil.DeleteService(service);
                     }
                 }
             }
@@ -1236,24 +1241,23 @@ namespace Talrelor.Deployment.InstallUtil
         }
 
         /// <summary>
-        /// Rebuilds PATH from this process's value and writes the result to the machine-level
-        /// variable. An entry is dropped when it is empty or is a substring of pathToRemove, and
-        /// every kept entry gets a trailing semicolon. For pathToRemove C:\db\bin and PATH
-        /// C:\tools;;C:\db\bin;C:\db, the result is C:\tools;, since C:\db is also contained in
-        /// C:\db\bin. Writing to the Machine target does not change this process's own Path, so
-        /// each call starts from the process value, not from what an earlier call wrote.
+        /// Rebuilds PATH from the machine-level value and writes the result to the machine-level
+        /// variable. An entry is dropped when it is empty or names pathToRemove, ignoring case and
+        /// a trailing backslash, and every kept entry gets a trailing semicolon. For pathToRemove
+        /// C:\db\bin and PATH C:\tools;;C:\db\bin;C:\db, the result is C:\tools;C:\db;. Each call
+        /// starts from the machine value, so it sees what an earlier call wrote.
         /// </summary>
         private void RemoveFromPath(string pathToRemove)
         {
             using (new LogFun(pathToRemove))
             {
-                string env = string.Empty, oldEnv = Environment.GetEnvironmentVariable("Path");
+                string env = string.Empty, oldEnv = Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Machine) ?? string.Empty;
                 var oldEnvArray = oldEnv.Split(';');
                 Logger.Debug("Old values in path environment variable:");
                 foreach (var newEnv in oldEnvArray)
                 {
                     Logger.Debug("    " + newEnv);
-                    if (pathToRemove.Contains(newEnv) || String.IsNullOrEmpty(newEnv))
+                    if (String.IsNullOrEmpty(newEnv) || newEnv.TrimEnd('\\').Equals(pathToRemove.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
