@@ -329,14 +329,14 @@ namespace Talrelor.Deployment.InstallUtil
 
         internal bool LocalGroupExists(String groupName)
         {
-            DirectoryEntry group = FindActiveDirectoryItem(groupName, "group");
-            return (group != null);
+            using (DirectoryEntry group = FindActiveDirectoryItem(groupName, "group"))
+                return (group != null);
         }
 
         internal bool LocalUserExists(String userName)
         {
-            DirectoryEntry user = FindActiveDirectoryItem(userName, "user");
-            return (user != null);
+            using (DirectoryEntry user = FindActiveDirectoryItem(userName, "user"))
+                return (user != null);
         }
 
         /// <summary>
