@@ -82,6 +82,7 @@ namespace Talrelor.Deployment.InstallUtil
                 else
                 {
                     Logger.Info("Registry key installed: " + registryKey);
+                    key.Close();
                 }
             }
             Logger.Info(rc ? "Install valid" : "Install not valid");
@@ -177,6 +178,7 @@ namespace Talrelor.Deployment.InstallUtil
                 if (key != null)
                 {
                     Logger.Info("Uninstall not valid - Registry key still installed: " + registryKey);
+                    key.Close();
                     rc = false;
                 }
                 else
