@@ -41,7 +41,7 @@ namespace Talrelor.Deployment.InstallUtil
         }
 
         /// <summary>
-        /// Default drive, replaced by the third unnamed argument whenever ValidateUninstall runs.
+        /// Default drive, replaced by the third unnamed argument when ValidateUninstall is given one.
         /// </summary>
         private string installDrive = "C:";
 
@@ -78,7 +78,8 @@ namespace Talrelor.Deployment.InstallUtil
                     case Option.ValidateUninstall:
                         // The drive comes from the third argument, for example "c:" as in the
                         // usage text.
-                        installDrive = args.UnnamedArgs[2];
+                        if (args.UnnamedArgs.Count > 2)
+                            installDrive = args.UnnamedArgs[2];
                         rc = validation.ValidateUninstall(installDrive);
                         Lib.Logger.Debug("Ran Validation of Uninstall");
                         break;
