@@ -188,8 +188,8 @@ namespace Talrelor.Deployment.InstallUtil
                         {
                             var encrypt = true;
                             string encryptValue;
-                            if (args.NamedArgs.TryGetValue("ENCRYPT", out encryptValue))
-                                bool.TryParse(encryptValue, out encrypt);
+                            if (args.NamedArgs.TryGetValue("ENCRYPT", out encryptValue) && !bool.TryParse(encryptValue, out encrypt))
+                                encrypt = true;
 
                             vfAdmin.SaveResultsDecrypted = !encrypt; //if encrypt => !SaveResultsDecrypted
                         }
