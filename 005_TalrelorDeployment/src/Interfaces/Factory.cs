@@ -73,6 +73,7 @@ namespace Talrelor.Deployment.Interfaces
 
         public static void CloseIQChannel()
         {
+            lock (lockForChannel)
             if (repChannel != null && repChannel is System.ServiceModel.Channels.IChannel)
             {
                 System.ServiceModel.Channels.IChannel channel = (System.ServiceModel.Channels.IChannel)repChannel;
