@@ -134,7 +134,7 @@ namespace Talrelor.Deployment.Models
 
         private void BuildFromXml(System.Xml.Linq.XElement fragment)
         {
-            XmlVersion = (int?)fragment.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+            XmlVersion = (int?)(fragment.Element(FEATURERELEASE_ELEMENT) ?? fragment).Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
             // Element searches direct children only. Passing a parent that wraps featureRelease
             // reads inside that child. Passing featureRelease itself, which has no such child,
@@ -259,7 +259,7 @@ namespace Talrelor.Deployment.Models
             // Versioning and wrapper handling match FeatureReleaseInfo: a missing attribute means
             // version 1, and either the InstalledVersionSummary element or its parent may be
             // passed.
-            XmlVersion = (int?)xml.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+            XmlVersion = (int?)(xml.Element(INSTALLEDVERSIONSUMMARY_ELEMENT) ?? xml).Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
             var xmlContext = xml.Element(INSTALLEDVERSIONSUMMARY_ELEMENT) ?? xml;
 
