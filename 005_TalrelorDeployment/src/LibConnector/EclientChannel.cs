@@ -114,7 +114,8 @@ namespace Talrelor.Deployment.LibConnector
                             binding.SendTimeout = Constants.SendTimeout;
                        
                         binding.PortSharingEnabled = true;
-                        binding.Security.Mode = SecurityMode.None;
+                        if (!ClientConfiguration.EndPoints.Contains(address.Uri.AbsolutePath.Substring(1)))
+                            binding.Security.Mode = SecurityMode.None;
                         
                         channel = CreateSimpleChannel(factory);
                         defaultBinding = null;
