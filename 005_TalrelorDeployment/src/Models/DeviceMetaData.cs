@@ -372,7 +372,7 @@ namespace Talrelor.Deployment.Models
             // the deployment namespace.
             var doc = new XElement(ns + DEVICE_ELEMENT,
                 
-                new XAttribute(NAME_ATTRIBUTE, ComputerName),
+                ComputerName == null ? null : new XAttribute(NAME_ATTRIBUTE, ComputerName),
                 new XAttribute(DEVICEID_ATTRIBUTE, DeviceID_String),
                 new XAttribute(Constants.DeploymentObjectXmlVersion, XmlVersion),
                 new XElement(ns + ARCHITECTURE_ELEMENT, Architecture),
