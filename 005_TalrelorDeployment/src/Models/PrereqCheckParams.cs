@@ -1,7 +1,7 @@
 /*
  * Describes one prerequisite check as a name plus a bag of string parameters, which travel as the
  * attributes of a check element. Reading always replaces Params with a new dictionary built from
- * the element's attributes. Writing emits only the Params entries.
+ * the element's attributes other than name. Writing emits the Params entries plus the name attribute.
  */
 using System;
 using System.Collections.Generic;
@@ -76,7 +76,7 @@ namespace Talrelor.Deployment.Models
          foreach (var attribute in fragment.Attributes())
          {
             var key = attribute.Name.ToString();
-            if(key == Name)
+            if(key == NAME_ATTRIBUTE)
                continue;
 
             Params.Add(key, attribute.Value);
@@ -90,6 +90,7 @@ namespace Talrelor.Deployment.Models
       XElement BuildXml()
       {
          var element = new XElement(CHECK_ELEMENT, 
+                                    Name != null && !Params.ContainsKey(NAME_ATTRIBUTE) ? new XAttribute(NAME_ATTRIBUTE, Name) : null,
                                     Params.Select(p => new XAttribute(p.Key, p.Value)));
          return element;
       } 
