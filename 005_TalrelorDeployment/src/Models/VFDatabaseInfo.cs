@@ -85,9 +85,9 @@ namespace Talrelor.Deployment.Models
 
       private void BuildFromXml(XElement parentNode)
       {
-         // Reads the dbInfo child of the given node, not the node itself. Without that child,
-         // fragment is null and the next line throws NullReferenceException.
-         XElement fragment = parentNode.Element(DBINFO_ELEMENT);
+         // Reads the given node when it is itself a dbInfo element, otherwise its dbInfo child.
+         // Without either, fragment is null and the next line throws NullReferenceException.
+         XElement fragment = parentNode.Name == DBINFO_ELEMENT ? parentNode : parentNode.Element(DBINFO_ELEMENT);
          XmlVersion = (int?) fragment.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
          DbName = (string) fragment.Attribute(DBNAME_ATTRIBUTE);
