@@ -37,7 +37,7 @@ namespace Talrelor.Deployment.Models
         private void BuildFromXml(XElement fragment)
         {
                 var ics = fragment.Element(ICS_ELEMENT) ?? fragment;
-                this.XmlVersion = (int?)fragment.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+                this.XmlVersion = (int?)ics.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
                 // SafeGetAttribute returns null for a missing attribute instead of throwing, so
                 // absent values arrive as null.
                 Version = SafeGetAttribute(ics, VERSION_ATTRIBUTE);
