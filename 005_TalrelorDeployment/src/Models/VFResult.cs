@@ -231,9 +231,11 @@ namespace Talrelor.Deployment.Models
                     try
                     {
                         // When the raw text does not show the root element name near its start,
-                        // nothing is parsed and Load returns without raising an error.
+                        // the original parse error is raised again.
                         if (IsPlainText(vfText))
                             FromXml(vfText);
+                        else
+                            throw;
                     }
                     catch (Exception ex)
                     {
