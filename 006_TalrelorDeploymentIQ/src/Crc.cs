@@ -189,7 +189,10 @@ namespace Talrelor.Deployment.IQ
         public override int GetHashCode()
         {
             if (Value == null) return 0;
-            return Value.GetHashCode();
+            int hash = 17;
+            foreach (var b in Value)
+                hash = unchecked(hash * 31 + b);
+            return hash;
         }
         public override String ToString()
         {
