@@ -490,6 +490,8 @@ namespace Talrelor.Deployment.IQ {
 			XElement mergedPrereqs = new XElement(ns + "Prerequisites");
 			List<IPrerequisiteCheck> mergedChecks = new List<IPrerequisiteCheck>();
 
+			if (manifest.PrerequisiteChecks == null) return;
+
 			// The first manifest that brings prerequisites is taken as is; each later manifest is
 			// combined with what has been merged so far.
 			if (mergedManifest.PrerequisiteChecks != null) {
@@ -520,7 +522,7 @@ namespace Talrelor.Deployment.IQ {
 								  select p.ToXml());
 			}
 			else {
-				// When nothing was merged before, the manifest's element, possibly null, becomes
+				// When nothing was merged before, the manifest's element becomes
 				// the merged value by reference.
 				mergedPrereqs = manifest.PrerequisiteChecks;
 			}
@@ -583,6 +585,10 @@ namespace Talrelor.Deployment.IQ {
 					// Only the expected time is stored here; AnalyzeFile has already stored the
 					// actual time.
 					result.ExpectedDttm = testDef.ModDttm;
+					if (diff > DateTimeTolerance.Ticks) {
+						result.Status = VFFileResult.FileStatus.Changed;
+						return false;
+					}
 					break;
 			}
 
@@ -1362,8 +1368,12 @@ namespace Talrelor.Deployment.IQ {
 			string translatorCurrentCulture = Translator.CurrentCultureName;
 
 			Translator.SetCulture(CultureInfo.CurrentCulture.Name);
-			RunISSVF(reasonMessage);
-			Translator.SetCulture(translatorCurrentCulture);
+			try {
+				RunISSVF(reasonMessage);
+			}
+			finally {
+				Translator.SetCulture(translatorCurrentCulture);
+			}
 		}
 
 		/// <summary>
