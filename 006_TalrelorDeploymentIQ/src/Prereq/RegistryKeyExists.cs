@@ -134,11 +134,11 @@ namespace Talrelor.Deployment.IQ.Prereq
 
             if (otherRKE != null)
             {
-                // Two instances merge only when their severities match and their key names are
-                // equal under ordinal, case-sensitive string comparison.
+                // Two instances merge only when their severities match and their hive and key names
+                // are equal under ordinal, case-sensitive string comparison.
                 if (otherRKE.Severity == this.Severity)
                 {
-                    if (this.KeyName == otherRKE.KeyName)
+                    if (this.HiveName == otherRKE.HiveName && this.KeyName == otherRKE.KeyName)
                         return MergeResult.Merged;
                 }
             }
