@@ -65,6 +65,7 @@ namespace Talrelor.Deployment.IQ
         public VFManifest(string vfManifestFileName, bool EncryptionEnabled)
         {
             Updates = new BindingList<string>();
+            Folders = new BindingList<VFFolderTestDefinition>();
             Filename = vfManifestFileName;
             Load(vfManifestFileName, EncryptionEnabled);
         }
