@@ -103,9 +103,9 @@ namespace Talrelor.Deployment.IQ
 
             foreach (var hotfixFolder in hotfix.FoldersToAdd)
             {
-                // Unlike the steps above, this lookup compares folder names exactly, with case, so
-                // a name that differs only in case is added as a second folder.
-                var currentFolder = folders.FirstOrDefault(fldr => fldr.Name == hotfixFolder.Name);
+                // Like the steps above, this lookup compares folder names ignoring case, so
+                // a name that differs only in case adds its files to the existing folder.
+                var currentFolder = folders.FirstOrDefault(fldr => fldr.Name.ToLowerInvariant() == hotfixFolder.Name.ToLowerInvariant());
                 if (currentFolder != null)
                 {
                     Logger.Info(string.Format("Adding {0} files to folder {1}", hotfixFolder.Files.Count, hotfixFolder.Name));
