@@ -259,13 +259,13 @@ namespace Talrelor.Deployment.IQ
 
         private XElement BuildXml()
         {
-            // The install type attribute is written from ManifestKind in every case, whatever
-            // IsSpecificHotfix says.
+            // The install type attribute is written from ManifestKind only when IsSpecificHotfix
+            // is set, and the install name attribute only when InstallName is not null.
             XElement hotfixXml = new XElement(HOTFIX_ELEMENT,
                                               new XAttribute(Constants.DeploymentObjectXmlVersion, XmlVersion),
                                               new XAttribute(ID_ATTRIBUTE, Id_String),
-                                              new XAttribute(INSTALLNAME_ATTRIBUTE, InstallName),
-                                              new XAttribute(INSTALLTYPE_ATTRIBUTE, ManifestKind.ToString()),
+                                              InstallName == null ? null : new XAttribute(INSTALLNAME_ATTRIBUTE, InstallName),
+                                              IsSpecificHotfix ? new XAttribute(INSTALLTYPE_ATTRIBUTE, ManifestKind.ToString()) : null,
                                               BuildXmlFromOperation(Operation.Add),
                                               BuildXmlFromOperation(Operation.Remove),
                                               BuildXmlFromOperation(Operation.Update)
