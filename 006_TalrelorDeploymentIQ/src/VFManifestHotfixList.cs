@@ -124,12 +124,13 @@ namespace Talrelor.Deployment.IQ
                 {
                     //For some reason exception with original text. So try again with non-encrypted text.
                     Logger.Warn("Encryption requested but deserialization failed after decrypted. Attempting to load without decryption");
-                    // If the raw text does not look like a hotfix list, the error is swallowed and
-                    // earlier contents remain; after the constructor that means Count is 0 and
-                    // HotfixList is null. With encryption off, the same text is parsed again, so
+                    // If the raw text does not look like a hotfix list, the original error is
+                    // rethrown. With encryption off, the same text is parsed again, so
                     // its error then escapes.
                     if (IsPlainText(originaltext))
                         FromXml(originaltext);
+                    else
+                        throw;
                 }
             }
         }
