@@ -350,11 +350,11 @@ namespace Talrelor.Deployment.Lib
                         DepRegistry.Error("DepRegistryKey.CreateSubKey", res);
                     }
 
-                    // The child's path joins this key's name with the subkey name, while the
-                    // child's own name is just the argument. For example, a key named Software
-                    // creating Vendor gets name Vendor and path Software\Vendor.
+                    // The child's path joins this key's name with the subkey name, and the
+                    // child's own name is set to that joined path as well. For example, a key named
+                    // Software creating Vendor gets name and path Software\Vendor.
                     string subKeyPath = AppendPath(this.name, name);
-                    newSubKey = new DepRegistryKey(handle, null, this.hive, name, subKeyPath);
+                    newSubKey = new DepRegistryKey(handle, null, this.hive, subKeyPath, subKeyPath);
                 }
             }
             else
@@ -410,7 +410,11 @@ namespace Talrelor.Deployment.Lib
 
                 try
                 {
-                    RegDeleteKey(this.handle, keyName);
+                    int res = RegDeleteKey(this.handle, keyName);
+                    if (res != 0)
+                    {
+                        return false;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -595,8 +599,8 @@ namespace Talrelor.Deployment.Lib
 
                 if (this.regKey == null)
                 {
-                    // Names are read by index, and an entry whose RegEnumValue call fails is left
-                    // null in the array.
+                    // Names are read by index; enumeration stops at the first failing RegEnumValue
+                    // call, whose code is passed to DepRegistry.Error below.
                     valueNames = new string[count];
 
                     int nameSize;
@@ -609,6 +613,10 @@ namespace Talrelor.Deployment.Lib
                         if (resp == 0)
                         {
                             valueNames[currentName] = nameBuffer.ToString();
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
                 }
@@ -685,10 +693,10 @@ namespace Talrelor.Deployment.Lib
                     DepRegistry.Error("DepRegistryKey.OpenSubKey", res);
                 }
 
-                // The native child's name is the argument as given, which may itself be a
-                // multi-level path.
+                // The native child's name is the joined path, so its own children extend the
+                // full path.
                 string subKeyPath = AppendPath(this.name, name);
-                newSubKey = new DepRegistryKey(handle, null, this.hive, name, subKeyPath);
+                newSubKey = new DepRegistryKey(handle, null, this.hive, subKeyPath, subKeyPath);
             }
             else
             {
@@ -699,7 +707,7 @@ namespace Talrelor.Deployment.Lib
                 {
                     string subKeyPath = AppendPath(this.name, name);
                     IntPtr handle = new IntPtr(newKey.GetHashCode());
-                    // Unlike the native branch, the managed child's name is also set to the joined
+                    // As in the native branch, the managed child's name is also set to the joined
                     // path, so its own children extend the full path.
                     newSubKey = new DepRegistryKey(handle, newKey, this.hive, subKeyPath, subKeyPath);
                 }
@@ -763,7 +771,7 @@ namespace Talrelor.Deployment.Lib
                     {
                         case RegistryValueKind.String:
                         case RegistryValueKind.ExpandString:
-                            if (DepRegistry.IsWideCharSet)
+                            if (!DepRegistry.IsWideCharSet)
                             {
                                 break;
                             }
@@ -991,7 +999,7 @@ namespace Talrelor.Deployment.Lib
             }
             else
             {
-                returnValue = this.regKey.GetValue(name);
+                returnValue = this.regKey.GetValue(name, defaultValue, expandVars ? RegistryValueOptions.None : RegistryValueOptions.DoNotExpandEnvironmentNames);
             }
 
             return returnValue;
