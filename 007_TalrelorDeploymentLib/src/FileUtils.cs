@@ -39,7 +39,7 @@ namespace Talrelor.Deployment.Lib
             MOVEFILE_WRITE_THROUGH = 0x08
         }
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileFlags dwFlags);
 
 /// <summary>
