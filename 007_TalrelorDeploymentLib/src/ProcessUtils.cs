@@ -134,7 +134,7 @@ namespace Talrelor.Deployment.Lib
                 /// 
                 /// rem @call <some script>
                 /// 
-                /// if ERRORLEVEL == 9009 (
+                /// if %ERRORLEVEL% == 9009 (
                 ///     @echo Error: <your error message>
                 ///     goto end
                 /// ) else (
@@ -149,7 +149,7 @@ namespace Talrelor.Deployment.Lib
     @echo Administrative permissions required. Validing permissions...
 
     @net session >nul 2>&1
-    @if ERRORLEVEL == 0 (
+    @if %ERRORLEVEL% == 0 (
         @echo Success: Administrative permissions confirmed.
     ) else (
         @echo Failure: Current permissions inadequate.
@@ -171,6 +171,7 @@ namespace Talrelor.Deployment.Lib
             using (new LogFun())
             {
                 string ext = Path.GetExtension(cmd);
+                string wrappedScript = null;
                 if (ext != null 
                     && Regex.Matches(ext, @"bat|cmd", RegexOptions.IgnoreCase).Count > 0)
                 {
@@ -179,7 +180,7 @@ namespace Talrelor.Deployment.Lib
                     // For uninstall script, there may encounter issue due to script deletes itself, so don't wrap it, just call it directly.
                     if (!cmd.ToLower().Contains("deinstall"))
                     {
-                        cmd = GenerateWrappedBatchFile(cmd, args);
+                        cmd = wrappedScript = GenerateWrappedBatchFile(cmd, args);
                         args = String.Empty;
                     }
                 }
@@ -194,8 +195,8 @@ namespace Talrelor.Deployment.Lib
                     p.StartInfo.FileName = cmd;
                     p.StartInfo.WorkingDirectory = workingDir;
                     p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.RedirectStandardOutput = true;
-                    p.StartInfo.RedirectStandardError = true;
+                    p.StartInfo.RedirectStandardOutput = waitType != WaitType.NoWait;
+                    p.StartInfo.RedirectStandardError = waitType != WaitType.NoWait;
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.ErrorDialog = false;
 
@@ -243,6 +244,8 @@ namespace Talrelor.Deployment.Lib
 
                     // The key to being set free
                     p.Close();
+
+                    if (wrappedScript != null) File.Delete(wrappedScript);
 
                     return returnCode;
                 }
@@ -309,9 +312,10 @@ namespace Talrelor.Deployment.Lib
         {
             using (new LogFun(cmd, workingDir, args))
             {
+                Process p = null;
                 try
                 {
-                    var p = new Process
+                    p = new Process
                                 {
                                     StartInfo =
                                         {
@@ -351,6 +355,10 @@ namespace Talrelor.Deployment.Lib
                 catch (SystemException exp)
                 {
                     Logger.ReportException("Failed to launch process: " + cmd, exp);
+                }
+                finally
+                {
+                    if (p != null) p.Dispose();
                 }
             }
 
