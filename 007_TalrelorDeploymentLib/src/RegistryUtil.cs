@@ -10,6 +10,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -73,24 +74,28 @@ namespace Talrelor.Deployment.Lib
             // DELETE is needed by RegDeleteKeyEx, and the enumerate and query rights let
             // RegDeleteTree walk the subkeys; on a 64-bit machine the 64-bit view is added so the
             // same key is reached whatever the bitness of this process.
-            int samDesired = DELETE | KEY_ENUMERATE_SUB_KEYS | KEY_QUERY_VALUE;
+            int samDesired = DELETE | KEY_ENUMERATE_SUB_KEYS | KEY_QUERY_VALUE | KEY_SET_VALUE;
             if (DepEnvironment.Is64BitMachine)
                 samDesired |= KEY_WOW64_64KEY;
+            int result = 0;
             // Where WriteValue uses the managed registry (not a 64-bit machine), so does the delete.
             if (!DepEnvironment.Is64BitMachine)
             {
                 using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
                     root.DeleteSubKeyTree(subKey, false);
             }
-            else if (RegCreateKeyEx(hHive, subKey, 0, null, 0, samDesired, 0, out hKey, out lpdwDisposition) == 0)
+            else if ((result = RegCreateKeyEx(hHive, subKey, 0, null, 0, samDesired, 0, out hKey, out lpdwDisposition)) == 0)
             {
                 // RegDeleteTree with a null name first empties the opened key of all its subkeys
                 // and values, because RegDeleteKeyEx cannot remove a key that still has subkeys;
                 // the key itself is then deleted by path from the hive with the same view flags.
-                RegDeleteTree(hKey, null);
+                result = RegDeleteTree(hKey, null);
                 RegCloseKey(hKey);
-                RegDeleteKeyEx(hHive, subKey, samDesired, 0);
+                if (result == 0)
+                    result = RegDeleteKeyEx(hHive, subKey, samDesired, 0);
             }
+            if (result != 0)
+                throw new Win32Exception(result);
 
             // The key is logged with its full hive name, e.g. HKEY_LOCAL_MACHINE\SOFTWARE\X.
             string logText = string.Format("Deleted registry key: {0}\\{1}", GetHiveName(hive), subKey);
@@ -285,9 +290,13 @@ namespace Talrelor.Deployment.Lib
                 // The key is created if missing and opened for setting values in the 64-bit view;
                 // the value is written using the full length of data, and then the handle is
                 // closed.
-                RegCreateKeyEx(hHive, keyName, 0, null, 0, KEY_SET_VALUE | KEY_WOW64_64KEY, 0, out hKey, out disposition);
-                RegSetValueEx(hKey, valueName, 0, kind, data, data.Length);
+                int result = RegCreateKeyEx(hHive, keyName, 0, null, 0, KEY_SET_VALUE | KEY_WOW64_64KEY, 0, out hKey, out disposition);
+                if (result != 0)
+                    throw new Win32Exception(result);
+                result = RegSetValueEx(hKey, valueName, 0, kind, data, data.Length);
                 RegCloseKey(hKey);
+                if (result != 0)
+                    throw new Win32Exception(result);
             }
             else
             {
