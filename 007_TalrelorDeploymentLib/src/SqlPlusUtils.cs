@@ -327,7 +327,7 @@ namespace Talrelor.Deployment.Lib
                 // need to write it to a temp folder with same existing folder as the original file.
                 // because of the way oracle runs scripts that call other scripts, an exception would occur if the file to run
                 // isn't in the same folder as the original script
-                var targetFolder = Path.GetDirectoryName(Path.GetFullPath(sqlFile));
+                var targetFolder = Path.GetDirectoryName(Path.GetFullPath(cleanPath));
 
                 // The wrapper, e.g. the two WHENEVER lines, then @C:\db\a.sql arg1; and exit;, is
                 // written into the original file's folder, and GenerateTempSqlScriptFile leaves it
