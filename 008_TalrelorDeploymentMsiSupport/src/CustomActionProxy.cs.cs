@@ -197,6 +197,13 @@ namespace Talrelor.Deployment.MsiSupport
 
             catch (Exception e)
             {
+                // Reflection wraps exceptions thrown by the custom action, so a wrapped cancel is
+                // still reported as a user exit.
+                if (e is TargetInvocationException && e.InnerException is InstallCanceledException)
+                {
+                    return (int) ActionResult.UserExit;
+                }
+
                 // The session is always non-null here, because the load phase returned early if it
                 // could not be created.
                 session.Log("CAX: Custom action exception thrown during execution:");
