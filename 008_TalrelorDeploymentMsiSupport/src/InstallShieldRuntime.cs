@@ -94,7 +94,7 @@ namespace Talrelor.Deployment.MsiSupport
                 // Field 0 is the format template, so the logged line reads "IUTL: " followed by
                 // field 1. The message passes through LogCensor first.
                 record.SetString(0, "IUTL: [1]");
-                record.SetString(1, LogCensor.ApplyCensor(message));
+                record.SetString(1, LogCensor.ApplyCensor(args != null && args.Length > 0 ? string.Format(message, args) : message));
                 _msiInstall.ProcessMessage(Msi.InstallMessage.Info, record);
             }
         }
