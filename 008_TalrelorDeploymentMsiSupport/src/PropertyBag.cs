@@ -168,6 +168,8 @@ namespace Talrelor.Deployment.MsiSupport
                     _props = new Dictionary<string, string>();
                     // The bad file is renamed rather than left in place, so the next load finds no
                     // file and starts clean. The renamed copy stays for inspection.
+                    if (File.Exists(fileName + "_CORRUPTED"))
+                        File.Delete(fileName + "_CORRUPTED");
                     File.Move(fileName, fileName + "_CORRUPTED");
                     Logger.Error("Error loading PropertyBag: " + ex.Message + " " + ex.StackTrace);
                 }
