@@ -91,13 +91,15 @@ namespace Talrelor.Deployment.MsiSupport
 
         public void ResetProgressBar(int totalTicks, bool fillForward, bool executionPhase)
         {
-            using (Record record = new Record(3))
+            using (Record record = new Record(4))
             {
                 // Progress record: field 1 = 0 resets the progress bar, field 2 is the new total
-                // tick count, and field 3 = 0 means forward direction.
+                // tick count, field 3 = 0 means forward direction and 1 backward, and field 4 = 0
+                // means execution is in progress and 1 means the script is being created.
                 record[1] = 0;
                 record[2] = totalTicks;
-                record[3] = 0;
+                record[3] = fillForward ? 0 : 1;
+                record[4] = executionPhase ? 0 : 1;
                 _session.Message(InstallMessage.Progress, record);
             }
         }
