@@ -595,6 +595,8 @@ namespace Talrelor.Lib
 
             // The culture has to be set before the Translator is created and used, so that every
             // GetString call below resolves in the requested culture.
+            try
+            {
             Translator.SetCulture(cultureName);
             Translator translator = new Translator(resID);
 
@@ -642,11 +644,15 @@ namespace Talrelor.Lib
                 // instance, and it is filled only when no name was already given.
                 itemTypeName = Translator.GetOneString(itemTypeNameResID);
             }
-            // These two steps run only when everything above completes. If a step throws, for
+            // The flag is set only when everything above completes. If a step throws, for
             // example a FormatException from TranslateDetails, isTranslated stays false and a
-            // later call tries again.
-            Translator.SetCulture(cachedCultureName);
+            // later call tries again; the previous culture is restored in either case.
             isTranslated = true;
+            }
+            finally
+            {
+                Translator.SetCulture(cachedCultureName);
+            }
         }
 
         /// <summary>
@@ -1422,10 +1428,16 @@ namespace Talrelor.Lib
             byte[] buffer = new byte[dataLength];
 
             memoryInStream.Position = 0;
-            System.IO.Compression.GZipStream decompressedInputStream =
-                              new System.IO.Compression.GZipStream(memoryInStream, System.IO.Compression.CompressionMode.Decompress);
-
-            decompressedInputStream.Read(buffer, 0, buffer.Length);
+            using (System.IO.Compression.GZipStream decompressedInputStream =
+                              new System.IO.Compression.GZipStream(memoryInStream, System.IO.Compression.CompressionMode.Decompress))
+            {
+                int offset = 0;
+                int read;
+                while (offset < buffer.Length && (read = decompressedInputStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
+            }
             return buffer;
 
         }
