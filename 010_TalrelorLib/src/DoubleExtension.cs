@@ -37,7 +37,7 @@ namespace Talrelor.Lib
                 return string.Empty;
 
             string r = val.ToString("F16").TrimEnd(new char[] { '0' });
-            if (char.IsDigit(r[r.Length - 1]))
+            if (char.IsDigit(r[r.Length - 1]) || double.IsInfinity(val))
                 return r;
             else
                 return r + '0';
