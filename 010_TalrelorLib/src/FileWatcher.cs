@@ -342,12 +342,14 @@ namespace Talrelor.Lib
         protected void OnChanged(FileSystemEventArgs e)
         {
             bool newEvent = false;
+            FileSystemEventHandler handlers = null;
 
             if (Monitor.TryEnter(sync, CriticalTimeout))
             {
                 try
                 {
-                    if (changedHandlers != null)
+                    handlers = changedHandlers;
+                    if (handlers != null)
                     {
                         newEvent = this.IsNewEvent("C" + e.FullPath);
                     }
@@ -361,9 +363,9 @@ namespace Talrelor.Lib
             if (newEvent)
             {                
                 if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
-                    watcher.SynchronizingObject.BeginInvoke(changedHandlers, new object[] { this, e });
+                    watcher.SynchronizingObject.BeginInvoke(handlers, new object[] { this, e });
                 else
-                    changedHandlers(this, e);
+                    handlers(this, e);
             }
         }
 
@@ -378,6 +380,8 @@ namespace Talrelor.Lib
         /// <param name="e">A <see cref="T:System.IO.FileSystemEventArgs"/> that contains the event data.</param>
         protected void OnCreated(FileSystemEventArgs e)
         {
+            FileSystemEventHandler handlers = null;
+
             if (Monitor.TryEnter(sync, CriticalTimeout))
             {
                 try
@@ -389,18 +393,21 @@ namespace Talrelor.Lib
                         newEvent = this.IsNewEvent("N" + e.FullPath);
 
                         if (newEvent)
-                        {
-                            if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
-                                watcher.SynchronizingObject.BeginInvoke(createdHandlers, new object[] { this, e });
-                            else
-                                createdHandlers(this, e);
-                        }
+                            handlers = createdHandlers;
                     }
                 }
                 finally
                 {
                     Monitor.Exit(sync);
                 }
+            }
+
+            if (handlers != null)
+            {
+                if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
+                    watcher.SynchronizingObject.BeginInvoke(handlers, new object[] { this, e });
+                else
+                    handlers(this, e);
             }
         }
 
@@ -415,6 +422,8 @@ namespace Talrelor.Lib
         /// <param name="e">A <see cref="T:System.IO.FileSystemEventArgs"/> that contains the event data.</param>
         protected void OnDeleted(FileSystemEventArgs e)
         {
+            FileSystemEventHandler handlers = null;
+
             if (Monitor.TryEnter(sync, CriticalTimeout))
             {
                 try
@@ -426,18 +435,21 @@ namespace Talrelor.Lib
                         newEvent = this.IsNewEvent("D" + e.FullPath);
 
                         if (newEvent)
-                        {
-                            if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
-                                watcher.SynchronizingObject.BeginInvoke(deletedHandlers, new object[] { this, e });
-                            else
-                                deletedHandlers(this, e);
-                        }
+                            handlers = deletedHandlers;
                     }
                 }
                 finally
                 {
                     Monitor.Exit(sync);
                 }
+            }
+
+            if (handlers != null)
+            {
+                if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
+                    watcher.SynchronizingObject.BeginInvoke(handlers, new object[] { this, e });
+                else
+                    handlers(this, e);
             }
         }
 
@@ -452,6 +464,8 @@ namespace Talrelor.Lib
         /// <param name="e">A <see cref="T:System.IO.RenamedEventArgs"/> that contains the event data.</param>
         protected void OnRenamed(RenamedEventArgs e)
         {
+            RenamedEventHandler handlers = null;
+
             if (Monitor.TryEnter(sync, CriticalTimeout))
             {
                 try
@@ -463,18 +477,21 @@ namespace Talrelor.Lib
                         newEvent = this.IsNewEvent("R" + e.FullPath);
 
                         if (newEvent)
-                        {
-                            if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
-                                watcher.SynchronizingObject.BeginInvoke(renamedHandlers, new object[] { this, e });
-                            else
-                                renamedHandlers(this, e);
-                        }
+                            handlers = renamedHandlers;
                     }
                 }
                 finally
                 {
                     Monitor.Exit(sync);
                 }
+            }
+
+            if (handlers != null)
+            {
+                if ((watcher.SynchronizingObject != null) && watcher.SynchronizingObject.InvokeRequired)
+                    watcher.SynchronizingObject.BeginInvoke(handlers, new object[] { this, e });
+                else
+                    handlers(this, e);
             }
         }
 
