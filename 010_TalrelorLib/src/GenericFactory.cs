@@ -48,7 +48,7 @@ namespace Talrelor.Lib
             string assemblyName;
             if (parts.Length == 2)
             {
-                assemblyName = parts[1];
+                assemblyName = parts[1].Trim();
             }
             else
             {
@@ -188,8 +188,12 @@ namespace Talrelor.Lib
                             throw new System.TypeLoadException("Cannot load assembly " + assemblyName);
                         }
                     }
-                    catch(Exception)
+                    catch(Exception e1)
                     {
+                        if (isAssemblyDisplayName)
+                        {
+                            throw new System.TypeLoadException(String.Format("Cannot load assembly {0}; check inner exception.", assemblyName), e1);
+                        }
                         try {
                         	if (!isAssemblyDisplayName)
                         	{
