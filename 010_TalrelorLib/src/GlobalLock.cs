@@ -59,6 +59,7 @@ namespace Talrelor.Lib
 
             if (!isLocked)
             {
+                mutex.Close();
                 throw new TimeoutException("GlobalLock timeout");
             }
         }
@@ -85,6 +86,7 @@ namespace Talrelor.Lib
                     }
                     finally
                     {
+                        this.mutex.Close();
                         this.mutex = null;
                     }
                 }
