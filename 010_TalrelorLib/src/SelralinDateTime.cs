@@ -1155,7 +1155,7 @@ namespace Talrelor.Lib
                     }
                     else
                     {
-                        tzf = tzf + " (" + timeStamp.ToString("zzz") + ")";
+                        tzf = tzf + " (" + new DateTimeOffset(timeStamp, tzi.GetUtcOffset(timeStamp)).ToString("zzz") + ")";
                     }
                 }
             }
@@ -1457,12 +1457,11 @@ namespace Talrelor.Lib
         }
 
         /// <summary>
-        /// Combines the hash of the stored wall time with the hash of the zone object by exclusive
-        /// or.
+        /// Hashes the UTC instant, so values that Equals reports equal share a hash code.
         /// </summary>
         public override int GetHashCode()
         {
-            return timeStamp.GetHashCode() ^ tzi.GetHashCode();
+            return SafeConvertTimeToUtc().GetHashCode();
         }
 
         /// <summary>
