@@ -28,10 +28,13 @@ namespace Talrelor.Lib
         public static bool ForceRedirection { get; set; }
 
         /// <summary>
-        /// When true, the native mode of SelralinRegistryKey skips its own UTF-16 conversion of
-        /// string values.
+        /// True when the native registry calls take UTF-16 strings, the form in which the native
+        /// mode of SelralinRegistryKey writes string values.
         /// </summary>
-        public static bool IsWideCharSet { get; set; }
+        public static bool IsWideCharSet
+        {
+            get { return Marshal.SystemDefaultCharSize == 2; }
+        }
 
         /// <summary>
         /// The HKEY_LOCAL_MACHINE hive.

@@ -519,11 +519,13 @@ namespace Talrelor.Lib
                     // The numeric values of RegistryView.Registry64 and Registry32 equal the
                     // native KEY_WOW64_64KEY and KEY_WOW64_32KEY access flags, so OR-ing the enum
                     // into the mask selects the view. Redirected keys get the 64-bit view and all
-                    // other keys the 32-bit view.
+                    // other keys the view that OpenSubKey selects.
                     if (redirected)
                         security |= (Int32)RegistryView.Registry64;
-                    else
+                    else if (SelralinRegistry.ForceRedirection)
                         security |= (Int32)RegistryView.Registry32;
+                    else if (SelralinEnvironment.IsWowProcess)
+                        security |= (Int32)RegistryView.Registry64;
 
                     SecurityAttributes attribs  = null;
                     IntPtr h                    = IntPtr.Zero;
@@ -602,8 +604,8 @@ namespace Talrelor.Lib
         {
             // In native mode the subtree is removed depth-first. The subkey is opened, each of its
             // children is deleted by a recursive call on the child instance, the subkey is closed,
-            // and then it is deleted by name. The method returns false only when the subkey cannot
-            // be opened.
+            // and then it is deleted by name. The method returns false when the subkey cannot
+            // be opened or cannot be deleted.
             if (regKey == null)
             {
                 Boolean rc = true;
@@ -631,8 +633,8 @@ namespace Talrelor.Lib
                 
                 try
                 {
-                    RegDeleteKey(handle, keyName);
-                    rc = true;
+                    Int32 error = RegDeleteKey(handle, keyName);
+                    rc = error == SelralinRegistry.ERROR_SUCCESS;
                 }
                 catch (Exception)
                 {
@@ -1106,7 +1108,7 @@ namespace Talrelor.Lib
                     }
 
                     String path = AppendPath(this.name, name);
-                    key = new SelralinRegistryKey(h, null, hive, name, path);
+                    key = new SelralinRegistryKey(h, null, hive, path, path);
                 }
             }
             else
@@ -1199,7 +1201,7 @@ namespace Talrelor.Lib
                 {
                 case RegistryValueKind.String:
                 case RegistryValueKind.ExpandString:
-                    if (SelralinRegistry.IsWideCharSet)
+                    if (!SelralinRegistry.IsWideCharSet)
                     {
                         break;
                     }
