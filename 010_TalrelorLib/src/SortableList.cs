@@ -113,7 +113,7 @@ namespace Talrelor.Lib
 
         ListSortDirection IBindingList.SortDirection {
             get {
-                if (sortOrder == SortableOrder.Ascending)
+                if (comparer.SortOrder == SortableOrder.Ascending)
                     return ListSortDirection.Ascending;
                 else
                     return ListSortDirection.Descending;
@@ -201,6 +201,10 @@ namespace Talrelor.Lib
         }
 
         public new void Clear() {
+            foreach (T item in this) {
+                if (item is INotifyPropertyChanged)
+                    ((INotifyPropertyChanged) item).PropertyChanged -= DoPropertyChanged;
+            }
             base.Clear();
             if (ListChanged != null)
                 ListChanged(this, new ListChangedEventArgs(ListChangedType.Reset, 0));
@@ -246,6 +250,8 @@ namespace Talrelor.Lib
             int index = this.IndexOf(item);
             if (index >= 0) {
                 if (base.Remove(item)) {
+                    if (item is INotifyPropertyChanged)
+                        ((INotifyPropertyChanged) item).PropertyChanged -= DoPropertyChanged;
                     if (ListChanged != null)
                         ListChanged(this, new ListChangedEventArgs(ListChangedType.ItemDeleted, index));
                     return true;
@@ -255,6 +261,8 @@ namespace Talrelor.Lib
         }
 
         public new void RemoveAt(int index) {
+            if (this[index] is INotifyPropertyChanged)
+                ((INotifyPropertyChanged) this[index]).PropertyChanged -= DoPropertyChanged;
             base.RemoveAt(index);
             if (ListChanged != null)
                 ListChanged(this, new ListChangedEventArgs(ListChangedType.ItemDeleted, index));
@@ -304,6 +312,8 @@ namespace Talrelor.Lib
                 this.comparer.SortOrder = SortableOrder.Descending;
             this.SortField = descriptor.Name;
             base.Sort(this.comparer);
+            if (ListChanged != null)
+                ListChanged(this, new ListChangedEventArgs(ListChangedType.Reset, 0));
         }
 
         /// <summary>
@@ -315,7 +325,7 @@ namespace Talrelor.Lib
             int i = 0; 
             foreach (T obj in this) {
                 object value = descriptor.GetValue(obj);
-                if (value.Equals(key)) {
+                if (object.Equals(value, key)) {
                     idx = i;
                     break;
                 }
@@ -466,7 +476,7 @@ namespace Talrelor.Lib
             int result = xValue.CompareTo(yValue);
             if (result == 0) {
                 if (++fieldIndex < this.sortFields.Length) {
-                    result = this.Compare(x, y, fieldIndex);
+                    return this.Compare(x, y, fieldIndex);
                 }
             }
             return (this.sortOrder == SortableOrder.Ascending) ? result : result * -1;
