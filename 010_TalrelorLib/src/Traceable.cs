@@ -146,7 +146,14 @@ namespace Talrelor.Lib {
         /// </summary>
         /// <returns>A hash code for the current Object.</returns>
         public override int GetHashCode() {            
-            return base.GetHashCode();
+            unchecked {
+                int hash = (this.createdDttm.Ticks / TimeSpan.TicksPerMillisecond).GetHashCode();
+                hash = hash * 31 + this.creatorID.GetHashCode();
+                hash = hash * 31 + (this.modifiedDttm.Ticks / TimeSpan.TicksPerMillisecond).GetHashCode();
+                hash = hash * 31 + this.modifierID.GetHashCode();
+                hash = hash * 31 + this.modVersion;
+                return hash;
+            }
         }
 
         /// <summary>
