@@ -145,7 +145,16 @@ namespace Talrelor.Lib {
         /// </summary>
         /// <returns>A hash code for the current Object.</returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            long created = this.createdDttm.Ticks / TimeSpan.TicksPerMillisecond;
+            long modified = this.modifiedDttm.Ticks / TimeSpan.TicksPerMillisecond;
+            unchecked {
+                int hash = created.GetHashCode();
+                hash = hash * 31 + this.creatorID.GetHashCode();
+                hash = hash * 31 + modified.GetHashCode();
+                hash = hash * 31 + this.modifierID.GetHashCode();
+                hash = hash * 31 + this.modVersion;
+                return hash;
+            }
         }
 
         /// <summary>
