@@ -65,10 +65,10 @@ namespace Talrelor.Lib
             // Strips one optional leading and one optional trailing quote character, so 'abc' or
             // "abc" becomes abc.
             Regex quoteRegex = new Regex(@"^['""]?(.*?)['""]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            // Group 1 is "?" or a run of word characters; group 2 is everything after the first
-            // ':' or '='. Because \w* can match nothing, a match is found for any input. For
-            // example, "user:someone" gives name "user" and value "someone".
-            Regex optionRegex = new Regex(@"(\?|\w*)(?:[\:=](.+))?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            // Group 1 is "?" or a run of word characters and hyphens; group 2 is everything after
+            // the first ':' or '='. Because [\w-]* can match nothing, a match is found for any
+            // input. For example, "user:someone" gives name "user" and value "someone".
+            Regex optionRegex = new Regex(@"(\?|[\w-]*)(?:[\:=](.+))?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             string name;
             string option;
             string arg;
