@@ -59,9 +59,9 @@ namespace Talrelor.Lib.Xml
       }
       start = end;
       start = pointer.IndexOf("xpointer(", start);
-      // The expression ends at the first ')' after xpointer(, so it must hold no ')'. With no
-      // xpointer( at all, start is -1 and this IndexOf throws ArgumentOutOfRangeException.
-      end = pointer.IndexOf(')', start);
+      // The expression ends at the last ')' after xpointer(. With no
+      // xpointer( at all, start is -1 and this LastIndexOf throws ArgumentOutOfRangeException.
+      end = pointer.LastIndexOf(')', pointer.Length - 1, pointer.Length - start);
       string xpath = pointer.Substring(start + 9, (end - (start + 9)));
       return navigator.SelectSingleNode(xpath.Trim(), manager);
     }
