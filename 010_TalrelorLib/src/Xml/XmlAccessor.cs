@@ -77,9 +77,9 @@ namespace Talrelor.Lib.Xml
       // Move to root element
       if (this.nav != null)
       {
-        // Moves from the document root node to its first child, normally the root element, so
+        // Moves from the document root node to its first element child, the root element, so
         // child lookups start under it.
-        this.nav.MoveToFirstChild();
+        this.nav.MoveToChild(XPathNodeType.Element);
       }
     }
 
@@ -256,6 +256,7 @@ namespace Talrelor.Lib.Xml
     public static string SerializeXml<T>(T instance)
       where T : class
     {
+      XmlSerializer serializer = new XmlSerializer(typeof(T));
       // Force the invariant NaN symbol so we can have a consistent representation.
       NumberFormatInfo numFormat = NumberFormatInfo.CurrentInfo.Clone() as NumberFormatInfo;
       // Only NaN changes: the clone keeps every other number setting of the current culture and
@@ -278,10 +279,10 @@ namespace Talrelor.Lib.Xml
 
       do
       {
+        sb.Length = 0;
         XmlWriter writer = XmlWriter.Create(sb, s);
         if (writer != null)
         {
-          XmlSerializer serializer = new XmlSerializer(typeof(T));
 
           try
           {
@@ -472,13 +473,13 @@ namespace Talrelor.Lib.Xml
       if (!this.nav.MoveToChild(elementName, this.ns))
         throw new XmlException("No element named " + elementName);
       List<string> rtnval = new List<string>();
-      // MoveToFollowing searches forward in document order with no end bound. It also collects
-      // same-named elements nested deeper or placed after the current element. When it fails, the
-      // navigator stays on the last match, and the final MoveToParent reaches that match's parent.
+      // MoveToNext steps through the following siblings with the same name, so only direct
+      // children are collected. When it fails, the navigator stays on the last match, and the
+      // final MoveToParent returns to the starting element.
       do
       {
         rtnval.Add(this.nav.Value);
-      } while (this.nav.MoveToFollowing(elementName, this.ns));
+      } while (this.nav.MoveToNext(elementName, this.ns));
       this.nav.MoveToParent();
       return rtnval;
     }
