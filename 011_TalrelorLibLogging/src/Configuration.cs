@@ -380,21 +380,22 @@ namespace Talrelor.Lib.Logging {
 				}
 			}
 			bool changed = false;
+			var watcher = this.watcher;
 			// If another thread holds SyncRoot past the timeout, this event is dropped and changed
 			// stays false, so the handler isn't called.
 			if( Monitor.TryEnter( SyncRoot, CriticalTimeout ) ) {
-				if( this.watcher != null ) {
+				if( watcher != null ) {
 					// Events are paused so that the watcher raises nothing while the file is being
 					// read. The finally block resumes them even when DoRefresh throws.
-					this.watcher.EnableRaisingEvents = false;
+					watcher.EnableRaisingEvents = false;
 				}
 				try {
 					changed = DoRefresh( );
 				}
 				finally {
 					Monitor.Exit( SyncRoot );
-					if( this.watcher != null ) {
-						this.watcher.EnableRaisingEvents = true;
+					if( watcher != null && !this.isDisposed ) {
+						watcher.EnableRaisingEvents = true;
 					}
 				}
 			}
@@ -598,7 +599,10 @@ namespace Talrelor.Lib.Logging {
 
 			// Events stay off for the whole update so that the save below doesn't start a Refresh.
 			// Set calls DoRefresh directly, so the change handler is not invoked for these writes.
-			this.watcher.EnableRaisingEvents = false;
+			var watcher = this.watcher;
+			if( watcher != null ) {
+				watcher.EnableRaisingEvents = false;
+			}
 
 			if( Monitor.TryEnter( SyncRoot, CriticalTimeout ) ) {
 				try {
@@ -609,7 +613,7 @@ namespace Talrelor.Lib.Logging {
 					// missing value attribute is added, and a new key appends an add element,
 					// creating appSettings when none exists.
 					foreach( var key in settings.Keys ) {
-						if( string.IsNullOrWhiteSpace( key ) ) {
+						if( string.IsNullOrWhiteSpace( key ) || root == null ) {
 							continue;
 						}
 
@@ -636,7 +640,9 @@ namespace Talrelor.Lib.Logging {
 
 					// The file is saved once after all keys are applied, and nothing is written if
 					// the lock wasn't obtained.
-					this.SaveConfiguration( root );
+					if( root != null ) {
+						this.SaveConfiguration( root );
+					}
 				}
 				finally {
 					Monitor.Exit( SyncRoot );
@@ -645,9 +651,18 @@ namespace Talrelor.Lib.Logging {
 
 			// Reparses so that the saved values reach defaultLevel, sinkName, delimeter and the
 			// filter lists.
-			this.DoRefresh( );
+			if( Monitor.TryEnter( SyncRoot, CriticalTimeout ) ) {
+				try {
+					this.DoRefresh( );
+				}
+				finally {
+					Monitor.Exit( SyncRoot );
+				}
+			}
 
-			this.watcher.EnableRaisingEvents = true;
+			if( watcher != null ) {
+				watcher.EnableRaisingEvents = true;
+			}
 		}
 
 		void SaveConfiguration( XElement root ) {
