@@ -146,9 +146,10 @@ namespace Talrelor.Lib.Logging {
 		/// <summary> Creates a clone of this Context</summary> 
 		public Context Clone( ) {
 			// The parameterless constructor first refills every runtime field from the current
-			// thread and process. The initializer then overwrites each listed field, while
-			// appDomainID keeps the current AppDomain's value.
+			// thread and process. The initializer then overwrites each listed field with this
+			// instance's value.
 			return new Context( ) {
+				appDomainID = this.appDomainID,
 				appDomainName = this.appDomainName,
 				category = this.category,
 				level = this.level,
