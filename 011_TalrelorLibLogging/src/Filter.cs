@@ -164,6 +164,7 @@ namespace Talrelor.Lib.Logging {
 				restriction = this.restriction,
 				appDomainName = this.appDomainName,
 				category = this.category,
+				wildCategory = this.wildCategory,
 				level = this.level,
 				machineName = this.machineName,
 				processID = this.processID,
