@@ -124,7 +124,7 @@ namespace Talrelor.Lib.Logging
                     // messagequeue that means that only one application instance has write access to the output file at any one time.
                     bool gateCreated;
                     // initiallyOwned takes effect only when this call creates the mutex. The
-                    // creator therefore holds it until the reader's constructor releases it, while
+                    // creator therefore holds it until the reader's constructor, or the sender branch below, releases it, while
                     // later processes block in MsmqWriter's WaitOne until queue setup is done.
                     Mutex MsmqPublisherGate = new Mutex(true, gateName, out gateCreated);
                     // The creator becomes the reader only when it also has a file to write;
@@ -139,6 +139,12 @@ namespace Talrelor.Lib.Logging
                     }
                     else
                     {
+                        // A creator without a file gives up its initial ownership here; MsmqWriter
+                        // then takes and releases the gate like any other sender.
+                        if (gateCreated)
+                        {
+                            MsmqPublisherGate.ReleaseMutex();
+                        }
                         // Insert a remote writer object even if it's the current machine.
                         this.writer = new MsmqWriter(queueNameNoFormat, MsmqPublisherGate);
                     }
@@ -211,6 +217,10 @@ namespace Talrelor.Lib.Logging
             /// </summary>
             readonly Mutex msmqSinkGate;
             readonly MessageQueue messageQueue;
+            /// <summary>
+            /// Set under the lock by Dispose; no further receive is started once it is set.
+            /// </summary>
+            bool disposed;
 
             public MsmqReaderTextFileWriter(string fileName, string urlChildNoFormat, Mutex msmqSinkGate, int maxFileSizeInMb, int maxFiles)
                 :
@@ -307,6 +317,10 @@ namespace Talrelor.Lib.Logging
                     // Detaching stops later receive completions from writing to a writer that is
                     // being disposed. The lock waits for any write already in progress.
                     messageQueue.ReceiveCompleted -= OnReceiveCompleted;
+                    disposed = true;
+                    // Closing the queue ends the pending receive, so no message is taken without
+                    // a handler.
+                    messageQueue.Close();
                     // Closing the reader's handle lets the named mutex disappear once no other
                     // handle refers to it, so the next process to start can become the reader.
                     if (msmqSinkGate != null)
@@ -321,19 +335,39 @@ namespace Talrelor.Lib.Logging
             void OnReceiveCompleted(Object sender, ReceiveCompletedEventArgs e)
             {
                 MessageQueue queue = (MessageQueue)sender;
-                // EndReceive returns the message this callback was raised for.
-                Message message = queue.EndReceive(e.AsyncResult);
+                try
+                {
+                    // EndReceive returns the message this callback was raised for.
+                    Message message = queue.EndReceive(e.AsyncResult);
 
-                // Uses a DataContractSerializer for the same type as MsmqWriter, so the body
-                // written there can be read back here.
-                DataContractSerializer serializer = new DataContractSerializer(typeof(LogEntry));
-                LogEntry entry = (LogEntry)serializer.ReadObject(message.BodyStream);
+                    // Uses a DataContractSerializer for the same type as MsmqWriter, so the body
+                    // written there can be read back here.
+                    DataContractSerializer serializer = new DataContractSerializer(typeof(LogEntry));
+                    LogEntry entry = (LogEntry)serializer.ReadObject(message.BodyStream);
 
-                WriteLine(entry);
+                    WriteLine(entry);
+                }
+                catch (Exception exc)
+                {
+                    Debug.WriteLine(XmlFactory.Encode(exc), SelralinLogger.DefaultCategory);
+                }
 
                 // The next receive starts only after the entry is written. At most one receive is
                 // pending at a time, and entries reach the file in queue order.
-                queue.BeginReceive();
+                lock (sync)
+                {
+                    if (!disposed)
+                    {
+                        try
+                        {
+                            queue.BeginReceive();
+                        }
+                        catch (Exception exc)
+                        {
+                            Debug.WriteLine(XmlFactory.Encode(exc), SelralinLogger.DefaultCategory);
+                        }
+                    }
+                }
             }
 
             #region IDisposable Members
@@ -355,12 +389,12 @@ namespace Talrelor.Lib.Logging
             readonly MessageQueue messageQueue;
 
             /// <summary>
-            /// Used for a remote queue. If the queue does not exist at construction, messageQueue
-            /// stays null and every later send fails.
+            /// Used for a remote queue. A format name is used as given; if a queue path does not
+            /// exist at construction, messageQueue stays null and every later send fails.
             /// </summary>
             public MsmqWriter(string queueName)
             {
-                if (MessageQueue.Exists(queueName))
+                if (queueName.StartsWith("FormatName:", StringComparison.OrdinalIgnoreCase) || MessageQueue.Exists(queueName))
                 {
                     messageQueue = new MessageQueue(queueName);
                 }
@@ -431,6 +465,10 @@ namespace Talrelor.Lib.Logging
 
             public void Dispose()
             {
+                if (messageQueue != null)
+                {
+                    messageQueue.Close();
+                }
             }
         }
 
@@ -476,9 +514,10 @@ namespace Talrelor.Lib.Logging
                     fileMapping = MemoryMappedFile.CreateOrOpen(mapString, memoryFilesize);
                     fileView = fileMapping.CreateViewAccessor(0, memoryFilesize);
 
-                    // The primary publishes its own file name. A later process compares the
+                    // The primary publishes its own file name, as does a process that finds the
+                    // block still empty. A later process compares the
                     // published name with its own and switches to it if they differ.
-                    if (primary)
+                    if (primary || fileView.ReadInt32(0) == 0)
                     {
                         WriteCurrentLogNameToMmf();
                     }

@@ -282,9 +282,15 @@ namespace System.Messaging
         }
 
         /// <summary>Ends pending receives.</summary>
-        protected override void Dispose(bool disposing)
+        public void Close()
         {
             closing.Cancel();
+        }
+
+        /// <summary>Ends pending receives.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            Close();
             base.Dispose(disposing);
         }
 
