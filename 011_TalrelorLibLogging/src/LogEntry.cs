@@ -243,7 +243,7 @@ namespace Talrelor.Lib.Logging {
 		/// </summary>
 		public override string ToString( ) {
 			var buffer = new StringBuilder( );
-			if( withHeader ) {
+			if( withHeader && context != null ) {
 				// A single space counts as blank in MakeHeader, so ToString always uses the
 				// fixed-width layout. The message follows the padded ID with no extra separator.
 				buffer.Append( MakeHeader( " " ) );
