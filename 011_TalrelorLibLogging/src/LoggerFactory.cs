@@ -13,6 +13,9 @@ namespace Talrelor.Lib.Logging
         /// <summary>The default logger.</summary>
         private static ILogger defaultLogger;
 
+        /// <summary>Guards creation of the default logger.</summary>
+        private static readonly object defaultLoggerLock = new object();
+
         /// <summary>
         /// Initializes static members of the <see cref="LoggerFactory"/> class.
         /// </summary>
@@ -29,11 +32,14 @@ namespace Talrelor.Lib.Logging
         {
             // Lazy creation: the first caller, usually Logger's type initializer, fixes the
             // instance that every later parameterless call gets back.
-            if (defaultLogger == null)
+            lock (defaultLoggerLock)
             {
-                defaultLogger = new SelralinLogger();
+                if (defaultLogger == null)
+                {
+                    defaultLogger = new SelralinLogger();
+                }
+                return defaultLogger;
             }
-            return defaultLogger;
         }
 
         /// <summary>
