@@ -45,6 +45,7 @@ namespace Talrelor.Lib.Logging
                     everyone = new Trustee("Administrators");
                     full = new MessageQueueAccessControlEntry(everyone, MessageQueueAccessRights.FullControl);
                     queue.SetPermissions(full);
+                    queue.Dispose();
                 }
             }
             
