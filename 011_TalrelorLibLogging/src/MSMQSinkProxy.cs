@@ -38,6 +38,10 @@ namespace Talrelor.Lib.Logging
         {
             // Held as a SelralinLogger because relaying uses its Allows and Write members.
             this.logger = logger as SelralinLogger;
+            if (this.logger == null)
+            {
+                throw new ArgumentException("logger must be a SelralinLogger", "logger");
+            }
             queue = null;
             isDisposed = false;
             try
@@ -130,6 +134,19 @@ namespace Talrelor.Lib.Logging
                 // dumb it down here, otherwise, infinite loop will occur by TextChannelSink
                 Debug.WriteLine("MSMQSinkProxy has failed to write to Logger");
                 Debug.WriteLine(Talrelor.Lib.Xml.XmlFactory.Encode(ex));
+
+                // Keep the receive chain going after a failed message.
+                if (!isDisposed)
+                {
+                    try
+                    {
+                        ((MessageQueue)source).BeginReceive();
+                    }
+                    catch (Exception)
+                    {
+                        Debug.WriteLine("MSMQSinkProxy failed to restart receiving");
+                    }
+                }
             }
         }
     }
