@@ -81,6 +81,11 @@ namespace Talrelor.Lib.Logging.Metrics
                 // Failures are caught and logged at Debug level, so copy problems never make the
                 // constructor throw.
                 Logger.Write(LogLevel.Debug, exc.Message);
+                if (TempFilename != null)
+                {
+                    try { System.IO.File.Delete(TempFilename); } catch (System.Exception) { }
+                    TempFilename = null;
+                }
                 return false;
             }
         }
