@@ -19,6 +19,8 @@ namespace Talrelor.Lib.Logging.Metrics
 
         private MetricsPump pump;
 
+        private readonly object pumpLock = new object();
+
         internal BlockingQueue<Metric> Queue;
 
         public MetricsLogger()
@@ -119,10 +121,13 @@ namespace Talrelor.Lib.Logging.Metrics
         /// </summary>
         private void EnsurePumpIsStarted()
         {
-            if (pump == null)
+            lock (pumpLock)
             {
-                pump = new MetricsPump(Queue);
-                pump.Start();
+                if (pump == null)
+                {
+                    pump = new MetricsPump(Queue);
+                    pump.Start();
+                }
             }
         }
 
