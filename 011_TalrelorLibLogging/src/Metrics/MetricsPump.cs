@@ -86,7 +86,14 @@ namespace Talrelor.Lib.Logging.Metrics
                         // call listeners to receive the Metric
                         foreach (IMetricsListener lisener in listeners)
                         {
-                            lisener.Receive(metric);
+                            try
+                            {
+                                lisener.Receive(metric);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Write(LogLevel.Warn, ex.ToString());
+                            }
                         }
                     }
                 }
@@ -115,7 +122,7 @@ namespace Talrelor.Lib.Logging.Metrics
                         try
                         {
                             IMetricsListener listener = ctor.Invoke(new object[0]) as IMetricsListener;
-                            listeners.Add(listener);
+                            if (listener != null) listeners.Add(listener);
                         }
                         catch (Exception ex)
                         {
