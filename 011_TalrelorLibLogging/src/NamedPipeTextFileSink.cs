@@ -44,7 +44,7 @@ namespace Talrelor.Lib.Logging
             }
             catch(Exception)
             {
-                UnsubscribeSink(this);
+                Unsubscribe(this);
             }
         }
 
@@ -143,6 +143,8 @@ namespace Talrelor.Lib.Logging
             private NamedPipeServerStream pipeControlServer;
             private readonly object thisObject;
             private int totalServerCount;
+            private readonly List<NamedPipeServerStream> loggingServers = new List<NamedPipeServerStream>();
+            private volatile bool closed;
 
             private const int MaxBufSize = 12 * 1024;
 
@@ -168,10 +170,27 @@ namespace Talrelor.Lib.Logging
             {
                 try
                 {
+                    closed = true;
                     pipeControlServer.Close();
                 }
                 catch (Exception)
                 {
+                }
+                NamedPipeServerStream[] servers;
+                lock (thisObject)
+                {
+                    servers = loggingServers.ToArray();
+                    loggingServers.Clear();
+                }
+                foreach (NamedPipeServerStream server in servers)
+                {
+                    try
+                    {
+                        server.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
                 base.Dispose(disposing);
             }
@@ -181,7 +200,8 @@ namespace Talrelor.Lib.Logging
             public override void Close()
             {
                 base.Close();
-                pipeControlServer.Close();
+                closed = true;
+                pipeControlServer?.Close();
             }
             #endregion
 
@@ -227,6 +247,8 @@ namespace Talrelor.Lib.Logging
                         new NamedPipeServerStream(state.ServerName, PipeDirection.In, MaxLoggingServerInstances,
                             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     state.Server.BeginWaitForConnection(OnEndLoggingChannelConnection, state);
+                    lock (thisObject)
+                        loggingServers.Add(state.Server);
                 }
                 catch (Exception)
                 {
@@ -278,6 +300,8 @@ namespace Talrelor.Lib.Logging
                     catch (Exception)
                     {
                     }
+                    if (!closed)
+                        BeginWaitForControlChannelConnection();
                 }
             }
 
@@ -288,6 +312,8 @@ namespace Talrelor.Lib.Logging
                     try
                     {
                         state.Server.EndWrite(ar);
+                        state.Server.WaitForPipeDrain();
+                        state.Server.Close();
                     }
                     catch (Exception)
                     {
@@ -332,6 +358,8 @@ namespace Talrelor.Lib.Logging
 
             private void OnServerRemoved(PipeState state)
             {
+                lock (thisObject)
+                    loggingServers.Remove(state.Server);
                 int count = Interlocked.Decrement(ref totalServerCount);
                 Debug.WriteLine(
                     string.Format("LoggingPipeServer {0} removed.  Total open server connections: {1}", state.ServerName,
@@ -349,28 +377,33 @@ namespace Talrelor.Lib.Logging
                     state.BytesRead += bytesRead;
                     if (bytesRead == 0) // If Server.Read returns 0 it means that the pipe was closed. Someone killed the client app.
                         throw new Exception("Pipe has been closed");
-                    UInt32 totalBytes = BitConverter.ToUInt32(state.Buffer, 0);
-                    if (totalBytes > state.BytesRead)
+                    int offset = 0;
+                    while (state.BytesRead - offset >= 4)
                     {
-                        // Don't have a full entry yet... resize the buffer and read more
-                        byte[] tmp = new byte[totalBytes];
-                        state.Buffer.CopyTo(tmp, 0);
-                        state.Buffer = tmp;
-                        state.Server.BeginRead(state.Buffer, state.BytesRead, tmp.Length - state.BytesRead, OnEndRead, state);
+                        UInt32 totalBytes = BitConverter.ToUInt32(state.Buffer, offset);
+                        if (totalBytes < 4)
+                            throw new Exception("Invalid log entry length");
+                        if (totalBytes > state.BytesRead - offset)
+                            break; // Don't have a full entry yet... read more
+                        byte[] entryBuf = new byte[totalBytes];
+                        Array.Copy(state.Buffer, offset, entryBuf, 0, (int)totalBytes);
+                        DeserializeAndWriteEntry(entryBuf);
+                        offset += (int)totalBytes;
                     }
-                    else
-                    {
-                        DeserializeAndWriteEntry(state.Buffer);
+                    state.BytesRead -= offset;
 
-                        state.BytesRead = 0;
-                        if (totalBytes > MaxBufSize)
-                        {
-                            state.Buffer = new byte[MaxBufSize]; // reset the buffer back to default size
-                        }
+                    // Keep the bytes of an incomplete entry at the start of the buffer, resizing it as needed
+                    int needed = MaxBufSize; // default size
+                    if (state.BytesRead >= 4)
+                        needed = Math.Max(needed, (int)BitConverter.ToUInt32(state.Buffer, offset));
+                    byte[] next = state.Buffer;
+                    if (needed != state.Buffer.Length)
+                        next = new byte[needed];
+                    Array.Copy(state.Buffer, offset, next, 0, state.BytesRead);
+                    state.Buffer = next;
 
-                        // Set up for the next read
-                        state.Server.BeginRead(state.Buffer, 0, state.Buffer.Length, OnEndRead, state);
-                    }
+                    // Set up for the next read
+                    state.Server.BeginRead(state.Buffer, state.BytesRead, state.Buffer.Length - state.BytesRead, OnEndRead, state);
                 }
                 catch (Exception)
                 {
