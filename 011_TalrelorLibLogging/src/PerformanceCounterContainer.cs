@@ -148,6 +148,7 @@ namespace Talrelor.Lib.Logging
 
             // A null name, an unknown name or no initialisation all lead to the not-found warning
             // and false.
+            lock (_locker)
             if (_counters != null && counterName != null && _counters.TryGetValue(counterName, out pc))
             {
                 try
@@ -176,6 +177,7 @@ namespace Talrelor.Lib.Logging
         {
             PerformanceCounter pc = null;
 
+            lock (_locker)
             if (_counters != null && counterName != null && _counters.TryGetValue(counterName, out pc))
             {
                 try
