@@ -233,12 +233,12 @@ namespace Talrelor.Lib.Logging
 
                 lock (sync)
                 {
-                    // Searches every SinkBase, whichever logger owns it, and stops at the first
+                    // Searches the SinkBase listeners owned by this logger and stops at the first
                     // match; that sink receives the full settings dictionary.
                     foreach (Object listener in Trace.Listeners)
                     {
                         SinkBase selralinSink = listener as SinkBase;
-                        if (selralinSink != null)
+                        if (selralinSink != null && this.loggerID.Equals(selralinSink.OwnerID))
                         {
                             if (selralinSink.EqualsConfiguration(config))
                             {
@@ -879,7 +879,11 @@ namespace Talrelor.Lib.Logging
 
                 // Listing stops at the first frame whose module name lacks the fixed prefix;
                 // frames below that one are not shown.
-                if (method != null && (inLoggingAssembly = method.Module.Name.StartsWith("Talrelor", StringComparison.CurrentCultureIgnoreCase)))
+                if (method == null)
+                {
+                    i++;
+                }
+                else if (inLoggingAssembly = method.Module.Name.StartsWith("Talrelor", StringComparison.CurrentCultureIgnoreCase))
                 {
                     if (callers.Length > 0)
                     {
