@@ -70,8 +70,7 @@ namespace Talrelor.Lib.Logging
                 // A null log category falls back to the library default. The log category is fixed
                 // when the container is first created, so later calls for the same key with a
                 // different category do not change it.
-                container = new PerformanceCounterContainer(categoryInstance,logCategory??_defaultLogCategory);
-                _allCounters[categoryInstance] = container;
+                container = _allCounters.GetOrAdd(categoryInstance, new PerformanceCounterContainer(categoryInstance,logCategory??_defaultLogCategory));
             }
             
             // Runs for both new and existing containers, so a second call with further names goes
