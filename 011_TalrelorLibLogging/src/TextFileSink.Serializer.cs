@@ -127,7 +127,7 @@ namespace Talrelor.Lib.Logging
 			this.maxFiles = maxFiles;
             // Set before GetFirstFilename below, which reads it: a limit of zero keeps the given
             // path and skips the search for numbered files.
-            this.maxFileSize = maxFileSizeInMb * MB;
+            this.maxFileSize = (long)maxFileSizeInMb * MB;
             string fullPath = ExpandFilename(path, false);
 			
 			this.baseFileName = fullPath;
@@ -396,8 +396,10 @@ namespace Talrelor.Lib.Logging
             {
                 Configuration configuration1 = configuration as Configuration;
                 // Both paths are made absolute and lowercased, so relative forms or differing case
-                // of the same path still match.
-                if (configuration1 != null && System.IO.Path.GetFullPath(this.fileName).ToLower().Equals(System.IO.Path.GetFullPath(configuration1.Filename).ToLower()))
+                // of the same path still match. The configured name may be the file the sink
+                // resumed in (SelralinLogger keeps that) or its base name.
+                if (configuration1 != null && (System.IO.Path.GetFullPath(this.fileName).ToLower().Equals(System.IO.Path.GetFullPath(configuration1.Filename).ToLower())
+                    || System.IO.Path.GetFullPath(this.baseFileName).ToLower().Equals(System.IO.Path.GetFullPath(ExpandFilename(configuration1.Filename, false)).ToLower())))
                 {
                     return true;
                 }
@@ -446,7 +448,7 @@ namespace Talrelor.Lib.Logging
                 if (int.TryParse(settings["Talrelor.Lib.Logging.MaxFileSize.MB"], out i))
                 {
                     // A value of 5, for example, gives 5,000,000 bytes.
-                    this.maxFileSize = i * MB;
+                    this.maxFileSize = (long)i * MB;
                     configured = true;
                 }
             }
