@@ -367,7 +367,7 @@ namespace Talrelor.Deployment.Lib
                 IntPtr handle = new IntPtr(newKey.GetHashCode());
 
                 string subKeyPath = AppendPath(this.name, name);
-                newSubKey = new DepRegistryKey(handle, newKey, this.hive, name, subKeyPath);
+                newSubKey = new DepRegistryKey(handle, newKey, this.hive, subKeyPath, subKeyPath);
             }
 
             return newSubKey;
