@@ -20,7 +20,7 @@ namespace Talrelor.Deployment.Lib
         public const int CSIDL_COMMON_STARTMENU = 22;
         public const int CSIDL_WINDOWS = 36;
 
-        [DllImport("shell32.dll")]
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, [Out] StringBuilder pszPath);
 
         public static string GetFolderPath(int pathId)
