@@ -13,6 +13,7 @@ using System.Messaging;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using LndDiagnostic;
@@ -123,6 +124,19 @@ namespace Talrelor.Tests
             foreach (var result in results) observer.OnNext(result);
             observer.OnCompleted();
             Assert.Equal(6, XDocument.Parse(text.ToString()).Root.Elements().Count());
+        }
+
+        [Fact]
+        public void DataContractObserver_Completes_WhenOneResultFailsToSerialize()
+        {
+            // A control character is no valid XML text, so writing the first result fails.
+            var text = new StringWriter();
+            var observer = new DataContractObserver(text);
+            observer.OnNext(DiagnosticResult.FromTask(Task.FromResult<object>("Job\u0001 42"), typeof(object), "Msmq"));
+            observer.OnNext(DiagnosticResult.FromTask(Task.FromResult<object>("net.tcp://acq:9000/config"), typeof(object), "Configuration"));
+            observer.OnCompleted();
+            observer.WaitForCompletion();
+            Assert.Contains("<diagnostic>Msmq</diagnostic>", text.ToString());
         }
 
         [Fact]
