@@ -102,6 +102,22 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void DepRegistryKeyGivesTheDefaultForAMissingValue()
+        {
+            string key = @"SOFTWARE\TalrelorTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                RegistryUtil.WriteValue(RegistryHive.LocalMachine, key, "Text", "hello");
+                using (var regKey = DepRegistry.Open(RegistryHive.LocalMachine, key, true))
+                    Assert.Equal("none", regKey.GetValue("Missing", "none"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        [Fact]
         public void ForTimeoutWithZeroWaitsForExit()
         {
             // A zero timeout would kill the process at once under WaitTimeout; ForTimeout waits.
