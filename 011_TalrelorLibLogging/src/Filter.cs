@@ -162,6 +162,7 @@ namespace Talrelor.Lib.Logging {
 		public new Filter Clone( ) {
 			return new Filter( ) {
 				restriction = this.restriction,
+				appDomainID = this.appDomainID,
 				appDomainName = this.appDomainName,
 				category = this.category,
 				wildCategory = this.wildCategory,
