@@ -70,6 +70,28 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void IpcTextFileSinkWritesToItsOwnFileWhileAnotherOneIsOpen()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "LibTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string id = Guid.NewGuid().ToString("N");
+            string firstLog = Path.Combine(folder, "first" + id + ".log");
+            string secondLog = Path.Combine(folder, "second" + id + ".log");
+
+            using (var first = new IpcTextFileSink(firstLog, null))
+            using (var second = new IpcTextFileSink(secondLog, null))
+            {
+                second.WriteLine(new LogEntry(LogLevel.Info, "LibTests", "second sink entry"));
+            }
+
+            string text;
+            using (var reader = new StreamReader(new FileStream(secondLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                text = reader.ReadToEnd();
+            Directory.Delete(folder, true);
+            Assert.Contains("second sink entry", text);
+        }
+
+        [Fact]
         public void SelralinDateTimeRoundTripsThroughItsTextInTheLocalZone()
         {
             SelralinDateTime now = SelralinDateTime.Now;
