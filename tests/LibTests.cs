@@ -1,7 +1,8 @@
 /*
  * Jobs of 010 Talrelor.Lib and 011 Talrelor.Lib.Logging: log entries written through Logger with
- * the text-file sink that a program's .config selects, SelralinDateTime's text form in this
- * machine's time zone, and resource strings looked up by "Key,Namespace,BaseName" ids.
+ * the text-file sink that a program's .config selects (or the IPC text-file sink, or none),
+ * SelralinDateTime's text form in this machine's time zone, and resource strings looked up by
+ * "Key,Namespace,BaseName" ids.
  */
 using System;
 using System.IO;
@@ -89,6 +90,31 @@ namespace Talrelor.Tests
                 text = reader.ReadToEnd();
             Directory.Delete(folder, true);
             Assert.Contains("second sink entry", text);
+        }
+
+        private static void SetLevel()
+        {
+            Logger.Set(new System.Collections.Generic.Dictionary<string, string> { { "Talrelor.Lib.Logging.Level", "Debug" } });
+        }
+
+        [Fact]
+        public void LoggerSetRunsWhenTheProgramHasNoConfigFile()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "LibTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = Path.Combine(folder, "program.exe.config") };
+            AppDomain domain = AppDomain.CreateDomain("LibTests-noconfig", null, setup);
+            Exception error;
+            try
+            {
+                error = Record.Exception(() => domain.DoCallBack(SetLevel));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Directory.Delete(folder, true);
+            }
+            Assert.Null(error);
         }
 
         [Fact]
