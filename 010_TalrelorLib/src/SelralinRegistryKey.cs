@@ -542,7 +542,7 @@ namespace Talrelor.Lib
 
                     // The child's path is this key's name with the subkey name appended.
                     String path = AppendPath(this.name, name);
-                    key = new SelralinRegistryKey(h, null, hive, name, path);
+                    key = new SelralinRegistryKey(h, null, hive, path, path);
                 }
             }
             else
@@ -554,7 +554,7 @@ namespace Talrelor.Lib
                 IntPtr h = new IntPtr(reg.GetHashCode());
                 String path = AppendPath(this.name, name);
 
-                key = new SelralinRegistryKey(h, reg, hive, name, path);
+                key = new SelralinRegistryKey(h, reg, hive, path, path);
             }
 
             return key;
