@@ -153,6 +153,14 @@ namespace Talrelor.Tests
             });
         }
 
+        [Fact]
+        public void XmlAccessorReadsElementsOfADocumentThatStartsWithAComment()
+        {
+            var xml = new Talrelor.Lib.Xml.XmlAccessor("<!-- saved by setup --><package><name>Core</name></package>", false);
+
+            Assert.Equal("Core", xml["name"]);
+        }
+
         /// <summary>Runs the action and puts the thread's cultures back afterwards.</summary>
         private static void CultureInfoSwap(Action action)
         {
