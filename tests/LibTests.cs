@@ -161,6 +161,16 @@ namespace Talrelor.Tests
             Assert.Equal("Core", xml["name"]);
         }
 
+        [Fact]
+        public void FormatTZOnlyShowsTheOffsetOfTheValuesOwnZone()
+        {
+            var date = new SelralinDateTime(2026, 1, 15, 12, 0, 0, "PACIFIC/AUCKLAND");
+
+            string text = date.FormatTZOnly(new SelralinDateTime.FormatPolicy(false, true, false, true));
+
+            Assert.EndsWith(" (+13:00)", text);
+        }
+
         /// <summary>Runs the action and puts the thread's cultures back afterwards.</summary>
         private static void CultureInfoSwap(Action action)
         {
