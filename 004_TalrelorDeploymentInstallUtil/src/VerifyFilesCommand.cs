@@ -70,7 +70,8 @@ namespace Talrelor.Deployment.InstallUtil
 
             try
             {
-                return (Option)Enum.Parse(typeof(Option), arg, true);
+                var option = (Option)Enum.Parse(typeof(Option), arg, true);
+                return Enum.IsDefined(typeof(Option), option) ? option : Option.Undefined;
             }
             catch (System.ArgumentException)
             {
