@@ -102,6 +102,18 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void Compression_Unpack_CreatesSubfoldersThatHaveNoEntryOfTheirOwn()
+        {
+            // nodirs.zip holds a.txt and sub/c.txt only, with no entry for sub/.
+            File.Copy(DataFile("nodirs.zip"), Path.Combine(_dir, "nodirs.zip"));
+            string output;
+
+            Assert.Equal(0, Run(out output, "Compression", "Unpack", "nodirs.zip", "out"));
+
+            Assert.Equal("gamma", File.ReadAllText(Path.Combine(_dir, "out", "sub", "c.txt")));
+        }
+
+        [Fact]
         public void VerifyFiles_CheckSum_PrintsTheFilesMd5()
         {
             WriteFile("a.dll", "alpha");
