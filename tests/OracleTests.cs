@@ -96,6 +96,18 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void StreamRefReport_ReadsEveryPage_OfALongHistogram()
+        {
+            // refcounts 1 to 12: SQL*Plus repeats the heading after 11 rows
+            var streams = Enumerable.Range(1, 12).Select(n => "stream S" + n + " 1024 " + n + " 0");
+            OracleHome.Create(temp, WorkstationFiles, "KEY_UNIFI12C", Workstation.Where(l => !l.StartsWith("stream ")).Concat(streams).ToArray());
+
+            OSMUtils.DoAnalysis("sys", "any", temp);
+
+            Assert.Matches(@"\n +12 +1 +12 +0 ", File.ReadAllText(Path.Combine(temp, "StreamRefReport.txt")));
+        }
+
+        [Fact]
         public void CollectServiceInfo_WritesDiskUsageAndStreamReports_WithAndWithoutOracleUser()
         {
             OracleHome.Create(temp, WorkstationFiles, "KEY_UNIFI12C", Workstation);
