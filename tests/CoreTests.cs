@@ -90,6 +90,31 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void LndHostUpdateRewritesOnlyTheUnifiTnsEntry()
+        {
+            new InstallationRegistrar { InstallDir = _dir }.RegisterInstall("LND", "Base", "UNIFI LND", Guid.NewGuid().ToString("B"), "1.2.3.4",
+                new Dictionary<string, string> { { "Default", _dir } });
+            Directory.CreateDirectory(Path.Combine(_dir, "server", "bin"));
+            File.WriteAllText(Path.Combine(_dir, "server", "bin", "Talrelor.ServiceHost.exe.config"),
+                "<configuration><appSettings><add key=\"configUri\" value=\"net.tcp://old:58070/Config\" /></appSettings></configuration>");
+            Directory.CreateDirectory(Path.Combine(_dir, "OracleClient"));
+            var tnsNames = Path.Combine(_dir, "OracleClient", "tnsnames.ora");
+            File.WriteAllText(tnsNames,
+                "LISTENER_UNIFI =\r\n  (ADDRESS = (PROTOCOL = TCP)(HOST = lnd01)(PORT = 1521))\r\n\r\n" +
+                "unifi =\r\n  (DESCRIPTION =\r\n    (ADDRESS = (PROTOCOL = TCP)(HOST = old)(PORT = 1522))\r\n" +
+                "    (ADDRESS = (PROTOCOL = TCP)(HOST = old2)(PORT = 1522))\r\n    (CONNECT_DATA = (SERVICE_NAME = UNIFI))\r\n  )\r\n\r\n" +
+                "OTHERDB =\r\n  (DESCRIPTION =\r\n    (ADDRESS = (PROTOCOL = TCP)(HOST = other)(PORT = 1523))\r\n  )\r\n");
+
+            new ConfigEditor().UpdateLndConfigs("app01", 58070, 58070);
+
+            var text = File.ReadAllText(tnsNames);
+            Assert.Contains("unifi =\r\n  (DESCRIPTION =\r\n    (ADDRESS = (PROTOCOL = TCP)(HOST = app01)(PORT = 1521))\r\n" +
+                "    (ADDRESS = (PROTOCOL = TCP)(HOST = app01)(PORT = 1521))", text);
+            Assert.Contains("(HOST = lnd01)(PORT = 1521)", text);
+            Assert.Contains("(HOST = other)(PORT = 1523)", text);
+        }
+
+        [Fact]
         public void PropertyBagKeepsPropertyAcrossReload()
         {
             try
