@@ -2,7 +2,7 @@
  * Holds a service release's version and id strings and maps them to a serviceRelease element. That
  * element carries the object version attribute and one child per value. BuildFromXml accepts
  * either the element itself or a parent containing it, so FromXml and the XElement constructor
- * take both forms. The version is always read from the element that was passed in.
+ * take both forms. The version is read from the same element as the values.
  */
 using System;
 using System.Xml.Linq;
@@ -35,7 +35,7 @@ namespace Talrelor.Deployment.Models
 
       private void BuildFromXml(XElement fragment)
       {
-         XmlVersion = (int?)fragment.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+         XmlVersion = (int?)(fragment.Element(SERVICERELEASE_ELEMENT) ?? fragment).Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
          // A passed element that holds a serviceRelease child is read through that child;
          // otherwise the passed element itself is read.
