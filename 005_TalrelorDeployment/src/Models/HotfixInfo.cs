@@ -53,7 +53,7 @@ namespace Talrelor.Deployment.Models
 
       private void BuildFromXml(XElement xml)
       {
-         XmlVersion = (int?)xml.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+         XmlVersion = (int?)(xml.Element(HOTFIXRELEASE_ELEMENT) ?? xml).Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
          var hotfixnode = xml.Element(HOTFIXRELEASE_ELEMENT) ?? xml;
          // With no hotfixID child the id becomes the text of Guid.Empty. Text that new Guid cannot
