@@ -57,7 +57,7 @@ namespace Talrelor.Deployment.Models
 
         private void BuildFromXml(XElement xml)
         {
-            this.XmlVersion = (int?)xml.Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
+            this.XmlVersion = (int?)(xml.Element(INSTALLEDITEM_ELEMENT) ?? xml).Attribute(Constants.DeploymentObjectXmlVersion) ?? XmlObjectVersion;
 
             var installedItem = xml.Element(INSTALLEDITEM_ELEMENT) ?? xml;
             
