@@ -52,13 +52,12 @@ namespace Talrelor.Deployment.Models
 
         private XElement BuildXml()
         {
-            // A null Version is written as an empty string, so after a save and reload it comes
-            // back as "" rather than null. Name has no such fallback and must be non-null, since
-            // XAttribute rejects null.
+            // A null Version or Name is written as an empty string, so after a save and reload it
+            // comes back as "" rather than null.
             var xml = new XElement(ICS_ELEMENT,
                                        new XAttribute(Constants.DeploymentObjectXmlVersion, XmlVersion),
                                        new XAttribute(VERSION_ATTRIBUTE, Version ?? ""),
-                                       new XAttribute(NAME_ATTRIBUTE, Name));
+                                       new XAttribute(NAME_ATTRIBUTE, Name ?? ""));
             return xml;
         }
 
