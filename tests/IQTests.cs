@@ -75,6 +75,18 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void VerifyFiles_DateTest_FailsFileWrittenAfterTheRecordedTime()
+        {
+            string recorded = Talrelor.Lib.SelralinDateTime.FromFileTimeUtc(DateTime.UtcNow.AddHours(-1).ToFileTimeUtc()).ToString();
+            File.WriteAllText(ManifestPath, File.ReadAllText(ManifestPath).Replace("<fileDef name=\"a.dll\" test=\"3\">",
+                "<fileDef name=\"a.dll\" test=\"7\"><modDttm>" + recorded + "</modDttm>"));
+
+            VFResult result = new InstallationQualification().ExecuteVerifyFilesAnalysis("IQTests", null);
+
+            Assert.Equal(VFFileResult.FileStatus.Changed, result.Results.Single().Files.Single(f => f.Name == "a.dll").Status);
+        }
+
+        [Fact]
         public void PrereqChecks_RunsEachNamedCheck_FailsMissingKey_WarnSeverityTurnsFailIntoWarn()
         {
             var results = PrereqRunner.RunPrereqChecks("IQTests", DataFile("Prerequisites.xml"), LogLevel.Info).ToList();
