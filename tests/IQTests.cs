@@ -119,6 +119,20 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void UpdateManifests_AddsFolderToManifestWithNoFolders()
+        {
+            string text = File.ReadAllText(ManifestPath);
+            int end = text.IndexOf("</Folders>") + "</Folders>".Length;
+            File.WriteAllText(ManifestPath, text.Substring(0, text.IndexOf("<Folders>")) + "<Folders />" + text.Substring(end));
+            string hotfixFile = Path.Combine(_root, "hotfixes.VFHotfix");
+            File.WriteAllText(hotfixFile, Talrelor.Lib.Crypto.Encrypt(File.ReadAllText(DataFile("Hotfixes.xml"))));
+
+            new InstallationQualification().UpdateManifests("IQTests", hotfixFile, null);
+
+            Assert.Equal("d.dll", new VFManifest(ManifestPath, true).Folders.Single().Files.Single().Name);
+        }
+
+        [Fact]
         public void ManifestUpdater_RefreshesHashesFromDisk_CountsMissingFile_ConverterMarksExistsOnlyFiles()
         {
             new InstallationQualification();    // registers [INSTALLDIR] for the updater
