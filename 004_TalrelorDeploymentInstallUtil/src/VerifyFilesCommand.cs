@@ -52,8 +52,8 @@ namespace Talrelor.Deployment.InstallUtil
         {
             using (var file = File.OpenText(fileName))
             {
-                var decryptedContents = Crypto.Encrypt(file.ReadToEnd());
-                File.WriteAllText(fileName + ".encrypted.txt", decryptedContents);
+                var encryptedContents = Crypto.Encrypt(file.ReadToEnd());
+                File.WriteAllText(fileName + ".encrypted.txt", encryptedContents);
             }
         }
 
