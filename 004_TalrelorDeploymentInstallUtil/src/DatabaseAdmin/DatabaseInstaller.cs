@@ -366,52 +366,52 @@ namespace Talrelor.Deployment.InstallUtil.DatabaseAdmin
         
         private void CleanOraShortcut()
         {
-            var hermitage = string.Empty;
+            var applicationDevelopment = string.Empty;
             var integrated = string.Empty;
             var oracleInstall = string.Empty;
-            var configEditor = string.Empty;
-            var metadataBuilder = string.Empty;
+            var configMigrationTools = string.Empty;
+            var warehouseBuilder = string.Empty;
             // TwoLetterISOLanguageName reduces cultures such as zh-CN and zh-TW to "zh", so both
             // use the same resource names.
             var currentCulture = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
             switch (currentCulture)
             {
                 case "en":
-                    hermitage = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_EN;
+                    applicationDevelopment = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_EN;
                     integrated = Resources.I_ORA_STARTMANU_SC_ASM_Integrated_Management_Tools_EN;
                     oracleInstall = Resources.I_ORA_STARTMANU_SC_ASM_Oracle_Installation_Products_EN;
-                    configEditor = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_EN;
-                    metadataBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_EN;
+                    configMigrationTools = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_EN;
+                    warehouseBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_EN;
                     break;
                 case "ja":
-                    hermitage = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_JA;
+                    applicationDevelopment = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_JA;
                     integrated = Resources.I_ORA_STARTMANU_SC_ASM_Integrated_Management_Tools_JA;
                     oracleInstall = Resources.I_ORA_STARTMANU_SC_ASM_Oracle_Installation_Products_JA;
-                    configEditor = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_JA;
-                    metadataBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_JA;
+                    configMigrationTools = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_JA;
+                    warehouseBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_JA;
                     break;
                 case "zh":
-                    hermitage = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_ZH;
+                    applicationDevelopment = Resources.I_ORA_STARTMANU_SC_ASM_Application_Development_ZH;
                     integrated = Resources.I_ORA_STARTMANU_SC_ASM_Integrated_Management_Tools_ZH;
                     oracleInstall = Resources.I_ORA_STARTMANU_SC_ASM_Oracle_Installation_Products_ZH;
-                    configEditor = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_ZH;
-                    metadataBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_ZH;
+                    configMigrationTools = Resources.I_ORA_STARTMANU_SC_ASM_Configuration_and_Migration_Tools_ZH;
+                    warehouseBuilder = Resources.I_ORA_STARTMANU_SC_ASM_Warehouse_Builder_ZH;
                     break;
             }
 
             // Removes shortcut subfolders from both the Oracle - ASM and Oracle - UNIFI start menu
             // groups; the warehouse builder entry is removed only from the UNIFI group.
             var admin = new DatabaseAdministration();
-            admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + hermitage);
+            admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + applicationDevelopment);
             admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + integrated);
             admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + oracleInstall);
-            admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + configEditor);
+            admin.CleanupStartMenu("Programs\\Oracle - ASM\\" + configMigrationTools);
 
-            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + hermitage);
+            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + applicationDevelopment);
             admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + integrated);
             admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + oracleInstall);
-            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + metadataBuilder);
-            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + configEditor);
+            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + warehouseBuilder);
+            admin.CleanupStartMenu("Programs\\Oracle - UNIFI\\" + configMigrationTools);
         }
 
         /// <summary>
