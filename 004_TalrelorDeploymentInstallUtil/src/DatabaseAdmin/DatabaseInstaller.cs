@@ -2359,8 +2359,8 @@ select substr(owner,1,12) owner,substr(object_name,1,30) object,substr(object_ty
                         var installSupportDir = new DirectoryInfo(this.InstallSupportDir);
 
                         // Move all the installation reports to the default log folder.
-                        var allUusers = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                        var logFolder = Path.Combine(allUusers, @"Talrelor\Logs\Installation\");
+                        var allUsers = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        var logFolder = Path.Combine(allUsers, @"Talrelor\Logs\Installation\");
                         const string SearchPattern = "UNIFI_db_monitor_*.*";
                         // Moves every UNIFI_db_monitor_* report into the shared
                         // Talrelor\Logs\Installation folder under CommonApplicationData. File.Move
