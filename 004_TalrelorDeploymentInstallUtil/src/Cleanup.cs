@@ -26,7 +26,7 @@ namespace Talrelor.Deployment.InstallUtil
     /// </summary>
     public static void CleanupAll()
     {
-      InstallationRegistrarAdmin mimeTypeHelper = new InstallationRegistrarAdmin();
+      InstallationRegistrarAdmin registrarAdmin = new InstallationRegistrarAdmin();
       var usrAdmin = new UserAdministration();
       InstallationRegistrar registrar = new InstallationRegistrar();
       string serverBinDir = registrar.ServerBinDir;
@@ -64,7 +64,7 @@ namespace Talrelor.Deployment.InstallUtil
 
           try
           {
-            mimeTypeHelper.UnregisterAssembly(Path.Combine(serverBinDir, "Talrelor.Acquisition.Lib.RemoteStatusClient.dll"), true);
+            registrarAdmin.UnregisterAssembly(Path.Combine(serverBinDir, "Talrelor.Acquisition.Lib.RemoteStatusClient.dll"), true);
             Logger.Info("Talrelor.Acquisition.Lib.RemoteStatusClient.dll unregistered");
           }
           catch (Exception ex)
@@ -97,7 +97,7 @@ namespace Talrelor.Deployment.InstallUtil
 
       // From here on every step runs for every install type, whether or not an install folder was
       // found.
-      mimeTypeHelper.UnregisterMimeTypes();
+      registrarAdmin.UnregisterMimeTypes();
       ProcessUtils.TerminateProcess("TalrelorPrintCaptureProxy");
       ProcessUtils.TerminateProcess("Talrelor.PrintCapture.Security");
       ProcessUtils.TerminateProcess("Talrelor.Acquisition.FirmwareLoaderHost.exe");
