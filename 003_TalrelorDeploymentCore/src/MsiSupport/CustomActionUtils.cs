@@ -274,9 +274,9 @@ namespace Talrelor.Deployment.Core.MsiSupport
 
             // Clean out the Program Files\Talrelor Instruments folder on the system drive
             var rootDrive = Path.GetPathRoot(System.Environment.SystemDirectory);
-            var foo = Path.Combine(rootDrive, "Program Files\\talrelor instruments");
-            if (Directory.Exists(foo))
-                Directory.Delete(foo, true);
+            var instrumentsFolder = Path.Combine(rootDrive, "Program Files\\talrelor instruments");
+            if (Directory.Exists(instrumentsFolder))
+                Directory.Delete(instrumentsFolder, true);
         }
 
         /// <summary>
