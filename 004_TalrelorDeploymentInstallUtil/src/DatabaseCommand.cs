@@ -274,8 +274,8 @@ namespace Talrelor.Deployment.InstallUtil
                         break;
 
                     case Option.ReportSize:
-                        var factory = new DepMonitor();
-                        factory.RunMonitorTask();
+                        var monitor = new DepMonitor();
+                        monitor.RunMonitorTask();
                         break;
 
                     default:
