@@ -235,11 +235,11 @@ namespace Talrelor.Deployment.Core
             using (new LogFun(asmHomeDir, asmHomeName))
             {
                 // add sid and registry
-                var alibin = Path.Combine(asmHomeDir, "bin", "oradim.exe");
+                var oradimExe = Path.Combine(asmHomeDir, "bin", "oradim.exe");
                 var pfileLoc = Path.Combine(asmHomeDir, "database", "init+ASM.ora");
 
                 var args = string.Format("-new -asmsid {0} -syspwd {1} -pfile {2} -spfile -startmode manual -shutmode immediate", asmSid, dbSysPw, pfileLoc);
-                var rc = ProcessUtils.LaunchAppAndWait(alibin, args);
+                var rc = ProcessUtils.LaunchAppAndWait(oradimExe, args);
 
                 // read log file and look for errors
                 var logfile = Path.Combine(asmHomeDir, "database", "oradim.log");
@@ -269,11 +269,11 @@ namespace Talrelor.Deployment.Core
             using (new LogFun(oraHomeDir, oracleSid, pFile))
             {
                 // add sid and registry
-                string alibin = Path.Combine(oraHomeDir, "bin", "oradim.exe");
+                string oradimExe = Path.Combine(oraHomeDir, "bin", "oradim.exe");
                 string args = string.Format("-new -sid {0} -syspwd <DB_SYS_PASSWORD> -maxusers 5 -startmode {1} -pfile {2}", oracleSid, startMode, pFile);
                 // The system password argument is fixed in the argument string rather than taken
                 // from a parameter.
-                int rc = ProcessUtils.LaunchAppAndWait(alibin, args);
+                int rc = ProcessUtils.LaunchAppAndWait(oradimExe, args);
 
                 // read log file and look for errors
                 string logfile = Path.Combine(oraHomeDir, "database", "oradim.log");
@@ -455,11 +455,11 @@ namespace Talrelor.Deployment.Core
             using (new LogFun(oraHomeDir, oracleSid))
             {
                 // remove sid registry
-                string oinstBin = Path.Combine(oraHomeDir, "bin", "oradim.exe");
+                string oradimExe = Path.Combine(oraHomeDir, "bin", "oradim.exe");
                 // Deletes the service for the SID. When the instance is not running, oradim logs
                 // ORA-01012, which is excluded from the count below.
                 string args = string.Format("-delete -sid {0}", oracleSid);
-                int rc = ProcessUtils.LaunchAppAndWait(oinstBin, args);
+                int rc = ProcessUtils.LaunchAppAndWait(oradimExe, args);
 
                 // read log file and look for errors
                 string logfile = Path.Combine(oraHomeDir, "database", "oradim.log");
@@ -964,9 +964,9 @@ exec DBMS_STATS.PURGE_STATS(systimestamp);
             // system password is passed to oradim on the command line.
             using (new LogFun(oraHomeDir, oracleSid))
             {
-                var alibin = Path.Combine(oraHomeDir, "bin", "oradim.exe");
+                var oradimExe = Path.Combine(oraHomeDir, "bin", "oradim.exe");
                 var args = string.Format(@"-edit -sid {0} -SYSPWD {1} -startmode auto -spfile", oracleSid, oraSysPwd);
-                var rc = ProcessUtils.LaunchAppAndWait(alibin, args);
+                var rc = ProcessUtils.LaunchAppAndWait(oradimExe, args);
 
                 // read log file and look for errors
                 var logfile = Path.Combine(oraHomeDir, "database", "oradim.log");
@@ -1579,9 +1579,9 @@ exec DBMS_STATS.PURGE_STATS(systimestamp);
             // exit-code check and log rename as the other oradim helpers.
             using (new LogFun(asmSid))
             {
-                var alibin = Path.Combine(asmHomeDir, "bin", "oradim.exe");
+                var oradimExe = Path.Combine(asmHomeDir, "bin", "oradim.exe");
                 var args = string.Format(@"-edit -asmsid {0} -startmode a", asmSid);
-                var rc = ProcessUtils.LaunchAppAndWait(alibin, args);
+                var rc = ProcessUtils.LaunchAppAndWait(oradimExe, args);
 
                 // read log file and look for errors
                 var logfile = Path.Combine(asmHomeDir, "database", "oradim.log");
