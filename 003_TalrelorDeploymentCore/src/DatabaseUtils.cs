@@ -1216,10 +1216,10 @@ exec DBMS_STATS.PURGE_STATS(systimestamp);
                 {
                     Logger.Debug("Extracting Timezone update files");
                     // Extract 3rd Party kits
-                    var thirdParyKitsPath = Path.Combine(Path.GetDirectoryName(kitdir), "3rdParty", "12cTZPatch18.zip");
+                    var thirdPartyKitsPath = Path.Combine(Path.GetDirectoryName(kitdir), "3rdParty", "12cTZPatch18.zip");
                     // ExtractToDirectory throws if an extracted file already exists, which is why
                     // the finally block below always removes the folder.
-                    ZipFile.ExtractToDirectory(thirdParyKitsPath, zoneInfoDirectory);
+                    ZipFile.ExtractToDirectory(thirdPartyKitsPath, zoneInfoDirectory);
 
                     var oracoreDirectory = Path.Combine(oraHomeDir, "oracore");
                     Logger.Debug("Copying Timezone update files to {0}", oracoreDirectory);
