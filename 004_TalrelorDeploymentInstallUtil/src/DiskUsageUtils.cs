@@ -682,11 +682,11 @@ exit;
         /// </summary>
         static SegmentInfo ParseLine(string line)
         {
-            string[] stills = line.Split(';');
+            string[] pairs = line.Split(';');
             SegmentInfo ret = new SegmentInfo();
-            foreach(string still in stills)
+            foreach(string pair in pairs)
             {
-                string[] kv = still.Split(':');
+                string[] kv = pair.Split(':');
                 string key = kv[0].Trim();
                 string value = kv[1].Trim();
                 switch (key)
