@@ -64,7 +64,7 @@ namespace Talrelor.Deployment.InstallUtil
           using (var archive = ZipFile.OpenRead(archiveFile))
           {
             var noOfEntry = archive.Entries.Count;
-            int proPer = 0;
+            int previousPercent = 0;
             int count = 0;
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
@@ -90,12 +90,12 @@ namespace Talrelor.Deployment.InstallUtil
               // Percent is truncated and an event fires only when it changes: with 8 entries the
               // first gives 12, while with 300 the first two give 0 and send nothing.
               int currentPer = (int)(((float)(++count) / (float)noOfEntry) * 100d);
-              if (currentPer != proPer)
+              if (currentPer != previousPercent)
               {
                 CompressionProgressEventHandler handler = ItemProgress;
                 if (handler != null)
                   handler(entry.FullName, currentPer);
-                proPer = currentPer;
+                previousPercent = currentPer;
               }
             }
           }
