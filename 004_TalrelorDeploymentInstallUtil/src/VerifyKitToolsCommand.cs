@@ -37,8 +37,8 @@ namespace Talrelor.Deployment.InstallUtil
                 string savedFolder = args.UnnamedArgs[2];
                 string writeout = args.UnnamedArgs[3];
 
-                VerifyKitToolsAdmin vka = new VerifyKitToolsAdmin();
-                var result = vka.VerifyKitTools(curFolder, savedFolder, writeout);
+                VerifyKitToolsAdmin kitToolsAdmin = new VerifyKitToolsAdmin();
+                var result = kitToolsAdmin.VerifyKitTools(curFolder, savedFolder, writeout);
                 // The empty result alone means success; "missing file" or any listed name ends
                 // with -1.
                 if (result.Equals(string.Empty))
