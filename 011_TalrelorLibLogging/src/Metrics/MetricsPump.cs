@@ -84,11 +84,11 @@ namespace Talrelor.Lib.Logging.Metrics
                     lock (staticLocker)
                     {
                         // call listeners to receive the Metric
-                        foreach (IMetricsListener lisener in listeners)
+                        foreach (IMetricsListener listener in listeners)
                         {
                             try
                             {
-                                lisener.Receive(metric);
+                                listener.Receive(metric);
                             }
                             catch (Exception ex)
                             {
