@@ -114,7 +114,7 @@ exit;
                     }
                     var columns = line.Split(',');
                     if (columns.Length != 5) throw new Exception("Unexpected data format - Columns=" + columns.Length + " \r\n" + line);
-                    var curreInfo = new StreamRefInfo()
+                    var streamRefInfo = new StreamRefInfo()
                     {
                         RefCount = uint.Parse(columns[0].Trim()),
                         NumberOfStreams = uint.Parse(columns[1].Trim()),
@@ -122,7 +122,7 @@ exit;
                         NumberOfOfflineRefs = uint.Parse(columns[3].Trim()),
                         SummedUpSizeInDB = ulong.Parse(columns[4].Trim()),
                     };
-                    streamRefInfos.Add(curreInfo);
+                    streamRefInfos.Add(streamRefInfo);
                 }
             }
             return streamRefInfos;
