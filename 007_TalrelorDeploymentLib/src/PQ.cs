@@ -54,8 +54,8 @@ namespace Talrelor.Deployment.Lib
         {
             Encoding encoding;
             byte[] dataBytes = GetBytes(data, out encoding);
-            byte[] encrypedData = Serialize(dataBytes, secretKey, iniVector, encoding);
-            return Convert.ToBase64String(encrypedData);
+            byte[] encryptedData = Serialize(dataBytes, secretKey, iniVector, encoding);
+            return Convert.ToBase64String(encryptedData);
         }
 
         /// <summary>
@@ -72,8 +72,8 @@ namespace Talrelor.Deployment.Lib
 
             Encoding encoding;
             byte[] dataBytes = GetBytes(data, out encoding);
-            byte[] encrypedData = Serialize(dataBytes, tmpKey, tmpVector, encoding);
-            return Convert.ToBase64String(encrypedData);
+            byte[] encryptedData = Serialize(dataBytes, tmpKey, tmpVector, encoding);
+            return Convert.ToBase64String(encryptedData);
         }
         /// <summary>
         /// Encrypts a byte array.
