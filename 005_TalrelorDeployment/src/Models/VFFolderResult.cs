@@ -180,10 +180,10 @@ namespace Talrelor.Deployment.Models
             // Descendants finds file elements at any depth in the deployment namespace, so the
             // ones inside the files wrapper written by BuildXml are found without naming the
             // wrapper.
-            var descendatsOfFileElement = fragment.Descendants(FILE_ELEMENT);
+            var descendantsOfFileElement = fragment.Descendants(FILE_ELEMENT);
             // Each file element is parsed by VFFileResult, which needs its installTypes and status
             // attributes; the new list replaces the one set in the constructor.
-            this.Files = descendatsOfFileElement.Select(file => new VFFileResult(file)).ToList();
+            this.Files = descendantsOfFileElement.Select(file => new VFFileResult(file)).ToList();
         }
 
         /// <summary>
