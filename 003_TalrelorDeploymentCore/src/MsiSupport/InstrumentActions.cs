@@ -499,8 +499,8 @@ namespace Talrelor.Deployment.Core.MsiSupport
         {
             InsulatedAction.Run("Unregistering installation...", InsulatedWorkReportingOption.None, () =>
             {
-                var registar = new InstallationRegistrar();
-                registar.UnregisterInstallation(PropertyBag.GetProperty("INSTALL_TYPE"));
+                var registrar = new InstallationRegistrar();
+                registrar.UnregisterInstallation(PropertyBag.GetProperty("INSTALL_TYPE"));
                 InstallationSummaryLog.WriteLog("Installation unregistered");
             });
 
@@ -653,8 +653,8 @@ namespace Talrelor.Deployment.Core.MsiSupport
                     Logger.Debug("setting {0} installPath to {1}", InstalledItem.DefaultPath, installDir);
                     itemInfo.Add(InstalledItem.DefaultPath, installDir);
                 }
-                var registar = new InstallationRegistrar();
-                registar.RegisterInstall(
+                var registrar = new InstallationRegistrar();
+                registrar.RegisterInstall(
                                 PropertyBag.GetProperty("INSTALL_TYPE"),
                                 "InstrumentDriver", 
                                 PropertyBag.GetProperty("ProductName"),
