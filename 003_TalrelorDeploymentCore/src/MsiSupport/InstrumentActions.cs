@@ -462,18 +462,18 @@ namespace Talrelor.Deployment.Core.MsiSupport
                 }
             }
 
-            string iDlldllPath = Path.Combine(dllPath, "InstrIDL.dll");
-            int sharedRifDllCount = MsiUtil.GetSharedDllCount(iDlldllPath);
+            string instrIdlDllPath = Path.Combine(dllPath, "InstrIDL.dll");
+            int sharedRifDllCount = MsiUtil.GetSharedDllCount(instrIdlDllPath);
 
             // Registering always runs, but unregistering runs only when the shared DLL count is at
             // most 1. Example: a count of 2 skips the call, while 1 or 0 unregisters.
             if (register || sharedRifDllCount <= 1)
             {
-                string args = String.Format("\"{0}\" {1}", iDlldllPath, flags);
+                string args = String.Format("\"{0}\" {1}", instrIdlDllPath, flags);
                 int result = ProcessUtils.LaunchAppAndWait(regsvr32, args);
                 if (register && result != 0)
                 {
-                    throw new Exception("Failed to register: " + iDlldllPath);
+                    throw new Exception("Failed to register: " + instrIdlDllPath);
                 }
             }
             string scriptdllPath = Path.Combine(binPath, "ScriptHelper.dll");
