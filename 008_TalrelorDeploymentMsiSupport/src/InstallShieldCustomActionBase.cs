@@ -128,9 +128,9 @@ namespace Talrelor.Deployment.MsiSupport
                 Logger.Debug("ProductLanguage={0}", langId);
                 var languageName = LanguageIdConverter.LanguageIdToCultureName(langId);
 
-                var psuedoEnabled = msi.IsPseudoEnabled();
+                var pseudoEnabled = msi.IsPseudoEnabled();
                 // Pseudo mode forces en-US no matter which language id was found.
-                if (psuedoEnabled)
+                if (pseudoEnabled)
                     languageName = @"en-US";
 
                 return languageName;
@@ -285,8 +285,8 @@ namespace Talrelor.Deployment.MsiSupport
         {
             // Returns without doing anything when OnBegin never started the summary log, so an end
             // action never writes an unmatched footer.
-            var sumaryLogInit = PropertyBag.GetProperty("SummaryLogInitialized");
-            if (sumaryLogInit == null || !sumaryLogInit.Equals(bool.TrueString, StringComparison.InvariantCultureIgnoreCase))
+            var summaryLogInit = PropertyBag.GetProperty("SummaryLogInitialized");
+            if (summaryLogInit == null || !summaryLogInit.Equals(bool.TrueString, StringComparison.InvariantCultureIgnoreCase))
             {
                 return;
             }
