@@ -64,7 +64,7 @@ namespace Talrelor.Deployment.Core.Models
             Migration
         }
 
-        private int m_XmlVerion;
+        private int m_XmlVersion;
 
         private DatabaseType m_DBType;
         private TableSpaceSizeData m_DataSizes;
@@ -144,8 +144,8 @@ namespace Talrelor.Deployment.Core.Models
 
         private int XmlVersion
         {
-            get { return m_XmlVerion; }
-            set { m_XmlVerion = value; }
+            get { return m_XmlVersion; }
+            set { m_XmlVersion = value; }
         }
 
         public UpgradeType ExportType
