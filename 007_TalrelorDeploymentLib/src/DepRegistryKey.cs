@@ -85,7 +85,7 @@ namespace Talrelor.Deployment.Lib
                     int Reserved,
                     String lpClass,
                     int dwOptions,
-                    int samDesigner,
+                    int samDesired,
                     SecurityAttributes lpSecurityAttributes,
                     out IntPtr hkResult,
                     out int lpdwDisposition);

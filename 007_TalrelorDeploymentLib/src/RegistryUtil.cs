@@ -39,7 +39,7 @@ namespace Talrelor.Deployment.Lib
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int RegCloseKey(IntPtr hKey);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int RegCreateKeyEx(uint hKey, string lpSubKey, int Reserved, string lpClass, int dwOptions, int samDesigner, int lpSecurityAttributes, out IntPtr hkResult, out int lpdwDisposition);
+        private static extern int RegCreateKeyEx(uint hKey, string lpSubKey, int Reserved, string lpClass, int dwOptions, int samDesired, int lpSecurityAttributes, out IntPtr hkResult, out int lpdwDisposition);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int RegDeleteKeyEx(uint hKey, string lpSubKey, int samDesired, int Reserved);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
