@@ -105,7 +105,7 @@ namespace Talrelor.Lib
             Int32 Reserved,
             String lpClass,
             Int32 dwOptions,
-            Int32 samDesigner,
+            Int32 samDesired,
             SecurityAttributes lpSecurityAttributes,
             out IntPtr hkResult,
             out Int32 lpdwDisposition);
