@@ -36,7 +36,7 @@ namespace Talrelor.Deployment.InstallUtil
         /// </summary>
         public void CleanupStartMenu(string folder)
         {
-            string startMenu = Shell32.GetFolderPath(22);
+            string startMenu = Shell32.GetFolderPath(Shell32.CSIDL_COMMON_STARTMENU);
             string startMenuItem = System.IO.Path.Combine(startMenu, folder);
             try
             {
@@ -53,7 +53,7 @@ namespace Talrelor.Deployment.InstallUtil
 
         public void CleanupStartMenu(string folder, string file)
         {
-            string startMenu = Shell32.GetFolderPath(22);
+            string startMenu = Shell32.GetFolderPath(Shell32.CSIDL_COMMON_STARTMENU);
             string startMenuItem = System.IO.Path.Combine(startMenu, folder);
             try
             {
