@@ -185,7 +185,7 @@ namespace Talrelor.Deployment.Lib
         /// <param name="force32Bit">if True, the return value will always point to the 32bit version of the .Net framework reg code</param>
         private static string GetDotNetFolder(bool force32Bit)
         {
-            string folder = Shell32.GetFolderPath(36);
+            string folder = Shell32.GetFolderPath(Shell32.CSIDL_WINDOWS);
 
             if (force32Bit || !DepEnvironment.Is64BitMachine)
             {

@@ -89,7 +89,7 @@ namespace Talrelor.Deployment.Lib
         /// </summary>
         internal static string GetDotNetFolder(bool force32Bit)
         {
-            string folder = Shell32.GetFolderPath(36);
+            string folder = Shell32.GetFolderPath(Shell32.CSIDL_WINDOWS);
 
             if (force32Bit || !DepEnvironment.Is64BitMachine)
             {
