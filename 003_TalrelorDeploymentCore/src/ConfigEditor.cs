@@ -250,12 +250,12 @@ namespace Talrelor.Deployment.Core
                 EditSettingsXml(file4.XmlRoot, newMachineName);
                 // This call and the instrument server block below save their files before the four
                 // saves that follow.
-                UpdatePrintDriverConfigFiles(newMachineName, 58070);
+                UpdatePrintDriverConfigFiles(newMachineName, Constants.DefaultTcpPort);
 
                 if (File.Exists(reg.ServerBinDir + @"\InstrumentServer.exe.config"))
                 {
                     var iSrv = new ConfigFile(reg.ServerBinDir + @"\InstrumentServer.exe.config");
-                    iSrv.UpdateAppSettingUriValue("configUri", newMachineName, 58070);
+                    iSrv.UpdateAppSettingUriValue("configUri", newMachineName, Constants.DefaultTcpPort);
                     iSrv.Save();
                 }
 
@@ -275,7 +275,7 @@ namespace Talrelor.Deployment.Core
 
             // Runs only after every file save has succeeded. An exception from the SQL*Plus step
             // is not caught here.
-            UpdateServiceUris(newMachineName, 58070, 58080);
+            UpdateServiceUris(newMachineName, Constants.DefaultTcpPort, Constants.DefaultHttpPort);
 
             Logger.Info("\nRename complete.\nYou must reboot your machine in order to ensure that all services get updated.");
         }
@@ -670,11 +670,11 @@ namespace Talrelor.Deployment.Core
                 _fileDisplayName = Path.GetFileName(fileName);
                 string s = File.ReadAllText(fileName);
                 // The four TCP-style tokens all become 58070 and HTTP_PORT becomes 58080.
-                s = s.Replace("APPSERVER_PORT", 58070.ToString("D"));
+                s = s.Replace("APPSERVER_PORT", Constants.DefaultTcpPort.ToString("D"));
                 s = s.Replace("DB_SERVER_PORT", 58070.ToString("D"));
-                s = s.Replace("SERVER_TCP_PORT", 58070.ToString("D"));
+                s = s.Replace("SERVER_TCP_PORT", Constants.DefaultTcpPort.ToString("D"));
                 s = s.Replace("LOCAL_PORT", 58070.ToString("D"));
-                s = s.Replace("HTTP_PORT", 58080.ToString("D"));
+                s = s.Replace("HTTP_PORT", Constants.DefaultHttpPort.ToString("D"));
                 // XElement.Parse throws on malformed XML, and callers let that exception
                 // propagate.
                 _xmlRoot = XElement.Parse(s);
