@@ -73,8 +73,8 @@ namespace Talrelor.Deployment.InstallUtil
                 // roles gets several updates.
                 if (UpdateHost)
                 {
-                    if (registrar.IsClient) configEditor.UpdateClientConfigs(args["server"], 58070, 58080);
-                    if (registrar.IsLNDServer) configEditor.UpdateLndConfigs(args["server"], 58070, 58070);
+                    if (registrar.IsClient) configEditor.UpdateClientConfigs(args["server"], Constants.DefaultTcpPort, Constants.DefaultHttpPort);
+                    if (registrar.IsLNDServer) configEditor.UpdateLndConfigs(args["server"], Constants.DefaultTcpPort, 58070);
                     if (registrar.IsWorkstation) configEditor.UpdateUnifiConfigs();
                     if (registrar.IsAppServer)
                     {
