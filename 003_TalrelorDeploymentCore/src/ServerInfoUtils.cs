@@ -17,7 +17,7 @@ namespace Talrelor.Deployment.Core
         /// <param name="serverName"></param>
         /// <param name="portNumber"></param>
         /// <returns></returns>
-        public static string GetDatabaseVersion(string serverName, int portNumber = 58080)
+        public static string GetDatabaseVersion(string serverName, int portNumber = Constants.DefaultHttpPort)
         {
             using (new LogFun(serverName, portNumber))
             {
@@ -39,7 +39,7 @@ namespace Talrelor.Deployment.Core
         /// <param name="serverName"></param>
         /// <param name="portNumber"></param>
         /// <returns></returns>
-        public static string GetServerVersion(string serverName, int portNumber = 58080)
+        public static string GetServerVersion(string serverName, int portNumber = Constants.DefaultHttpPort)
         {
             using (new LogFun(serverName, portNumber))
             {
@@ -61,7 +61,7 @@ namespace Talrelor.Deployment.Core
         /// <param name="serverName"></param>
         /// <param name="portNumber"></param>
         /// <returns></returns>
-        public static bool IsServerRunning(string serverName, int portNumber = 58080)
+        public static bool IsServerRunning(string serverName, int portNumber = Constants.DefaultHttpPort)
         {
             using (new LogFun(serverName, portNumber))
             {
@@ -133,7 +133,7 @@ namespace Talrelor.Deployment.Core
             }
         }
 
-        private static Interfaces.IServerInfoService GetServerConnection(string serverName, int portNumber = 58080)
+        private static Interfaces.IServerInfoService GetServerConnection(string serverName, int portNumber = Constants.DefaultHttpPort)
         {
             var endPoint = "http://" + serverName + ":" + portNumber + "/ServerInfoService";
             return CreateHttpChannel<Interfaces.IServerInfoService>(endPoint);
