@@ -2520,7 +2520,7 @@ select substr(owner,1,12) owner,substr(object_name,1,30) object,substr(object_ty
             InsulatedAction.Run(
                 Resources.InstallActions_DatabaseOnInstalled_Add_Firewall_Inbound_Rule_For_WDM,
                 InsulatedWorkReportingOption.None,
-                () => FirewallUtil.AddPortRule("Talrelor Database Manager inbound rule", 8181, FirewallUtil.FwDirection.In, FirewallUtil.FwProtocol.Tcp));
+                () => FirewallUtil.AddPortRule("Talrelor Database Manager inbound rule", Constants.DefaultWdmListenerPort, FirewallUtil.FwDirection.In, FirewallUtil.FwProtocol.Tcp));
         }
 
         /// <summary>
