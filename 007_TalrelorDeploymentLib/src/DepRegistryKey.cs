@@ -445,7 +445,7 @@ namespace Talrelor.Deployment.Lib
 
                 // The key specified could not be found. Exception not thrown because this is
                 // the behaviour of the .NET frameworm.
-                if (resp == 2)
+                if (resp == DepRegistry.ERROR_FILE_NOT_FOUND)
                 {
                     return false;
                 }
@@ -682,7 +682,7 @@ namespace Talrelor.Deployment.Lib
                 // Any non-zero code other than 2 is passed to DepRegistry.Error before the wrapper
                 // is built around the returned handle.
                 int res = DepRegistry.RegOpenKeyEx(this.handle, name, 0, access, out handle);
-                if (res == 2)
+                if (res == DepRegistry.ERROR_FILE_NOT_FOUND)
                 {
                     // key could not be found...
                     return null;
@@ -845,13 +845,13 @@ namespace Talrelor.Deployment.Lib
                     // The RegSetValueEx result is turned into an exception: not found becomes
                     // ArgumentException, access denied becomes UnauthorizedAccessException, and an
                     // invalid handle or any other non-zero code becomes Exception.
-                    case 2: /* ERROR_FILE_NOT_FOUND */
+                    case DepRegistry.ERROR_FILE_NOT_FOUND:
                         throw new ArgumentException("Key not found", "name");
-                    case 5: /* ERROR_ACCESS_DENIED */
+                    case DepRegistry.ERROR_ACCESS_DENIED:
                         throw new UnauthorizedAccessException("Key inaccessible");
-                    case 6: /* ERROR_INVALID_HANDLE */
+                    case DepRegistry.ERROR_INVALID_HANDLE:
                         throw new Exception("Invalid registry handle");
-                    case 0:
+                    case DepRegistry.ERROR_SUCCESS:
                         break;
                     default:
                         throw new Exception("Unknown exception");
@@ -930,7 +930,7 @@ namespace Talrelor.Deployment.Lib
                 // Query the key first to get the expected size and the type.
                 int resp = RegQueryValueEx(this.handle, name, null, ref type, (byte[])null, ref datasize);
                 // A missing value returns the default before any second query is made.
-                if (resp == 2)
+                if (resp == DepRegistry.ERROR_FILE_NOT_FOUND)
                 {
                     /* ERROR_FILE_NOT_FOUND */
                     return returnValue;
