@@ -38,7 +38,7 @@ namespace Talrelor.Deployment
 
         internal static readonly int MaxArrayLength = 16 * Megabyte;
         internal static readonly int MaxItemsInObjectGraph = int.MaxValue;
-        internal static readonly long MaxReceivedMessageSize = (long)(4 * 16 * Megabyte);
+        internal static readonly long MaxReceivedMessageSize = 4 * 16 * Megabyte;
         internal static readonly int MaxStringContentLength = 16 * Megabyte;
 
         public static readonly Dictionary<string, string> SubstitutionList = new Dictionary<string, string>()
