@@ -318,7 +318,7 @@ namespace Talrelor.Deployment.MsiSupport
                                                                                          InstallationSummaryLog.WriteLog("Installation unregistered");
                                                                                      });
 
-            // per MSH-2405, remove Instruments folder created by acqserver
+            // remove Instruments folder created by acqserver
             InsulatedAction.Run("Cleanup 32 bit instrument folder", InsulatedWorkReportingOption.Undefined, () =>
                 {
                     // Read before OnMoving decrements the counter. A missing or non-int value
@@ -366,7 +366,7 @@ namespace Talrelor.Deployment.MsiSupport
             // Called outside any InsulatedAction.Run block, unlike the two steps below.
             UpdateFirewallExceptions(true);
 
-            // per MSH-2026 & 2029, update Notification
+            // update Notification
             InsulatedAction.Run("Scanning for Talrelor Notification resource stringss",
                     InsulatedWorkReportingOption.Undefined,
                     () =>
@@ -409,7 +409,7 @@ namespace Talrelor.Deployment.MsiSupport
                                         // if INSTRUMENT_HOME comes back null.
                                         if (!string.IsNullOrEmpty(instrumentName))
                                         {
-                                            //MSH-1879: Add the default instrument path
+                                            //Add the default instrument path
                                             var defaultInstrumentHomePath = Path.Combine(PropertyBag.GetProperty("INSTALLDIR"),
                                                     instrumentName,
                                                     PropertyBag.GetProperty("INSTRUMENT_HOME"));
@@ -435,7 +435,7 @@ namespace Talrelor.Deployment.MsiSupport
         /// </summary>
         private void ModifyCounter(bool install)
         {
-            // per MSH-2582, read counter registry key and update counter
+            // read counter registry key and update counter
             var counter = RegistryUtil.ReadValue(RegistryHive.LocalMachine, @"SOFTWARE\Talrelor\UNIFI", "counter",
                                      null);
             if (counter == null)
