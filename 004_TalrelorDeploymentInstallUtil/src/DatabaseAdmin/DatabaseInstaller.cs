@@ -2552,7 +2552,7 @@ select substr(owner,1,12) owner,substr(object_name,1,30) object,substr(object_ty
                     // a second failure throws for that disk.
                     if (rc != 0)
                     {
-                        // If there was some mangling from other invalid installs, we need try to cleanup IKN-340658
+                        // If there was some mangling from other invalid installs, we need try to cleanup
                         Logger.Warn("WARNING: Initial call to asmtool.exe failed with errorcode: " + rc);
 
                         // Take a defensive approach
