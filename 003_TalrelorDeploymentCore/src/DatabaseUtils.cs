@@ -908,7 +908,7 @@ exec DBMS_STATS.PURGE_STATS(systimestamp);
                         Logger.Warn("Unable to uninstall Oracle11g. Error code {0}", rc);
                     }
 
-                    // Whether or not the uninstaller worked, we need to delete the files and other stuff. WK #42674
+                    // Whether or not the uninstaller worked, we need to delete the files and other stuff.
                     if (Directory.Exists(Oracle11gHome))
                     {
                         var pendingClearFolder = new DirectoryInfo(Path.Combine(oracleBaseDir, @"deleteOnReboot"));
