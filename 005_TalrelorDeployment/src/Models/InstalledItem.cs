@@ -75,7 +75,7 @@ namespace Talrelor.Deployment.Models
                 InstallType = (Interfaces.InstallType)Enum.Parse(typeof(Interfaces.InstallType), installType);
                 InstallName = (string)installedItem.Element(INSTALLNAME_ELEMENT);
             }
-            catch (ArgumentException) // Handle serialized XML that once lacks a InstallName element (bug 61691)
+            catch (ArgumentException) // Handle serialized XML that once lacks a InstallName element
             {
                 InstallName = installType;
                 InstallType = Interfaces.InstallType.Base;

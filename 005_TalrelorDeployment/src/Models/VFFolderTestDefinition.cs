@@ -32,7 +32,7 @@ namespace Talrelor.Deployment.Models
         {
             XmlVersion = XmlObjectVersion;
 
-            // fix for quick fix for bug 60266 about VFSCAN empty "Actual fix" results
+            // fix for VFSCAN empty "Actual fix" results
             Files = new BindingList<VFFileTestDefinition>();
         }
 
@@ -43,7 +43,7 @@ namespace Talrelor.Deployment.Models
         public VFFolderTestDefinition(XElement fragment)
         {
 
-            // fix for quick fix for bug 60266 about VFSCAN empty "Actual fix" results
+            // fix for VFSCAN empty "Actual fix" results
             Files = new BindingList<VFFileTestDefinition>();
             BuildFromXml(fragment);
         }
