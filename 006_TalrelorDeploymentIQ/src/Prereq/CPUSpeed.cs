@@ -38,8 +38,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 try
                 {
-                    int minCPUCount = int.Parse(CheckParams.Params[minCoresParamName]);
-                    return minCPUCount;
+                    return int.Parse(CheckParams.Params[minCoresParamName]);
                 }
                 catch (KeyNotFoundException)
                 {
@@ -62,8 +61,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 try
                 {
-                    int minSpeed = int.Parse(CheckParams.Params[minValueParamName]);
-                    return minSpeed;
+                    return int.Parse(CheckParams.Params[minValueParamName]);
                 }
                 catch (KeyNotFoundException)
                 {
@@ -230,8 +228,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 try
                 {
                     // A missing severity defaults to Warning. An unrecognised name still throws.
-                    Severity severity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return severity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

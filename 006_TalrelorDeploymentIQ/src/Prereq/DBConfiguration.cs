@@ -48,8 +48,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                     // Parsing ignores case, so "client" and "Client" both match. A value that
                     // names no member makes Enum.Parse throw ArgumentException, which the catch
                     // below does not handle.
-                    ProductInstallType installType = (ProductInstallType)Enum.Parse(typeof(ProductInstallType), CheckParams.Params[productInstallTypeParamName], true);
-                    return installType;
+                    return (ProductInstallType)Enum.Parse(typeof(ProductInstallType), CheckParams.Params[productInstallTypeParamName], true);
                 }
                 catch (KeyNotFoundException ex)
                 {
@@ -166,8 +165,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 {
                     // A missing severity defaults to Warning. An unrecognised name still throws
                     // from Enum.Parse.
-                    Severity severity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return severity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

@@ -271,8 +271,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 try
                 {
                     // A missing severity defaults to Warning. An unrecognised name still throws.
-                    Severity severity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return severity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

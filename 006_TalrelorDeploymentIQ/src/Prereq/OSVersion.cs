@@ -375,8 +375,7 @@ namespace Talrelor.Deployment.IQ.Prereq {
         public Severity Severity {
             get {
                 try {
-                    Severity parsed = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return parsed;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 } catch (KeyNotFoundException) {
                     return Severity.Warn;
                 }

@@ -163,8 +163,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 {
                     // A missing severity defaults to HardFail; a value naming no member throws
                     // ArgumentException from Enum.Parse.
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

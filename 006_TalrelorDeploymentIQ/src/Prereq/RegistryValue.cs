@@ -210,8 +210,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 {
                     // A missing severity defaults to HardFail; an unknown name throws from
                     // Enum.Parse.
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

@@ -39,8 +39,7 @@ namespace Talrelor.Deployment.IQ.Prereq
             {
                 try
                 {
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), _checkParams.Params[_severityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), _checkParams.Params[_severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

@@ -239,8 +239,7 @@ namespace Talrelor.Deployment.IQ.Prereq
                 {
                     // A missing severity defaults to HardFail; an unrecognised name still throws
                     // from Enum.Parse.
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[severityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

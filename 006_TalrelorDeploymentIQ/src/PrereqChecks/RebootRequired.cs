@@ -90,8 +90,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
                     // Parsing ignores case, so "hardfail" and "HardFail" give the same value; a
                     // value naming no Severity member makes Enum.Parse throw ArgumentException,
                     // which is not caught, while a missing key falls back to HardFail.
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[SeverityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[SeverityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {

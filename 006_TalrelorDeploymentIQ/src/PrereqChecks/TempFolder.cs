@@ -133,8 +133,7 @@ namespace Talrelor.Deployment.IQ.PrereqChecks
             {
                 try
                 {
-                    var parsedValueAsSeverity = (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[SeverityParamName], true);
-                    return parsedValueAsSeverity;
+                    return (Severity)Enum.Parse(typeof(Severity), CheckParams.Params[SeverityParamName], true);
                 }
                 catch (KeyNotFoundException)
                 {
