@@ -100,43 +100,37 @@ namespace Talrelor.Lib.Xml
         throw new XmlException(string.Format("No element named {0}", elementName));
       // Each ReadElementContentAs call consumes the element through its end tag, which leaves the
       // reader on the next node.
-      bool rtnval = r.ReadElementContentAsBoolean();
-      return rtnval;
+      return r.ReadElementContentAsBoolean();
     }
     public SelralinDateTime ReadAsSelralinDateTime(string elementName)
     {
       if (!ReadToElement(elementName))
         throw new XmlException(string.Format("No element named {0}", elementName));
-      SelralinDateTime rtnval = SelralinDateTime.FromString(r.ReadElementContentAsString());
-      return rtnval;
+      return SelralinDateTime.FromString(r.ReadElementContentAsString());
     }
     public double ReadAsDouble(string elementName)
     {
       if (!ReadToElement(elementName))
         throw new XmlException(string.Format("No element named {0}", elementName));
-      double rtnval = r.ReadElementContentAsDouble();
-      return rtnval;
+      return r.ReadElementContentAsDouble();
     }
     public int ReadAsInt(string elementName)
     {
       if (!ReadToElement(elementName))
         throw new XmlException(string.Format("No element named {0}", elementName));
-      int rtnval = r.ReadElementContentAsInt();
-      return rtnval;
+      return r.ReadElementContentAsInt();
     }
     public long ReadAsLong(string elementName)
     {
       if (!ReadToElement(elementName))
         throw new XmlException(string.Format("No element named {0}", elementName));
-      long rtnval = r.ReadElementContentAsLong();
-      return rtnval;
+      return r.ReadElementContentAsLong();
     }
     public string ReadAsString(string elementName)
     {
       if (!ReadToElement(elementName))
         throw new XmlException(string.Format("No element named {0}", elementName));
-      string rtnval = r.ReadElementContentAsString();
-      return rtnval;
+      return r.ReadElementContentAsString();
     }
 
     #endregion
