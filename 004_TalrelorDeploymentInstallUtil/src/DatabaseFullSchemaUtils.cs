@@ -196,8 +196,7 @@ namespace Talrelor.Deployment.InstallUtil
                 // Converts megabytes to bytes, e.g. 500000 MB becomes 524288000000;
                 // Convert.ToUInt64 rounds the double to the nearest integer and throws
                 // OverflowException for negative values.
-                var toRet = Convert.ToUInt64(freeSpace)*1024*1024;
-                return toRet;
+                return Convert.ToUInt64(freeSpace)*1024*1024;
             }
         }
 
@@ -209,8 +208,7 @@ namespace Talrelor.Deployment.InstallUtil
         {
             // Keeps 70% of the free bytes and truncates to whole GiB, e.g. 524288000000 bytes
             // gives 350000 MB, which is 341.796875 GiB, returned as 341.
-            var toRet = (ulong)((freeAsmSpace * 0.7)/1024/1024/1024);
-            return toRet;
+            return (ulong)((freeAsmSpace * 0.7)/1024/1024/1024);
         }
 
         /// <summary>
@@ -231,8 +229,7 @@ namespace Talrelor.Deployment.InstallUtil
                 if (!double.TryParse(resultLine, out sz)) throw new Exception("ERROR: Failed to determine total lob size");
 
                 // The value stays in bytes; ComputeLobExtents does the conversion to gigabytes.
-                var toRet = Convert.ToUInt64(sz);
-                return toRet;
+                return Convert.ToUInt64(sz);
             }
         }
 
@@ -356,8 +353,7 @@ namespace Talrelor.Deployment.InstallUtil
                 if (!double.TryParse(resultLine, out sz)) throw new Exception("ERROR: Failed to determine lob size for column " + lobColumnName);
 
                 // Returns bytes, rounded to the nearest integer by Convert.ToUInt64.
-                var toRet = Convert.ToUInt64(sz);
-                return toRet;
+                return Convert.ToUInt64(sz);
             }
         }
 
