@@ -71,8 +71,11 @@ namespace LndDiagnostic
                 // A writer left in error state takes no more output, so it is only closed.
                 if (writer.WriteState != WriteState.Error)
                     OnError(ex);
-                writer.Close();
-                completion.Set();
+                else
+                {
+                    writer.Close();
+                    completion.Set();
+                }
             }
         }
     }
