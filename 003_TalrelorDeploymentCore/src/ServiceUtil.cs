@@ -281,10 +281,8 @@ namespace Talrelor.Deployment.Core
 
             try
             {
-                // This overload passes throwException as false, so a failed start comes back as a
-                // false return value, which is turned into an exception here.
-                if (StartService("SelralinServiceHost", timeout: TimeSpan.FromSeconds(120)) == false)
-                    throw new InvalidOperationException("Service did not start: SelralinServiceHost");
+                // With throwException, a start that fails or times out reaches this catch.
+                StartService("SelralinServiceHost", TimeSpan.FromSeconds(120), throwException: true);
                 Logger.Info("Restarted SelralinServiceHost after setting service credentials.");
             }
             catch (Exception ex)
