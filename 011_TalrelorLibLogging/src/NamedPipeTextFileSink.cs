@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
@@ -147,6 +149,7 @@ namespace Talrelor.Lib.Logging
             private volatile bool closed;
 
             private const int MaxBufSize = 12 * 1024;
+            private const int MaxEntrySize = 16 * 1024 * 1024;
 
             private const int MaxControlServerInstances = 254;
             private const int MaxLoggingServerInstances = 1;
@@ -381,7 +384,7 @@ namespace Talrelor.Lib.Logging
                     while (state.BytesRead - offset >= 4)
                     {
                         UInt32 totalBytes = BitConverter.ToUInt32(state.Buffer, offset);
-                        if (totalBytes < 4)
+                        if (totalBytes < 4 || totalBytes > MaxEntrySize)
                             throw new Exception("Invalid log entry length");
                         if (totalBytes > state.BytesRead - offset)
                             break; // Don't have a full entry yet... read more
@@ -426,7 +429,7 @@ namespace Talrelor.Lib.Logging
                     // Skipping the first 4 bytes
                     using (MemoryStream ms = new MemoryStream(buf, 4, buf.Length - 4))
                     {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = new LogEntryBinder() };
                         entry = bf.Deserialize(ms) as LogEntry;
                         if (entry != null)
                         {
@@ -450,6 +453,27 @@ namespace Talrelor.Lib.Logging
                 public NamedPipeServerStream Server;
                 public int BytesRead = 0;
                 public string ServerName;
+            }
+
+            /// <summary>
+            /// Lets the server read only the types that a serialized LogEntry holds; any other type
+            /// in a message fails its deserialization.
+            /// </summary>
+            private sealed class LogEntryBinder : SerializationBinder
+            {
+                private static readonly Type[] EntryTypes =
+                {
+                    typeof(LogEntry), typeof(Context), typeof(LogLevel), typeof(PropertyDictionary), typeof(Hashtable), typeof(Guid),
+                    typeof(SelralinDateTime), typeof(TimeZoneInfo), typeof(TimeZoneInfo.AdjustmentRule), typeof(TimeZoneInfo.TransitionTime), typeof(DayOfWeek)
+                };
+
+                public override Type BindToType(string assemblyName, string typeName)
+                {
+                    Type type = Array.Find(EntryTypes, t => t.FullName == typeName);
+                    if (type == null)
+                        throw new SerializationException("Unexpected type in a log entry: " + typeName);
+                    return type;
+                }
             }
             #endregion
 
