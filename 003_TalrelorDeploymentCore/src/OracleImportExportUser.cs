@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Talrelor.Deployment.Lib;
 using Talrelor.Lib;
@@ -15,6 +16,7 @@ namespace Talrelor.Deployment.Core
 
         private readonly DataReceivedEventHandler actionHandler;
         private readonly string oraUserName;
+        private readonly string oraUserPw;
         private readonly string sqlDirName;
         private readonly string sysUserName;
         private readonly string sysUserPw;
@@ -26,6 +28,8 @@ namespace Talrelor.Deployment.Core
             CheckIdentifier(importExportDirName);
 
             this.oraUserName = oraUser;
+            // A user created here gets a new random password; an existing user keeps its name as password.
+            this.oraUserPw = isExistingUser ? oraUser : NewPassword();
             this.sysUserName = oraSysUser;
             if (!string.IsNullOrEmpty(oraPwdEncrypted)) this.sysUserPw = Talrelor.Lib.Crypto.Decrypt(oraPwdEncrypted);
 
@@ -45,6 +49,23 @@ namespace Talrelor.Deployment.Core
             }
         }
 
+        /// <summary>
+        /// The password of the import/export user, for its expdp or impdp login.
+        /// </summary>
+        public string Password
+        {
+            get { return this.oraUserPw; }
+        }
+
+        private static string NewPassword()
+        {
+            var bytes = new byte[12];
+            using (var rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(bytes);
+            // Starts with a letter and holds only letters and digits, so it needs no quotes in SQL.
+            return "P" + BitConverter.ToString(bytes).Replace("-", string.Empty);
+        }
+
         private static void CheckIdentifier(string name)
         {
             if (!string.IsNullOrEmpty(name) && !Regex.IsMatch(name, @"^[A-Za-z][A-Za-z0-9_$#]*$"))
@@ -57,7 +78,7 @@ namespace Talrelor.Deployment.Core
             {
                 // create the user
                 string createUserSql;
-                createUserSql = string.Format("create user {0} identified by {1};", oraUserName, this.oraUserName);
+                createUserSql = string.Format("create user {0} identified by {1};", oraUserName, this.oraUserPw);
                 SqlPlusUtils.LaunchSqlScript(createUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler);
                 this.userCreated = true;
             }

@@ -221,7 +221,7 @@ namespace Talrelor.Deployment.InstallUtil
                 // Exports both schemas into the mapped directory and leaves out optimizer
                 // statistics. Any non-zero exit code stops the export before the info file is
                 // written.
-                var impExpArgs = string.Format("{0}/{1} DIRECTORY={2} dumpfile={3}{4} EXCLUDE=STATISTICS schemas=EVEREST,WATERSUNIFI1", ExportUsername, ExportUsername, SqlDirName, exportFileName, fileSize);
+                var impExpArgs = string.Format("{0}/{1} DIRECTORY={2} dumpfile={3}{4} EXCLUDE=STATISTICS schemas=EVEREST,WATERSUNIFI1", ExportUsername, exportUser.Password, SqlDirName, exportFileName, fileSize);
                 string outputMsg;
                 var result = ProcessUtils.LaunchAppAndWait(impExpCmd, string.Empty, impExpArgs, out outputMsg, handler);
                 if (result != 0)
@@ -380,7 +380,7 @@ namespace Talrelor.Deployment.InstallUtil
                     var imp = Path.Combine(oraHome, @"bin\impdp.exe");
                     // The first pass, include=user, recreates only the user accounts. Parallelism
                     // equals the processor count, for example parallel=8 on an 8-core machine.
-                    var impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} schemas=EVEREST,WATERSUNIFI1 include=user", ImportUsername, ImportUsername, SqlDirName, dumpfile, Environment.ProcessorCount);
+                    var impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} schemas=EVEREST,WATERSUNIFI1 include=user", ImportUsername, importUser.Password, SqlDirName, dumpfile, Environment.ProcessorCount);
 
                     var result = ProcessUtils.LaunchAppAndWait(imp, impArgs);
                     if (result != 0)
@@ -405,7 +405,7 @@ grant EXECUTE on SYS.DBMS_LOCK to EVEREST;", oraUser, oraPwd);
 
                     // The second pass creates tables and other objects without rows. It excludes
                     // the users already created and the indexes named in BadIndex.
-                    impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} content=metadata_only schemas=EVEREST,WATERSUNIFI1 exclude=user,{5}", ImportUsername, ImportUsername, SqlDirName, dumpfile, Environment.ProcessorCount, BadIndex);
+                    impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} content=metadata_only schemas=EVEREST,WATERSUNIFI1 exclude=user,{5}", ImportUsername, importUser.Password, SqlDirName, dumpfile, Environment.ProcessorCount, BadIndex);
 
                     result = ProcessUtils.LaunchAppAndWait(imp, impArgs);
                     if (result != 0)
@@ -434,7 +434,7 @@ grant EXECUTE on SYS.DBMS_LOCK to EVEREST;", oraUser, oraPwd);
                     // Now do the data only import. This is done in a separate step so that the foreign key
                     // constraints can be handled correctly.
                     //
-                    impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} content=data_only schemas=EVEREST,WATERSUNIFI1 exclude=user,{5}", ImportUsername, ImportUsername, SqlDirName, dumpfile, Environment.ProcessorCount, BadIndex);
+                    impArgs = string.Format("{0}/{1} DIRECTORY={2} NOLOGFILE=Y dumpfile={3} parallel={4} content=data_only schemas=EVEREST,WATERSUNIFI1 exclude=user,{5}", ImportUsername, importUser.Password, SqlDirName, dumpfile, Environment.ProcessorCount, BadIndex);
 
                     result = ProcessUtils.LaunchAppAndWait(imp, impArgs);
                     if (result != 0)
