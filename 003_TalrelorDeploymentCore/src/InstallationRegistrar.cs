@@ -1156,9 +1156,9 @@ namespace Talrelor.Deployment.Core
                 return new InstallationInfoModel();
             }
 
-            // A failure to open or read the file, such as a lock held by another writer, is
-            // retried every second with no limit. Content that fails to parse returns an empty
-            // model at once.
+            // An IOException while opening or reading the file, such as a lock held by another
+            // writer, is retried every second; any other failure, such as access denied, is
+            // thrown. Content that fails to parse returns an empty model at once.
             while (true)
             {
                 try
@@ -1178,7 +1178,7 @@ namespace Talrelor.Deployment.Core
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (IOException ex)
                 {
                     Logger.Warn(ex.ToString());
                     Thread.Sleep(1000);
