@@ -363,8 +363,8 @@ namespace Talrelor.Deployment.Core
                         // as free.
                         var reservedSpace = rawTablespaces.Aggregate((ulong)0, (current, t) => current + t.MaxSizeForDisk(driveLetter[0]));
                         var spaceAvailable = (ulong)driveInfo.AvailableFreeSpace;
-                        // subtract space already used
-                        spaceAvailable = spaceAvailable - reservedSpace;
+                        // subtract space already used; a drive whose reserved space exceeds its free space has none left
+                        spaceAvailable = spaceAvailable > reservedSpace ? spaceAvailable - reservedSpace : 0;
 
                         // enough space for tablespace+db?
                         // or cannot install on this drive?
