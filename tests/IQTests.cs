@@ -96,6 +96,32 @@ namespace Talrelor.Tests
             Assert.All(results, r => Assert.False(string.IsNullOrEmpty(r.Description)));
         }
 
+        /// <summary>
+        /// Merges checks of one name the way manifests are merged, and returns each kept check's attributes.
+        /// </summary>
+        private static string[] MergeChecks(string name, params string[] attributes)
+        {
+            var checks = attributes.Select(a => PrereqRunner.GetPrequisiteChecker(name, System.Xml.Linq.XElement.Parse("<check name='" + name + "' " + a + " />")));
+            return PrereqRunner.CreatePrerequisiteCheck(name).Merge(checks.ToList())
+                .Select(c => string.Join(" ", c.ToXml().Attributes().Where(x => x.Name != "name").OrderBy(x => x.Name.LocalName).Select(x => x.Name + "=" + x.Value))).ToArray();
+        }
+
+        [Fact]
+        public void PrereqMerge_KeepsTheStricterRequirement_AndAnErrorThatAWarningDoesNotCover()
+        {
+            Assert.Equal(new[] { "minCores=4 minValueMhz=3000 severity=Fail" },
+                         MergeChecks("CPUSpeed", "minCores='2' minValueMhz='3000' severity='Fail'", "minCores='4' minValueMhz='2000' severity='Fail'"));
+            Assert.Equal(new[] { "minCores=4 minValueMhz=3000 severity=Fail" },
+                         MergeChecks("CPUSpeed", "minCores='4' minValueMhz='3000' severity='Fail'", "minCores='2' minValueMhz='2000' severity='Warn'"));
+            Assert.Equal(2, MergeChecks("CPUSpeed", "minCores='2' minValueMhz='2000' severity='Fail'", "minCores='4' minValueMhz='3000' severity='Warn'").Length);
+            Assert.Equal(2, MergeChecks("Memory", "minValue='4294967296' severity='Fail'", "minValue='8589934592' severity='Warn'").Length);
+            Assert.Equal(new[] { "minValue=8589934592 severity=Fail" },
+                         MergeChecks("Memory", "minValue='4294967296' severity='Warn'", "minValue='8589934592' severity='Fail'"));
+            Assert.Equal(2, MergeChecks("OSVersion", "majorVersion='6' minorVersion='0' severity='Fail'", "majorVersion='6' minorVersion='1' severity='Warn'").Length);
+            Assert.Equal(new[] { "majorVersion=6 minorVersion=1 severity=Fail spMajorVersion=0 spMinorVersion=0" },
+                         MergeChecks("OSVersion", "majorVersion='6' minorVersion='1' severity='Fail'", "majorVersion='6' minorVersion='0' severity='Warn'"));
+        }
+
         [Fact]
         public void PrereqChecks_UnknownCheckName_Throws()
         {

@@ -149,23 +149,22 @@ namespace Talrelor.Deployment.IQ.Prereq
             CPUSpeed that = other as CPUSpeed;
             if (that != null)
             {
-                // With equal severity, the instance requiring more cores copies both its cores and
-                // its speed onto the other. For example, 2 cores at 3000 and 4 cores at 2000 both
-                // end as 4 at 2000. With equal cores, the higher speed wins: 4/2000 and 4/2500
-                // become 4/2500.
+                // With equal severity, the merged check requires the higher core count and the
+                // higher speed of the two. For example, 2 cores at 3000 and 4 cores at 2000 end as
+                // 4 at 3000, and 4/2000 and 4/2500 become 4/2500.
                 if (this.Severity == that.Severity)
                 {
                     // merge
                     if (MinimumCPUCount < that.MinimumCPUCount)
                     {
                         MinimumCPUCount = that.MinimumCPUCount;
-                        MinimumCPUSpeed = that.MinimumCPUSpeed;                        
+                        MinimumCPUSpeed = Math.Max(MinimumCPUSpeed, that.MinimumCPUSpeed);
                         return MergeResult.Merged;
                     }
                     else if (MinimumCPUCount > that.MinimumCPUCount)
                     {
                         that.MinimumCPUCount = MinimumCPUCount;
-                        that.MinimumCPUSpeed = MinimumCPUSpeed;
+                        that.MinimumCPUSpeed = MinimumCPUSpeed = Math.Max(MinimumCPUSpeed, that.MinimumCPUSpeed);
                         return MergeResult.Merged;
                     }
                     else
@@ -176,18 +175,19 @@ namespace Talrelor.Deployment.IQ.Prereq
                 }
                 else
                 {
-                    // With mixed severities, this instance takes the Warning thresholds and
-                    // severity when the Warning check asks for fewer cores or less speed than the
-                    // Critical one. Otherwise the pair stays separate.
+                    // With mixed severities, this instance takes the Critical thresholds and
+                    // severity when the Warning check asks for no more cores and no more speed
+                    // than the Critical one, since the Critical check then covers it. Otherwise
+                    // the pair stays separate.
                     CPUSpeed critical = this.Severity == Severity.Fail ? this : that;
                     CPUSpeed warn = this.Severity == Severity.Warn ? this : that;
 
-                    if (warn.MinimumCPUCount < critical.MinimumCPUCount ||
-                        warn.MinimumCPUSpeed < critical.MinimumCPUSpeed)
+                    if (warn.MinimumCPUCount <= critical.MinimumCPUCount &&
+                        warn.MinimumCPUSpeed <= critical.MinimumCPUSpeed)
                     {
-                        MinimumCPUCount = warn.MinimumCPUCount;
-                        MinimumCPUSpeed = warn.MinimumCPUSpeed;
-                        Severity = Interfaces.Severity.Warn;
+                        MinimumCPUCount = critical.MinimumCPUCount;
+                        MinimumCPUSpeed = critical.MinimumCPUSpeed;
+                        Severity = Interfaces.Severity.Fail;
                         return MergeResult.Merged;
                     }
                 }

@@ -3,8 +3,8 @@
  * first: the requirement and severity both live in its parameter dictionary, and the setters write
  * merged values back there. Check first gets the total from WMI by summing module capacities,
  * falling back to ComputerInfo if the query fails. It then compares the total with the requirement
- * and logs both as formatted sizes. Merge keeps the larger requirement, or takes a larger Warning
- * requirement over an Error one.
+ * and logs both as formatted sizes. Merge keeps the larger requirement, or folds a Warning into an
+ * Error that requires more.
  */
 using System;
 using System.Linq;
@@ -133,13 +133,13 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     return MergeResult.Merged;
                 } else {
                     // The Error side is the stronger check and the Warning side the weaker one. If
-                    // the Warning needs more memory, this check adopts that value and becomes a
-                    // Warning. Otherwise the pair is NotComparable, and both remain.
+                    // the Error needs more memory, it covers the Warning: this check adopts the
+                    // Error's value and becomes an Error. Otherwise both remain.
                     Memory strongerCheck = Severity == Severity.Fail ? this : osOther;
                     Memory weakerCheck = Severity == Severity.Warn ? this : osOther;
-                    if (strongerCheck.RequiredPhysicalMemory < weakerCheck.RequiredPhysicalMemory) {
-                        this.RequiredPhysicalMemory = weakerCheck.RequiredPhysicalMemory;
-                        this.Severity = Severity.Warn;
+                    if (strongerCheck.RequiredPhysicalMemory > weakerCheck.RequiredPhysicalMemory) {
+                        this.RequiredPhysicalMemory = strongerCheck.RequiredPhysicalMemory;
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
                 }

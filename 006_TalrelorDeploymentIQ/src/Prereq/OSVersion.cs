@@ -4,7 +4,7 @@
  * read and write. Check fills an OSVERSIONINFOEX through GetVersionEx and passes it to the "or
  * greater" comparers, which test each field in turn. It then logs the required and installed
  * versions. Merge orders two requirements by major, minor, service-pack major and service-pack
- * minor, keeps the stricter one through assign, and may downgrade the result to a Warning.
+ * minor, keeps the stricter one through assign, and folds a Warning into a higher Error.
  */
 using System;
 using System.Collections.Generic;
@@ -303,35 +303,35 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     }
                 } else {
                     // The Error side is the stronger check and the Warning side the weaker one. If
-                    // the Error requirement is higher at the first field that differs, the pair is
-                    // NotComparable and both remain. If the Warning is higher, this takes the
-                    // Warning's version and becomes a Warning.
+                    // the Warning requirement is higher at the first field that differs, both
+                    // remain. If the Error is higher, it covers the Warning: this takes the Error's
+                    // version and becomes an Error.
                     OSVersion strongerCheck = Severity == Severity.Fail ? this : osOther;
                     OSVersion weakerCheck = Severity == Severity.Warn ? this : osOther;
-                    // For example, Error 6.1 with Warning 6.0 is NotComparable, while Error 6.0
-                    // with Warning 6.1 merges into a single Warning at 6.1.
-                    if (strongerCheck.MajorVersion > weakerCheck.MajorVersion) return MergeResult.CantMerge;
-                    if (strongerCheck.MajorVersion < weakerCheck.MajorVersion) {
-                        this.assign(weakerCheck);
-                        this.Severity = Severity.Warn;
+                    // For example, Error 6.1 with Warning 6.0 merges into a single Error at 6.1,
+                    // while Error 6.0 with Warning 6.1 stays as two checks.
+                    if (strongerCheck.MajorVersion < weakerCheck.MajorVersion) return MergeResult.CantMerge;
+                    if (strongerCheck.MajorVersion > weakerCheck.MajorVersion) {
+                        this.assign(strongerCheck);
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
-                    if (strongerCheck.MinorVersion > weakerCheck.MinorVersion) return MergeResult.CantMerge;
-                    if (strongerCheck.MinorVersion < weakerCheck.MinorVersion) {
-                        this.assign(weakerCheck);
-                        this.Severity = Severity.Warn;
+                    if (strongerCheck.MinorVersion < weakerCheck.MinorVersion) return MergeResult.CantMerge;
+                    if (strongerCheck.MinorVersion > weakerCheck.MinorVersion) {
+                        this.assign(strongerCheck);
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
-                    if (strongerCheck.SPMajorVersion > weakerCheck.SPMajorVersion) return MergeResult.CantMerge;
-                    if (strongerCheck.SPMajorVersion < weakerCheck.SPMajorVersion) {
-                        this.assign(weakerCheck);
-                        this.Severity = Severity.Warn;
+                    if (strongerCheck.SPMajorVersion < weakerCheck.SPMajorVersion) return MergeResult.CantMerge;
+                    if (strongerCheck.SPMajorVersion > weakerCheck.SPMajorVersion) {
+                        this.assign(strongerCheck);
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
-                    if (strongerCheck.SPMinorVersion > weakerCheck.SPMinorVersion) return MergeResult.CantMerge;
-                    if (strongerCheck.SPMinorVersion < weakerCheck.SPMinorVersion) {
-                        this.assign(weakerCheck);
-                        this.Severity = Severity.Warn;
+                    if (strongerCheck.SPMinorVersion < weakerCheck.SPMinorVersion) return MergeResult.CantMerge;
+                    if (strongerCheck.SPMinorVersion > weakerCheck.SPMinorVersion) {
+                        this.assign(strongerCheck);
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
                 }
