@@ -117,6 +117,8 @@ namespace Talrelor.Tests
             Assert.Equal(2, MergeChecks("Memory", "minValue='4294967296' severity='Fail'", "minValue='8589934592' severity='Warn'").Length);
             Assert.Equal(new[] { "minValue=8589934592 severity=Fail" },
                          MergeChecks("Memory", "minValue='4294967296' severity='Warn'", "minValue='8589934592' severity='Fail'"));
+            Assert.Equal(2, MergeChecks("FreeTempSpace", "minValueGB='10' severity='Fail'", "minValueGB='20' severity='Warn'").Length);
+            Assert.Equal(2, MergeChecks("FreeDiskSpace", "drive='C' minValueGB='20' severity='Fail'", "drive='C' minValueGB='50' severity='Warn'").Length);
             Assert.Equal(2, MergeChecks("OSVersion", "majorVersion='6' minorVersion='0' severity='Fail'", "majorVersion='6' minorVersion='1' severity='Warn'").Length);
             Assert.Equal(new[] { "majorVersion=6 minorVersion=1 severity=Fail spMajorVersion=0 spMinorVersion=0" },
                          MergeChecks("OSVersion", "majorVersion='6' minorVersion='1' severity='Fail'", "majorVersion='6' minorVersion='0' severity='Warn'"));

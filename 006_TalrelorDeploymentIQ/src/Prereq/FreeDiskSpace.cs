@@ -4,7 +4,7 @@
  * short, it walks the logical drives and stops at the first fixed one with enough space, rewriting
  * Drive to that drive's letter. Later Description, ToXml and Merge calls therefore see the
  * substitute drive. Merge combines checks whose drive strings match, keeping the larger
- * requirement or relaxing to Warning when the Warning check asks for more.
+ * requirement, or folding a Warning into a Critical check that asks for more.
  */
 using System;
 using System.IO;
@@ -154,16 +154,16 @@ namespace Talrelor.Deployment.IQ.Prereq
                     }
                     else
                     {
-                        // With mixed severities, the pair merges only when the Warning check needs
-                        // more space than the Critical one. This instance then takes the Warning
-                        // amount and severity: Critical 20 with Warning 50 becomes Warning 50.
+                        // With mixed severities, the pair merges only when the Critical check needs
+                        // more space than the Warning one. This instance then takes the Critical
+                        // amount and severity: Critical 50 with Warning 20 becomes Critical 50.
                         FreeDiskSpace critical = this.Severity == Severity.Fail ? this : that;
                         FreeDiskSpace warn = this.Severity == Severity.Warn ? this : that;
 
-                        if (critical.RequiredFreeSpace < warn.RequiredFreeSpace)
+                        if (critical.RequiredFreeSpace > warn.RequiredFreeSpace)
                         {
-                            RequiredFreeSpace = warn.RequiredFreeSpace;
-                            Severity = Interfaces.Severity.Warn;
+                            RequiredFreeSpace = critical.RequiredFreeSpace;
+                            Severity = Interfaces.Severity.Fail;
                             return MergeResult.Merged;
                         }
                     }

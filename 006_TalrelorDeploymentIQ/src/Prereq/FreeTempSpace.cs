@@ -107,18 +107,19 @@ namespace Talrelor.Deployment.IQ.Prereq {
                     // whichever object each of them is.
                     FreeTempSpace strongerCheck = Severity == Severity.Fail ? this : osOther;
                     FreeTempSpace weakerCheck = Severity == Severity.Warn ? this : osOther;
-                    // This check absorbs the other only when the Warning asks for more. Error 10
-                    // GB with Warning 20 GB becomes one Warning at 20 GB. Error 20 GB with Warning
-                    // 10 GB falls through to NotComparable, so both checks remain.
-                    if (strongerCheck.RequiredFreeSpace < weakerCheck.RequiredFreeSpace) {
-                        this.RequiredFreeSpace = weakerCheck.RequiredFreeSpace;
-                        this.Severity = Severity.Warn;
+                    // This check absorbs the other only when the Error asks for more, since the
+                    // Error then covers the Warning. Error 20 GB with Warning 10 GB becomes one
+                    // Error at 20 GB. Error 10 GB with Warning 20 GB falls through, so both
+                    // checks remain.
+                    if (strongerCheck.RequiredFreeSpace > weakerCheck.RequiredFreeSpace) {
+                        this.RequiredFreeSpace = strongerCheck.RequiredFreeSpace;
+                        this.Severity = Severity.Fail;
                         return MergeResult.Merged;
                     }
                 }
             }
-            // Reached for other check types, and for mixed severities where the Error requirement
-            // is at least as large as the Warning one.
+            // Reached for other check types, and for mixed severities where the Warning requirement
+            // is at least as large as the Error one.
             return MergeResult.CantMerge;
         }
 
