@@ -91,7 +91,7 @@ namespace Talrelor.Tests
         {
             var results = PrereqRunner.RunPrereqChecks("IQTests", DataFile("Prerequisites.xml"), LogLevel.Info).ToList();
 
-            Assert.Equal(new[] { PrereqCheckResult.Pass, PrereqCheckResult.Fail, PrereqCheckResult.Warn },
+            Assert.Equal(new[] { PrereqCheckResult.Pass, PrereqCheckResult.Fail, PrereqCheckResult.Warn, PrereqCheckResult.Fail },
                          results.Select(r => r.Result).ToArray());
             Assert.All(results, r => Assert.False(string.IsNullOrEmpty(r.Description)));
         }

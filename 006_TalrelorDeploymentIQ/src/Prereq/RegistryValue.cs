@@ -1,8 +1,8 @@
 /*
  * Compares the string form of one registry entry with the expected text in the value parameter.
  * Check resolves the hive, key and entry parameters first. Then, inside a SecurityException guard,
- * it tests that the key exists, reads the entry and compares it, and a missing key or an access
- * failure yields Failed. The four Get helpers share one pattern: a missing parameter becomes
+ * it tests that the key exists, reads the entry and compares it, and a missing key or entry or an
+ * access failure yields Failed. The four Get helpers share one pattern: a missing parameter becomes
  * ArgumentException naming it, which Check, Description and Merge let propagate. Build must run
  * before any of them.
  */
@@ -105,7 +105,8 @@ namespace Talrelor.Deployment.IQ.Prereq
         {
             if (null == CheckParams) throw new ArgumentNullException();
             
-            var result = PrereqCheckResult.Pass;
+            // Only a present entry holding the expected value passes.
+            var result = PrereqCheckResult.Fail;
             // These are read outside the try, so a missing parameter throws instead of producing
             // Failed.
             var hiveName = GetHiveName();
