@@ -401,7 +401,7 @@ namespace Talrelor.Deployment.Core
         /// <param name="logAnyExceptions">Not used; exceptions are always logged.</param>
         /// <param name="throwError">Rethrows the logged failure to the caller when true.</param>
         /// Passing Normal will terminate the service 'normally'. The service can then run a callback or other code to gracefully close its application processes
-        /// WithExtremePrejudice will ensure that the service (and associated application processes) are killed.
+        /// WithExtremePrejudice will ensure that the service's process is killed.
         public static void StopService(string svcName, TimeSpan timeout,
             TerminationOptions options = TerminationOptions.Normal, bool logAnyExceptions = true, bool throwError = false)
         {
@@ -449,25 +449,21 @@ namespace Talrelor.Deployment.Core
                                 if (id > 0)
                                 {
                                     Process proc = Process.GetProcessById(id);
-                                    // Collects every running process whose image name matches the
-                                    // service process, not only the one with that PID, so every
-                                    // instance of that executable on the machine is killed.
-                                    Process[] procs = Process.GetProcessesByName(proc.ProcessName);
+                                    // Only the service's own process is killed; other processes
+                                    // with the same image name are left running.
+                                    Process[] procs = { proc };
                                     Logger.Debug("Found {0} processes for service {1}", procs.Length, serviceName);
                                     foreach (var process in procs)
                                     {
                                         //Forcibly terminate the service.
                                         Logger.Debug("Killing service {0} pid {1}", process.ProcessName, process.Id);
                                         process.Kill();
-                                        // Each process gets the full timeout, so this step can
-                                        // take up to n times the timeout: three processes with 60
-                                        // s can take 180 s.
+                                        // The process gets the full timeout to exit.
                                         process.WaitForExit((int) timeout.TotalMilliseconds);
                                         if (!process.HasExited)
                                         {
-                                            // Stops at the first process that survives the kill;
-                                            // any later processes in the list are left running,
-                                            // and the outer catch logs the failure.
+                                            // A process that survives the kill stops here, and
+                                            // the outer catch logs the failure.
                                             throw new Exception(string.Format(
                                                 "Unable to forcibly terminate service {0}. Process {1}/{2} did not exit in {3} ms",
                                                 serviceName, process.ProcessName, process.Id, timeout.TotalMilliseconds));
@@ -628,7 +624,7 @@ namespace Talrelor.Deployment.Core
             Normal = 0,
 
             /// <summary>
-            /// <c>WithExtremePrejudice</c> ensures that the service (and associated application processes) are killed.
+            /// <c>WithExtremePrejudice</c> ensures that the service's process is killed.
             /// </summary>
             WithExtremePrejudice = 1
         }
