@@ -43,21 +43,21 @@ namespace Talrelor.Deployment.IQ.Prereq
         [StructLayout(LayoutKind.Sequential)]
         private struct OSVERSIONINFOEX
         {
-            readonly public int dwBuildNumber;
-            readonly public int dwMajorVersion;
-            readonly public int dwMinorVersion;
-            readonly public int dwPlatformId;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-            readonly public string szCSDVersion;
-            readonly public byte wProductType;
-            readonly public byte wReserved;
-            readonly public short wServicePackMajor;
-            readonly public short wServicePackMinor;
-            readonly public short wSuiteMask;
             /// <summary>
             /// Must hold the structure's size before the call; GetOSVersionInfo writes it.
             /// </summary>
             public int dwOSVersionInfoSize;
+            readonly public int dwMajorVersion;
+            readonly public int dwMinorVersion;
+            readonly public int dwBuildNumber;
+            readonly public int dwPlatformId;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            readonly public string szCSDVersion;
+            readonly public short wServicePackMajor;
+            readonly public short wServicePackMinor;
+            readonly public short wSuiteMask;
+            readonly public byte wProductType;
+            readonly public byte wReserved;
         }
         #endregion
 
