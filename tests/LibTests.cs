@@ -24,6 +24,7 @@ namespace Talrelor.Tests
             Logger.Write(LogLevel.Info, "LibTests", "first entry");
             Logger.Write(LogLevel.Debug, "LibTests", "debug entry");
             Logger.Write(LogLevel.Debug, "Noise", "excluded entry");
+            Logger.Write(LogLevel.Info, "Quiet", "quiet entry");
         }
 
         [Fact]
@@ -46,6 +47,7 @@ namespace Talrelor.Tests
                 "  </appSettings>\n" +
                 "  <SelralinLogging>\n" +
                 "    <filter level=\"Debug\" category=\"Noise\" restriction=\"Exclude\" />\n" +
+                "    <filter category=\"Quiet\" restriction=\"Exclude\" />\n" +
                 "  </SelralinLogging>\n" +
                 "</configuration>\n");
 
@@ -68,6 +70,7 @@ namespace Talrelor.Tests
             Assert.Contains("first entry", text);
             Assert.Contains("debug entry", text);
             Assert.DoesNotContain("excluded entry", text);
+            Assert.DoesNotContain("quiet entry", text);
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace Talrelor.Lib.Logging {
 		public bool Allow( Context candidate ) {
 			int compared = 0; // total things we are testing against
 			int matched = 0; // how many of those things are met
-			bool levelOk = false;
+			bool levelOk = level == LogLevel.None; // no level criterion means any level is ok
 
 			// Each criterion is skipped while it holds its neutral value (None, an empty string or
 			// 0), so a filter with only level set compares one thing. Level matches when the
