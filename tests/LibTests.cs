@@ -121,6 +121,30 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void FileWatcherReportsTheSameChangeAgainAfterMoreThanASecond()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "LibTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "watched.config");
+            File.WriteAllText(file, "0");
+            bool secondReported;
+            using (var reported = new SemaphoreSlim(0))
+            using (var watcher = new FileWatcher(folder, "*.config"))
+            {
+                watcher.Changed += (sender, e) => reported.Release();
+                watcher.EnableRaisingEvents = true;
+                File.WriteAllText(file, "1");
+                Assert.True(reported.Wait(5000));
+                Thread.Sleep(1030);
+                while (reported.Wait(0)) { }
+                File.WriteAllText(file, "2");
+                secondReported = reported.Wait(2000);
+            }
+            Directory.Delete(folder, true);
+            Assert.True(secondReported);
+        }
+
+        [Fact]
         public void SelralinDateTimeRoundTripsThroughItsTextInTheLocalZone()
         {
             SelralinDateTime now = SelralinDateTime.Now;

@@ -505,7 +505,7 @@ namespace Talrelor.Lib
 
                 SelralinTimeSpan elapsed = now.Subtract(events[key]);
 
-                res = elapsed.Milliseconds > threshold;
+                res = elapsed.TotalMilliseconds > threshold;
 
                 events[key] = now;
             }
