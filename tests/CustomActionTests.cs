@@ -99,6 +99,16 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void LanguageNameOfADisposedWrapperComesFromThePropertyBag()
+        {
+            PropertyBag.SetProperty("ProductLanguage", "2052");
+            var msi = MsiWrapper.GenerateMsiWrapper(Msi.OpenHandle(new Dictionary<string, string>()));
+            msi.Dispose();
+
+            Assert.Equal("zh-Hans", msi.GetLanguageName());
+        }
+
+        [Fact]
         public void UninstallFromPrepCustomActionsToOnEndSuccess_UnregistersDriverLowersCounterAndPurgesBag()
         {
             const string productCode = "{0C2E5B7A-3D41-4F6E-9A8B-7C6D5E4F3A21}";

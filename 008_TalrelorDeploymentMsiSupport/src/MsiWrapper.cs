@@ -48,7 +48,7 @@ namespace Talrelor.Deployment.MsiSupport
         /// <returns>language ex: 'en', 'zh-Hans'</returns>
         public string GetLanguageName()
         {
-            var productLanguageID = GetProperty("ProductLanguage");
+            var productLanguageID = ReadPropertyWithFallback("ProductLanguage");
             if (string.IsNullOrEmpty(productLanguageID))
                 productLanguageID = PropertyBag.GetProperty("ProductLanguage");
 
