@@ -181,6 +181,18 @@ namespace Talrelor.Tests
         }
 
         [Fact]
+        public void XPointerOfTheSecondSameNamedSiblingLeadsBackToIt()
+        {
+            var document = new System.Xml.XPath.XPathDocument(new StringReader("<r><c>first</c><d/><c>second</c></r>"));
+            var navigator = document.CreateNavigator().SelectSingleNode("/r/c[2]");
+
+            string pointer = Talrelor.Lib.Xml.XPointer.GetPointer(navigator, false);
+            var found = Talrelor.Lib.Xml.XPointer.SelectSingleNode(document.CreateNavigator(), pointer, new System.Xml.XmlNamespaceManager(new System.Xml.NameTable()));
+
+            Assert.Equal("second", found.Value);
+        }
+
+        [Fact]
         public void XmlAccessorReadsElementsOfADocumentThatStartsWithAComment()
         {
             var xml = new Talrelor.Lib.Xml.XmlAccessor("<!-- saved by setup --><package><name>Core</name></package>", false);

@@ -76,20 +76,29 @@ namespace Talrelor.Lib.Xml
       bool res;
       do
       {
+        // An element with same-named siblings before it gets its position, as in c[2].
+        int position = 1;
+        XPathNavigator sibling = navigator.Clone();
+        while (sibling.MoveToPrevious())
+        {
+          if (sibling.NodeType == XPathNodeType.Element && sibling.LocalName == navigator.LocalName && sibling.NamespaceURI == navigator.NamespaceURI)
+            position++;
+        }
+        string index = position > 1 ? "[" + position + "]" : string.Empty;
+
         // This may not be completely right, but as we cannot discover the default namespace
         // we need to return it as "def:NodeName"
         if ((navigator.Prefix != null) && (navigator.Prefix.Length == 0) && (navigator.NamespaceURI.Length > 0))
         {
-          items.Push("def:" + navigator.Name);
+          items.Push("def:" + navigator.Name + index);
         }
         else
         {
-          items.Push(navigator.Name);
+          items.Push(navigator.Name + index);
         }
 
         // The loop leaves the navigator on the document root. On c in <r xmlns="u"><c/></r> the
-        // result is xpointer(/def:r/def:c), and reading it back needs def mapped to u. No
-        // positions are recorded, so same-named siblings are not told apart.
+        // result is xpointer(/def:r/def:c), and reading it back needs def mapped to u.
         res = (navigator.MoveToParent() && (navigator.NodeType == XPathNodeType.Element));
       } while (res);
       StringBuilder pt = new StringBuilder("xpointer(/");
