@@ -1,8 +1,12 @@
 /*
  * 005 Talrelor.Deployment: a package definition as 004's hash recalculation writes it (hash method
- * named by Crc.CrcAlgorithm, "CRC32") reads back through PackageDefinition.FromXml.
+ * named by Crc.CrcAlgorithm, "CRC32") reads back through PackageDefinition.FromXml; the repository's
+ * declared fault detail travels in a SOAP fault message.
  */
 using System;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using Talrelor.Deployment.Interfaces.Faults;
 using Talrelor.Deployment.Models;
 using Xunit;
 
@@ -10,6 +14,17 @@ namespace Talrelor.Tests
 {
     public class DeploymentTests
     {
+        [Fact]
+        public void DeploymentRepositoryFault_travels_as_the_detail_of_a_fault_message()
+        {
+            var fault = new FaultException<DeploymentRepositoryFault>(new DeploymentRepositoryFault("store is locked"), "repository");
+            var message = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, fault.CreateMessageFault(), "urn:fault");
+
+            MessageFault received = MessageFault.CreateFault(message.CreateBufferedCopy(65536).CreateMessage(), 65536);
+
+            Assert.Equal("store is locked", received.GetDetail<DeploymentRepositoryFault>().Message);
+        }
+
         /// <summary>
         /// The category and hash method are parsed by name, case-sensitively, from the definition.
         /// </summary>

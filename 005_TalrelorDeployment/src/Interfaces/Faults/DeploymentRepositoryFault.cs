@@ -4,15 +4,19 @@ using System.ServiceModel;
 
 namespace Talrelor.Deployment.Interfaces.Faults
 {
+    /// <summary>
+    /// The detail of a FaultException&lt;DeploymentRepositoryFault&gt;; a plain data contract, as a fault detail has to be.
+    /// </summary>
     [DataContract]
-    public class DeploymentRepositoryFault : FaultException
+    public class DeploymentRepositoryFault
     {
         protected string errorText;
 
         [DataMember]
-        public override string Message
+        public string Message
         {
             get { return errorText; }
+            private set { errorText = value; }
         }
 
         public DeploymentRepositoryFault()
