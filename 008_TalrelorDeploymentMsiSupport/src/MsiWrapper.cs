@@ -49,8 +49,6 @@ namespace Talrelor.Deployment.MsiSupport
         public string GetLanguageName()
         {
             var productLanguageID = ReadPropertyWithFallback("ProductLanguage");
-            if (string.IsNullOrEmpty(productLanguageID))
-                productLanguageID = PropertyBag.GetProperty("ProductLanguage");
 
             Logger.Debug("ProductLanguage={0}", productLanguageID);
 
