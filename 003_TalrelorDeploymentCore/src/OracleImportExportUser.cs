@@ -16,7 +16,6 @@ namespace Talrelor.Deployment.Core
 
         private readonly DataReceivedEventHandler actionHandler;
         private readonly string oraUserName;
-        private readonly string oraUserPw;
         private readonly string sqlDirName;
         private readonly string sysUserName;
         private readonly string sysUserPw;
@@ -29,7 +28,7 @@ namespace Talrelor.Deployment.Core
 
             this.oraUserName = oraUser;
             // A user created here gets a new random password; an existing user keeps its name as password.
-            this.oraUserPw = isExistingUser ? oraUser : NewPassword();
+            this.Password = isExistingUser ? oraUser : NewPassword();
             this.sysUserName = oraSysUser;
             if (!string.IsNullOrEmpty(oraPwdEncrypted)) this.sysUserPw = Talrelor.Lib.Crypto.Decrypt(oraPwdEncrypted);
 
@@ -52,10 +51,7 @@ namespace Talrelor.Deployment.Core
         /// <summary>
         /// The password of the import/export user, for its expdp or impdp login.
         /// </summary>
-        public string Password
-        {
-            get { return this.oraUserPw; }
-        }
+        public string Password { get; }
 
         private static string NewPassword()
         {
@@ -78,7 +74,7 @@ namespace Talrelor.Deployment.Core
             {
                 // create the user
                 string createUserSql;
-                createUserSql = string.Format("create user {0} identified by {1};", oraUserName, this.oraUserPw);
+                createUserSql = string.Format("create user {0} identified by {1};", oraUserName, this.Password);
                 SqlPlusUtils.LaunchSqlScript(createUserSql, this.sysUserName, this.sysUserPw, true, this.actionHandler);
                 this.userCreated = true;
             }

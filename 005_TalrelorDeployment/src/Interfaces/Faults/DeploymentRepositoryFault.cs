@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using System.ServiceModel;
 
 namespace Talrelor.Deployment.Interfaces.Faults
 {
