@@ -47,7 +47,7 @@ namespace Talrelor.Deployment.Lib
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int RegOpenKeyEx(uint hKey, string lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, out uint lpType, StringBuilder lpData, ref int cbData);
+        private static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, out uint lpType, byte[] lpData, ref int cbData);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int RegSetValueEx(IntPtr hKey, string lpValueName, int Reserved, RegistryValueKind dwType, byte[] lpData, int cbData);
 
@@ -187,25 +187,46 @@ namespace Talrelor.Deployment.Lib
             if (valueData == null)
             {
                 // Only on a 64-bit machine is the value looked up again, in the 32-bit view via
-                // KEY_WOW64_32KEY; whatever type is stored, the data comes back through the
-                // StringBuilder as a string.
+                // KEY_WOW64_32KEY; the data is read as bytes and turned into the type that is
+                // stored, as the managed read returns it.
                 bool isWow64 = DepEnvironment.Is64BitMachine;
                 if (isWow64)
                 {
                     IntPtr hKey;
                     uint hHive = GetHivePointer(hive);
-                    // The buffer capacity of 1000 is passed as the cbData size; on success the
-                    // text read becomes the result, and on any native failure valueData stays
+                    // The buffer of 1000 bytes is passed as the cbData size; on success the
+                    // decoded data becomes the result, and on any native failure valueData stays
                     // null.
-                    var buf = new StringBuilder(1000);
-                    int bufSize = buf.Capacity;
+                    var buf = new byte[1000];
+                    int bufSize = buf.Length;
                     int result = RegOpenKeyEx(hHive, subKey, 0, KEY_QUERY_VALUE | KEY_WOW64_32KEY, out hKey);
                     if (result == 0)
                     {
                         uint valueType;
                         result = RegQueryValueEx(hKey, valueName, 0, out valueType, buf, ref bufSize);
                         if (result == 0)
-                            valueData = buf.ToString();
+                        {
+                            // DWORD and QWORD give int and long, binary data a byte array, a
+                            // multi-string a string array, and any other type its UTF-16 text.
+                            switch ((RegistryValueKind)valueType)
+                            {
+                                case RegistryValueKind.DWord:
+                                    valueData = BitConverter.ToInt32(buf, 0);
+                                    break;
+                                case RegistryValueKind.QWord:
+                                    valueData = BitConverter.ToInt64(buf, 0);
+                                    break;
+                                case RegistryValueKind.Binary:
+                                    valueData = buf.Take(bufSize).ToArray();
+                                    break;
+                                case RegistryValueKind.MultiString:
+                                    valueData = Encoding.Unicode.GetString(buf, 0, bufSize).TrimEnd('\0').Split('\0');
+                                    break;
+                                default:
+                                    valueData = Encoding.Unicode.GetString(buf, 0, bufSize).TrimEnd('\0');
+                                    break;
+                            }
+                        }
                         RegCloseKey(hKey);
                     }
                 }
